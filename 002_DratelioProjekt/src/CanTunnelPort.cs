@@ -6,6 +6,7 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
 using Peak.Can.Basic;
+using Entangled;
 
 namespace TALTEDEX.Interface
 {

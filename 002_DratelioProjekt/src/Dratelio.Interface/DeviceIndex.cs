@@ -4,6 +4,11 @@ namespace TALTEDEX.Interface
 {
     public class DeviceEventArg : EventArgs
     {
+        public enum DeviceChange
+        {
+            Found
+        }
+
         private Int32 _DeviceIndex;
         private Device _Device;
 
@@ -15,6 +20,11 @@ namespace TALTEDEX.Interface
         {
             _DeviceIndex = index;
             _Device = dev;
+        }
+
+        public DeviceEventArg(Device dev, DeviceChange change)
+            : this(dev, (Int32)change)
+        {
         }
 
     }

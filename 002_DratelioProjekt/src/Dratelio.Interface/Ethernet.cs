@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.ComponentModel;
 using System.IO;
 using System.Threading;
+using Entangled;
 using TALTEDEX.Interface.Forms;
 
 namespace TALTEDEX.Interface
@@ -878,6 +879,11 @@ namespace TALTEDEX.Interface
             get { return 2904; }
         }
 
+        /// <summary>
+        /// Adresse, an die die Suche gesendet wird (Vorgabe: IPAddress.Broadcast)
+        /// </summary>
+        public static IPAddress BroadcastAddress { get; set; } = IPAddress.Broadcast;
+
 
         private static Socket CreateTransferSocket()
         {
@@ -889,7 +895,7 @@ namespace TALTEDEX.Interface
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             IPEndPoint endPoint = new IPEndPoint(IPAddress.Broadcast, BroadcastPort);
 
-            socket.Connect(endPoint);
+            socket.Bind(new IPEndPoint(IPAddress.Any, 0));
 
             // enable broadcast support
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
@@ -963,7 +969,7 @@ namespace TALTEDEX.Interface
             #region Send
             Byte[] sendbuf = BitConverter.GetBytes(0x22886853u);
 
-            IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, BroadcastPort);
+            IPEndPoint ep = new IPEndPoint(BroadcastAddress, BroadcastPort);
 
 
             socket.SendTo(sendbuf, ep);
@@ -979,7 +985,7 @@ namespace TALTEDEX.Interface
             
             IPEndPoint ep = (socket.LocalEndPoint as IPEndPoint);
 
-            UdpClient udpClient = new UdpClient(ep);
+            UdpClient udpClient = new UdpClient { Client = socket };
 
             UdpState s = new UdpState();
             s.IpEndPoint = ep;

@@ -8,6 +8,7 @@ using System.Security.Principal;
 using System.Threading;
 using System.Xml.Linq;
 using Peak.Can.Basic;
+using Entangled;
 
 using TPCANHandle = System.Byte;
 
@@ -184,7 +185,7 @@ namespace TALTEDEX.Interface
                 MsgReceivedEvent = new AutoResetEvent(false);
                 TPCANStatus result;
 
-                UInt32 tmpPtr = Convert.ToUInt32(MsgReceivedEvent.SafeWaitHandle.DangerousGetHandle().ToInt32());
+                UInt32 tmpPtr = unchecked((UInt32)MsgReceivedEvent.SafeWaitHandle.DangerousGetHandle().ToInt64());
                 result = PCANBasic.SetValue(_Handle, TPCANParameter.PCAN_RECEIVE_EVENT, ref tmpPtr, 4);
 
                 TPCANMsg Message;

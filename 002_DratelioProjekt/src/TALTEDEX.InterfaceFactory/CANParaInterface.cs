@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using TALTEDEX.CAN;
 
 namespace TALTEDEX.Interface
 {

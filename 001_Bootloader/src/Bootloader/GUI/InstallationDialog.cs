@@ -2,7 +2,7 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 using System.IO.Compression;
 using TALTEDEX.Bootloader;
-using Dratelio.Interface;
+using TALTEDEX.Interface;
 
 namespace KWL_Update
 {

@@ -1,4 +1,4 @@
-using Dratelio.Interface;
+using TALTEDEX.Interface;
 
 namespace KwlInbetriebnahme.Generic
 {

@@ -425,7 +425,7 @@ namespace Entangled
 
         public IPAddress GetEntangledServerIp()
         {
-            return new IPAddress(new byte[] { 192, 168, 4, 121 });
+            return IPAddress.Parse(Environment.GetEnvironmentVariable("ENTANGLED_SERVER_IP") ?? "192.168.4.121");
         }
 
         public bool Connect()

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.IO;
 using TALTEDEX.Interface.Forms;
-using HespInterface;
-using HespV2Interface;
 using System.Net;
 using System.IO.Ports;
 using System.ComponentModel;
@@ -700,7 +698,7 @@ namespace TALTEDEX.Interface
                 Hesp_LookForDevices_NumberOfFoundDevices = 0;
                 for (int adr = arg.MinAdr; adr <= arg.MaxAdr; adr++)
                 {
-                    HespInterface.HespInterface pinterface = new HespInterface.HespInterface(arg.port, (UInt16)adr);
+                    HespInterface pinterface = new HespInterface(arg.port, (UInt16)adr);
                     
                     // that is required TO find hesp devices on a line with more than one talkers
                     arg.port.isSingleMaster = true;
@@ -718,7 +716,7 @@ namespace TALTEDEX.Interface
                     {
                         if (item.ConnectionType == Device.CommInterfaceType.HESP)
                         {
-                            HespInterface.HespInterface hint = item.PInterface as HespInterface.HespInterface;
+                            HespInterface hint = item.PInterface as HespInterface;
                             if (hint.SerialAddress == adr)
                                 if (hint.SerialPort == arg.port)
                                 {
@@ -889,7 +887,7 @@ namespace TALTEDEX.Interface
                 HeSpV2_LookForDevices_NumberOfFoundDevices = 0;
                 for (int adr = arg.MinAdr; adr <= arg.MaxAdr; adr++)
                 {
-                    HespV2Interface.HespV2Interface pinterface = new HespV2Interface.HespV2Interface(arg.port, (UInt16)adr);
+                    HespV2Interface pinterface = new HespV2Interface(arg.port, (UInt16)adr);
 
                     //create a dummy device to know if a valid device he found
                     Device dev = new Device();
@@ -904,7 +902,7 @@ namespace TALTEDEX.Interface
                     {
                         if (item.ConnectionType == Device.CommInterfaceType.HESPV2)
                         {
-                            HespV2Interface.HespV2Interface hint = item.PInterface as HespV2Interface.HespV2Interface;
+                            HespV2Interface hint = item.PInterface as HespV2Interface;
                             if (hint.SerialAddress == adr)
                                 if (hint.SerialPort == arg.port)
                                 {

@@ -484,7 +484,7 @@ namespace TALTEDEX.Interface
             Device DratelioObjekt = null;
             String SpeicherPfad = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "HERMESelectronic");
 
-            String DateiPfad = SpeicherPfad + "\\DeviceData\\" + name+"_"+crc+".xml";
+            String DateiPfad = System.IO.Path.Combine(SpeicherPfad, "DeviceData", name + "_" + crc + ".xml");
             if (System.IO.File.Exists(DateiPfad))
             {
                 DratelioObjekt= Device.ReadFromFile(DateiPfad);
@@ -507,7 +507,7 @@ namespace TALTEDEX.Interface
 
             Parameters[42].ReadFromDevice<UInt32>(0);
             string crc = Parameters[42].Value(0);
-            String DateiPfad = SpeicherPfadDataSets + "\\" + Name + "_" + crc + ".xml";
+            String DateiPfad = System.IO.Path.Combine(SpeicherPfadDataSets, Name + "_" + crc + ".xml");
             WriteToFile(DateiPfad);
             return true;
         }

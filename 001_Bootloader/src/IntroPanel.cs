@@ -1,0 +1,69 @@
+using System;
+using System.Windows.Forms;
+
+namespace KWL_Update
+{
+    public partial class IntroPanel : UserControl
+    {
+        public EventHandler OnSelectionNext;
+        public EventHandler OnSelectionBack;
+
+        TranslationManager Translator = new TranslationManager();
+
+        public IntroPanel()
+        {
+            InitializeComponent();
+            LBL_Willkommen.Text = Translator.GetString("Willkommen");
+            LBL_IntroText.Text = Translator.GetString("IntroText");
+        }
+
+        public void CreateView()
+        {
+            ButtonWithoutIcon btn_Next = new ButtonWithoutIcon();
+
+            btn_Next.BTN_Index = 0;
+            btn_Next.IsSelected = false;
+            btn_Next.ButtonSelectText(Translator.GetString("Weiter"));
+            btn_Next.ButtonPressed -= BTN_Next_Clicked;
+            btn_Next.ButtonPressed += BTN_Next_Clicked;
+
+            splitContainer1.Panel2.Controls.Clear();
+            splitContainer1.Panel2.Controls.Add(btn_Next);
+            splitContainer1.Panel2.Show();
+
+            ResizeToFit();
+        }
+
+        public void ResizeToFit()
+        {
+            int n = 1;
+
+            // Form1 passt die Groesse schon im InitializeComponent an, bevor das Panel eingefuegt ist
+            if (this.Parent == null)
+                return;
+
+            this.Width = this.Parent.Width;
+            this.Height = this.Parent.Height;
+
+            splitContainer1.Width = this.Parent.Width;
+            splitContainer1.Height = this.Parent.Height;
+            splitContainer1.SplitterDistance = this.Parent.Width / 2;
+
+            foreach (Control c in splitContainer1.Panel1.Controls)
+            {
+                c.Left = (this.Parent.Width / 4) - c.Width / 2;
+            }
+            foreach (Control c in splitContainer1.Panel2.Controls)
+            {
+                c.Left = (this.Parent.Width / 4) - c.Width / 2;
+                c.Top = ((this.Parent.Height / (splitContainer1.Panel2.Controls.Count) / 2) * n) - c.Height / 2;
+                n++;
+            }
+        }
+
+        private void BTN_Next_Clicked(object sender, EventArgs e)
+        {
+            this.OnSelectionNext.Invoke(this, EventArgs.Empty);
+        }
+    }
+}

@@ -37,6 +37,18 @@ namespace Tests
         }
 
         /// <summary>
+        /// Schaltet das Geraet ab (alle Front-ends geschlossen); der naechste Start legt es neu an.
+        /// </summary>
+        public static void Stoppen()
+        {
+            lock (typeof(KwlGeraet))
+            {
+                if (geraet != null) geraet.Stop();
+                geraet = null;
+            }
+        }
+
+        /// <summary>
         /// Sucht das Geraet ueber USB und gibt es zurueck (Applikation: 4690, Bootloader: 9384).
         /// </summary>
         public static Device Verbinden(bool bootloader)

@@ -304,14 +304,14 @@ namespace Entangled
         {
             TcpClient client = asyn.AsyncState as TcpClient;
             /* check for for error condition and data avaiable bytes */
-            if (!(client.Connected & client.Available > 0))
+            if (!(client.Connected && client.Available > 0))
             {
                 EntangledConnectionState = EntangledConnectionStates.CONNECTION_ERROR;
                 return;
             }
             NetworkStream stream = client.GetStream();
             /* client is expected to read all data in OnDataAvailableEvent */
-            while ((client.Connected & client.Available > 0))
+            while ((client.Connected && client.Available > 0))
             {
                 if (OnDataAvailable != null)
                     OnDataAvailable(stream, client.Available);

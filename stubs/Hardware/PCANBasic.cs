@@ -318,8 +318,6 @@ namespace Peak.Can.Basic
         {
             if (Suche(Channel) == null)
                 return TPCANStatus.PCAN_ERROR_STATE;
-            if (Parameter == TPCANParameter.PCAN_DEVICE_NUMBER)
-                return TPCANStatus.PCAN_ERROR_PARAMETER;
             return TPCANStatus.PCAN_ERROR_OK;
         }
 

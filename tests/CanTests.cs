@@ -1,0 +1,118 @@
+using System;
+using System.Net;
+using KwlStandIn;
+using Peak.Can.Basic;
+using TALTEDEX.Interface;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// CAN ueber den PCAN-Stand-in (L7) und CAN-Tunnel (L8) gegen das Stand-in-Geraet
+    /// (Vorgaben: Kanal PCAN_USBBUS1 mit Geraetenummer 1, Knotenadresse 1, Tunnel 127.0.0.1:7355).
+    /// </summary>
+    public class CanTests
+    {
+        /// <summary>
+        /// Parameterliste laden, eine Zahl und einen String schreiben und zuruecklesen, Schreibschutz meldet NAK.
+        /// </summary>
+        static void LesenUndSchreiben(Controller geraet, Device dev)
+        {
+            object name = geraet.Table.Read(108, 0);
+            try
+            {
+                Assert.True(dev.DeviceInitialize(false, true));
+                Assert.Contains("DRATELIO KWL", dev.ReadFromDevice(1, 0));
+
+                Assert.True(dev.WriteToDevice(104, 0, "654321"));
+                Assert.Equal(654321u, geraet.Table.Read(104, 0));
+                Assert.Equal("654321", dev.ReadFromDevice(104, 0));
+
+                Assert.True(dev.WriteToDevice(108, 0, "Dachgeschoss"));
+                Assert.Equal("Dachgeschoss", geraet.Table.Read(108, 0));
+                Assert.Equal("Dachgeschoss", dev.ReadFromDevice(108, 0));
+
+                Assert.False(dev.WriteToDevice(102, 0, "200"));
+            }
+            finally
+            {
+                geraet.Table.Write(108, 0, name);
+            }
+        }
+
+        /// <summary>
+        /// L7: verwalteter Bus; nach ShutDown ist der Kanal frei und wird nur mit seiner Geraetenummer gefunden.
+        /// </summary>
+        [Fact]
+        public void CanFindetDasGeraetAmVerwaltetenBusUndShutDownGibtDenKanalFrei()
+        {
+            Controller geraet = KwlGeraet.Starten(false);
+            TALTEDEXParaInterface ifc = new TALTEDEXParaInterface();
+            TALTEDEXParaInterface ifc2 = new TALTEDEXParaInterface();
+            try
+            {
+                Assert.Equal(1, ifc.CanLookForDevices(false, false));
+                Device dev = ifc.Devices[0];
+                Assert.Equal(Device.CommInterfaceType.CAN, dev.ConnectionType);
+                LesenUndSchreiben(geraet, dev);
+                Assert.EndsWith(" CAN0: 1", dev.Description);
+                ifc.ShutDown();
+
+                Assert.Equal(0, ifc2.CanLookForDevicesOnAdapter(false, false, 2));
+                Assert.Equal(1, ifc2.CanLookForDevicesOnAdapter(false, false, 1));
+            }
+            finally
+            {
+                ifc.ShutDown();
+                ifc2.ShutDown();
+            }
+            Assert.Equal(TPCANStatus.PCAN_ERROR_STATE, PCANBasic.Uninitialize(PCANBasic.PCAN_USBBUS1));
+        }
+
+        /// <summary>
+        /// L7: unverwalteter Bus: das Geraet meldet seine GUID und bekommt Adresse 1 zugewiesen.
+        /// </summary>
+        [Fact]
+        public void CanFindetDasGeraetAmUnverwaltetenBus()
+        {
+            Controller geraet = KwlGeraet.Starten(false);
+            TALTEDEXParaInterface ifc = new TALTEDEXParaInterface();
+            Environment.SetEnvironmentVariable("KWL_STANDIN_CAN_UNMANAGED", "1");
+            try
+            {
+                Assert.Equal(1, ifc.CanLookForDevices(false, false));
+                Device dev = ifc.Devices[0];
+                Assert.True(dev.DeviceInitialize(false, false));
+                Assert.Equal(geraet.Table.Read(94, 0), dev.ReadFromDevice(94, 0));
+                Assert.EndsWith(" CAN0: 1", dev.Description);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("KWL_STANDIN_CAN_UNMANAGED", null);
+                ifc.ShutDown();
+            }
+        }
+
+        /// <summary>
+        /// L8: CAN-Tunnel auf 127.0.0.1.
+        /// </summary>
+        [Fact]
+        public void TunnelToCanFindetDasGeraetUndLiestUndSchreibt()
+        {
+            Controller geraet = KwlGeraet.Starten(false);
+            TALTEDEXParaInterface ifc = new TALTEDEXParaInterface();
+            try
+            {
+                Assert.Equal(1, ifc.TunnelToCan_LookForDevices(IPAddress.Loopback, false, false));
+                Device dev = ifc.Devices[0];
+                Assert.Equal(Device.CommInterfaceType.TUNNEL_CAN, dev.ConnectionType);
+                LesenUndSchreiben(geraet, dev);
+                Assert.EndsWith(" TCAN: 1", dev.Description);
+            }
+            finally
+            {
+                ifc.ShutDown();
+            }
+        }
+    }
+}

@@ -1,0 +1,198 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using KwlStandIn;
+using TALTEDEX.Interface;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Serielle Leitungen (stubs/SerialLine): je ein socat-pty-Paar fuer HESP und den seriellen Bus. Das Stand-in-Geraet
+    /// (KwlGeraet) bedient das Ende "*.kwl", die Bibliothek oeffnet das andere; dafuer laeuft der Testprozess mit
+    /// ptyioctl.so in LD_PRELOAD (tests/run.sh).
+    /// </summary>
+    static class SerielleLeitung
+    {
+        public const byte HespAdresse = 5;
+        public const byte BusAdresse = 7;
+        static string hesp, bus;
+
+        /// <summary>Bibliotheksseite der HESP-Leitung; startet beim ersten Mal Leitungen und Front-ends.</summary>
+        public static string Hesp { get { Starten(); return hesp; } }
+
+        /// <summary>Bibliotheksseite der Leitung des seriellen Busses.</summary>
+        public static string Bus { get { Starten(); return bus; } }
+
+        static void Starten()
+        {
+            Controller c = KwlGeraet.Starten(false);
+            lock (typeof(SerielleLeitung))
+            {
+                if (hesp != null) return;
+                Assert.Contains("ptyioctl.so", Environment.GetEnvironmentVariable("LD_PRELOAD") ?? "");
+                string ordner = Path.Combine(Path.GetTempPath(), "kwl-serial-" + Process.GetCurrentProcess().Id);
+                Directory.CreateDirectory(ordner);
+                string h = Paar(Path.Combine(ordner, "hesp")), b = Paar(Path.Combine(ordner, "bus"));
+                new HespPort { Pty = h + ".kwl", Adresse = HespAdresse }.Start(c);
+                new SerialBusPort { Pty = b + ".kwl", Adresse = BusAdresse }.Start(c);
+                hesp = h;
+                bus = b;
+            }
+        }
+
+        static string Paar(string pfad)
+        {
+            Process socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + pfad + " pty,raw,echo=0,link=" + pfad + ".kwl")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            EventHandler beenden = (s, e) => { try { socat.Kill(); } catch (Exception) { } };
+            AppDomain.CurrentDomain.DomainUnload += beenden;
+            AppDomain.CurrentDomain.ProcessExit += beenden;
+            for (int i = 0; i < 250 && !(File.Exists(pfad) && File.Exists(pfad + ".kwl")); i++)
+                Thread.Sleep(20);
+            return pfad;
+        }
+
+        public static Parameter NeuerParameter(Device dev, ushort id, Parameter.DataTypes typ)
+        {
+            Parameter p = new Parameter(1);
+            p.ParaID = id;
+            p.DatenTyp = (ushort)typ;
+            p.Dev = dev;
+            dev.Parameters[id] = p;
+            return p;
+        }
+    }
+
+    /// <summary>
+    /// HESP (L4), serieller Bus (L3), HESP-Tunnel (L6) und die Paketkodierung von HESP V2 (L5).
+    /// </summary>
+    public class SerialTests
+    {
+        /// <summary>
+        /// L4: HespLookForDevices findet das Geraet an seiner Adresse und an der davor nichts; HespTimeout; DeviceInitialize
+        /// (Liste aus der Datei, die USB angelegt hat: ein HESP-Zugriff dauert unter Mono einen 500-ms-Takt des Empfaengers);
+        /// eine Zahl und ein String schreiben und lesen.
+        /// </summary>
+        [Fact]
+        public void HespFindetDasGeraetUndLiestUndSchreibt()
+        {
+            string port = SerielleLeitung.Hesp;
+            Controller geraet = KwlGeraet.Starten(false);
+            Assert.True(KwlGeraet.Verbinden(false).DeviceInitialize(false, false));
+            TALTEDEXParaInterface ifc = new TALTEDEXParaInterface();
+            try
+            {
+                Assert.Equal(1, ifc.HespLookForDevices(port, SerielleLeitung.HespAdresse - 1, SerielleLeitung.HespAdresse, false, false));
+                Device dev = Assert.Single(ifc.Devices);
+                Assert.Equal(Device.CommInterfaceType.HESP, dev.ConnectionType);
+                Assert.Equal("Adr: 5", dev.PInterface.Address);
+                HespInterface.HespSerialPort leitung = ((HespInterface)dev.PInterface).SerialPort;
+                ifc.HespTimeout = 800;
+                Assert.Equal(800u, leitung.Timeout);
+                ifc.HespTimeout = 0;
+                Assert.Equal(HespInterface.HespSerialPort.TimeoutDefault, leitung.Timeout);
+
+                string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HERMESelectronic", "DeviceData",
+                    "DRATELIO KWL 350_0x" + ((uint)geraet.Table.Read(42, 0)).ToString("X8") + ".xml");
+                Assert.True(File.Exists(cache), "ohne Datei laedt DeviceInitialize die Liste ueber HESP: " + cache);
+                Assert.True(dev.DeviceInitialize(false, false));
+                Assert.Equal("DRATELIO KWL 350", dev.Name);
+                Assert.True(dev.Parameters[105].WriteToDevice(-70000));
+                Assert.Equal(-70000, geraet.Table.Read(105, 0));
+                geraet.Table.Write(104, 0, 4000000000u);
+                Assert.Equal(4000000000u, dev.Parameters[104].ReadFromDevice<uint>(0));
+                Assert.True(dev.Parameters[108].WriteToDevice("EG"));
+                Assert.Equal("EG", geraet.Table.Read(108, 0));
+                geraet.Table.Write(108, 0, "OG");
+                Assert.Equal("OG", dev.ReadFromDevice(108, 0));
+            }
+            finally
+            {
+                ifc.ShutDown();
+            }
+        }
+
+        /// <summary>
+        /// L3: SerialLookForDevices findet das Geraet an seiner Adresse (Kennung und Versionen per WertLesen), dann
+        /// Schreiben und Lesen ueber SerialParaInterface; ein unbekannter Parameter wird mit "!" abgelehnt.
+        /// </summary>
+        [Fact]
+        public void SerialLookForDevicesFindetDasGeraetUndLiestUndSchreibt()
+        {
+            string port = SerielleLeitung.Bus;
+            Controller geraet = KwlGeraet.Starten(false);
+            TALTEDEXParaInterface ifc = new TALTEDEXParaInterface();
+            Assert.Equal(1, ifc.SerialLookForDevices(port, SerielleLeitung.BusAdresse - 1, SerielleLeitung.BusAdresse, false, false));
+            Device dev = Assert.Single(ifc.Devices);
+            Assert.Equal(Device.CommInterfaceType.SERIAL, dev.ConnectionType);
+            SerialParaInterface bus = (SerialParaInterface)dev.PInterface;
+            Assert.Equal(port + ":7", bus.Address);
+            string wert = null;
+            Assert.True(bus.WertLesen("II", ref wert));
+            Assert.Equal(geraet.Serial, wert);
+            Assert.False(bus.WertLesen("P999.0", ref wert));
+
+            Parameter p = SerielleLeitung.NeuerParameter(dev, 106, Parameter.DataTypes.TYPE_float32);
+            Assert.True(p.WriteToDevice(47.5f));
+            Assert.Equal(47.5f, geraet.Table.Read(106, 0));
+            geraet.Table.Write(106, 0, 52.25f);
+            Assert.Equal(52.25f, p.ReadFromDevice<float>(0));
+            bus.SPort.Close();
+        }
+
+        /// <summary>
+        /// L6: TunnelToHesp_LookForDevices auf dem ueber USB verbundenen Geraet (3500/3501) legt das HESP-Geraet dahinter an;
+        /// Lesen eines Strings und Schreiben und Lesen einer Zahl durch den Tunnel. Ohne 3500/3501 kein Tunnel.
+        /// </summary>
+        [Fact]
+        public void TunnelToHespFindetDasGeraetHinterDemTunnel()
+        {
+            Device usb = KwlGeraet.Verbinden(false);
+            Assert.True(usb.DeviceInitialize(false, true));
+            TALTEDEXParaInterface ifc = new TALTEDEXParaInterface();
+            Assert.Equal(0, ifc.TunnelToHesp_LookForDevices(new Device()));
+            Assert.Equal(1, ifc.TunnelToHesp_LookForDevices(usb));
+            Device dev = Assert.Single(ifc.Devices);
+            Assert.Equal(Device.CommInterfaceType.TUNNEL_HESP, dev.ConnectionType);
+
+            Parameter name = SerielleLeitung.NeuerParameter(dev, 1, Parameter.DataTypes.TYPE_string);
+            Assert.Equal("KWL Bedieneinheit", name.ReadFromDevice<string>(0));
+            Parameter sollwert = SerielleLeitung.NeuerParameter(dev, 11, Parameter.DataTypes.TYPE_uint16);
+            Assert.True(sollwert.WriteToDevice((ushort)235, 0));
+            Assert.Equal((ushort)235, sollwert.ReadFromDevice<ushort>(0));
+            Assert.False(SerielleLeitung.NeuerParameter(dev, 12, Parameter.DataTypes.TYPE_uint16).WriteToDevice((ushort)1, 0));
+        }
+
+        /// <summary>
+        /// L5: ein HESP-V2-Paket wird mit CRC zu Bytes und zurueck; ein verfaelschtes Byte faellt an der CRC auf.
+        /// </summary>
+        [Fact]
+        public void HespV2PaketWirdMitCrcKodiertUndGelesen()
+        {
+            Assert.Equal(0xFF49, MathCrc16.Calc(0xFFFF, Encoding.ASCII.GetBytes("123456789"), 9));
+            HespV2Interface.HespPacket paket = new HespV2Interface.HespPacket();
+            paket.Type = HespV2Interface.HespPacket.PacketType.WRITE;
+            paket.ReceiverAdr = 5;
+            paket.ParaId = 0x0104;
+            paket.SubId = 2;
+            paket.Length = 2;
+            paket.Data[0] = 0x34;
+            paket.Data[1] = 0x12;
+            byte[] bytes = paket.ToStream().ToArray();
+            Assert.Equal(new byte[] { 0x01, 0x40, 0x01, 0x04, 0x01, 0x02, 0x00, 0x04, 0x34, 0x12 }, bytes.Take(10));
+            Assert.Equal(MathCrc16.Calc(0xFFFF, bytes, 10), BitConverter.ToUInt16(bytes, 10));
+
+            HespV2Interface.HespPacket gelesen = HespV2Interface.HespPacket.FromStream(new BinaryReader(new MemoryStream(bytes)));
+            Assert.True(gelesen.IsCrcCorrect);
+            Assert.Equal(new object[] { HespV2Interface.HespPacket.PacketType.WRITE, (ushort)0, (ushort)5, (ushort)0x0104, (ushort)2, 2u },
+                new object[] { gelesen.Type, gelesen.SenderAdr, gelesen.ReceiverAdr, gelesen.ParaId, gelesen.SubId, gelesen.Length });
+            Assert.Equal(new byte[] { 0x34, 0x12 }, gelesen.Data);
+            bytes[8] ^= 1;
+            Assert.False(HespV2Interface.HespPacket.FromStream(new BinaryReader(new MemoryStream(bytes))).IsCrcCorrect);
+        }
+    }
+}

@@ -10,11 +10,23 @@ namespace KWL_Update
 
         TranslationManager Translator = new TranslationManager();
 
+        string KnopfText;
+
         public IntroPanel()
+            : this("Willkommen", "IntroText", "Weiter")
+        {
+        }
+
+        /// <summary>
+        /// Panel mit Ueberschrift, Text und einer Schaltflaeche, die OnSelectionNext ausloest (Texte als Schluessel
+        /// des TranslationManager); das ErrorPanel ist dasselbe mit anderen Texten.
+        /// </summary>
+        protected IntroPanel(string Ueberschrift, string Text, string Knopf)
         {
             InitializeComponent();
-            LBL_Willkommen.Text = Translator.GetString("Willkommen");
-            LBL_IntroText.Text = Translator.GetString("IntroText");
+            LBL_Willkommen.Text = Translator.GetString(Ueberschrift);
+            LBL_IntroText.Text = Translator.GetString(Text);
+            KnopfText = Knopf;
         }
 
         public void CreateView()
@@ -23,7 +35,7 @@ namespace KWL_Update
 
             btn_Next.BTN_Index = 0;
             btn_Next.IsSelected = false;
-            btn_Next.ButtonSelectText(Translator.GetString("Weiter"));
+            btn_Next.ButtonSelectText(Translator.GetString(KnopfText));
             btn_Next.ButtonPressed -= BTN_Next_Clicked;
             btn_Next.ButtonPressed += BTN_Next_Clicked;
 

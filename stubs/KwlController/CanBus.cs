@@ -52,11 +52,7 @@ namespace KwlStandIn
 
         static int BusPort
         {
-            get
-            {
-                string wert = Environment.GetEnvironmentVariable("PCAN_STANDIN_PORT");
-                return string.IsNullOrEmpty(wert) ? 7356 : int.Parse(wert);
-            }
+            get { return Controller.Einstellung("PCAN_STANDIN_PORT", 7356); }
         }
 
         #region Start und Stop
@@ -268,19 +264,7 @@ namespace KwlStandIn
                     if (v == null)
                         return PARA_READ_NAK;
                     using (BinaryWriter w = new BinaryWriter(new MemoryStream(reply)))
-                    {
-                        switch (p.Type)
-                        {
-                            case 1: w.Write((byte)v); break;
-                            case 2: w.Write((sbyte)v); break;
-                            case 3: w.Write((ushort)v); break;
-                            case 4: w.Write((short)v); break;
-                            case 5: w.Write((uint)v); break;
-                            case 6: w.Write((int)v); break;
-                            case 7: w.Write((bool)v); break;
-                            case 8: w.Write((float)v); break;
-                        }
-                    }
+                        StandInParameter.WriteValue(w, v);
                     return PARA_READ_NAK + p.Type * 0x400u;
                 }
             }
@@ -323,19 +307,8 @@ namespace KwlStandIn
                     return Table.Write(paraId, (ushort)(subId >> 8), new string(zeichen));
                 }
 
-                object v;
-                switch ((art - PARA_WRITE_U8) / 0x400 + 1)
-                {
-                    case 1: v = data[0]; break;
-                    case 2: v = (sbyte)data[0]; break;
-                    case 3: v = BitConverter.ToUInt16(data, 0); break;
-                    case 4: v = BitConverter.ToInt16(data, 0); break;
-                    case 5: v = BitConverter.ToUInt32(data, 0); break;
-                    case 6: v = BitConverter.ToInt32(data, 0); break;
-                    case 7: v = data[0] != 0; break;
-                    default: v = BitConverter.ToSingle(data, 0); break;
-                }
-                return Table.Write(paraId, subId, v);
+                byte typ = (byte)((art - PARA_WRITE_U8) / 0x400 + 1);
+                return Table.Write(paraId, subId, StandInParameter.ReadValue(new BinaryReader(new MemoryStream(data)), typ));
             }
 
             #endregion

@@ -96,7 +96,7 @@ namespace KwlStandIn
             get { return Table.Online; }
         }
 
-        static int Einstellung(string name, int vorgabe)
+        internal static int Einstellung(string name, int vorgabe)
         {
             string wert = Environment.GetEnvironmentVariable(name);
             return string.IsNullOrEmpty(wert) ? vorgabe : int.Parse(wert);

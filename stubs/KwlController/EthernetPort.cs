@@ -9,7 +9,6 @@
 //     32 Bytes Identifikation (1, mit 0 abgeschlossen), 20 Bytes Seriennummer (38).
 // Waehrend eines Neustarts antwortet das Geraet nicht, auf Verbindungen aus der Zeit vor dem Neustart auch danach nicht.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -21,7 +20,7 @@ namespace KwlStandIn
     /// <summary>
     /// Ethernet-Front-end des Stand-in-Geraets: Parameterprotokoll (TCP 2905) und Geraetesuche (UDP 2904).
     /// </summary>
-    public class EthernetPort : IFrontEnd
+    public class EthernetPort : TcpFrontEnd
     {
         #region Konstanten
         public const int ParameterPort = 2905;
@@ -35,103 +34,49 @@ namespace KwlStandIn
         const uint SUCHTELEGRAMM = 0x22886853;
         #endregion
 
-        Controller controller;
-        TcpListener listener;
         UdpClient suche;
-        List<TcpClient> clients = new List<TcpClient>();
 
         #region Start und Stop
 
-        public void Start(Controller c)
+        public override void Start(Controller c)
         {
-            controller = c;
-            listener = new TcpListener(IPAddress.Loopback, ParameterPort);
-            listener.Start();
+            Horchen(c, ParameterPort);
             suche = new UdpClient(new IPEndPoint(IPAddress.Loopback, SuchPort));
-            Thread t = new Thread(Annehmen);
-            t.IsBackground = true;
-            t.Start();
             Thread u = new Thread(Suchen);
             u.IsBackground = true;
             u.Start();
         }
 
-        public void Stop()
+        public override void Stop()
         {
-            listener.Stop();
+            base.Stop();
             suche.Close();
-            lock (clients)
-            {
-                foreach (TcpClient c in clients)
-                    c.Close();
-                clients.Clear();
-            }
         }
 
         #endregion
 
         #region Parameterprotokoll (TCP)
 
-        void Annehmen()
+        protected override void Bedienen(NetworkStream stream)
         {
-            try
+            int generation = controller.Generation;
+            byte[] kopf = new byte[KOPF_GROESSE];
+            byte[] daten = new byte[DATEN_GROESSE];
+            while (Lesen(stream, kopf, KOPF_GROESSE))
             {
-                while (true)
+                int befehl = BitConverter.ToInt32(kopf, 4);
+                if (BitConverter.ToInt32(kopf, 0) != MAGIC)
+                    break;
+                if (befehl == WRITE_PARAMETER_DATA && !Lesen(stream, daten, DATEN_GROESSE))
+                    break;
+                lock (controller.Table.Sync)
                 {
-                    TcpClient client = listener.AcceptTcpClient();
-                    lock (clients) clients.Add(client);
-                    Thread t = new Thread(() => Bedienen(client));
-                    t.IsBackground = true;
-                    t.Start();
+                    if (!controller.Online || controller.Generation != generation)
+                        continue;
                 }
+                byte[] antwort = Beantworten(kopf, befehl, daten);
+                stream.Write(antwort, 0, antwort.Length);
             }
-            catch (Exception)
-            {
-            }
-        }
-
-        void Bedienen(TcpClient client)
-        {
-            try
-            {
-                client.NoDelay = true;
-                NetworkStream stream = client.GetStream();
-                int generation = controller.Generation;
-                byte[] kopf = new byte[KOPF_GROESSE];
-                byte[] daten = new byte[DATEN_GROESSE];
-                while (Lesen(stream, kopf, KOPF_GROESSE))
-                {
-                    int befehl = BitConverter.ToInt32(kopf, 4);
-                    if (BitConverter.ToInt32(kopf, 0) != MAGIC)
-                        break;
-                    if (befehl == WRITE_PARAMETER_DATA && !Lesen(stream, daten, DATEN_GROESSE))
-                        break;
-                    lock (controller.Table.Sync)
-                    {
-                        if (!controller.Online || controller.Generation != generation)
-                            continue;
-                    }
-                    byte[] antwort = Beantworten(kopf, befehl, daten);
-                    stream.Write(antwort, 0, antwort.Length);
-                }
-            }
-            catch (Exception)
-            {
-            }
-            client.Close();
-            lock (clients) clients.Remove(client);
-        }
-
-        static bool Lesen(NetworkStream stream, byte[] puffer, int laenge)
-        {
-            int gelesen = 0;
-            while (gelesen < laenge)
-            {
-                int n = stream.Read(puffer, gelesen, laenge - gelesen);
-                if (n <= 0) return false;
-                gelesen += n;
-            }
-            return true;
         }
 
         /// <summary>
@@ -175,21 +120,8 @@ namespace KwlStandIn
                 }
                 else if (p != null)
                 {
-                    int groesse = StandInParameter.TypeSize(p.Type);
-                    int n = Math.Min(DATEN_GROESSE / groesse, p.Count - subId);
-                    if (count > 0) n = Math.Min(n, count);
-                    if (n < 0) n = 0;
                     MemoryStream m = new MemoryStream(befehl == READ_PARAMETER_DATA ? antwortDaten : daten);
-                    BinaryWriter writer = new BinaryWriter(m);
-                    BinaryReader reader = new BinaryReader(m);
-                    for (int i = 0; i < n; i++)
-                    {
-                        if (befehl == READ_PARAMETER_DATA)
-                            Schreiben(writer, p.Values[subId + i]);
-                        else if (befehl == WRITE_PARAMETER_DATA)
-                            table.Write(paraId, (ushort)(subId + i), Lesen(reader, p.Type));
-                    }
-                    antwortCount = (ushort)n;
+                    antwortCount = table.ReadWrite(p, subId, count, befehl == READ_PARAMETER_DATA, befehl == WRITE_PARAMETER_DATA, m);
                 }
             }
             byte[] antwort = new byte[KOPF_GROESSE + DATEN_GROESSE];
@@ -197,33 +129,6 @@ namespace KwlStandIn
             BitConverter.GetBytes(antwortCount).CopyTo(antwort, 16);
             antwortDaten.CopyTo(antwort, KOPF_GROESSE);
             return antwort;
-        }
-
-        static void Schreiben(BinaryWriter writer, object wert)
-        {
-            if (wert is byte) writer.Write((byte)wert);
-            else if (wert is sbyte) writer.Write((sbyte)wert);
-            else if (wert is ushort) writer.Write((ushort)wert);
-            else if (wert is short) writer.Write((short)wert);
-            else if (wert is uint) writer.Write((uint)wert);
-            else if (wert is int) writer.Write((int)wert);
-            else if (wert is bool) writer.Write((bool)wert);
-            else if (wert is float) writer.Write((float)wert);
-        }
-
-        static object Lesen(BinaryReader reader, byte typ)
-        {
-            switch (typ)
-            {
-                case 1: return reader.ReadByte();
-                case 2: return reader.ReadSByte();
-                case 3: return reader.ReadUInt16();
-                case 4: return reader.ReadInt16();
-                case 5: return reader.ReadUInt32();
-                case 6: return reader.ReadInt32();
-                case 7: return reader.ReadBoolean();
-                default: return reader.ReadSingle();
-            }
         }
 
         #endregion

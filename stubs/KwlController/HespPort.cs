@@ -17,14 +17,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using System.Threading;
 
 namespace KwlStandIn
 {
     /// <summary>
     /// HESP-V1-Front-end des Stand-in-Geraets am Pseudo-Terminal.
     /// </summary>
-    public class HespPort : IFrontEnd
+    public class HespPort : PtyFrontEnd
     {
         #region Konstanten
         const byte EOT = 0x04;
@@ -32,83 +31,47 @@ namespace KwlStandIn
         const byte EMPTY = 0x55;
         #endregion
 
-        /// <summary>Pfad des Geraete-Endes des pty-Paars (null: aus KWL_HESP_PTY).</summary>
-        public string Pty;
         /// <summary>HESP-Adresse des Geraets (0: aus KWL_HESP_ADDRESS, Vorgabe 1).</summary>
         public ushort Adresse;
 
-        FileStream leitung;
         HespTeilnehmer teilnehmer;
+        MemoryStream paket = new MemoryStream();
+        bool gestopft;
 
-        public void Start(Controller c)
+        public override void Start(Controller c)
         {
-            if (Pty == null) Pty = Environment.GetEnvironmentVariable("KWL_HESP_PTY");
-            if (string.IsNullOrEmpty(Pty)) return;
-            if (Adresse == 0)
-            {
-                string wert = Environment.GetEnvironmentVariable("KWL_HESP_ADDRESS");
-                Adresse = string.IsNullOrEmpty(wert) ? (ushort)1 : ushort.Parse(wert);
-            }
+            if (!PtyAngegeben("KWL_HESP_PTY")) return;
+            if (Adresse == 0) Adresse = checked((ushort)Controller.Einstellung("KWL_HESP_ADDRESS", 1));
             teilnehmer = new HespTeilnehmer(c.Table, Adresse);
-            leitung = new FileStream(Pty, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
-            Thread t = new Thread(Empfangen);
-            t.IsBackground = true;
-            t.Start();
-        }
-
-        public void Stop()
-        {
-            if (leitung != null) leitung.Close();
+            Oeffnen();
         }
 
         /// <summary>
-        /// Liest Rahmen von der Leitung und beantwortet jedes vollstaendige Paket.
+        /// Sammelt die Bytes eines Rahmens und beantwortet jedes vollstaendige Paket.
         /// </summary>
-        void Empfangen()
+        protected override byte[] Empfangen(byte b)
         {
-            MemoryStream paket = new MemoryStream();
-            bool gestopft = false;
-            byte[] puffer = new byte[256];
-            try
+            byte[] antwort = null;
+            if (b == EOT)
             {
-                while (true)
-                {
-                    int n = leitung.Read(puffer, 0, puffer.Length);
-                    if (n <= 0) return;
-                    for (int i = 0; i < n; i++)
-                    {
-                        byte b = puffer[i];
-                        if (b == EOT)
-                        {
-                            paket.SetLength(0);
-                            gestopft = false;
-                        }
-                        else if (b == ENQ)
-                        {
-                            byte[] antwort = teilnehmer.Beantworten(paket.ToArray());
-                            if (antwort != null)
-                            {
-                                byte[] rahmen = Rahmen(antwort);
-                                leitung.Write(rahmen, 0, rahmen.Length);
-                                leitung.Flush();
-                            }
-                            paket.SetLength(0);
-                        }
-                        else if (b == EMPTY)
-                        {
-                            gestopft = true;
-                        }
-                        else
-                        {
-                            paket.WriteByte(gestopft ? (byte)~b : b);
-                            gestopft = false;
-                        }
-                    }
-                }
+                paket.SetLength(0);
+                gestopft = false;
             }
-            catch (Exception)
+            else if (b == ENQ)
             {
+                antwort = teilnehmer.Beantworten(paket.ToArray());
+                paket.SetLength(0);
             }
+            else if (b == EMPTY)
+            {
+                gestopft = true;
+            }
+            else
+            {
+                paket.WriteByte(gestopft ? (byte)~b : b);
+                gestopft = false;
+            }
+            return antwort == null ? null : Rahmen(antwort);
         }
 
         /// <summary>
@@ -274,15 +237,9 @@ namespace KwlStandIn
         /// </summary>
         public static uint Kodieren(object wert)
         {
-            unchecked
-            {
-                if (wert is float) return BitConverter.ToUInt32(BitConverter.GetBytes((float)wert), 0);
-                if (wert is bool) return (bool)wert ? 1u : 0u;
-                if (wert is sbyte) return (byte)(sbyte)wert;
-                if (wert is short) return (ushort)(short)wert;
-                if (wert is int) return (uint)(int)wert;
-                return Convert.ToUInt32(wert);
-            }
+            byte[] daten = new byte[4];
+            StandInParameter.WriteValue(new BinaryWriter(new MemoryStream(daten)), wert);
+            return BitConverter.ToUInt32(daten, 0);
         }
 
         /// <summary>
@@ -290,20 +247,7 @@ namespace KwlStandIn
         /// </summary>
         public static object Dekodieren(byte typ, uint daten)
         {
-            unchecked
-            {
-                switch (typ)
-                {
-                    case 1: return (byte)daten;
-                    case 2: return (sbyte)daten;
-                    case 3: return (ushort)daten;
-                    case 4: return (short)daten;
-                    case 6: return (int)daten;
-                    case 7: return (daten & 0xFF) != 0;
-                    case 8: return BitConverter.ToSingle(BitConverter.GetBytes(daten), 0);
-                    default: return daten;
-                }
-            }
+            return StandInParameter.ReadValue(new BinaryReader(new MemoryStream(BitConverter.GetBytes(daten))), typ);
         }
     }
 }

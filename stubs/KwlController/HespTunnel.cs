@@ -54,26 +54,23 @@ namespace KwlStandIn
         static ParameterTable HespGeraetTabelle()
         {
             ParameterTable t = new ParameterTable();
-            StandInParameter p = new StandInParameter(1, 11, 1, "Identification");
-            p.Values[0] = "KWL Bedieneinheit";
-            p.Writable = false;
-            t.Add(p);
-            p = new StandInParameter(2, 1, 1, "V0");
-            p.Values[0] = (byte)1;
-            p.Writable = false;
-            t.Add(p);
-            p = new StandInParameter(3, 1, 1, "V1");
-            p.Values[0] = (byte)4;
-            p.Writable = false;
-            t.Add(p);
-            p = new StandInParameter(10, 4, 1, "Raumtemperatur");
-            p.Values[0] = (short)215;
-            p.Writable = false;
-            t.Add(p);
-            p = new StandInParameter(11, 3, 1, "Sollwert");
-            p.Values[0] = (ushort)220;
-            t.Add(p);
+            Neu(t, 1, 11, "Identification", "KWL Bedieneinheit", false);
+            Neu(t, 2, 1, "V0", (byte)1, false);
+            Neu(t, 3, 1, "V1", (byte)4, false);
+            Neu(t, 10, 4, "Raumtemperatur", (short)215, false);
+            Neu(t, 11, 3, "Sollwert", (ushort)220, true);
             return t;
+        }
+
+        /// <summary>
+        /// Legt einen Parameter mit einem Wert an.
+        /// </summary>
+        static void Neu(ParameterTable t, ushort id, byte typ, string name, object wert, bool schreibbar)
+        {
+            StandInParameter p = new StandInParameter(id, typ, 1, name);
+            p.Values[0] = wert;
+            p.Writable = schreibbar;
+            t.Add(p);
         }
 
         /// <summary>

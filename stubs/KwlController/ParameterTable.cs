@@ -6,6 +6,7 @@
 //     float, string). Dazu die Listendaten (Name, Description, Format, Access, Group, Min/Max/Default),
 //     Application/Bootloader (in welcher Betriebsart vorhanden), Writable und OnWrite (Befehlsverhalten).
 //     static int TypeSize(byte type): Bytes je Wert auf dem Draht (string: 1).
+//     static void WriteValue(BinaryWriter, object) / object ReadValue(BinaryReader, byte type): ein Zahlenwert auf dem Draht.
 //   ParameterTable:
 //     object Sync                          - alle Zugriffe sperren darauf; Front-ends duerfen es fuer
 //                                            zusammenhaengende Zugriffe selbst sperren (Monitor ist reentrant).
@@ -17,6 +18,8 @@
 //                                          - wandelt in den Typ des Parameters, speichert und fuehrt das
 //                                            Befehlsverhalten aus (OnWrite); false bei unbekannt / ausserhalb /
 //                                            nicht schreibbar / nicht wandelbar.
+//     ushort ReadWrite(p, subId, count, read, write, MemoryStream data)
+//                                          - Werte eines Zahlen-Parameters ab subId lesen in / schreiben aus data.
 //     void Add(StandInParameter p)         - fuer Front-ends mit eigenen Parametern (z.B. HESP-Tunnel 3500/3501);
 //                                            ersetzt einen vorhandenen mit gleicher Id.
 //     bool Bootloader, bool Online         - Betriebsart und Erreichbarkeit; gesetzt vom Controller.
@@ -28,6 +31,7 @@
 //     schaltet Controller.Start das Geraet ein (Listen 50-58/62-65 enthalten dann auch per Add angelegte Parameter).
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace KwlStandIn
 {
@@ -83,6 +87,39 @@ namespace KwlStandIn
                     return 1;
             }
         }
+
+        /// <summary>
+        /// Schreibt einen Zahlenwert in seiner Form auf dem Draht (little-endian, bool 1 Byte).
+        /// </summary>
+        public static void WriteValue(BinaryWriter writer, object value)
+        {
+            if (value is byte) writer.Write((byte)value);
+            else if (value is sbyte) writer.Write((sbyte)value);
+            else if (value is ushort) writer.Write((ushort)value);
+            else if (value is short) writer.Write((short)value);
+            else if (value is uint) writer.Write((uint)value);
+            else if (value is int) writer.Write((int)value);
+            else if (value is bool) writer.Write((bool)value);
+            else if (value is float) writer.Write((float)value);
+        }
+
+        /// <summary>
+        /// Liest einen Zahlenwert des Geraetecodes type (1-7; alle anderen: float32).
+        /// </summary>
+        public static object ReadValue(BinaryReader reader, byte type)
+        {
+            switch (type)
+            {
+                case 1: return reader.ReadByte();
+                case 2: return reader.ReadSByte();
+                case 3: return reader.ReadUInt16();
+                case 4: return reader.ReadInt16();
+                case 5: return reader.ReadUInt32();
+                case 6: return reader.ReadInt32();
+                case 7: return reader.ReadBoolean();
+                default: return reader.ReadSingle();
+            }
+        }
     }
 
     /// <summary>
@@ -134,6 +171,31 @@ namespace KwlStandIn
                 p.Values[subId] = v;
                 if (p.OnWrite != null) p.OnWrite(p, subId);
                 return true;
+            }
+        }
+
+        /// <summary>
+        /// Zugriff der Parameterprotokolle auf die Werte eines Zahlen-Parameters ab subId, so viele, wie in data passen
+        /// (hoechstens count, wenn count > 0): read schreibt sie in data, write speichert sie aus data.
+        /// Gibt die Anzahl dieser Werte zurueck (auch wenn weder read noch write).
+        /// </summary>
+        public ushort ReadWrite(StandInParameter p, ushort subId, ushort count, bool read, bool write, MemoryStream data)
+        {
+            lock (Sync)
+            {
+                int n = Math.Min((int)data.Length / StandInParameter.TypeSize(p.Type), p.Count - subId);
+                if (count > 0) n = Math.Min(n, count);
+                if (n < 0) n = 0;
+                BinaryWriter writer = new BinaryWriter(data);
+                BinaryReader reader = new BinaryReader(data);
+                for (int i = 0; i < n; i++)
+                {
+                    if (read)
+                        StandInParameter.WriteValue(writer, p.Values[subId + i]);
+                    else if (write)
+                        Write(p.Id, (ushort)(subId + i), StandInParameter.ReadValue(reader, p.Type));
+                }
+                return (ushort)n;
             }
         }
 

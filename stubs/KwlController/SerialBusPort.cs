@@ -12,79 +12,43 @@
 //   KWL_SERIAL_ADDRESS  Busadresse des Geraets (Vorgabe 1)
 using System;
 using System.Globalization;
-using System.IO;
 using System.Text;
-using System.Threading;
 
 namespace KwlStandIn
 {
     /// <summary>
     /// Front-end des seriellen Busses des Stand-in-Geraets am Pseudo-Terminal.
     /// </summary>
-    public class SerialBusPort : IFrontEnd
+    public class SerialBusPort : PtyFrontEnd
     {
-        /// <summary>Pfad des Geraete-Endes des pty-Paars (null: aus KWL_SERIAL_PTY).</summary>
-        public string Pty;
         /// <summary>Busadresse des Geraets (0: aus KWL_SERIAL_ADDRESS, Vorgabe 1).</summary>
         public byte Adresse;
 
-        FileStream leitung;
         ParameterTable table;
+        StringBuilder zeile = new StringBuilder();
 
-        public void Start(Controller c)
+        public override void Start(Controller c)
         {
-            if (Pty == null) Pty = Environment.GetEnvironmentVariable("KWL_SERIAL_PTY");
-            if (string.IsNullOrEmpty(Pty)) return;
-            if (Adresse == 0)
-            {
-                string wert = Environment.GetEnvironmentVariable("KWL_SERIAL_ADDRESS");
-                Adresse = string.IsNullOrEmpty(wert) ? (byte)1 : byte.Parse(wert);
-            }
+            if (!PtyAngegeben("KWL_SERIAL_PTY")) return;
+            if (Adresse == 0) Adresse = checked((byte)Controller.Einstellung("KWL_SERIAL_ADDRESS", 1));
             table = c.Table;
-            leitung = new FileStream(Pty, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
-            Thread t = new Thread(Empfangen);
-            t.IsBackground = true;
-            t.Start();
-        }
-
-        public void Stop()
-        {
-            if (leitung != null) leitung.Close();
+            Oeffnen();
         }
 
         /// <summary>
-        /// Liest Telegramme bis CR und beantwortet die an die eigene Adresse.
+        /// Sammelt ein Telegramm bis CR und beantwortet es, wenn es an die eigene Adresse geht.
         /// </summary>
-        void Empfangen()
+        protected override byte[] Empfangen(byte b)
         {
-            StringBuilder zeile = new StringBuilder();
-            byte[] puffer = new byte[256];
-            try
+            char c = (char)(b & 0x7F);
+            if (c != '\r')
             {
-                while (true)
-                {
-                    int n = leitung.Read(puffer, 0, puffer.Length);
-                    if (n <= 0) return;
-                    for (int i = 0; i < n; i++)
-                    {
-                        char c = (char)(puffer[i] & 0x7F);
-                        if (c != '\r')
-                        {
-                            zeile.Append(c);
-                            continue;
-                        }
-                        string antwort = Beantworten(zeile.ToString());
-                        zeile.Length = 0;
-                        if (antwort == null) continue;
-                        byte[] daten = Encoding.ASCII.GetBytes(antwort + "\r");
-                        leitung.Write(daten, 0, daten.Length);
-                        leitung.Flush();
-                    }
-                }
+                zeile.Append(c);
+                return null;
             }
-            catch (Exception)
-            {
-            }
+            string antwort = Beantworten(zeile.ToString());
+            zeile.Length = 0;
+            return antwort == null ? null : Encoding.ASCII.GetBytes(antwort + "\r");
         }
 
         /// <summary>

@@ -5,19 +5,16 @@
 //   danach je Report 65 Bytes hin, 65 Bytes zurueck; die Verbindung endet, sobald das Geraet neu startet.
 // Report: [0] 0, [1] runID, [2] 0x06 lesen / 0x07 schreiben, [3-4] ParaID, [5-6] SubID, [7-8] Count, [9-64] Daten.
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace KwlStandIn
 {
     /// <summary>
     /// USB-Front-end des Stand-in-Geraets.
     /// </summary>
-    public class UsbFrontEnd : IFrontEnd
+    public class UsbFrontEnd : TcpFrontEnd
     {
         const int REPORT_GROESSE = 65;
         const int DATEN_GROESSE = 56;
@@ -25,47 +22,9 @@ namespace KwlStandIn
         const byte WRITE_PARAMETER_DATA = 0x07;
         const ushort UNBEKANNT = 0xFFFF;
 
-        Controller controller;
-        TcpListener listener;
-        List<TcpClient> clients = new List<TcpClient>();
-
-        public void Start(Controller c)
+        public override void Start(Controller c)
         {
-            controller = c;
-            listener = new TcpListener(IPAddress.Loopback, c.UsbPort);
-            listener.Start();
-            Thread t = new Thread(Annehmen);
-            t.IsBackground = true;
-            t.Start();
-        }
-
-        public void Stop()
-        {
-            listener.Stop();
-            lock (clients)
-            {
-                foreach (TcpClient c in clients)
-                    c.Close();
-                clients.Clear();
-            }
-        }
-
-        void Annehmen()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient client = listener.AcceptTcpClient();
-                    lock (clients) clients.Add(client);
-                    Thread t = new Thread(() => Bedienen(client));
-                    t.IsBackground = true;
-                    t.Start();
-                }
-            }
-            catch (Exception)
-            {
-            }
+            Horchen(c, c.UsbPort);
         }
 
         byte Modus(out int generation)
@@ -78,50 +37,28 @@ namespace KwlStandIn
             }
         }
 
-        void Bedienen(TcpClient client)
+        protected override void Bedienen(NetworkStream stream)
         {
-            try
+            int generation;
+            byte modus = Modus(out generation);
+            int op = stream.ReadByte();
+            if (op == 'Q')
             {
-                client.NoDelay = true;
-                NetworkStream stream = client.GetStream();
-                int generation;
-                byte modus = Modus(out generation);
-                int op = stream.ReadByte();
-                if (op == 'Q')
+                stream.WriteByte(modus);
+            }
+            else if (op == 'O')
+            {
+                bool offen = stream.ReadByte() == modus && modus != 0;
+                stream.WriteByte(offen ? (byte)1 : (byte)0);
+                byte[] report = new byte[REPORT_GROESSE];
+                while (offen && Lesen(stream, report, REPORT_GROESSE))
                 {
-                    stream.WriteByte(modus);
-                }
-                else if (op == 'O')
-                {
-                    bool offen = stream.ReadByte() == modus && modus != 0;
-                    stream.WriteByte(offen ? (byte)1 : (byte)0);
-                    byte[] report = new byte[REPORT_GROESSE];
-                    while (offen && Lesen(stream, report))
-                    {
-                        int jetzt;
-                        if (Modus(out jetzt) != modus || jetzt != generation) break;
-                        byte[] antwort = Beantworten(report);
-                        stream.Write(antwort, 0, antwort.Length);
-                    }
+                    int jetzt;
+                    if (Modus(out jetzt) != modus || jetzt != generation) break;
+                    byte[] antwort = Beantworten(report);
+                    stream.Write(antwort, 0, antwort.Length);
                 }
             }
-            catch (Exception)
-            {
-            }
-            client.Close();
-            lock (clients) clients.Remove(client);
-        }
-
-        static bool Lesen(NetworkStream stream, byte[] puffer)
-        {
-            int gelesen = 0;
-            while (gelesen < puffer.Length)
-            {
-                int n = stream.Read(puffer, gelesen, puffer.Length - gelesen);
-                if (n <= 0) return false;
-                gelesen += n;
-            }
-            return true;
         }
 
         /// <summary>
@@ -169,23 +106,8 @@ namespace KwlStandIn
                 }
                 else if (p != null)
                 {
-                    int groesse = StandInParameter.TypeSize(p.Type);
-                    int n = Math.Min(DATEN_GROESSE / groesse, p.Count - subId);
-                    if (count > 0) n = Math.Min(n, count);
-                    if (n < 0) n = 0;
                     using (MemoryStream m = new MemoryStream(befehl == READ_PARAMETER_DATA ? daten : report, befehl == READ_PARAMETER_DATA ? 0 : 9, DATEN_GROESSE))
-                    {
-                        BinaryWriter writer = new BinaryWriter(m);
-                        BinaryReader reader = new BinaryReader(m);
-                        for (int i = 0; i < n; i++)
-                        {
-                            if (befehl == READ_PARAMETER_DATA)
-                                Schreiben(writer, p.Values[subId + i]);
-                            else if (befehl == WRITE_PARAMETER_DATA)
-                                table.Write(paraId, (ushort)(subId + i), Lesen(reader, p.Type));
-                        }
-                    }
-                    antwortCount = (ushort)n;
+                        antwortCount = table.ReadWrite(p, subId, count, befehl == READ_PARAMETER_DATA, befehl == WRITE_PARAMETER_DATA, m);
                 }
             }
             byte[] antwort = new byte[REPORT_GROESSE];
@@ -193,33 +115,6 @@ namespace KwlStandIn
             BitConverter.GetBytes(antwortCount).CopyTo(antwort, 7);
             daten.CopyTo(antwort, 9);
             return antwort;
-        }
-
-        static void Schreiben(BinaryWriter writer, object wert)
-        {
-            if (wert is byte) writer.Write((byte)wert);
-            else if (wert is sbyte) writer.Write((sbyte)wert);
-            else if (wert is ushort) writer.Write((ushort)wert);
-            else if (wert is short) writer.Write((short)wert);
-            else if (wert is uint) writer.Write((uint)wert);
-            else if (wert is int) writer.Write((int)wert);
-            else if (wert is bool) writer.Write((bool)wert);
-            else if (wert is float) writer.Write((float)wert);
-        }
-
-        static object Lesen(BinaryReader reader, byte typ)
-        {
-            switch (typ)
-            {
-                case 1: return reader.ReadByte();
-                case 2: return reader.ReadSByte();
-                case 3: return reader.ReadUInt16();
-                case 4: return reader.ReadInt16();
-                case 5: return reader.ReadUInt32();
-                case 6: return reader.ReadInt32();
-                case 7: return reader.ReadBoolean();
-                default: return reader.ReadSingle();
-            }
         }
     }
 }

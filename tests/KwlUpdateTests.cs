@@ -32,6 +32,7 @@ namespace Tests
 
         #region Tests
         /// <summary>
+        /// P1: das Fenster "KWL Update" startet auf dem Intro-Panel und legt %APPDATA%/HERMESelectronic an.
         /// P2: Weiter auf dem Intro-Panel ohne Geraet zeigt die Fehlermeldung (modal), danach das Fehler-Panel; dessen Weiter schliesst das Programm.
         /// </summary>
         [Fact]
@@ -39,6 +40,10 @@ namespace Tests
         {
             bool FehlerPanelSichtbar = false;
             bool FensterGeschlossen = false;
+            string Titel = null;
+            bool IntroSichtbar = false;
+            string Ordner = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HERMESelectronic");
+            if (Directory.Exists(Ordner)) Directory.Move(Ordner, Ordner + ".vorher");
 
             // der USB-Stand-in sucht das Geraet an KWL_USB_PORT: dort einen Port nennen, an dem keins lauscht
             TcpListener Frei = new TcpListener(IPAddress.Loopback, 0);
@@ -52,6 +57,8 @@ namespace Tests
             {
                 Meldung = MitForm1(Fenster =>
                 {
+                    Titel = Fenster.Text;
+                    IntroSichtbar = Find<IntroPanel>(Fenster) != null;
                     Klick(Find<IntroPanel>(Fenster), "Weiter");
                     FehlerPanelSichtbar = Find<ErrorPanel>(Fenster) != null;
                     FensterGeschlossen = FehlerPanelSchliesst(Fenster);
@@ -60,7 +67,16 @@ namespace Tests
             finally
             {
                 Environment.SetEnvironmentVariable("KWL_USB_PORT", PortVorher);
+                bool Angelegt = Directory.Exists(Ordner);
+                if (Directory.Exists(Ordner + ".vorher"))
+                {
+                    if (Angelegt) Directory.Delete(Ordner, true);
+                    Directory.Move(Ordner + ".vorher", Ordner);
+                }
+                Assert.True(Angelegt);
             }
+            Assert.Equal("KWL Update", Titel);
+            Assert.True(IntroSichtbar);
             Assert.Equal(new[] { Texte.GetString("Verbindungsfehler"), Texte.GetString("NichtAlleVerbindungen") }, Meldung);
             Assert.True(FehlerPanelSichtbar);
             Assert.True(FensterGeschlossen);

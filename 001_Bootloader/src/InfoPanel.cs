@@ -45,26 +45,7 @@ namespace KWL_Update
             splitContainer1.Panel2.Controls.Add(btn_Datei);
             splitContainer1.Panel2.Controls.Add(btn_Next);
 
-            LBX_AnlagenInfo.Items.Clear();
-
-            if (MyDeviceInfo.IsValidFirmwareInfo)
-            {
-                LBX_AnlagenInfo.Items.Add(Translator.GetString("Typ") + " " + MyDeviceInfo.FirmwareName);
-                LBX_AnlagenInfo.Items.Add(MyDeviceInfo.GetFirmwareVersionString());
-                LBX_AnlagenInfo.Items.Add(Translator.GetString("Groesse") + " " + MyDeviceInfo.FirmwareSize.ToString());
-                LBX_AnlagenInfo.Items.Add(Translator.GetString("Checksum") + " 0x" + MyDeviceInfo.FirmwareChecksum.ToString("X8"));
-                LBX_AnlagenInfo.Items.Add(Translator.GetString("LetztesUpdate") + " " + MyDeviceInfo.GetUpdateDateTime());
-            }
-            else
-            {
-                LBX_AnlagenInfo.Items.Add(Translator.GetString("Typ") + " -");
-                LBX_AnlagenInfo.Items.Add(MyDeviceInfo.GetFirmwareVersionString());
-                LBX_AnlagenInfo.Items.Add(Translator.GetString("Groesse") + " -");
-                LBX_AnlagenInfo.Items.Add(Translator.GetString("Checksum") + " -");
-                LBX_AnlagenInfo.Items.Add(Translator.GetString("LetztesUpdate") + " -");
-            }
-
-            LBX_AnlagenInfo.Update();
+            PanelLayout.ShowFirmwareInfo(LBX_AnlagenInfo, MyDeviceInfo, Translator);
 
             splitContainer1.Panel2.Show();
 
@@ -73,28 +54,7 @@ namespace KWL_Update
 
         public void ResizeToFit()
         {
-            int n = 1;
-
-            if (this.Parent == null)
-                return;
-
-            this.Width = this.Parent.Width;
-            this.Height = this.Parent.Height;
-
-            splitContainer1.Width = this.Parent.Width;
-            splitContainer1.Height = this.Parent.Height;
-            splitContainer1.SplitterDistance = this.Parent.Width / 2;
-
-            foreach (Control c in splitContainer1.Panel1.Controls)
-            {
-                c.Left = (this.Parent.Width / 4) - c.Width / 2;
-            }
-            foreach (Control c in splitContainer1.Panel2.Controls)
-            {
-                c.Left = (this.Parent.Width / 4) - c.Width / 2;
-                c.Top = ((this.Parent.Height / (splitContainer1.Panel2.Controls.Count) / 2) * n) - c.Height / 2;
-                n++;
-            }
+            PanelLayout.ResizeToFit(this, splitContainer1, true);
         }
 
         /// <summary>

@@ -48,29 +48,7 @@ namespace KWL_Update
 
         public void ResizeToFit()
         {
-            int n = 1;
-
-            // Form1 passt die Groesse schon im InitializeComponent an, bevor das Panel eingefuegt ist
-            if (this.Parent == null)
-                return;
-
-            this.Width = this.Parent.Width;
-            this.Height = this.Parent.Height;
-
-            splitContainer1.Width = this.Parent.Width;
-            splitContainer1.Height = this.Parent.Height;
-            splitContainer1.SplitterDistance = this.Parent.Width / 2;
-
-            foreach (Control c in splitContainer1.Panel1.Controls)
-            {
-                c.Left = (this.Parent.Width / 4) - c.Width / 2;
-            }
-            foreach (Control c in splitContainer1.Panel2.Controls)
-            {
-                c.Left = (this.Parent.Width / 4) - c.Width / 2;
-                c.Top = ((this.Parent.Height / (splitContainer1.Panel2.Controls.Count) / 2) * n) - c.Height / 2;
-                n++;
-            }
+            PanelLayout.ResizeToFit(this, splitContainer1, true);
         }
 
         private void BTN_Next_Clicked(object sender, EventArgs e)

@@ -18,24 +18,7 @@ namespace KWL_Update
 
         public void ResizeToFit()
         {
-            if (this.Parent == null)
-                return;
-
-            this.Width = this.Parent.Width;
-            this.Height = this.Parent.Height;
-
-            splitContainer1.Width = this.Parent.Width;
-            splitContainer1.Height = this.Parent.Height;
-            splitContainer1.SplitterDistance = this.Parent.Width / 2;
-
-            foreach (Control c in splitContainer1.Panel1.Controls)
-            {
-                c.Left = (this.Parent.Width / 4) - c.Width / 2;
-            }
-            foreach (Control c in splitContainer1.Panel2.Controls)
-            {
-                c.Left = (this.Parent.Width / 4) - c.Width / 2;
-            }
+            PanelLayout.ResizeToFit(this, splitContainer1, false);
         }
 
         /// <summary>

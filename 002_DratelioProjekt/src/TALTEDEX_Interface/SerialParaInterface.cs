@@ -100,7 +100,7 @@ namespace TALTEDEX.Interface
         {
             string wert = null;
             if (!WertLesen(ParameterMnemonic(p, SubID), ref wert)) return false;
-            p._Data[SubID] = Generic.ObjectFromString(p, wert);
+            p._Data[SubID] = Generic.ConvertToType(p.DataType, wert);
             if (ParameterRead != null) ParameterRead(this, new ParameterEventArg(p));
             return true;
         }

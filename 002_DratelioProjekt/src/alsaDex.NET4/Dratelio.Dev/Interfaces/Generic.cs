@@ -40,14 +40,6 @@ namespace TALTEDEX.Interface
             return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
         }
 
-        /// <summary>
-        /// Wandelt einen Wert als Text in den Typ des Parameters.
-        /// </summary>
-        internal static object ObjectFromString(Parameter p, String value)
-        {
-            return ConvertToType(p.DataType, value);
-        }
-
         public static byte[] GetValueData(Parameter p, String value)
         {
             return GetValueData(p, new String[] { value });

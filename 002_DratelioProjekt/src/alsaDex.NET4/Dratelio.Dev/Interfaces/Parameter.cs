@@ -83,7 +83,7 @@ namespace TALTEDEX.Interface
             this.DatenTyp = (UInt16)typ;
             this.Access = Access;
             if (!String.IsNullOrEmpty(Standardwert))
-                this._DefaultValue = Generic.ObjectFromString(this, Standardwert);
+                this._DefaultValue = Generic.ConvertToType(this.DataType, Standardwert);
         }
         #endregion CONSTRUCTORS
 

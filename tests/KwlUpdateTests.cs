@@ -119,7 +119,7 @@ namespace Tests
 
         /// <summary>
         /// P4: Update aus einer .firmware-Datei durch alle Schritte bis zur Zusammenfassung: Bloecke im Flash, neue
-        /// Firmware-Informationen, gesicherte Parameter zurueckgeschrieben, Werkseinstellungen angewendet.
+        /// Firmware-Informationen, gesicherte Parameter zurueckgeschrieben (die Sicherung danach geloescht), Werkseinstellungen angewendet.
         /// </summary>
         [Fact]
         public void UpdateAusFirmwareDatei()
@@ -157,6 +157,7 @@ namespace Tests
                 Assert.Equal(Texte.GetString("Typ") + " " + Firmware.Header.DeviceIdentifikation, Nachher[0]);
                 Assert.Equal(new object[] { (byte)3, "Haus Test", (ushort)180, (byte)1, (byte)2 },
                     new[] { Geraet.Table.Read(100, 0), Geraet.Table.Read(108, 0), Geraet.Table.Read(102, 0), Geraet.Table.Read(109, 0), Geraet.Table.Read(109, 1) });
+                Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HERMESelectronic", "0x4B574C00_0x00000001.xml")));
             }
         }
 

@@ -116,6 +116,7 @@ namespace Tests
                 Device wieder = KwlGeraet.Verbinden(false);
                 Assert.True(wieder.DeviceInitialize(false, false));
                 Assert.Equal("Luefterstufe", wieder.Parameters[100].Bezeichnung);
+                Assert.All(wieder.Groups, g => Assert.Same(wieder, g.Device));
             }
             finally
             {
@@ -139,7 +140,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// L11: jeder Datentyp, ein Array und ein String ueber Parameter, Device, Group und ReadParameterList.
+        /// L11: jeder Datentyp, ein Array und ein String (auch laenger als ein Report) ueber Parameter, Device, Group und ReadParameterList.
         /// </summary>
         [Fact]
         public void LesenUndSchreibenJedesDatentypsUeberUsb()
@@ -165,6 +166,9 @@ namespace Tests
             Assert.Equal(new ushort[] { 1, 2, 3, 4, 5, 6, 7 }, dev.Parameters[107].ReadFromDevice<ushort>());
             Assert.Equal(new[] { "61.5" }, dev.ReadFromDevice(106));
             Assert.Equal("Haus Nord", dev.ReadFromDevice(108, 0));
+            string lang = string.Concat(Enumerable.Range(0, 200).Select(i => (char)('a' + i % 26)));
+            geraet.Table.Write(108, 0, lang);
+            Assert.Equal(lang, dev.ReadFromDevice(108, 0));
 
             geraet.Table.Write(96, 0, 222);
             geraet.Table.Write(104, 0, 17);

@@ -4,6 +4,9 @@
  * ioctl(TIOCMGET/TIOCMSET/TIOCMBIS/TIOCMBIC); auf einem pty scheitert das mit ENOTTY und Open wirft.
  * Mit LD_PRELOAD geladen gelingen diese Aufrufe auf einem pty: der Zustand der Leitungen wird je
  * Dateideskriptor gemerkt (CTS, DSR und DCD stehen immer an). Alle anderen Aufrufe gehen an das echte ioctl.
+ * Paritaet und Zeichenlaenge (7E1) nimmt ein pty nicht an (es bleibt bei CS8); glibc meldet dann EINVAL, sobald
+ * sonst nichts zu aendern war, also beim zweiten Oeffnen. Eine echte Schnittstelle nimmt sie an: auf einem pty
+ * gilt tcsetattr dann als gelungen.
  *
  * Bauen: gcc -shared -fPIC -o stubs/SerialLine/bin/ptyioctl.so stubs/SerialLine/ptyioctl.c -ldl
  */
@@ -52,5 +55,18 @@ int ioctl(int fd, unsigned long request, ...)
         return 0;
     }
     errno = fehler;
+    return ret;
+}
+
+int tcsetattr(int fd, int optional_actions, const struct termios *termios_p)
+{
+    static int (*echt)(int, int, const struct termios *);
+    int ret;
+
+    if (!echt)
+        echt = (int (*)(int, int, const struct termios *))dlsym(RTLD_NEXT, "tcsetattr");
+    ret = echt(fd, optional_actions, termios_p);
+    if (ret != 0 && errno == EINVAL && isatty(fd))
+        return 0;
     return ret;
 }

@@ -1473,7 +1473,7 @@ namespace KWL_Update
             {
                 try
                 {
-                    System.IO.File.Delete(SerialPara.Value(0) + "_" + SerialPara.Value(1) + ".xml");
+                    System.IO.File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HERMESelectronic", SerialPara.Value(0) + "_" + SerialPara.Value(1) + ".xml"));
                 }
                 catch (Exception)
                 {

@@ -275,7 +275,7 @@ namespace TALTEDEX.Interface
                     {
                         while (true)
                         {
-                            header.SubID += Convert.ToUInt16(index);
+                            header.SubID = (UInt16)(SubID * 256 + index);
                             if (USB_ReportLesen((byte)PARA_CMD.READ_PARAMETER_DATA, ref header, ref data))
                             {
                                 int count = header.Count;

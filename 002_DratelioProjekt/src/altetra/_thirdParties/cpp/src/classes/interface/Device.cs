@@ -638,6 +638,8 @@ namespace TALTEDEX.Interface
                     foreach (Parameter objPara in ParaList.Values)
                         objPara.Dev = this;
                     GroupList = tmpDevice.GroupList;
+                    foreach (Group objGroup in GroupList)
+                        objGroup.Dev = this;
                     ParameterDownloadOmitOn = true;
                 }
                 else

@@ -146,7 +146,8 @@ namespace Tests
 
         /// <summary>
         /// L6: TunnelToHesp_LookForDevices auf dem ueber USB verbundenen Geraet (3500/3501) legt das HESP-Geraet dahinter an;
-        /// Lesen eines Strings und Schreiben und Lesen einer Zahl durch den Tunnel. Ohne 3500/3501 kein Tunnel.
+        /// DeviceInitialize laedt dessen Liste durch den Tunnel; Zahl und String schreiben und frisch lesen, Schreibschutz
+        /// meldet false. Ohne 3500/3501 kein Tunnel.
         /// </summary>
         [Fact]
         public void TunnelToHespFindetDasGeraetHinterDemTunnel()
@@ -159,12 +160,19 @@ namespace Tests
             Device dev = Assert.Single(ifc.Devices);
             Assert.Equal(Device.CommInterfaceType.TUNNEL_HESP, dev.ConnectionType);
 
-            Parameter name = SerielleLeitung.NeuerParameter(dev, 1, Parameter.DataTypes.TYPE_string);
-            Assert.Equal("KWL Bedieneinheit", name.ReadFromDevice<string>(0));
-            Parameter sollwert = SerielleLeitung.NeuerParameter(dev, 11, Parameter.DataTypes.TYPE_uint16);
-            Assert.True(sollwert.WriteToDevice((ushort)235, 0));
-            Assert.Equal((ushort)235, sollwert.ReadFromDevice<ushort>(0));
-            Assert.False(SerielleLeitung.NeuerParameter(dev, 12, Parameter.DataTypes.TYPE_uint16).WriteToDevice((ushort)1, 0));
+            Assert.True(ifc.DeviceInitialize(0, false, true));
+            Assert.Equal("KWL Bedieneinheit V1.4", dev.Name + " " + dev.Version);
+            Assert.Equal(new ushort[] { 1, 2, 3, 10, 11, 12, 42 }, dev.Parameters.Keys.OrderBy(k => k));
+            Assert.Equal("Raumname", dev.Parameters[12].Bezeichnung);
+            Assert.Equal(300, Convert.ToInt32(dev.Parameters[11]._MaxValue));
+
+            Assert.True(dev.WriteToDevice(11, 0, "235"));
+            Assert.Equal((ushort)235, dev.Parameters[11].ReadFromDevice<ushort>(0));
+            string raum = "Kinderzimmer Ost";
+            Assert.True(dev.WriteToDevice(12, 0, raum));
+            dev.Parameters[12]._Data[0] = null;
+            Assert.Equal(raum, dev.ReadFromDevice(12, 0));
+            Assert.False(dev.WriteToDevice(10, 0, "1"));
         }
 
         /// <summary>

@@ -37,7 +37,6 @@ namespace KwlStandIn
         const byte FT_FILE_CLOSE_WRITE = 9;
         const byte FT_FILE_FORMAT = 12;
         const byte FT_FILE_CRC = 14;
-        const int SEITENGROESSE = 256;
         const byte WERKSEINSTELLUNGEN_ANZAHL = 16;
         #endregion
 
@@ -62,8 +61,6 @@ namespace KwlStandIn
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
 
         List<IFrontEnd> frontEnds = new List<IFrontEnd>();
-        List<ushort[]> gruppen = new List<ushort[]>();
-        List<string> gruppenNamen = new List<string>();
         object[] firmwareInfo;
         MemoryStream offeneDatei;
         string offenerDateiname;
@@ -151,220 +148,109 @@ namespace KwlStandIn
             lock (Table.Sync)
             {
                 Table.Bootloader = bootloader;
-                Setzen(1, bootloader ? "KWL Bootloader" : "DRATELIO KWL 350");
-                Setzen(2, bootloader ? 1u : firmwareInfo[1]);
-                Setzen(3, bootloader ? 0u : firmwareInfo[2]);
+                Table.Setzen(1, bootloader ? "KWL Bootloader" : "DRATELIO KWL 350");
+                Table.Setzen(2, bootloader ? 1u : firmwareInfo[1]);
+                Table.Setzen(3, bootloader ? 0u : firmwareInfo[2]);
                 for (ushort id = 39; id <= 44; id++)
                 {
-                    Setzen(id, firmwareInfo[id - 39]);
-                    Parameter(id).Writable = bootloader;
+                    Table.Setzen(id, firmwareInfo[id - 39]);
+                    Table.Parameter(id).Writable = bootloader;
                 }
-                Setzen(4, 0);
-                Setzen(33, 0);
-                Setzen(35, ProductId);
-                Setzen(36, HardwareVersion);
-                Setzen(38, Serial);
-                Setzen(94, Serial);
-                Setzen(1601, FT_LAST_OK);
+                Table.Setzen(4, 0);
+                Table.Setzen(33, 0);
+                Table.Setzen(35, ProductId);
+                Table.Setzen(36, HardwareVersion);
+                Table.Setzen(38, Serial);
+                Table.Setzen(94, Serial);
+                Table.Setzen(1601, FT_LAST_OK);
                 offeneDatei = null;
-                ListenAktualisieren();
+                Table.ListenAktualisieren();
                 Table.Online = true;
             }
         }
         #endregion
 
         #region Parameter
-        StandInParameter Parameter(ushort id)
-        {
-            foreach (StandInParameter p in Table.All())
-                if (p.Id == id) return p;
-            return null;
-        }
-
-        void Setzen(ushort id, object wert)
-        {
-            StandInParameter p = Parameter(id);
-            p.Values[0] = ParameterTable.Convert(p.Type, wert);
-        }
-
-        StandInParameter Neu(ushort id, byte typ, ushort anzahl, string name, ushort gruppe, string format, bool app, bool boot)
-        {
-            StandInParameter p = new StandInParameter(id, typ, anzahl, name);
-            p.Group = gruppe;
-            p.Format = format;
-            p.Application = app;
-            p.Bootloader = boot;
-            switch (typ)
-            {
-                case 1: p.Max = 255; break;
-                case 2: p.Min = -128; p.Max = 127; break;
-                case 3: p.Max = 65535; break;
-                case 4: p.Min = -32768; p.Max = 32767; break;
-                case 5: p.Max = 16777216; break;
-                case 6: p.Min = -16777216; p.Max = 16777216; break;
-                case 8: p.Min = -1000000; p.Max = 1000000; break;
-            }
-            Table.Add(p);
-            return p;
-        }
-
-        StandInParameter NurLesen(StandInParameter p)
-        {
-            p.Access = (ushort)0x55;
-            p.Writable = false;
-            return p;
-        }
-
-        void Bereich(StandInParameter p, float min, float max, float vorgabe, params object[] werte)
-        {
-            p.Min = min;
-            p.Max = max;
-            p.Default = vorgabe;
-            for (int i = 0; i < werte.Length; i++)
-                p.Values[i] = ParameterTable.Convert(p.Type, werte[i]);
-        }
-
         void ParameterAnlegen()
         {
-            gruppen.Add(new ushort[] { 1, 0 }); gruppenNamen.Add("System");
-            gruppen.Add(new ushort[] { 101, 1 }); gruppenNamen.Add("Hardware information");
-            gruppen.Add(new ushort[] { 102, 1 }); gruppenNamen.Add("Firmware information");
-            gruppen.Add(new ushort[] { 2, 0 }); gruppenNamen.Add("Lueftung");
-            gruppen.Add(new ushort[] { 3, 0 }); gruppenNamen.Add("Dateisystem");
-            gruppen.Add(new ushort[] { 4, 0 }); gruppenNamen.Add("Werkseinstellungen");
-            gruppen.Add(new ushort[] { 5, 1 }); gruppenNamen.Add("Parameterliste");
+            ParameterTable t = Table;
+            t.Gruppe(1, 0, "System");
+            t.Gruppe(101, 1, "Hardware information");
+            t.Gruppe(102, 1, "Firmware information");
+            t.Gruppe(2, 0, "Lueftung");
+            t.Gruppe(3, 0, "Dateisystem");
+            t.Gruppe(4, 0, "Werkseinstellungen");
+            t.Gruppe(5, 1, "Parameterliste");
 
             // System, beide Betriebsarten
-            NurLesen(Neu(1, 11, 1, "Identification", 1, "{0}", true, true));
-            NurLesen(Neu(2, 1, 1, "V0", 1, "{0}", true, true));
-            NurLesen(Neu(3, 1, 1, "V1", 1, "{0}", true, true));
-            Neu(4, 5, 1, "Command", 1, "{0}", true, false).OnWrite = Befehl;
-            Neu(28, 5, 1, "RestartApplication", 1, "0x{0:X8}", true, false).OnWrite = Neustart;
-            Neu(29, 5, 1, "StartBootloader", 1, "0x{0:X8}", true, false).OnWrite = Neustart;
-            NurLesen(Neu(35, 5, 1, "ProductId", 101, "{0}", true, true));
-            NurLesen(Neu(36, 5, 1, "HardwareId", 101, "{0}", true, true));
-            Bereich(NurLesen(Neu(37, 5, 2, "DeviceGUID", 101, "0x{0:X8}", true, true)), 0, 16777216, 0, 0x4B574C00u, 1u);
-            NurLesen(Neu(38, 11, 1, "DeviceSerial", 101, "{0}", true, true));
-            NurLesen(Neu(39, 11, 1, "FirmwareIdentification", 102, "{0}", true, true));
-            NurLesen(Neu(40, 5, 1, "FirmwareV0", 102, "{0}", true, true));
-            NurLesen(Neu(41, 5, 1, "FirmwareV1", 102, "{0}", true, true));
-            NurLesen(Neu(42, 5, 1, "FirmwareCRC", 102, "0x{0:X8}", true, true));
-            NurLesen(Neu(43, 5, 1, "FirmwareSize", 102, "{0}", true, true));
-            NurLesen(Neu(44, 5, 1, "FirmwareUpdateTime", 102, "0x{0:X8}", true, true));
+            t.NurLesen(t.Neu(1, 11, 1, "Identification", 1, "{0}", true, true));
+            t.NurLesen(t.Neu(2, 1, 1, "V0", 1, "{0}", true, true));
+            t.NurLesen(t.Neu(3, 1, 1, "V1", 1, "{0}", true, true));
+            t.Neu(4, 5, 1, "Command", 1, "{0}", true, false).OnWrite = Befehl;
+            t.Neu(28, 5, 1, "RestartApplication", 1, "0x{0:X8}", true, false).OnWrite = Neustart;
+            t.Neu(29, 5, 1, "StartBootloader", 1, "0x{0:X8}", true, false).OnWrite = Neustart;
+            t.NurLesen(t.Neu(35, 5, 1, "ProductId", 101, "{0}", true, true));
+            t.NurLesen(t.Neu(36, 5, 1, "HardwareId", 101, "{0}", true, true));
+            t.Bereich(t.NurLesen(t.Neu(37, 5, 2, "DeviceGUID", 101, "0x{0:X8}", true, true)), 0, 16777216, 0, 0x4B574C00u, 1u);
+            t.NurLesen(t.Neu(38, 11, 1, "DeviceSerial", 101, "{0}", true, true));
+            t.NurLesen(t.Neu(39, 11, 1, "FirmwareIdentification", 102, "{0}", true, true));
+            t.NurLesen(t.Neu(40, 5, 1, "FirmwareV0", 102, "{0}", true, true));
+            t.NurLesen(t.Neu(41, 5, 1, "FirmwareV1", 102, "{0}", true, true));
+            t.NurLesen(t.Neu(42, 5, 1, "FirmwareCRC", 102, "0x{0:X8}", true, true));
+            t.NurLesen(t.Neu(43, 5, 1, "FirmwareSize", 102, "{0}", true, true));
+            t.NurLesen(t.Neu(44, 5, 1, "FirmwareUpdateTime", 102, "0x{0:X8}", true, true));
 
             // Bootloader
-            Neu(27, 5, 2, "DeviceCRC", 1, "{0}", false, true);
-            Neu(30, 5, 2, "StartAdr", 1, "0x{0:X8}", false, true);
-            Bereich(NurLesen(Neu(31, 1, 6, "MacAdr", 101, "{0:X2}", false, true)), 0, 255, 0, 0x02, 0x4B, 0x57, 0x4C, 0x00, 0x01);
-            Bereich(NurLesen(Neu(32, 1, 4, "IpAdr", 101, "{0}", false, true)), 0, 255, 0, 127, 0, 0, 1);
-            StandInParameter p = Neu(33, 5, 1, "FlashCmd", 1, "0x{0:X8}", false, true);
+            t.Neu(27, 5, 2, "DeviceCRC", 1, "{0}", false, true);
+            t.Neu(30, 5, 2, "StartAdr", 1, "0x{0:X8}", false, true);
+            t.Bereich(t.NurLesen(t.Neu(31, 1, 6, "MacAdr", 101, "{0:X2}", false, true)), 0, 255, 0, 0x02, 0x4B, 0x57, 0x4C, 0x00, 0x01);
+            t.Bereich(t.NurLesen(t.Neu(32, 1, 4, "IpAdr", 101, "{0}", false, true)), 0, 255, 0, 127, 0, 0, 1);
+            StandInParameter p = t.Neu(33, 5, 1, "FlashCmd", 1, "0x{0:X8}", false, true);
             p.Access = 8;
             p.OnWrite = FlashBefehl;
-            Neu(34, 5, 128, "Mem", 1, "0x{0:X8}", false, true);
-            Neu(45, 5, 1, "ProductIdBegin", 1, "{0}", false, true);
-            Neu(46, 5, 1, "ProductIdEnd", 1, "{0}", false, true);
-            Neu(47, 5, 1, "DeviceHardwareVersionBegin", 1, "{0}", false, true);
-            Neu(48, 5, 1, "DeviceHardwareVersionEnd", 1, "{0}", false, true);
-            Neu(49, 11, 1, "DeviceSerialNumbers", 1, "{0}", false, true);
+            t.Neu(34, 5, 128, "Mem", 1, "0x{0:X8}", false, true);
+            t.Neu(45, 5, 1, "ProductIdBegin", 1, "{0}", false, true);
+            t.Neu(46, 5, 1, "ProductIdEnd", 1, "{0}", false, true);
+            t.Neu(47, 5, 1, "DeviceHardwareVersionBegin", 1, "{0}", false, true);
+            t.Neu(48, 5, 1, "DeviceHardwareVersionEnd", 1, "{0}", false, true);
+            t.Neu(49, 11, 1, "DeviceSerialNumbers", 1, "{0}", false, true);
 
             // Parameterliste (nur Applikation)
-            NurLesen(Neu(50, 5, 1, "ParameterCount", 5, "{0}", true, false));
-            NurLesen(Neu(51, 3, 0, "ParameterIds", 5, "{0}", true, false));
-            NurLesen(Neu(52, 3, 0, "ParameterGroups", 5, "{0}", true, false));
-            NurLesen(Neu(53, 11, SEITENGROESSE, "ParameterNames", 5, "{0}", true, false));
-            NurLesen(Neu(54, 11, SEITENGROESSE, "ParameterDescriptions", 5, "{0}", true, false));
-            NurLesen(Neu(55, 11, SEITENGROESSE, "ParameterFormats", 5, "{0}", true, false));
-            NurLesen(Neu(56, 3, 0, "ParameterAccess", 5, "{0}", true, false));
-            NurLesen(Neu(57, 3, 0, "ParameterTypes", 5, "{0}", true, false));
-            NurLesen(Neu(58, 3, 0, "ParameterCounts", 5, "{0}", true, false));
-            NurLesen(Neu(62, 5, 1, "GroupCount", 5, "{0}", true, false));
-            NurLesen(Neu(63, 3, 0, "GroupIds", 5, "{0}", true, false));
-            NurLesen(Neu(64, 3, 0, "GroupParents", 5, "{0}", true, false));
-            NurLesen(Neu(65, 11, 0, "GroupNames", 5, "{0}", true, false));
-            Neu(66, 8, 4, "ParameterOptions", 5, "{0}", true, false).OnWrite = Optionen;
-            Neu(67, 5, 1, "ListPage", 5, "{0}", true, false).OnWrite = (q, s) => ListenAktualisieren();
+            t.ListenAnlegen(5);
 
             // Applikation
-            Neu(94, 11, 1, "KWL Serial", 101, "{0}", true, false).OnWrite = (q, s) => { Serial = (string)q.Values[0]; Setzen(38, Serial); };
-            Neu(96, 3, 1, "UploadActive", 1, "{0}", true, false);
-            Bereich(Neu(100, 1, 1, "Luefterstufe", 2, "{0}", true, false), 0, 4, 2, 2);
-            Bereich(Neu(101, 2, 1, "Temperaturkorrektur", 2, "{0} K", true, false), -10, 10, 0, -2);
-            Bereich(NurLesen(Neu(102, 3, 1, "Nennvolumenstrom", 2, "{0} m3/h", true, false)), 50, 350, 150, 120);
-            Bereich(Neu(103, 4, 1, "Frostschutzgrenze", 2, "{0}", true, false), -100, 100, -30, -35);
-            Bereich(Neu(104, 5, 1, "Betriebsstunden", 2, "{0} h", true, false), 0, 1000000, 0, 12873);
-            Bereich(Neu(105, 6, 1, "Filterrestlaufzeit", 2, "{0} h", true, false), -10000, 10000, 4000, -120);
-            Bereich(Neu(106, 8, 1, "Feuchtesollwert", 2, "{0} %", true, false), 30, 70, 50, 45.5f);
-            Bereich(Neu(107, 3, 7, "Wochenprogramm", 2, "0x{0:X4}", true, false), 0, 65535, 0x0622,
+            t.Neu(94, 11, 1, "KWL Serial", 101, "{0}", true, false).OnWrite = (q, s) => { Serial = (string)q.Values[0]; t.Setzen(38, Serial); };
+            t.Neu(96, 3, 1, "UploadActive", 1, "{0}", true, false);
+            t.Bereich(t.Neu(100, 1, 1, "Luefterstufe", 2, "{0}", true, false), 0, 4, 2, 2);
+            t.Bereich(t.Neu(101, 2, 1, "Temperaturkorrektur", 2, "{0} K", true, false), -10, 10, 0, -2);
+            t.Bereich(t.NurLesen(t.Neu(102, 3, 1, "Nennvolumenstrom", 2, "{0} m3/h", true, false)), 50, 350, 150, 120);
+            t.Bereich(t.Neu(103, 4, 1, "Frostschutzgrenze", 2, "{0}", true, false), -100, 100, -30, -35);
+            t.Bereich(t.Neu(104, 5, 1, "Betriebsstunden", 2, "{0} h", true, false), 0, 1000000, 0, 12873);
+            t.Bereich(t.Neu(105, 6, 1, "Filterrestlaufzeit", 2, "{0} h", true, false), -10000, 10000, 4000, -120);
+            t.Bereich(t.Neu(106, 8, 1, "Feuchtesollwert", 2, "{0} %", true, false), 30, 70, 50, 45.5f);
+            t.Bereich(t.Neu(107, 3, 7, "Wochenprogramm", 2, "0x{0:X4}", true, false), 0, 65535, 0x0622,
                 0x0622, 0x0622, 0x0622, 0x0622, 0x0622, 0x0823, 0x0823);
-            Bereich(Neu(108, 11, 1, "Anlagenname", 2, "{0}", true, false), 0, 0, 0, "Wohnung EG");
-            Bereich(NurLesen(Neu(109, 1, 2, "Heizregister", 2, "{0}", true, false)), 0, 3, 0, 0, 0);
+            t.Bereich(t.Neu(108, 11, 1, "Anlagenname", 2, "{0}", true, false), 0, 0, 0, "Wohnung EG");
+            t.Bereich(t.NurLesen(t.Neu(109, 1, 2, "Heizregister", 2, "{0}", true, false)), 0, 3, 0, 0, 0);
 
             // Dateisystem
-            Neu(1600, 11, 1, "FT_FileName", 3, "{0}", true, false);
-            Neu(1601, 1, 1, "FT_Cmd", 3, "{0}", true, false).OnWrite = DateiBefehl;
-            Neu(1603, 1, 256, "FT_Data", 3, "{0:X2}", true, false);
-            NurLesen(Neu(1604, 5, 1, "FT_Crc", 3, "0x{0:X8}", true, false));
-            Neu(1605, 5, 1, "FT_Length", 3, "{0}", true, false);
+            t.Neu(1600, 11, 1, "FT_FileName", 3, "{0}", true, false);
+            t.Neu(1601, 1, 1, "FT_Cmd", 3, "{0}", true, false).OnWrite = DateiBefehl;
+            t.Neu(1603, 1, 256, "FT_Data", 3, "{0:X2}", true, false);
+            t.NurLesen(t.Neu(1604, 5, 1, "FT_Crc", 3, "0x{0:X8}", true, false));
+            t.Neu(1605, 5, 1, "FT_Length", 3, "{0}", true, false);
 
             // Werkseinstellungen
-            Neu(2000, 3, WERKSEINSTELLUNGEN_ANZAHL, "WE_ParaId", 4, "{0}", true, false);
-            Neu(2001, 3, WERKSEINSTELLUNGEN_ANZAHL, "WE_SubId", 4, "{0}", true, false);
-            Neu(2002, 5, WERKSEINSTELLUNGEN_ANZAHL, "WE_Wert", 4, "{0}", true, false);
-            Neu(2003, 1, 1, "WE_Schreiben", 4, "{0}", true, false);
-            Bereich(NurLesen(Neu(2004, 1, 1, "WE_Anzahl", 4, "{0}", true, false)), 0, 255, 0, WERKSEINSTELLUNGEN_ANZAHL);
+            t.Neu(2000, 3, WERKSEINSTELLUNGEN_ANZAHL, "WE_ParaId", 4, "{0}", true, false);
+            t.Neu(2001, 3, WERKSEINSTELLUNGEN_ANZAHL, "WE_SubId", 4, "{0}", true, false);
+            t.Neu(2002, 5, WERKSEINSTELLUNGEN_ANZAHL, "WE_Wert", 4, "{0}", true, false);
+            t.Neu(2003, 1, 1, "WE_Schreiben", 4, "{0}", true, false);
+            t.Bereich(t.NurLesen(t.Neu(2004, 1, 1, "WE_Anzahl", 4, "{0}", true, false)), 0, 255, 0, WERKSEINSTELLUNGEN_ANZAHL);
         }
 
-        /// <summary>
-        /// Fuellt die Parameterliste 50-58 (Seite aus 67) und die Gruppenliste 62-65 aus der Tabelle.
-        /// </summary>
-        void ListenAktualisieren()
-        {
-            List<StandInParameter> liste = Table.All().FindAll(q => q.Application);
-            int n = liste.Count;
-            Setzen(50, n);
-            Fuellen(51, liste.ConvertAll(q => (object)q.Id));
-            Fuellen(52, liste.ConvertAll(q => (object)q.Group));
-            Fuellen(56, liste.ConvertAll(q => (object)q.Access));
-            Fuellen(57, liste.ConvertAll(q => (object)(ushort)q.Type));
-            Fuellen(58, liste.ConvertAll(q => (object)q.Count));
-            int seite = (int)(uint)Parameter(67).Values[0];
-            object[] namen = Parameter(53).Values;
-            object[] beschreibungen = Parameter(54).Values;
-            object[] formate = Parameter(55).Values;
-            for (int i = 0; i < SEITENGROESSE; i++)
-            {
-                int k = seite * SEITENGROESSE + i;
-                namen[i] = k < n ? liste[k].Name : "";
-                beschreibungen[i] = k < n ? liste[k].Description : "";
-                formate[i] = k < n ? liste[k].Format : "";
-            }
-            Setzen(62, gruppen.Count);
-            Fuellen(63, gruppen.ConvertAll(g => (object)g[0]));
-            Fuellen(64, gruppen.ConvertAll(g => (object)g[1]));
-            Fuellen(65, gruppenNamen.ConvertAll(g => (object)g));
-        }
-
-        void Fuellen(ushort id, List<object> werte)
-        {
-            StandInParameter p = Parameter(id);
-            p.Count = (ushort)werte.Count;
-            p.Values = werte.ToArray();
-        }
         #endregion
 
         #region Befehle
-        /// <summary>
-        /// 66: nach dem Schreiben einer Parameter-ID in [0] stehen Minimum, Maximum und Vorgabe in [1..3].
-        /// </summary>
-        void Optionen(StandInParameter p, ushort subId)
-        {
-            if (subId != 0) return;
-            StandInParameter q = Parameter((ushort)(float)p.Values[0]);
-            p.Values[1] = q == null ? 0f : q.Min;
-            p.Values[2] = q == null ? 0f : q.Max;
-            p.Values[3] = q == null ? 0f : q.Default;
-        }
-
         /// <summary>
         /// 4: 12345 wendet die Werkseinstellungstabelle 2000-2002 an; alle Befehle lesen danach 0.
         /// </summary>
@@ -476,7 +362,7 @@ namespace KwlStandIn
                 case FT_FILE_CRC:
                     byte[] inhalt;
                     ok = Files.TryGetValue(name, out inhalt);
-                    if (ok) Parameter(1604).Values[0] = Crc32(inhalt);
+                    if (ok) Table.Parameter(1604).Values[0] = Crc32(inhalt);
                     break;
                 default:
                     ok = false;

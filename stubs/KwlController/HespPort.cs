@@ -217,15 +217,18 @@ namespace KwlStandIn
             if (!p.Writable) return false;
             if (k == 0) return true;
             StringBuilder text;
-            if (!offeneStrings.TryGetValue(schluessel, out text) || k == 1)
+            bool offen = offeneStrings.TryGetValue(schluessel, out text);
+            if ((daten & 0xFF) == 0)
+            {
+                // eine 0 hinter einem schon beendeten String (Rest eines Tunnel-Pakets) aendert nichts
+                if (!offen && k > 1) return true;
+                offeneStrings.Remove(schluessel);
+                return table.Write(p.Id, index, offen ? text.ToString(0, Math.Min(k - 1, text.Length)) : "");
+            }
+            if (!offen || k == 1)
             {
                 text = new StringBuilder();
                 offeneStrings[schluessel] = text;
-            }
-            if ((daten & 0xFF) == 0)
-            {
-                offeneStrings.Remove(schluessel);
-                return table.Write(p.Id, index, text.ToString(0, Math.Min(k - 1, text.Length)));
             }
             if (text.Length < k) text.Length = k;
             text[k - 1] = (char)(daten & 0xFF);

@@ -6,7 +6,10 @@
 //        nach dem Schreiben von [5] fuehrt das Geraet den Zugriff aus und setzt [5] = 4 (fertig) oder 5 (Fehler).
 //   3501 u8[16]: Daten des Zugriffs (geschrieben vor dem Befehl, gelesen danach).
 // Jeder Wert des Zugriffs (Laenge / Anzahl Bytes) geht als HESP-Paket an den HESP-Teilnehmer (HespPort.cs) mit der
-// Tunneladresse; an Adresse 2 antwortet das simulierte Geraet aus seiner eigenen kleinen Parametertabelle.
+// Tunneladresse; an Adresse 2 antwortet das simulierte Geraet (eine Bedieneinheit) aus seiner eigenen kleinen
+// Parametertabelle mit Parameter- und Gruppenliste (50-58, 62-67) wie beim Steuergeraet: 1 Name "KWL Bedieneinheit",
+// 2/3 Version 1.4, 42 CRC, 10 Raumtemperatur (nur lesen), 11 Sollwert (u16) und 12 Raumname (String) schreibbar.
+// Strings gehen Byte fuer Byte (ein Byte je SubId) an SubId 256 * k + Position: Position 0 die Laenge, dann die Zeichen.
 // Ein NAK beendet den Zugriff; schon beim ersten Wert ist es ein Fehler.
 using System;
 
@@ -49,28 +52,32 @@ namespace KwlStandIn
         }
 
         /// <summary>
-        /// Parameter des simulierten HESP-Geraets: Name, Version, Raumtemperatur (nur lesen), Sollwert.
+        /// Parameter des simulierten HESP-Geraets (Bedieneinheit): Name, Version, CRC, Raumtemperatur (nur lesen),
+        /// Sollwert und Raumname, dazu seine Parameter- und Gruppenliste wie beim Steuergeraet.
         /// </summary>
         static ParameterTable HespGeraetTabelle()
         {
             ParameterTable t = new ParameterTable();
-            Neu(t, 1, 11, "Identification", "KWL Bedieneinheit", false);
-            Neu(t, 2, 1, "V0", (byte)1, false);
-            Neu(t, 3, 1, "V1", (byte)4, false);
-            Neu(t, 10, 4, "Raumtemperatur", (short)215, false);
-            Neu(t, 11, 3, "Sollwert", (ushort)220, true);
+            t.Gruppe(1, 0, "System");
+            t.Gruppe(2, 0, "Raum");
+            t.Gruppe(5, 1, "Parameterliste");
+            t.NurLesen(t.Neu(1, 11, 1, "Identification", 1, "{0}", true, false));
+            t.NurLesen(t.Neu(2, 1, 1, "V0", 1, "{0}", true, false));
+            t.NurLesen(t.Neu(3, 1, 1, "V1", 1, "{0}", true, false));
+            t.NurLesen(t.Neu(42, 5, 1, "FirmwareCRC", 1, "0x{0:X8}", true, false));
+            t.NurLesen(t.Neu(10, 4, 1, "Raumtemperatur", 2, "{0}", true, false));
+            t.Bereich(t.Neu(11, 3, 1, "Sollwert", 2, "{0}", true, false), 150, 300, 210);
+            t.Neu(12, 11, 1, "Raumname", 2, "{0}", true, false);
+            t.ListenAnlegen(5);
+            t.Setzen(1, "KWL Bedieneinheit");
+            t.Setzen(2, 1);
+            t.Setzen(3, 4);
+            t.Setzen(42, 0x1B7D4A90u);
+            t.Setzen(10, 215);
+            t.Setzen(11, 220);
+            t.Setzen(12, "Wohnzimmer");
+            t.ListenAktualisieren();
             return t;
-        }
-
-        /// <summary>
-        /// Legt einen Parameter mit einem Wert an.
-        /// </summary>
-        static void Neu(ParameterTable t, ushort id, byte typ, string name, object wert, bool schreibbar)
-        {
-            StandInParameter p = new StandInParameter(id, typ, 1, name);
-            p.Values[0] = wert;
-            p.Writable = schreibbar;
-            t.Add(p);
         }
 
         /// <summary>

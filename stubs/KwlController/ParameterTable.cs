@@ -23,6 +23,9 @@
 //     void Add(StandInParameter p)         - fuer Front-ends mit eigenen Parametern (z.B. HESP-Tunnel 3500/3501);
 //                                            ersetzt einen vorhandenen mit gleicher Id.
 //     bool Bootloader, bool Online         - Betriebsart und Erreichbarkeit; gesetzt vom Controller.
+//     Parameter(id) / Setzen(id, wert) ohne Blick auf Betriebsart und Schreibschutz; Neu, NurLesen, Bereich und
+//     Gruppe zum Anlegen; ListenAnlegen(gruppe) / ListenAktualisieren(): die Parameter- und Gruppenliste 50-58,
+//     62-65 (Seite 67, Optionen 66), aus der Device.DeviceInitialize die Liste laedt (Controller, HESP-Tunnel).
 //   Controller (Controller.cs): new Controller { ... }.Start() (gibt sich selbst zurueck) / Stop(); Table;
 //     Bootloader (Betriebsart), Online, Reboot(bool bootloader) (sofort offline, nach RebootMs in der Betriebsart
 //     zurueck), Generation (Zaehler der Neustarts), Serial, ProductId, HardwareVersion, Flash, Files.
@@ -130,7 +133,10 @@ namespace KwlStandIn
         public readonly object Sync = new object();
         public bool Bootloader;
         public bool Online = true;
+        const int SEITENGROESSE = 256;
         Dictionary<ushort, StandInParameter> parameters = new Dictionary<ushort, StandInParameter>();
+        List<ushort[]> gruppen = new List<ushort[]>();
+        List<string> gruppenNamen = new List<string>();
 
         public StandInParameter Find(ushort id)
         {
@@ -219,6 +225,149 @@ namespace KwlStandIn
                 return list;
             }
         }
+
+        #region Anlegen und Parameterliste
+        /// <summary>
+        /// Ein Parameter unabhaengig von Betriebsart und Erreichbarkeit; null, wenn es ihn nicht gibt.
+        /// </summary>
+        public StandInParameter Parameter(ushort id)
+        {
+            lock (Sync)
+            {
+                StandInParameter p;
+                return parameters.TryGetValue(id, out p) ? p : null;
+            }
+        }
+
+        /// <summary>
+        /// Setzt den ersten Wert eines Parameters (auch wenn er nicht schreibbar ist).
+        /// </summary>
+        public void Setzen(ushort id, object wert)
+        {
+            StandInParameter p = Parameter(id);
+            p.Values[0] = Convert(p.Type, wert);
+        }
+
+        /// <summary>
+        /// Legt einen Parameter an (Minimum und Maximum nach seinem Typ).
+        /// </summary>
+        public StandInParameter Neu(ushort id, byte typ, ushort anzahl, string name, ushort gruppe, string format, bool app, bool boot)
+        {
+            StandInParameter p = new StandInParameter(id, typ, anzahl, name);
+            p.Group = gruppe;
+            p.Format = format;
+            p.Application = app;
+            p.Bootloader = boot;
+            switch (typ)
+            {
+                case 1: p.Max = 255; break;
+                case 2: p.Min = -128; p.Max = 127; break;
+                case 3: p.Max = 65535; break;
+                case 4: p.Min = -32768; p.Max = 32767; break;
+                case 5: p.Max = 16777216; break;
+                case 6: p.Min = -16777216; p.Max = 16777216; break;
+                case 8: p.Min = -1000000; p.Max = 1000000; break;
+            }
+            Add(p);
+            return p;
+        }
+
+        public StandInParameter NurLesen(StandInParameter p)
+        {
+            p.Access = (ushort)0x55;
+            p.Writable = false;
+            return p;
+        }
+
+        public void Bereich(StandInParameter p, float min, float max, float vorgabe, params object[] werte)
+        {
+            p.Min = min;
+            p.Max = max;
+            p.Default = vorgabe;
+            for (int i = 0; i < werte.Length; i++)
+                p.Values[i] = Convert(p.Type, werte[i]);
+        }
+
+        /// <summary>
+        /// Eine Gruppe fuer die Gruppenliste 62-65.
+        /// </summary>
+        public void Gruppe(ushort id, ushort eltern, string name)
+        {
+            gruppen.Add(new ushort[] { id, eltern });
+            gruppenNamen.Add(name);
+        }
+
+        /// <summary>
+        /// Legt die Parameterliste 50-58, die Gruppenliste 62-65, die Optionen 66 und die Seite 67 in der Gruppe an
+        /// (nur Applikation); ListenAktualisieren fuellt sie.
+        /// </summary>
+        public void ListenAnlegen(ushort gruppe)
+        {
+            NurLesen(Neu(50, 5, 1, "ParameterCount", gruppe, "{0}", true, false));
+            NurLesen(Neu(51, 3, 0, "ParameterIds", gruppe, "{0}", true, false));
+            NurLesen(Neu(52, 3, 0, "ParameterGroups", gruppe, "{0}", true, false));
+            NurLesen(Neu(53, 11, SEITENGROESSE, "ParameterNames", gruppe, "{0}", true, false));
+            NurLesen(Neu(54, 11, SEITENGROESSE, "ParameterDescriptions", gruppe, "{0}", true, false));
+            NurLesen(Neu(55, 11, SEITENGROESSE, "ParameterFormats", gruppe, "{0}", true, false));
+            NurLesen(Neu(56, 3, 0, "ParameterAccess", gruppe, "{0}", true, false));
+            NurLesen(Neu(57, 3, 0, "ParameterTypes", gruppe, "{0}", true, false));
+            NurLesen(Neu(58, 3, 0, "ParameterCounts", gruppe, "{0}", true, false));
+            NurLesen(Neu(62, 5, 1, "GroupCount", gruppe, "{0}", true, false));
+            NurLesen(Neu(63, 3, 0, "GroupIds", gruppe, "{0}", true, false));
+            NurLesen(Neu(64, 3, 0, "GroupParents", gruppe, "{0}", true, false));
+            NurLesen(Neu(65, 11, 0, "GroupNames", gruppe, "{0}", true, false));
+            Neu(66, 8, 4, "ParameterOptions", gruppe, "{0}", true, false).OnWrite = Optionen;
+            Neu(67, 5, 1, "ListPage", gruppe, "{0}", true, false).OnWrite = (q, s) => ListenAktualisieren();
+        }
+
+        /// <summary>
+        /// Fuellt die Parameterliste 50-58 (Seite aus 67) und die Gruppenliste 62-65 aus der Tabelle.
+        /// </summary>
+        public void ListenAktualisieren()
+        {
+            List<StandInParameter> liste = All().FindAll(q => q.Application);
+            int n = liste.Count;
+            Setzen(50, n);
+            Fuellen(51, liste.ConvertAll(q => (object)q.Id));
+            Fuellen(52, liste.ConvertAll(q => (object)q.Group));
+            Fuellen(56, liste.ConvertAll(q => (object)q.Access));
+            Fuellen(57, liste.ConvertAll(q => (object)(ushort)q.Type));
+            Fuellen(58, liste.ConvertAll(q => (object)q.Count));
+            int seite = (int)(uint)Parameter(67).Values[0];
+            object[] namen = Parameter(53).Values;
+            object[] beschreibungen = Parameter(54).Values;
+            object[] formate = Parameter(55).Values;
+            for (int i = 0; i < SEITENGROESSE; i++)
+            {
+                int k = seite * SEITENGROESSE + i;
+                namen[i] = k < n ? liste[k].Name : "";
+                beschreibungen[i] = k < n ? liste[k].Description : "";
+                formate[i] = k < n ? liste[k].Format : "";
+            }
+            Setzen(62, gruppen.Count);
+            Fuellen(63, gruppen.ConvertAll(g => (object)g[0]));
+            Fuellen(64, gruppen.ConvertAll(g => (object)g[1]));
+            Fuellen(65, gruppenNamen.ConvertAll(g => (object)g));
+        }
+
+        void Fuellen(ushort id, List<object> werte)
+        {
+            StandInParameter p = Parameter(id);
+            p.Count = (ushort)werte.Count;
+            p.Values = werte.ToArray();
+        }
+        /// <summary>
+        /// 66: nach dem Schreiben einer Parameter-ID in [0] stehen Minimum, Maximum und Vorgabe in [1..3].
+        /// </summary>
+        void Optionen(StandInParameter p, ushort subId)
+        {
+            if (subId != 0) return;
+            StandInParameter q = Parameter((ushort)(float)p.Values[0]);
+            p.Values[1] = q == null ? 0f : q.Min;
+            p.Values[2] = q == null ? 0f : q.Max;
+            p.Values[3] = q == null ? 0f : q.Default;
+        }
+        #endregion
 
         /// <summary>
         /// Wandelt einen Wert in den CLR-Typ des Geraetecodes (ganze Zahlen ohne Ueberlaufpruefung).

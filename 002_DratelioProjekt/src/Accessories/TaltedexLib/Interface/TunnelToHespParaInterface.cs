@@ -267,7 +267,35 @@ namespace TALTEDEX.Interface
 
         private bool Tunnel_StringParameterSchreiben(Parameter p, UInt16 SubId, string val)
         {
-            return true;
+            lock (syncObject)
+            {
+                bool OK = true;
+                byte[] Data;
+                using (MemoryStream _MS1 = new MemoryStream())
+                {
+                    BinaryWriter _bw = new BinaryWriter(_MS1, Encoding.UTF7);
+                    _bw.Write(val);
+                    _bw.Write((byte)0);     // Ende des Strings
+                    _bw.Flush();
+                    Data = _MS1.ToArray();
+                }
+
+                for (int i = 0; i < Data.Length; i += MAX_TUNNEL_PACKET_SIZE)
+                {
+                    byte[] SubData = new byte[MAX_TUNNEL_PACKET_SIZE];
+                    Array.Copy(Data, i, SubData, 0, Math.Min(MAX_TUNNEL_PACKET_SIZE, Data.Length - i));
+                    if (!Tunnel_DatenSchreiben(p, (UInt16)(256 * SubId + i), MAX_TUNNEL_PACKET_SIZE, MAX_TUNNEL_PACKET_SIZE, SubData))
+                    {
+                        OK = false;
+                        break;
+                    }
+                }
+
+                if (ParameterWritten != null)
+                    ParameterWritten(this, new ParameterEventArg(p));
+
+                return OK;
+            }
         }
 
         private bool Tunnel_StringParameterSchreiben(Parameter p, string[] Value)

@@ -142,8 +142,8 @@ namespace KwlStandIn
         {
             lock (Sync)
             {
-                StandInParameter p;
-                if (!Online || !parameters.TryGetValue(id, out p)) return null;
+                StandInParameter p = Parameter(id);
+                if (!Online || p == null) return null;
                 if (Bootloader ? !p.Bootloader : !p.Application) return null;
                 return p;
             }

@@ -35,20 +35,33 @@ namespace Tests
                 Assert.True(dev.WriteToDevice(104, 0, "654321"));
                 Assert.Equal(654321u, geraet.Table.Read(104, 0));
                 Assert.Equal("654321", dev.ReadFromDevice(104, 0));
+                // Antwort in zwei TCP-Segmenten: gelesen wird die ganze Antwort
+                EthernetPort.GeteiltSenden = true;
+                geraet.Table.Write(104, 0, 123456u);
+                Assert.Equal("123456", dev.ReadFromDevice(104, 0));
+                EthernetPort.GeteiltSenden = false;
 
                 Assert.True(dev.WriteToDevice(107, new[] { "7", "6", "5", "4", "3", "2", "1" }));
                 Assert.Equal((ushort)1, geraet.Table.Read(107, 6));
                 Assert.Equal(new ushort[] { 7, 6, 5, 4, 3, 2, 1 }, dev.Parameters[107].ReadFromDevice<ushort>());
+                // weniger Werte als der Parameter hat: die uebrigen bleiben
+                Assert.True(dev.Parameters[107].WriteToDevice(new ushort[] { 9, 8, 7 }));
+                Assert.Equal(new ushort[] { 9, 8, 7, 4, 3, 2, 1 }, dev.Parameters[107].ReadFromDevice<ushort>());
 
                 Assert.True(dev.WriteToDevice(108, 0, "Dachgeschoss"));
                 Assert.Equal("Dachgeschoss", geraet.Table.Read(108, 0));
                 Assert.Equal("Dachgeschoss", dev.ReadFromDevice(108, 0));
+                // Plus und Umlaut: ein Byte je Zeichen wie ueber USB
+                Assert.True(dev.WriteToDevice(108, 0, "K\u00fcche + Bad"));
+                Assert.Equal("K\u00fcche + Bad", geraet.Table.Read(108, 0));
+                Assert.Equal("K\u00fcche + Bad", dev.ReadFromDevice(108, 0));
 
                 Assert.True(dev.Disconnect());
                 Assert.False(dev.Parameters[104].WriteToDevice(1u, 0));
             }
             finally
             {
+                EthernetPort.GeteiltSenden = false;
                 geraet.Table.Write(108, 0, name);
             }
         }

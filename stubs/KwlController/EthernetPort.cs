@@ -2,8 +2,10 @@
 // Gegenstueck von EthernetParaInterface und EthernetDeviceFinder (002_DratelioProjekt/src/Dratelio.Interface/Ethernet.cs):
 //   TCP 127.0.0.1:2905, Parameterprotokoll, little-endian. Anfrage: i32 Magic 0x55AAAFFE, i32 Befehl (6 lesen,
 //     7 schreiben), i32 Folgenummer, u16 ParaID, u16 SubID, u16 Count, dann 248 Datenbytes nur beim Schreiben.
-//     Antwort: derselbe 18-Byte-Kopf (Count = Anzahl Werte bzw. Bytes, 0xFFFF = unbekannt) + 248 Datenbytes.
-//     Strings: SubID = String-Index * 256 + Byte-Offset in der BinaryWriter-Form (7-Bit-Laenge + Bytes).
+//     Antwort: derselbe 18-Byte-Kopf (Count = Anzahl Werte bzw. Bytes, 0xFFFF = unbekannt) + 248 Datenbytes;
+//     mit GeteiltSenden in zwei TCP-Segmenten (erst der Kopf, kurz danach die Daten).
+//     Strings: SubID = String-Index * 256 + Byte-Offset in der BinaryWriter-Form (7-Bit-Laenge + Bytes), ein Byte je
+//     Zeichen (ISO-8859-1) wie ueber USB, HESP und CAN.
 //   UDP 127.0.0.1:2904, Suche: auf 53 68 88 22 antwortet das Geraet dem Absender mit 72 Bytes: u32 Segment,
 //     u32 Produkt-ID (35), u32 Firmware-Version hoch (40) und niedrig (41), u32 Firmware-CRC (42),
 //     32 Bytes Identifikation (1, mit 0 abgeschlossen), 20 Bytes Seriennummer (38).
@@ -33,6 +35,12 @@ namespace KwlStandIn
         const ushort UNBEKANNT = 0xFFFF;
         const uint SUCHTELEGRAMM = 0x22886853;
         #endregion
+
+        /// <summary>
+        /// true: jede Antwort geht in zwei TCP-Segmenten, erst der Kopf, 50 ms spaeter die Daten.
+        /// </summary>
+        public static bool GeteiltSenden;
+        static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
         UdpClient suche;
 
@@ -75,7 +83,13 @@ namespace KwlStandIn
                         continue;
                 }
                 byte[] antwort = Beantworten(kopf, befehl, daten);
-                stream.Write(antwort, 0, antwort.Length);
+                int teil = GeteiltSenden ? KOPF_GROESSE : 0;
+                if (teil > 0)
+                {
+                    stream.Write(antwort, 0, teil);
+                    Thread.Sleep(50);
+                }
+                stream.Write(antwort, teil, antwort.Length - teil);
             }
         }
 
@@ -100,7 +114,7 @@ namespace KwlStandIn
                     if (index < p.Count && befehl == READ_PARAMETER_DATA)
                     {
                         MemoryStream m = new MemoryStream();
-                        new BinaryWriter(m).Write((string)p.Values[index]);
+                        new BinaryWriter(m, Latin1).Write((string)p.Values[index]);
                         byte[] roh = m.ToArray();
                         int n = Math.Max(0, Math.Min(DATEN_GROESSE, roh.Length - offset));
                         Array.Copy(roh, Math.Min(offset, roh.Length), antwortDaten, 0, n);
@@ -110,7 +124,7 @@ namespace KwlStandIn
                     {
                         try
                         {
-                            string s = new BinaryReader(new MemoryStream(daten)).ReadString();
+                            string s = new BinaryReader(new MemoryStream(daten), Latin1).ReadString();
                             antwortCount = table.Write(paraId, index, s) ? (ushort)1 : UNBEKANNT;
                         }
                         catch (Exception)

@@ -111,7 +111,10 @@ namespace TALTEDEX.Interface
                 DevStream.Write(buffer, 0, data_size + 18);
 
                 byte[] b = new byte[18 + ETH_DATA_SIZE];
-                int read = DevStream.Read(b, 0, 18 + ETH_DATA_SIZE);
+                int read = 0;
+                int n;
+                while (read < 18 + ETH_DATA_SIZE && (n = DevStream.Read(b, read, 18 + ETH_DATA_SIZE - read)) > 0)
+                    read += n;
                 using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(b))
                 {
                     System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
@@ -126,7 +129,7 @@ namespace TALTEDEX.Interface
 
                     data = new byte[ETH_DATA_SIZE];
                     data = reader.ReadBytes(ETH_DATA_SIZE);
-                    ret = true;
+                    ret = read == 18 + ETH_DATA_SIZE;
 
                 }
             }
@@ -517,7 +520,7 @@ namespace TALTEDEX.Interface
 
                 using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(byteBuffer))
                 {
-                    System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str, Encoding.UTF7);
+                    System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str, Encoding.GetEncoding(28591));   // ein Byte je Zeichen (ISO-8859-1)
 
                     __StringParameter = reader.ReadString();
                 }
@@ -617,7 +620,7 @@ namespace TALTEDEX.Interface
                         Parameter_InfoHeader nd_header = new Parameter_InfoHeader();
 
                         nd_header.ParaID = p.ParaID;
-                        nd_header.Count = (ushort)((valuesPerCycle > p.SubIDCount) ? p.SubIDCount : valuesPerCycle);
+                        nd_header.Count = (ushort)Math.Min(valuesPerCycle, p.SubIDCount - i * valuesPerCycle);
                         nd_header.SubID = (ushort)(i * valuesPerCycle);
 
                         System.Byte[] tmp_out_data = reader.ReadBytes(sizeWritten);
@@ -648,8 +651,8 @@ namespace TALTEDEX.Interface
             {
                 bool ret = true;
 
-                if (val.Length > 247)
-                    val = val.Substring(0, ETH_DATA_SIZE);
+                if (val.Length > ETH_DATA_SIZE - 2)
+                    val = val.Substring(0, ETH_DATA_SIZE - 2);   // 2 Bytes Länge + Text in einem Block
 
                 Int32 sizeOfString = val.Length +1 ;
                 Int32 valuesPerCycle = ETH_DATA_SIZE;
@@ -662,7 +665,7 @@ namespace TALTEDEX.Interface
 
                 using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, buffer.Length))
                 {
-                    System.IO.BinaryWriter writer = new System.IO.BinaryWriter(mem_str);
+                    System.IO.BinaryWriter writer = new System.IO.BinaryWriter(mem_str, Encoding.GetEncoding(28591));   // ein Byte je Zeichen (ISO-8859-1)
 
                     writer.Write(val);
                     writer.Flush();
@@ -776,7 +779,7 @@ namespace TALTEDEX.Interface
                             System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
 
                             nd_header.ParaID = p.ParaID;
-                            nd_header.Count = (ushort)valuesPerCycle;
+                            nd_header.Count = (ushort)Math.Min(valuesPerCycle, valuesToWrite - i * valuesPerCycle);
                             nd_header.SubID = (ushort)(i * valuesPerCycle);
 
                             Byte[] tmp_out_data = new Byte[ETH_DATA_SIZE];

@@ -236,7 +236,8 @@ namespace Tests
 
         /// <summary>
         /// P7: unbekannte Seriennummer beim Verbinden, Format-2-Datei fuer eine andere Seriennummer, Firmware fuer eine
-        /// andere Produkt-ID: jeweils Meldung, Fehler-Panel, Weiter schliesst.
+        /// andere Produkt-ID, unlesbare Update-Datei, Paket ohne Firmware im Bootloader, Dateidaten, die das Geraet nicht
+        /// uebernimmt: jeweils Meldung, Fehler-Panel, Weiter schliesst.
         /// </summary>
         [Fact]
         public void FehlerfaelleEndenAufDemFehlerPanel()
@@ -274,6 +275,52 @@ namespace Tests
                 Warten(() => Find<ErrorPanel>(Fenster), 60);
                 Assert.True(FehlerPanelSchliesst(Fenster));
             }));
+
+            // Update-Datei nicht lesbar (kein Update-Paket): Meldung, die Anwendungsdaten im Geraet bleiben
+            byte[] Kaputt = new byte[1024];
+            new Random(9).NextBytes(Kaputt);
+            Datei = Eingabedatei("Kaputt.update");
+            File.WriteAllBytes(Datei, Kaputt);
+            lock (Geraet.Table.Sync)
+                Geraet.Files["F0:\\alt.txt"] = new byte[10];
+            Assert.Equal(new[] { "FehlerUpdateDatei", "FehlerUpdateDateiInfo" }.Select(Texte.GetString), MitForm1(Fenster =>
+            {
+                InfoPanel Info = ZumInfoPanel(Fenster);
+                Info.FileName = Datei;
+                Klick(Info, "Weiter");
+                Assert.True(FehlerPanelSchliesst(Fenster));
+            }));
+            Assert.True(Geraet.Files.ContainsKey("F0:\\alt.txt"));
+
+            // Paket ohne Firmware: im Bootloader wirft der Updateschritt, im Geraet, das 1603 nicht uebernimmt, scheitert
+            // der Dateivergleich; jeweils Meldung und Fehler-Panel statt Absturz oder Haengen
+            Datei = PaketDatei(null, Anwendungsdateien());
+            Func<List<string>> PaketFehler = () => MitForm1(Fenster =>
+            {
+                InfoPanel Info = ZumInfoPanel(Fenster);
+                Info.FileName = Datei;
+                Klick(Info, "Weiter");
+                Warten(() => Find<ErrorPanel>(Fenster), 60);
+                Assert.True(FehlerPanelSchliesst(Fenster));
+            });
+            KwlGeraet.Starten(true);
+            try
+            {
+                Assert.Equal(new[] { "Fehler", "UpdateNichtMoeglich" }.Select(Texte.GetString), PaketFehler());
+            }
+            finally
+            {
+                KwlGeraet.Starten(false);
+            }
+            Geraet.Table.Find(1603).Writable = false;
+            try
+            {
+                Assert.Equal(new[] { "FehlerAppDatenSchreiben", "FehlerAppDatenSchreibenInfo" }.Select(Texte.GetString), PaketFehler());
+            }
+            finally
+            {
+                Geraet.Table.Find(1603).Writable = true;
+            }
         }
 
         /// <summary>

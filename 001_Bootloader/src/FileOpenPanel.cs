@@ -37,6 +37,8 @@ namespace KWL_Update
             btn_Back.ButtonPressed -= BTN_Back_Clicked;
             btn_Back.ButtonPressed += BTN_Back_Clicked;
 
+            while (splitContainer1.Panel2.Controls.Count > 0)
+                splitContainer1.Panel2.Controls[0].Dispose();
             splitContainer1.Panel2.Controls.Clear();
             splitContainer1.Panel2.Controls.Add(btn_Start);
             splitContainer1.Panel2.Controls.Add(btn_Back);

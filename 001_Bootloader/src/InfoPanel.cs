@@ -41,6 +41,8 @@ namespace KWL_Update
             btn_Next.ButtonPressed -= BTN_Next_Clicked;
             btn_Next.ButtonPressed += BTN_Next_Clicked;
 
+            while (splitContainer1.Panel2.Controls.Count > 0)
+                splitContainer1.Panel2.Controls[0].Dispose();
             splitContainer1.Panel2.Controls.Clear();
             splitContainer1.Panel2.Controls.Add(btn_Datei);
             splitContainer1.Panel2.Controls.Add(btn_Next);

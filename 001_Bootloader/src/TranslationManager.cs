@@ -18,6 +18,8 @@ namespace KWL_Update
             Texte.Add("UnbekanntesGeraet", "Das angeschlossene Gerät ist unbekannt: für seine Seriennummer gibt es keinen Datensatz mit Werkseinstellungen.");
             Texte.Add("NichtAlleVerbindungen", "Es wurde kein KWL-Gerät gefunden. Bitte prüfen Sie, ob alle Verbindungen hergestellt sind (USB-Kabel, Spannungsversorgung).");
             Texte.Add("FehlerSeriennummer", "Die Update-Datei passt nicht zur Seriennummer des angeschlossenen Geräts.");
+            Texte.Add("FehlerUpdateDatei", "Update-Datei nicht lesbar");
+            Texte.Add("FehlerUpdateDateiInfo", "Die gewählte Update-Datei konnte nicht gelesen werden: sie ist beschädigt oder keine gültige Update-Datei.");
             Texte.Add("StarteUpdate", "Update wird gestartet");
             Texte.Add("LeseParameterDaten", "Parameterdaten werden gelesen");
             Texte.Add("StarteBootloaderModus", "Bootloader-Modus wird gestartet");

@@ -43,13 +43,16 @@ namespace TALTEDEX.Bootloader
 
                 /* Daten einlesen */
                 data = new byte[Length];
-                byte CalcChksum = 0;
+                // Pruefsumme: Zweierkomplement der Bytesumme von Laenge, Adresse, Typ und Daten
+                byte CalcChksum = (byte)(Length + (StartAdr >> 8) + StartAdr + CMD);
                 for (var i = 0; i < Length; i++)
                 {
                     string tempstr = d.Substring(2 * i, 2);
                     data[i] = Convert.ToByte(tempstr, 16);
-                    CalcChksum ^= data[i];
+                    CalcChksum += data[i];
                 }
+                if ((byte)(CalcChksum + Chksum) != 0)
+                    throw new FormatException("Pruefsummenfehler in Zeile " + line);
                 if (CMD == 0x04)
                 {
                     uint ExtendetAdr;

@@ -277,7 +277,7 @@ namespace KWL_Update
                     GUI_State = GUI_States_e.GUI_STATE_FILE_OPEN_DIALOG;
                     UpdateImageFileName = PanelInfo.FileName;
                     UpdateProcessLoadFirmwareFile();
-                    if (FirmwareFileLoaded == false)
+                    if ((FirmwareFileLoaded == false) && (GUI_State != GUI_States_e.GUI_STATE_ERROR))
                     {
                         GUI_State = GUI_States_e.GUI_STATE_UPDATE_PROCESS;
                         UpdateProcessStart();
@@ -337,7 +337,8 @@ namespace KWL_Update
 
                 if (UpdateImageFileName.Contains(".firmware"))
                 {
-                    myBootloader.LoadFirmwareStream(FirmwareStream);
+                    if (myBootloader.LoadFirmwareStream(FirmwareStream) == false)
+                        throw new InvalidDataException();
                 }
                 else
                 {
@@ -363,7 +364,10 @@ namespace KWL_Update
                     {
 
                         if (entry.Name.Contains(".firmware"))
-                            myBootloader.LoadFirmwareStream(entry.Open());
+                        {
+                            if (myBootloader.LoadFirmwareStream(entry.Open()) == false)
+                                throw new InvalidDataException();
+                        }
                         else
                         {
                             ApplicationFile NewFile = new ApplicationFile();
@@ -406,6 +410,7 @@ namespace KWL_Update
             catch (Exception)
             {
                 FirmwareFileLoaded = false;
+                ShowMessageError(TextTranslator.GetString("FehlerUpdateDatei"), TextTranslator.GetString("FehlerUpdateDateiInfo"));
             }
         }
 
@@ -744,6 +749,11 @@ namespace KWL_Update
         }
         private void BG_Worker_UpdateProcess_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                ShowMessageError(TextTranslator.GetString("Fehler"), TextTranslator.GetString("UpdateNichtMoeglich"));
+                return;
+            }
             BackgroundWorkerInfo BgInfo = e.Result as BackgroundWorkerInfo;
             if (BgInfo == null)
                 return;
@@ -1117,6 +1127,7 @@ namespace KWL_Update
                 else
                 {
                     System.Windows.Forms.MessageBox.Show("Parameterzugriff gescheitert");
+                    return false;
                 }
             }
 
@@ -1633,6 +1644,7 @@ namespace KWL_Update
                             if (readout > 0)
                             {
 
+                                Count = 4;
                                 do
                                 {
                                     valid = FsWriteDataPara.WriteToDevice(fsWriteData);
@@ -1641,7 +1653,7 @@ namespace KWL_Update
                                     for (int cn = 0; cn < readout; cn++)
                                         valid &= fsReadData[cn] == fsWriteData[cn];
                                    
-                                } while (valid == false);
+                                } while ((valid == false) && (Count-- > 0));
                                 valid &= FsStatePara.WriteToDevice((byte)FileSystemWriteState.FS_STATE_WRITE);
                                 Count = 1000;
 
@@ -1715,7 +1727,7 @@ namespace KWL_Update
 
 
                 } while ((retry > 0) && (FinishOk == false));
-                if (retry == 0)
+                if (FinishOk == false)
                     return false;
 
                 OverallArg.Value += (int)File.FileSize;

@@ -201,7 +201,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// P5: ein Update-Paket ohne .firmware fuehrt nur die Dateischritte aus; die Firmware bleibt.
+        /// P5: ein Update-Paket ohne .firmware fuehrt nur die Dateischritte aus; die Firmware bleibt, auch wenn zuvor
+        /// eine .firmware-Datei gewaehlt und Zurueck gedrueckt wurde.
         /// </summary>
         [Fact]
         public void UpdatePaketOhneFirmware()
@@ -219,7 +220,9 @@ namespace Tests
 
             List<string> Meldung = MitForm1(Fenster =>
             {
-                InfoPanel Info = ZumInfoPanel(Fenster);
+                ZumInfoPanel(Fenster);
+                Klick(ZurUebersicht(Fenster, FirmwareDatei(NeueFirmware(7, 350, 350))), "Zurueck");
+                InfoPanel Info = Find<InfoPanel>(Fenster);
                 Info.FileName = Datei;
                 Klick(Info, "Weiter");
                 UpdateProcessPanel Ablauf = Find<UpdateProcessPanel>(Fenster);

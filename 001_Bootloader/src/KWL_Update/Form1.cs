@@ -333,6 +333,8 @@ namespace KWL_Update
             try
             {
                 FileList = null;
+                FirmwareFileLoaded = false;
+                myBootloader = new Bootloader();    // keine Firmware einer zuvor gewaehlten Datei uebernehmen
                 FileStream FirmwareStream = new FileStream(UpdateImageFileName, FileMode.Open, FileAccess.Read);
 
                 if (UpdateImageFileName.Contains(".firmware"))

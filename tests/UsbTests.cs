@@ -90,11 +90,24 @@ namespace Tests
 
         /// <summary>
         /// L10: Applikation laedt Parameter- und Gruppenliste und schreibt die Datei; ohne force kommt die Liste aus ihr.
+        /// Ohne Gruppenliste ist die Initialisierung nicht gelungen.
         /// </summary>
         [Fact]
         public void DeviceInitializeLaedtDieListeUndNutztDanachDieDatei()
         {
             Controller geraet = KwlGeraet.Starten(false);
+            StandInParameter seite = geraet.Table.Find(67);
+            Action<StandInParameter, ushort> blaettern = seite.OnWrite;
+            seite.OnWrite = (q, s) => { blaettern(q, s); geraet.Table.Setzen(62, 0); };
+            try
+            {
+                Assert.False(KwlGeraet.Verbinden(false).DeviceInitialize(false, true));
+            }
+            finally
+            {
+                seite.OnWrite = blaettern;
+            }
+
             Device dev = KwlGeraet.Verbinden(false);
             Assert.True(dev.DeviceInitialize(false, true));
             Assert.Equal("DRATELIO KWL 350", dev.Name);

@@ -460,6 +460,7 @@ namespace TALTEDEX.Interface
                 this.ReadAllParameterValues_Worker.RunWorkerAsync(show);
                 this.ReadAllParameterValues_Event.WaitOne();
             }
+            this.ReadAllParameterValues_InfoProgress.Dispose();
             
             return true;
         }
@@ -566,6 +567,7 @@ namespace TALTEDEX.Interface
             }
             catch (Exception)
             {
+                GroupList = null;
             }
             finally
             {
@@ -628,6 +630,7 @@ namespace TALTEDEX.Interface
 
             if (ConnectionType == Device.CommInterfaceType.OFFLINE)
             {
+                this.DeviceInitProgress -= new EventHandler(this.DeviceInitialize_InfoProgress.MoveProgress);
                 return false;
             }
             else
@@ -655,8 +658,10 @@ namespace TALTEDEX.Interface
                     this.DeviceInitialize_Event.WaitOne();
                 }
 
-                if ((ParaList == null) || ret == false)
+                if ((ParaList == null) || (GroupList == null) || ret == false)
                 {
+                    this.DeviceInitProgress -= new EventHandler(this.DeviceInitialize_InfoProgress.MoveProgress);
+                    if (ConnectionType == Device.CommInterfaceType.HESP) (this.PInterface as HespInterface).IsSingleMaster = isSingleMaster;
                     ret = false;
                 }
                 else

@@ -153,7 +153,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// L11: jeder Datentyp, ein Array und ein String (auch laenger als ein Report) ueber Parameter, Device, Group und ReadParameterList.
+        /// L11: jeder Datentyp, ein Array und ein String (auch laenger als ein Report) ueber Parameter, Device, Group und ReadParameterList;
+        /// fremde Antworten, zu lange Arrays, mehrere Strings und ein Geraet, das nicht mehr da ist.
         /// </summary>
         [Fact]
         public void LesenUndSchreibenJedesDatentypsUeberUsb()
@@ -199,6 +200,44 @@ namespace Tests
             new TALTEDEXParaInterface().ReadParameterList(new[] { dev.Parameters[105], dev.Parameters[1605] }, false, false);
             Assert.Equal("28", dev.Parameters[105].RawValue(0));
             Assert.Equal("29", dev.Parameters[1605].RawValue(0));
+
+            // zehn fremde Antworten vor der eigenen: keine davon gilt als Wert des Parameters
+            UsbFrontEnd.FremdeAntworten = 1;
+            Assert.Equal(new[] { "3" }, dev.ReadFromDevice(100));
+            // ein laengeres Array als der Parameter: seine sieben Werte kommen an
+            Assert.True(dev.Parameters[107].WriteToDevice(Enumerable.Range(11, 30).Select(i => (ushort)i).ToArray()));
+            Assert.Equal((ushort)17, geraet.Table.Read(107, 6));
+            Assert.True(dev.WriteToDevice(107, Enumerable.Range(21, 30).Select(i => i.ToString()).ToArray()));
+            Assert.Equal((ushort)27, geraet.Table.Read(107, 6));
+            // zwei Strings in einem Parameter mit zwei Werten: beide kommen an
+            Parameter namen = new Parameter(2);
+            namen.ParaID = 108;
+            namen.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
+            namen.Device = dev;
+            StandInParameter anlage = geraet.Table.Find(108);
+            object[] vorher = anlage.Values;
+            lock (geraet.Table.Sync) { anlage.Count = 2; anlage.Values = new object[] { "", "" }; }
+            try
+            {
+                Assert.True(namen.WriteToDevice<string>(new[] { "Haus Ost", "Haus West" }));
+                Assert.Equal(new object[] { "Haus Ost", "Haus West" }, anlage.Values);
+            }
+            finally
+            {
+                lock (geraet.Table.Sync) { anlage.Count = 1; anlage.Values = vorher; }
+            }
+
+            // Geraet weg, bevor die Schnittstelle offen ist: kein Schreiben meldet Erfolg
+            Device weg = KwlGeraet.Verbinden(false);
+            KwlGeraet.Stoppen();
+            Parameter stufe = new Parameter(1);
+            stufe.ParaID = 100;
+            stufe.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint8;
+            stufe.Device = weg;
+            namen.Device = weg;
+            Assert.False(stufe.WriteToDevice(new[] { "2" }));
+            Assert.False(stufe.WriteToDevice((byte)2));
+            Assert.False(namen.WriteToDevice(new[] { "Haus Sued" }));
         }
 
         /// <summary>

@@ -21,6 +21,11 @@ namespace KwlStandIn
         const byte READ_PARAMETER_DATA = 0x06;
         const byte WRITE_PARAMETER_DATA = 0x07;
         const ushort UNBEKANNT = 0xFFFF;
+        /// <summary>
+        /// Schalter fuer Tests: so viele der naechsten Reports bekommen vor ihrer Antwort zehn fremde Antworten
+        /// (andere runID, ohne Daten), wie sie ein Geraet mit liegengebliebenen Reports liefert.
+        /// </summary>
+        public static int FremdeAntworten;
 
         public override void Start(Controller c)
         {
@@ -56,6 +61,14 @@ namespace KwlStandIn
                     int jetzt;
                     if (Modus(out jetzt) != modus || jetzt != generation) break;
                     byte[] antwort = Beantworten(report);
+                    if (FremdeAntworten > 0)
+                    {
+                        FremdeAntworten--;
+                        byte[] fremd = new byte[REPORT_GROESSE];
+                        fremd[1] = (byte)(report[1] + 128);
+                        for (int i = 0; i < 10; i++)
+                            stream.Write(fremd, 0, REPORT_GROESSE);
+                    }
                     stream.Write(antwort, 0, antwort.Length);
                 }
             }

@@ -90,6 +90,7 @@ namespace TALTEDEX.Interface
                             retryCount--;
                         }
                         while (inbuffer[1] != runID && retryCount != 0);
+                        if (inbuffer[1] != runID) throw new Exception();
                         runID++;
                         return true;
                     }
@@ -139,6 +140,7 @@ namespace TALTEDEX.Interface
                             if (!Usb.CT_ReadFile(inbuffer, 65)) throw new Exception();
                             retryCount--;
                         } while (inbuffer[1] != RId && retryCount != 0);
+                        if (inbuffer[1] != RId) throw new Exception();
                         using (MemoryStream stream = new MemoryStream(inbuffer))
                         {
                             BinaryReader reader = new BinaryReader(stream);
@@ -331,7 +333,7 @@ namespace TALTEDEX.Interface
                     byte[] data = new byte[packageCount * lengthPerPackage];
                     using (MemoryStream stream = new MemoryStream(data, 0, packageCount * lengthPerPackage))
                     {
-                        stream.Write(values, 0, values.Length);
+                        stream.Write(values, 0, Math.Min(values.Length, data.Length));
                         stream.Seek(0, SeekOrigin.Begin);
                         for (int i = 0; i < packageCount; i++)
                         {
@@ -349,6 +351,7 @@ namespace TALTEDEX.Interface
                         }
                     }
                 }
+                else return false;
                 if (ParameterWritten != null) ParameterWritten(this, new ParameterEventArg(p));
                 return success;
             }
@@ -386,6 +389,7 @@ namespace TALTEDEX.Interface
                         }
                     }
                 }
+                else return false;
                 if (ParameterWritten != null) ParameterWritten(this, new ParameterEventArg(p));
                 return success;
             }
@@ -435,6 +439,7 @@ namespace TALTEDEX.Interface
                         }
                     }
                 }
+                else return false;
                 return success;
             }
         }
@@ -463,6 +468,7 @@ namespace TALTEDEX.Interface
                         }
                     }
                 }
+                else return false;
                 return success;
             }
         }
@@ -482,7 +488,7 @@ namespace TALTEDEX.Interface
                     using (MemoryStream stream = new MemoryStream(data, 0, data.Length))
                     {
                         BinaryWriter writer = new BinaryWriter(stream);
-                        for (int i = 0; i < vals.Length; i++)
+                        for (int i = 0; i < valsLength; i++)
                             Generic.WriteDataToStream(p, writer, vals[i]);
                         writer.Flush();
 
@@ -503,6 +509,7 @@ namespace TALTEDEX.Interface
                         }
                     }
                 }
+                else return false;
                 return success;
             }
         }
@@ -553,7 +560,7 @@ namespace TALTEDEX.Interface
                 UInt16 count = 0;
                 foreach (string s in values)
                 {
-                    USB_StringParameterSchreiben(p, count++, s);
+                    if (!USB_StringParameterSchreiben(p, count++, s)) return false;
                 }
                 return true;
             }
@@ -576,8 +583,9 @@ namespace TALTEDEX.Interface
                 UInt16 count = 0;
                 foreach (T s in values)
                 {
-                    return USB_StringParameterSchreiben(p, count++, (values[0] as string));
+                    if (!USB_StringParameterSchreiben(p, count++, (s as string))) return false;
                 }
+                return true;
             }
             return USB_ParameterSchreiben<T>(p, values);
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -18,7 +19,8 @@ namespace Tests
     public class LibraryTests
     {
         /// <summary>
-        /// L15: nach InitTransferLog steht je eine Zeile fuer ein Lesen und ein Schreiben ueber die Schnittstelle.
+        /// L15: nach InitTransferLog steht je eine Zeile fuer ein Lesen und ein Schreiben ueber die Schnittstelle,
+        /// mit dem Bild ihres Eintrags.
         /// </summary>
         [Fact]
         public void TransferLogZeigtEinLesenUndEinSchreiben()
@@ -41,6 +43,23 @@ namespace Tests
                 Assert.Equal(new[] { "102", "100" }, liste.Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text));
                 Assert.Equal("[120] ", liste.Items[0].SubItems[3].Text);
                 Assert.Equal(3, liste.SmallImageList.Images.Count);
+
+                // die erste Spalte zeigt das Bild des Eintrags (0, OK), nicht das Fehlerbild (1)
+                Bitmap ok = new Bitmap(16, 16), fehler = new Bitmap(16, 16);
+                using (Graphics g = Graphics.FromImage(ok)) g.Clear(Color.Lime);
+                using (Graphics g = Graphics.FromImage(fehler)) g.Clear(Color.Red);
+                liste.SmallImageList.Images[0] = ok;
+                liste.SmallImageList.Images[1] = fehler;
+                liste.Invalidate(true);
+                Application.DoEvents();
+                Rectangle bereich = liste.RectangleToScreen(liste.ClientRectangle);
+                using (Bitmap bild = new Bitmap(bereich.Width, bereich.Height))
+                {
+                    using (Graphics g = Graphics.FromImage(bild)) g.CopyFromScreen(bereich.Location, Point.Empty, bereich.Size);
+                    int[] farben = Enumerable.Range(0, bild.Width * bild.Height).Select(i => bild.GetPixel(i % bild.Width, i / bild.Width).ToArgb()).ToArray();
+                    Assert.Contains(Color.Lime.ToArgb(), farben);
+                    Assert.DoesNotContain(Color.Red.ToArgb(), farben);
+                }
             }
         }
 

@@ -47,20 +47,21 @@ namespace TALTEDEX.Interface
 
         void listViewTransmission_DrawSubItem(object sender, DrawListViewSubItemEventArgs e)
         {
+            Color farbe = Color.White;
             if (listViewTransmission.SelectedItems.Count > 0)
             {
-                if (e.Item == listViewTransmission.SelectedItems[0]) e.SubItem.BackColor = Color.Wheat;
-                else e.SubItem.BackColor = Color.White;
+                if (e.Item == listViewTransmission.SelectedItems[0]) farbe = Color.Wheat;
             }
+            if (e.SubItem.BackColor != farbe) e.SubItem.BackColor = farbe;
             if (e.ColumnIndex == 0)
             {
                 Rectangle r = e.Bounds;
                 r.Width = e.Bounds.Width / 2;
-                if (r.Width > IconImageList.Images[2].Width) r.Width = IconImageList.Images[2].Width;
+                if (r.Width > IconImageList.ImageSize.Width) r.Width = IconImageList.ImageSize.Width;
                 Rectangle r2 = r;
                 r2.X += r2.Width;
-                e.Graphics.DrawImage(IconImageList.Images[2], r);
-                e.Graphics.DrawImage(IconImageList.Images[1], r2);
+                IconImageList.Draw(e.Graphics, r.X, r.Y, r.Width, r.Height, 2);
+                IconImageList.Draw(e.Graphics, r2.X, r2.Y, r2.Width, r2.Height, e.Item.ImageIndex);
             }
             else
             {

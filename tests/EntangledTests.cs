@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Entangled;
 using KwlStandIn;
@@ -59,7 +61,8 @@ namespace Tests
 
         /// <summary>
         /// L9: Verbinden, Initialisieren, Zahl und String lesen und schreiben; Fehlercodes des Relays fuer unbekannte und
-        /// nur lesbare Parameter; unbekannte GUID und zweite Verbindung geben 0 nach der Meldung.
+        /// nur lesbare Parameter; gesammelte Lesezugriffe; Trennen und wieder Verbinden; unbekannte GUID und zweite
+        /// Verbindung geben 0 nach der Meldung.
         /// </summary>
         [Fact]
         public void ConnectToDeviceLiestUndSchreibtUeberDasRelay()
@@ -83,6 +86,25 @@ namespace Tests
                 Parameter fremd = new Parameter(1) { ParaID = 999, DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32, Device = dev };
                 Assert.Throws<ParameterDoesNotExistException>(() => dev.PInterface.ReadFromDevice(fremd, (ushort)0));
                 Assert.Throws<ParameterAccessDeniedException>(() => dev.PInterface.WriteToDevice(dev.Parameters[102], (ushort)0, "5"));
+                // mehr als 1000 Bytes, die nicht gesendet werden koennen, sind kein Erfolg
+                Parameter gross = new Parameter(300) { ParaID = 999, DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32, Device = dev };
+                Assert.Throws<InvalidCodingException>(() => dev.PInterface.WriteToDevice(gross, new uint[300]));
+
+                // gesammelte Lesezugriffe liefern ihre Ergebnisse
+                EntangledTunneInterface tunnel = (EntangledTunneInterface)dev.PInterface;
+                tunnel.ReadParameterQueueBegin();
+                tunnel.ReadParameterEnqueue(dev.Parameters[104], 0, 1);
+                tunnel.ReadParameterEnqueue(dev.Parameters[108], 0, 1);
+                List<ParameterTunnelMessage.ParaDataBlock> bloecke = tunnel.ReadParameterQueueFlush();
+                Assert.Equal(new ushort[] { 104, 108 }, bloecke.Select(b => b.ParaId));
+                Assert.Equal(815u, BitConverter.ToUInt32(bloecke[0].Data, 0));
+
+                // getrennt endet ein Zugriff mit einer Ausnahme, statt zu haengen; Connect verbindet wieder
+                tunnel.Disconnect();
+                Task<string> lesen = Task.Run(() => dev.ReadFromDevice(104, 0));
+                Assert.IsType<DeviceNotConnectedException>(Assert.Throws<AggregateException>(() => lesen.Wait(30000)).InnerException);
+                Assert.True(tunnel.Connect());
+                Assert.Equal("815", dev.ReadFromDevice(104, 0));
 
                 int ergebnis;
                 Assert.Contains("bereits eine Verbindung", MitMeldung(() => ifc.Entangled_ConnectToDevice(GeraeteGuid), out ergebnis));
@@ -95,6 +117,32 @@ namespace Tests
             {
                 dev.Disconnect();
             }
+        }
+
+        /// <summary>
+        /// L9: Tunnelnachrichten werden an ganzen Subindizes geteilt und nur anschliessende Bloecke zusammengelegt;
+        /// die Liste nimmt jede Folge.
+        /// </summary>
+        [Fact]
+        public void TunnelNachrichtenWerdenGeteiltUndZusammengelegt()
+        {
+            // drei Strings, zusammen laenger als eine Nachricht: geteilt nach dem zweiten
+            ParameterTunnelMessage namen = new ParameterTunnelMessage(MessageType.ParameterTunnelWriteAccess, 1, new List<ParameterTunnelMessage.ParaDataBlock> {
+                new ParameterTunnelMessage.ParaDataBlock(108, 0, 3, Parameter.DataTypes.TYPE_string, new object[] { new string('a', 300), new string('b', 600), new string('c', 200) }) });
+            Assert.Equal(new[] { "0+2:902", "2+1:201" }, namen.GetMessages(1024).Select(m => m.ParaData[0].SubId + "+" + m.ParaData[0].SubIdCount + ":" + m.ParaData[0].DataLength));
+
+            // ein String laenger als eine Nachricht laesst sich nicht teilen
+            ParameterTunnelMessage lang = new ParameterTunnelMessage(MessageType.ParameterTunnelWriteAccess, 1, new List<ParameterTunnelMessage.ParaDataBlock> {
+                new ParameterTunnelMessage.ParaDataBlock(108, 0, 1, Parameter.DataTypes.TYPE_string, new object[] { new string('x', 1100) }) });
+            Assert.Throws<InvalidCodingException>(() => lang.GetMessages(1024));
+
+            // Segmente einer Antwort: nur der anschliessende Block wird angehaengt
+            ParameterTunnelMessage antwort = new ParameterTunnelMessage(1, 107, 0, 2, new byte[4]);
+            antwort.AddMessage(new ParameterTunnelMessage(1, 107, 5, 2, new byte[4]));
+            antwort.AddMessage(new ParameterTunnelMessage(1, 107, 2, 1, new byte[2]));
+            Assert.Equal(new[] { "0+3", "5+2" }, antwort.ParaData.Select(b => b.SubId + "+" + b.SubIdCount));
+
+            Assert.Equal(new[] { 2, 4 }, new ThreadSafeList<int>(new[] { 1, 2, 3, 4 }.Where(x => x % 2 == 0)));
         }
 
         /// <summary>

@@ -18,15 +18,21 @@ namespace Entangled
         {
             get
             {
-                if (index >= _count)
-                    throw new IndexOutOfRangeException();
-                return _innerArray[index];
+                lock (this)
+                {
+                    if (index >= _count)
+                        throw new IndexOutOfRangeException();
+                    return _innerArray[index];
+                }
             }
             set
             {
-                if (index >= _count)
-                    throw new IndexOutOfRangeException();
-                this._innerArray[index] = value;
+                lock (this)
+                {
+                    if (index >= _count)
+                        throw new IndexOutOfRangeException();
+                    this._innerArray[index] = value;
+                }
             }
         }
 
@@ -52,7 +58,7 @@ namespace Entangled
 
         public ThreadSafeList(IEnumerable<T> collection) : this()
         {
-            AddRange(collection as ICollection<T>);
+            AddRange(new List<T>(collection));
         }
 
         public void Add(T item)
@@ -71,11 +77,14 @@ namespace Entangled
 
         public bool Remove(T item)
         {
-            int index = IndexOf(item);
-            if (index == -1)
-                return false;
-            RemoveAt(index);
-            return true;
+            lock (this)
+            {
+                int index = IndexOf(item);
+                if (index == -1)
+                    return false;
+                RemoveAt(index);
+                return true;
+            }
         }
 
         public void RemoveAt(int index)
@@ -120,7 +129,7 @@ namespace Entangled
                 if (_count == Capacity)
                 {
                     //get a new innerArray and resize it
-                    newArray = new T[_count * 2];
+                    newArray = new T[Math.Max(_count * 2, 4)];
 
                     //copy elements before index
                     Array.Copy(oldArray, 0, newArray, 0, index);
@@ -151,10 +160,10 @@ namespace Entangled
         {
             lock (this)
             {
-                if (arrayIndex < 0 || arrayIndex > _count)
+                if (arrayIndex < 0 || arrayIndex + _count > array.Length)
                     throw new IndexOutOfRangeException();
 
-                Array.Copy(_innerArray, arrayIndex, array, 0, _count - arrayIndex);
+                Array.Copy(_innerArray, 0, array, arrayIndex, _count);
             }
         }
 

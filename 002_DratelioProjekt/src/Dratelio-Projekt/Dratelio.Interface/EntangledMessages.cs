@@ -39,16 +39,16 @@ namespace Entangled
         }
 
         /// <summary>
-        /// Fügt eine andere ParameterTunnelMessage an dieser an. Die ParaIds die identisch sind werden zusammengelegt,
-        /// die anderen werden als ({ DataLength, ParaId, SubId, SubIdCount, Data})-Struct-Objekte abgehängt.
+        /// Fügt eine andere ParameterTunnelMessage an dieser an. Blöcke derselben ParaId, deren Subindizes lückenlos anschließen,
+        /// werden zusammengelegt, die anderen werden als ({ DataLength, ParaId, SubId, SubIdCount, Data})-Struct-Objekte abgehängt.
         /// </summary>
         /// <param name="Msg">ParameterTunnelMessage die angehängt wird.</param>
         public void AddMessage(ParameterTunnelMessage Msg)
         {
             foreach (var Block in Msg.ParaData)
             {
-                // gibt es diesen ParaId in der jetzigen Liste schon?
-                ParaDataBlock PdBlock = ParaData.FirstOrDefault(x => x.ParaId == Block.ParaId);
+                // gibt es diesen ParaId mit den vorangehenden Subindizes in der jetzigen Liste schon?
+                ParaDataBlock PdBlock = ParaData.FirstOrDefault(x => x.ParaId == Block.ParaId && x.SubId + x.SubIdCount == Block.SubId);
 
                 // ParaID ist schon in dieser Nachricht vorhanden
                 if (PdBlock != null)
@@ -65,7 +65,7 @@ namespace Entangled
                     PdBlock.DataLength = (ushort)NewData.Length;
                     PdBlock.SubIdCount += Block.SubIdCount;
                 }
-                // ParaID kommt zum ersten Mal vor
+                // ParaID kommt zum ersten Mal vor oder mit anderen Subindizes
                 else
                 {
                     // und hinzufügen
@@ -128,12 +128,18 @@ namespace Entangled
                     {
                         ParaDataBlock NewBlock = ParaData[0].GetSubBlock(CurrentMsgLength);
 
-                        Msg.ParaData.Add(NewBlock); // neuer Block wird in neue Message verschoben
-                        ParaData[0].RemoveSubBlock(NewBlock); // dieselben Daten werden aus ursprünglichem Block entfernt
+                        // passt kein ganzer Subindex mehr hinein, kommt der Block in die nächste Message
+                        if (NewBlock.SubIdCount > 0)
+                        {
+                            Msg.ParaData.Add(NewBlock); // neuer Block wird in neue Message verschoben
+                            ParaData[0].RemoveSubBlock(NewBlock); // dieselben Daten werden aus ursprünglichem Block entfernt
+                        }
                         CurrentMsgLength = 0;
                     }
 
                 }
+                // nichts passt in eine leere Message: die Nachricht lässt sich nicht aufteilen
+                if (Msg.ParaData.Count == 0) throw new InvalidCodingException();
                 Result.Add(Msg);
             }
 
@@ -215,7 +221,8 @@ namespace Entangled
             public UInt16 SubId { get; private set; }
             public UInt16 SubIdCount { get; internal set; }
             public byte[] Data { get; internal set; }
-            
+            // nullterminierte Strings verschiedener Länge (nicht je Subindex gleich groß)
+            private bool Strings;
 
             private ParaDataBlock()
             {                
@@ -243,6 +250,7 @@ namespace Entangled
                     // Strings werden nullterminiert übertragen
                     if (DataType == TALTEDEX.Interface.Parameter.DataTypes.TYPE_string)
                     {
+                        this.Strings = true;
                         this.DataLength = 0;
                         for (int i = 0; i < SubIdCount; i++)
                         {
@@ -262,7 +270,7 @@ namespace Entangled
                 {
                     using (BinaryWriter w = new BinaryWriter(ms))
                     {
-                        for (int i = 0; i < SubIdCount; i++)
+                        for (int i = 0; Data != null && i < SubIdCount; i++)
                             TALTEDEX.Interface.Parameter.WriteDataToStream(w, DataType, Data[i]);
                     }
                 }
@@ -277,10 +285,17 @@ namespace Entangled
                 uint DataSizePerIndex = (uint)DataLength / SubIdCount;
                 if (DataSizePerIndex == 0) throw new InvalidCodingException();
                 ushort MaxSubIds = (ushort)(MaxLength / DataSizePerIndex);
+                uint SubBlockLength = MaxSubIds * DataSizePerIndex;
+                // Strings nur ganz übernehmen: bis zur letzten Null, die in MaxLength passt
+                if (Strings)
+                {
+                    MaxSubIds = (ushort)Data.Take(MaxLength).Count(b => b == 0);
+                    SubBlockLength = (uint)(Array.LastIndexOf(Data, (byte)0, MaxLength - 1) + 1);
+                }
                 ParaDataBlock NewBlock = new ParaDataBlock(ParaId, SubId, MaxSubIds, null);
-                NewBlock.Data = new byte[MaxSubIds * DataSizePerIndex];
-                Array.Copy(Data, 0, NewBlock.Data, 0, MaxSubIds * DataSizePerIndex);
-                NewBlock.DataLength = (ushort)(MaxSubIds * DataSizePerIndex);
+                NewBlock.Data = new byte[SubBlockLength];
+                Array.Copy(Data, 0, NewBlock.Data, 0, SubBlockLength);
+                NewBlock.DataLength = (ushort)SubBlockLength;
 
                 return NewBlock;
              }

@@ -63,9 +63,12 @@ namespace Entangled
         public void ShowStatus()
         {
             Console.WriteLine("-------- DeviceConnectionServer -----------");
-            foreach (TcpConnectionClient Client in ClientList)
+            lock (ClientList)
             {
-                Console.WriteLine(Client.Address.ToString() + " " + Client.LastMessage.ToLongDateString() + " " + Client.LastMessage.ToLongTimeString());
+                foreach (TcpConnectionClient Client in ClientList)
+                {
+                    Console.WriteLine(Client.Address.ToString() + " " + Client.LastMessage.ToLongDateString() + " " + Client.LastMessage.ToLongTimeString());
+                }
             }
         }
 
@@ -85,9 +88,14 @@ namespace Entangled
         public void Stop()
         {
             DeviceListener.Stop();
-            foreach (TcpConnectionClient Client in ClientList)
+            ClientTimeoutTriggerTimer.Stop();
+            lock (ClientList)
             {
-                this.DisconnectClient(Client);
+                // Kopie: die Lese-Callbacks der geschlossenen Clients entfernen sie aus der Liste
+                foreach (TcpConnectionClient Client in ClientList.ToList())
+                {
+                    this.DisconnectClient(Client);
+                }
             }
         }
 
@@ -116,7 +124,8 @@ namespace Entangled
                 Client.TcpClient = DummyListener.EndAcceptTcpClient(asyn);
                 DummyListener.BeginAcceptTcpClient(new AsyncCallback(OnListenerAcceptOpenConnection), DeviceListener);
                 Client.Address = (Client.TcpClient.Client.RemoteEndPoint as IPEndPoint).Address;
-                ClientList.Add(Client);
+                lock (ClientList)
+                    ClientList.Add(Client);
 
                 if (OnEndpointConnected != null)
                     OnEndpointConnected(Client);
@@ -131,10 +140,14 @@ namespace Entangled
                 if (OnEndpointDisconnected != null)
                     OnEndpointDisconnected(Client);
                 this.DisconnectClient(Client);
-                ClientList.Remove(Client);
+                lock (ClientList)
+                    ClientList.Remove(Client);
             }
             catch (SocketException)
             {
+                // Verbindung vor dem Accept abgebrochen: weiter auf neue Clients warten
+                if (Client.TcpClient == null)
+                    DummyListener.BeginAcceptTcpClient(new AsyncCallback(OnListenerAcceptOpenConnection), DeviceListener);
             }
             catch (System.ObjectDisposedException)
             {
@@ -155,7 +168,8 @@ namespace Entangled
                 if (OnEndpointDisconnected != null)
                     OnEndpointDisconnected(Client);
                 this.DisconnectClient(Client);
-                ClientList.Remove(Client);
+                lock (ClientList)
+                    ClientList.Remove(Client);
                 return;
             }
 
@@ -178,7 +192,9 @@ namespace Entangled
                     {
                         if (OnEndpointDisconnected != null)
                             OnEndpointDisconnected(Client);
-                        ClientList.Remove(Client);
+                        this.DisconnectClient(Client);
+                        lock (ClientList)
+                            ClientList.Remove(Client);
                         return;
                     }
                 }
@@ -194,7 +210,8 @@ namespace Entangled
                 if (OnEndpointDisconnected != null)
                     OnEndpointDisconnected(Client);
                 this.DisconnectClient(Client);
-                ClientList.Remove(Client);
+                lock (ClientList)
+                    ClientList.Remove(Client);
             }
             // Alle anderen Exceptions
             catch (Exception e)
@@ -204,7 +221,8 @@ namespace Entangled
                 if (OnEndpointDisconnected != null)
                     OnEndpointDisconnected(Client);
                 this.DisconnectClient(Client);
-                ClientList.Remove(Client);
+                lock (ClientList)
+                    ClientList.Remove(Client);
             }
         }
         
@@ -245,7 +263,8 @@ namespace Entangled
                         if (OnEndpointDisconnected != null)
                             OnEndpointDisconnected(Client);
                         this.DisconnectClient(Client);
-                        this.ClientList.Remove(Client);
+                        lock (ClientList)
+                            this.ClientList.Remove(Client);
                     }
                     catch (Exception)
                     {

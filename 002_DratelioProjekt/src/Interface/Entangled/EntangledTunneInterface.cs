@@ -259,21 +259,24 @@ namespace Entangled
             if (aj != null)
             {
                 List<ParameterTunnelMessage> bm = aj.ParameterTunnelMessage.GetMessages(1024);
-                while (aj.Retries > 0)
+                lock (LockObject)
                 {
-                    try
+                    while (aj.Retries > 0)
                     {
-                        SendParameterMessageAndWaitForResponse(bm);
-                        break;
+                        try
+                        {
+                            SendParameterMessageAndWaitForResponse(bm);
+                            break;
+                        }
+                        catch
+                        {
+                            aj.Retries--;
+                            continue;
+                        }
                     }
-                    catch
-                    {
-                        aj.Retries--;
-                        continue;
-                    }
+                    aj.ParameterAccessResponeWaitMessage.ResultCode = ParameterAccessResponseWaitObject.ResultCode;
+                    aj.ParameterAccessResponeWaitMessage.DataBlock = ParameterAccessResponseWaitObject.DataBlock;
                 }
-                aj.ParameterAccessResponeWaitMessage.ResultCode = ParameterAccessResponseWaitObject.ResultCode;
-                aj.ParameterAccessResponeWaitMessage.DataBlock = ParameterAccessResponseWaitObject.DataBlock;
                 aj.ParameterAccessResponeWaitMessage.WaitEvent.Set();
                 ParameterTunnelMessageJobs.Remove(aj);
             }
@@ -289,6 +292,8 @@ namespace Entangled
             lock (LockObject)
             {
                 ParameterAccessResponseWaitObject = new ParameterAccessResponeWaitMessage();
+                /* not successful until the response says otherwise, e.g. when sending fails */
+                ParameterAccessResponseWaitObject.ResultCode = ResultCode.ParamterAccessNotSuccessful;
                 foreach (ParameterTunnelMessage m in Msg)
                     SendParameterTunnelMessage(m);
                 /* wait for the response message */
@@ -431,6 +436,14 @@ namespace Entangled
         public bool Connect()
         {
             WaitForEntangledConnected.Reset();
+            /* the worker ends on Disconnect: wait for it and start a new one */
+            if (!ConnectionThread.IsAlive || ClientRequestedEntangledConnectionState == EntangledConnectionStates.SHUTDOWN)
+            {
+                ConnectionThread.Join();
+                EntangledConnectionState = ClientRequestedEntangledConnectionState = EntangledConnectionStates.DISABLED;
+                ConnectionThread = new Thread(new ParameterizedThreadStart(EntangledTask));
+                ConnectionThread.Start();
+            }
             if (EntangledConnectionState == EntangledConnectionStates.DISABLED)
                 EntangledConnectionState = EntangledConnectionStates.INITIAL_CONNECT;
             WaitForEntangledConnected.WaitOne(ParameterAccessResponseWaitTime);
@@ -505,7 +518,7 @@ namespace Entangled
             WaitForEntangledConnected.Reset();
             EntangledConnectionState = EntangledConnectionStates.SHUTDOWN;
             ClientRequestedEntangledConnectionState = EntangledConnectionStates.SHUTDOWN;
-            WaitForEntangledConnected.WaitOne(ParameterAccessResponseWaitTime);
+            ConnectionThread.Join(ParameterAccessResponseWaitTime);
         }
         private void EntangledDisconnect()
         {
@@ -601,7 +614,9 @@ namespace Entangled
         {
             ParameterTunnelMessageJob j = new ParameterTunnelMessageJob(Msg);
             ParameterTunnelMessageJobs.Add(j);
-            j.ParameterAccessResponeWaitMessage.WaitEvent.WaitOne();
+            /* the worker takes jobs only while connected; it needs at most the retries' wait times for one */
+            if (!j.ParameterAccessResponeWaitMessage.WaitEvent.WaitOne(ParameterAccessResponseWaitTime * (ParameterAccessNumberOfRetries + 1)) && ParameterTunnelMessageJobs.Remove(j))
+                throw new DeviceNotConnectedException();
             return j.ParameterAccessResponeWaitMessage;
         }
 
@@ -686,7 +701,7 @@ namespace Entangled
             ReadParameterQueue.Add(GetParaDataReadBlock(p, SubId, SubIdCount));
         }
 
-        public void ReadParameterQueueFlush()
+        public List<ParameterTunnelMessage.ParaDataBlock> ReadParameterQueueFlush()
         {
             List<ParameterTunnelMessage.ParaDataBlock> dpb = ReadParameterQueue.ToList();
 
@@ -694,10 +709,15 @@ namespace Entangled
 
             List<ParameterTunnelMessage> ml = m.GetMessages(1024);
 
-            
-            SendParameterMessageAndWaitForResponse(ml);
-            
-            ReadParameterQueue.Clear();
+            lock (LockObject)
+            {
+                SendParameterMessageAndWaitForResponse(ml);
+
+                ReadParameterQueue.Clear();
+                if (ParameterAccessResponseWaitObject.ResultCode != ResultCode.Ok)
+                    throw new InvalidCodingException();
+                return ParameterAccessResponseWaitObject.DataBlock;
+            }
         }
 
         public void WirteParameterQueueBegin()

@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using KwlStandIn;
 using TALTEDEX.Interface;
+using TALTEDEX.Interface.Forms;
 using Xunit;
 
 namespace Tests
@@ -44,7 +46,7 @@ namespace Tests
             }
         }
 
-        static string Paar(string pfad)
+        public static string Paar(string pfad)
         {
             Process socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + pfad + " pty,raw,echo=0,link=" + pfad + ".kwl")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
@@ -65,6 +67,29 @@ namespace Tests
             dev.Parameters[id] = p;
             return p;
         }
+
+        /// <summary>
+        /// Fuehrt aufruf aus; ein Timer in der Nachrichtenschleife der modalen InfoBox schliesst sie.
+        /// </summary>
+        public static int MitMeldung(Func<int> aufruf)
+        {
+            System.Windows.Forms.Timer schliessen = new System.Windows.Forms.Timer();
+            schliessen.Interval = 100;
+            schliessen.Tick += (s, e) =>
+            {
+                foreach (Form box in Application.OpenForms.OfType<InfoBox>().Where(f => f.Visible).ToArray())
+                    box.Close();
+            };
+            schliessen.Start();
+            try
+            {
+                return aufruf();
+            }
+            finally
+            {
+                schliessen.Stop();
+            }
+        }
     }
 
     /// <summary>
@@ -75,7 +100,8 @@ namespace Tests
         /// <summary>
         /// L4: HespLookForDevices findet das Geraet an seiner Adresse und an der davor nichts; HespTimeout; DeviceInitialize
         /// (Liste aus der Datei, die USB angelegt hat: ein HESP-Zugriff dauert unter Mono einen 500-ms-Takt des Empfaengers);
-        /// eine Zahl und ein String schreiben und lesen.
+        /// eine Zahl und ein String schreiben und lesen, ein String auch in den zweiten Eintrag. Danach findet die Suche an
+        /// einem Port, der sich nicht oeffnen laesst, nichts.
         /// </summary>
         [Fact]
         public void HespFindetDasGeraetUndLiestUndSchreibt()
@@ -107,6 +133,21 @@ namespace Tests
                 Assert.Equal(4000000000u, dev.Parameters[104].ReadFromDevice<uint>(0));
                 Assert.True(dev.Parameters[108].WriteToDevice("EG"));
                 Assert.Equal("EG", geraet.Table.Read(108, 0));
+                // 108 im Stand-in voruebergehend mit zwei Eintraegen: der zweite wird geschrieben, der erste bleibt
+                StandInParameter anlage = geraet.Table.Find(108);
+                anlage.Values = new object[] { "EG", "" };
+                anlage.Count = 2;
+                try
+                {
+                    Parameter namen = new Parameter(2) { ParaID = 108, DatenTyp = (ushort)Parameter.DataTypes.TYPE_string, Dev = dev };
+                    Assert.True(namen.WriteToDevice("DG", 1));
+                    Assert.Equal(new object[] { "EG", "DG" }, anlage.Values);
+                }
+                finally
+                {
+                    anlage.Count = 1;
+                    anlage.Values = new object[] { "EG" };
+                }
                 geraet.Table.Write(108, 0, "OG");
                 Assert.Equal("OG", dev.ReadFromDevice(108, 0));
             }
@@ -114,11 +155,13 @@ namespace Tests
             {
                 ifc.ShutDown();
             }
+            Assert.Equal(0, SerielleLeitung.MitMeldung(() => ifc.HespLookForDevices(port + ".fehlt", 1, 1, false, false)));
         }
 
         /// <summary>
         /// L3: SerialLookForDevices findet das Geraet an seiner Adresse (Kennung und Versionen per WertLesen), dann
-        /// Schreiben und Lesen ueber SerialParaInterface; ein unbekannter Parameter wird mit "!" abgelehnt.
+        /// Schreiben und Lesen ueber SerialParaInterface; ein unbekannter Parameter wird mit "!" abgelehnt. Eine Suche bis
+        /// zur Adresse 255 endet.
         /// </summary>
         [Fact]
         public void SerialLookForDevicesFindetDasGeraetUndLiestUndSchreibt()
@@ -141,13 +184,19 @@ namespace Tests
             Assert.Equal(47.5f, geraet.Table.Read(106, 0));
             geraet.Table.Write(106, 0, 52.25f);
             Assert.Equal(52.25f, p.ReadFromDevice<float>(0));
+            int bis255 = -1;
+            Thread suche = new Thread(() => bis255 = ifc.SerialLookForDevices(port, 254, 255, false, false)) { IsBackground = true };
+            suche.Start();
+            Assert.True(suche.Join(5000), "die Suche bis Adresse 255 endet nicht");
+            Assert.Equal(0, bis255);
             bus.SPort.Close();
         }
 
         /// <summary>
         /// L6: TunnelToHesp_LookForDevices auf dem ueber USB verbundenen Geraet (3500/3501) legt das HESP-Geraet dahinter an;
         /// DeviceInitialize laedt dessen Liste durch den Tunnel; Zahl und String schreiben und frisch lesen, Schreibschutz
-        /// meldet false. Ohne 3500/3501 kein Tunnel.
+        /// meldet false. Ohne 3500/3501 kein Tunnel. Antwortet das Geraet hinter dem Tunnel nicht, melden String und Zahl
+        /// den Fehler beim Lesen.
         /// </summary>
         [Fact]
         public void TunnelToHespFindetDasGeraetHinterDemTunnel()
@@ -173,10 +222,22 @@ namespace Tests
             dev.Parameters[12]._Data[0] = null;
             Assert.Equal(raum, dev.ReadFromDevice(12, 0));
             Assert.False(dev.WriteToDevice(10, 0, "1"));
+
+            HespTunnel.GeraetStumm = true;
+            try
+            {
+                Assert.Throws<IOException>(() => dev.ReadFromDevice(12));
+                Assert.False(dev.Parameters[11].ReadFromDevice());
+            }
+            finally
+            {
+                HespTunnel.GeraetStumm = false;
+            }
         }
 
         /// <summary>
-        /// L5: ein HESP-V2-Paket wird mit CRC zu Bytes und zurueck; ein verfaelschtes Byte faellt an der CRC auf.
+        /// L5: ein HESP-V2-Paket wird mit CRC zu Bytes und zurueck; ein verfaelschtes Byte faellt an der CRC auf. Ein String mit
+        /// 63 Zeichen fuer den zweiten Eintrag geht als ein Paket an SubId 256 auf die Leitung (ohne Antwort unter Mono).
         /// </summary>
         [Fact]
         public void HespV2PaketWirdMitCrcKodiertUndGelesen()
@@ -201,6 +262,27 @@ namespace Tests
             Assert.Equal(new byte[] { 0x34, 0x12 }, gelesen.Data);
             bytes[8] ^= 1;
             Assert.False(HespV2Interface.HespPacket.FromStream(new BinaryReader(new MemoryStream(bytes))).IsCrcCorrect);
+
+            string leitung = SerielleLeitung.Paar(Path.Combine(Path.GetDirectoryName(SerielleLeitung.Hesp), "hespv2"));
+            using (FileStream geraeteSeite = new FileStream(leitung + ".kwl", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1))
+            {
+                HespV2Interface.HespSerialPort v2 = new HespV2Interface.HespSerialPort(leitung);
+                try
+                {
+                    Parameter namen = new Parameter(2) { ParaID = 12, DatenTyp = (ushort)Parameter.DataTypes.TYPE_string };
+                    Assert.False(new HespV2Interface(v2, 5).WriteToDevice(namen, 1, "Bedieneinheit Obergeschoss, Kinderzimmer Ost, neben der Tuer 12"));
+                }
+                finally
+                {
+                    v2.ShutDown();
+                }
+                byte[] gesendet = new byte[8 + 64 + 2];
+                for (int n = 0; n < gesendet.Length; )
+                    n += geraeteSeite.Read(gesendet, n, gesendet.Length - n);
+                gelesen = HespV2Interface.HespPacket.FromStream(new BinaryReader(new MemoryStream(gesendet)));
+                Assert.True(gelesen.IsCrcCorrect);
+                Assert.Equal(new object[] { (ushort)12, (ushort)256, 64u }, new object[] { gelesen.ParaId, gelesen.SubId, gelesen.Length });
+            }
         }
     }
 }

@@ -11,6 +11,7 @@
 // 2/3 Version 1.4, 42 CRC, 10 Raumtemperatur (nur lesen), 11 Sollwert (u16) und 12 Raumname (String) schreibbar.
 // Strings gehen Byte fuer Byte (ein Byte je SubId) an SubId 256 * k + Position: Position 0 die Laenge, dann die Zeichen.
 // Ein NAK beendet den Zugriff; schon beim ersten Wert ist es ein Fehler.
+// Mit GeraetStumm antwortet das HESP-Geraet nicht (jeder Zugriff endet mit Fehler).
 using System;
 
 namespace KwlStandIn
@@ -30,6 +31,11 @@ namespace KwlStandIn
         const ushort FEHLER = 5;
         const int DATEN_GROESSE = 16;
         #endregion
+
+        /// <summary>
+        /// true: das HESP-Geraet an Adresse 2 antwortet nicht.
+        /// </summary>
+        public static bool GeraetStumm;
 
         ParameterTable table;
         HespTeilnehmer hespGeraet;
@@ -105,7 +111,7 @@ namespace KwlStandIn
                 }
                 byte typ = befehl == BEFEHL_LESEN ? HespTeilnehmer.READ : HespTeilnehmer.WRITE;
                 byte[] anfrage = HespTeilnehmer.Paket(adresse, 0, typ, paraId, (ushort)(ersteSubId + i), (byte)(groesse << 4), wert);
-                byte[] antwort = adresse == TUNNEL_ADRESSE ? hespGeraet.Beantworten(anfrage) : null;
+                byte[] antwort = adresse == TUNNEL_ADRESSE && !GeraetStumm ? hespGeraet.Beantworten(anfrage) : null;
                 if (antwort == null || (antwort[0] & 0x0F) != typ + HespTeilnehmer.READ_ACK)
                 {
                     ok = i > 0;

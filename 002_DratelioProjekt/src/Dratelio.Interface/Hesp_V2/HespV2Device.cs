@@ -517,7 +517,7 @@ namespace TALTEDEX.Interface
                 {
                     SerialPort.Write(s.ToArray(), 0, (int)s.Length);
                 }
-                return false;
+                return true;
             }
 
             /// <summary>
@@ -665,10 +665,11 @@ namespace TALTEDEX.Interface
 
             for (int r = 0; r <= value.Length; r += 63)
             {
-                HespPacket Packet = GenerateTransmitPacket(p, (ushort)r, HespPacket.PacketType.WRITE);
+                HespPacket Packet = GenerateTransmitPacket(p, (ushort)(SubID * 256 + r), HespPacket.PacketType.WRITE);
 
-                if (value.Length > 63)
-                    value = value.Substring(0, 63);
+                // length byte, text and terminating 0 have to fit into the 64 data bytes
+                if (value.Length > 62)
+                    value = value.Substring(0, 62);
 
                 Packet.Length = (uint)value.Length+2;
                 using (MemoryStream PayLoadStream = Packet.GetDataAsStream())

@@ -354,8 +354,9 @@ namespace TALTEDEX.Interface
                 info.ProgressMaxValue = MaxAdr - MinAdr;
             }
 
-            for (byte adr = MinAdr; adr <= MaxAdr; adr++)
+            for (int i = MinAdr; i <= MaxAdr; i++)
             {
+                byte adr = (byte)i;
                 SerialParaInterface pinterface = new SerialParaInterface();
                 pinterface.ParameterRead += new EventHandler(ParaInterface_ParameterRead);
                 pinterface.ParameterWritten += new EventHandler(ParaInterface_ParameterWritten);
@@ -867,7 +868,7 @@ namespace TALTEDEX.Interface
                 else
                     HespSerialPorts.Add(port);
             }
-            return Hesp_LookForDevices_NumberOfFoundDevices;
+            return port != null ? Hesp_LookForDevices_NumberOfFoundDevices : 0;
         }
 
         private class HeSpV2_LookForDevices_Job_arg
@@ -1056,7 +1057,7 @@ namespace TALTEDEX.Interface
                 else
                     HeSpV2SerialPorts.Add(port);
             }
-            return HeSpV2_LookForDevices_NumberOfFoundDevices;
+            return port != null ? HeSpV2_LookForDevices_NumberOfFoundDevices : 0;
         }
 
         private int intern_TunnelToHesp_LookForDevices(Device dev)

@@ -186,7 +186,8 @@ namespace TALTEDEX.Interface
         private bool Tunnel_StringParameterLesen(Parameter p)
         {
             for (int i = 0; i < p.SubIDCount; i++)
-                Tunnel_StringParameterLesen(p, (UInt16)i);
+                if (!Tunnel_StringParameterLesen(p, (UInt16)i))
+                    return false;
 
             return true;
         }
@@ -359,10 +360,13 @@ namespace TALTEDEX.Interface
         /// <exception cref="System.IO.IOException">Fehler beim letzen Auslesen.</exception>
         public string[] ReadFromDevice(Parameter p)
         {
+            bool OK;
             if (p.DataType == Parameter.DataTypes.TYPE_string)
-                Tunnel_StringParameterLesen(p);
+                OK = Tunnel_StringParameterLesen(p);
             else
-                Tunnel_ParameterLesen(p);
+                OK = Tunnel_ParameterLesen(p);
+            if (!OK)
+                throw new IOException("Fehler beim Lesen von Parameter " + p.ParaID.ToString());
 
             return p.Values;
         }
@@ -376,10 +380,13 @@ namespace TALTEDEX.Interface
         /// <exception cref="System.IO.IOException">Fehler beim letzen Auslesen.</exception>                
         public string ReadFromDevice(Parameter p, UInt16 SubID)
         {
+            bool OK;
             if (p.DataType == Parameter.DataTypes.TYPE_string)
-                Tunnel_StringParameterLesen(p, SubID);
+                OK = Tunnel_StringParameterLesen(p, SubID);
             else
-                Tunnel_ParameterLesen(p, SubID);
+                OK = Tunnel_ParameterLesen(p, SubID);
+            if (!OK)
+                throw new IOException("Fehler beim Lesen von Parameter " + p.ParaID.ToString());
 
             return p.Values[SubID];
 
@@ -472,10 +479,13 @@ namespace TALTEDEX.Interface
         /// <returns>Gibt ein Wert im angegebenen Datentyp zurück.</returns>
         public T ReadFromDevice<T>(Parameter p, UInt16 SubID)
         {
+            bool OK;
             if (p.DataType == Parameter.DataTypes.TYPE_string)
-                Tunnel_StringParameterLesen(p, SubID);
+                OK = Tunnel_StringParameterLesen(p, SubID);
             else
-                Tunnel_ParameterLesen(p, SubID);
+                OK = Tunnel_ParameterLesen(p, SubID);
+            if (!OK)
+                throw new IOException("Fehler beim Lesen von Parameter " + p.ParaID.ToString());
             if (p._Data[SubID] != null)
                 return (T)p._Data[SubID];
             else
@@ -490,10 +500,13 @@ namespace TALTEDEX.Interface
         /// <returns>Gibt wie Datentyp Werte aus dem Gerät zurück.</returns>
         public T[] ReadFromDevice<T>(Parameter p)
         {
+            bool OK;
             if (p.DataType == Parameter.DataTypes.TYPE_string)
-                Tunnel_StringParameterLesen(p);
+                OK = Tunnel_StringParameterLesen(p);
             else
-                Tunnel_ParameterLesen(p);
+                OK = Tunnel_ParameterLesen(p);
+            if (!OK)
+                throw new IOException("Fehler beim Lesen von Parameter " + p.ParaID.ToString());
 
             T[] values = new T[p.AnzahlWerte];
             for (int i = 0; i < p.AnzahlWerte; i++)

@@ -175,23 +175,26 @@ namespace TALTEDEX.Interface
         {
             if (p.DataType == Parameter.DataTypes.TYPE_string)
                 return WriteStringParameter(p, SubID, value.ToString());
-            Lock2 = true;
-            PLock2 = p;
-            GenerateTransmitPacket(p, SubID, HespPacket.PacketType.WRITE);
-            using (MemoryStream stream = SerialPort.NextTransmitPacket.GetDataAsStream())
+            lock (SerialPort.NextTransmitPacket)
             {
-                System.IO.BinaryWriter bw = new System.IO.BinaryWriter(stream);
-                System.IO.BinaryReader br = new System.IO.BinaryReader(stream);
-                Generic.WriteDataToStream(p, bw, value);
-                stream.Seek(0, SeekOrigin.Begin);
-                SerialPort.NextTransmitPacket.Data = br.ReadUInt32();
+                Lock2 = true;
+                PLock2 = p;
+                GenerateTransmitPacket(p, SubID, HespPacket.PacketType.WRITE);
+                using (MemoryStream stream = SerialPort.NextTransmitPacket.GetDataAsStream())
+                {
+                    System.IO.BinaryWriter bw = new System.IO.BinaryWriter(stream);
+                    System.IO.BinaryReader br = new System.IO.BinaryReader(stream);
+                    Generic.WriteDataToStream(p, bw, value);
+                    stream.Seek(0, SeekOrigin.Begin);
+                    SerialPort.NextTransmitPacket.Data = br.ReadUInt32();
 
+                }
+                TransmitPacket();
+
+                bool HasResponded = WaitForNextResponsePacket();
+                Lock2 = false;
+                return EvaluateResponsePacket(HasResponded, HespPacket.PacketType.WRITE_ACK);
             }
-            TransmitPacket();
-
-            bool HasResponded = WaitForNextResponsePacket();
-            Lock2 = false;
-            return EvaluateResponsePacket(HasResponded, HespPacket.PacketType.WRITE_ACK);
         }
 
         public T ReadFromDevice<T>(Parameter p, ushort SubID)
@@ -256,26 +259,29 @@ namespace TALTEDEX.Interface
         /// <returns>true bei erfolgreichem schreiben, false wenn ein Fehler auftritt</returns>
         private bool WriteStringParameter(Parameter p, ushort SubID, String value)
         {
-            Lock3 = true;
-            for (int c = 0; c <= value.Length; c++)
+            lock (SerialPort.NextTransmitPacket)
             {
-                GenerateTransmitPacket(p, (ushort)(c + 1), HespPacket.PacketType.WRITE);
-                if (c == value.Length)
-                    SerialPort.NextTransmitPacket.Data = 0;
-                else
-                    SerialPort.NextTransmitPacket.Data = value[c];
-                TransmitPacket();
-
-                bool HasResponded = WaitForNextResponsePacket();
-
-                if (!EvaluateResponsePacket(HasResponded, HespPacket.PacketType.WRITE_ACK))
+                Lock3 = true;
+                for (int c = 0; c <= value.Length; c++)
                 {
-                    Lock3 = false;
-                    return false;
+                    GenerateTransmitPacket(p, (ushort)(SubID * 256 + c + 1), HespPacket.PacketType.WRITE);
+                    if (c == value.Length)
+                        SerialPort.NextTransmitPacket.Data = 0;
+                    else
+                        SerialPort.NextTransmitPacket.Data = value[c];
+                    TransmitPacket();
+
+                    bool HasResponded = WaitForNextResponsePacket();
+
+                    if (!EvaluateResponsePacket(HasResponded, HespPacket.PacketType.WRITE_ACK))
+                    {
+                        Lock3 = false;
+                        return false;
+                    }
                 }
+                Lock3 = false;
+                return true;
             }
-            Lock3 = false;
-            return true;
         }
 
         /// <summary>
@@ -351,8 +357,12 @@ namespace TALTEDEX.Interface
 
                         for (int i = 0; i < MaxLength; i++)
                         {
-                            if (SendAndReceiveResponsePacket(p, (ushort)(SubIdBase + i + 1), HespPacket.PacketType.READ))
-                                bw.Write((byte)SerialPort.LestReceivedPacket.Data);
+                            if (!SendAndReceiveResponsePacket(p, (ushort)(SubIdBase + i + 1), HespPacket.PacketType.READ))
+                            {
+                                Lock4 = false;
+                                return null;
+                            }
+                            bw.Write((byte)SerialPort.LestReceivedPacket.Data);
                         }
 
 
@@ -447,13 +457,13 @@ namespace TALTEDEX.Interface
         {
             SerialPort.SerialPort.DiscardInBuffer();
 
-            SerialPort.NextTransmitPacketAvailable = true;
-            SerialPort.NextTransmitPacketAvailableEvent.Set();
-
             SerialPort.WaitingForNextResponsePacket = true;
             SerialPort.NextReceivePacketAvailable = false;
 
             SerialPort.WaitingForNextPaketEvent.Reset();
+
+            SerialPort.NextTransmitPacketAvailable = true;
+            SerialPort.NextTransmitPacketAvailableEvent.Set();
         }
 
         internal class HespPacket
@@ -741,7 +751,7 @@ namespace TALTEDEX.Interface
                         System.IO.BinaryWriter ReceiveWriter = new BinaryWriter(ReceiveStream);
                         System.IO.BinaryReader ReceiveReader = new BinaryReader(ReceiveStream);
 
-                        while (true)
+                        while (!Receiver_Worker.CancellationPending)
                         {
                             try
                             {
@@ -808,7 +818,7 @@ namespace TALTEDEX.Interface
 
             private void Transmitter(object sender, System.ComponentModel.DoWorkEventArgs e)
             {
-                while (true)
+                while (!Transmitter_Worker.CancellationPending)
                 {
                     try
                     {

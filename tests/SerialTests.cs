@@ -101,7 +101,7 @@ namespace Tests
         /// L4: HespLookForDevices findet das Geraet an seiner Adresse und an der davor nichts; HespTimeout; DeviceInitialize
         /// (Liste aus der Datei, die USB angelegt hat: ein HESP-Zugriff dauert unter Mono einen 500-ms-Takt des Empfaengers);
         /// eine Zahl und ein String schreiben und lesen, ein String auch in den zweiten Eintrag. Danach findet die Suche an
-        /// einem Port, der sich nicht oeffnen laesst, nichts.
+        /// einem Port, der sich nicht oeffnen laesst, nichts, und ShutDown gelingt danach.
         /// </summary>
         [Fact]
         public void HespFindetDasGeraetUndLiestUndSchreibt()
@@ -156,6 +156,7 @@ namespace Tests
                 ifc.ShutDown();
             }
             Assert.Equal(0, SerielleLeitung.MitMeldung(() => ifc.HespLookForDevices(port + ".fehlt", 1, 1, false, false)));
+            ifc.ShutDown();
         }
 
         /// <summary>

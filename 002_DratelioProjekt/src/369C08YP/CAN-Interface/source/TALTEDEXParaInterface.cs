@@ -798,6 +798,7 @@ namespace TALTEDEX.Interface
         private int Hesp_LookForDevices(string SerialPortName, byte MinAdr, byte MaxAdr, bool show, bool thread)
         {
             bool isFound = false;
+            Hesp_LookForDevices_NumberOfFoundDevices = 0;
 
             HespInterface.HespSerialPort port = null;
 
@@ -868,7 +869,7 @@ namespace TALTEDEX.Interface
                 else
                     HespSerialPorts.Add(port);
             }
-            return port != null ? Hesp_LookForDevices_NumberOfFoundDevices : 0;
+            return Hesp_LookForDevices_NumberOfFoundDevices;
         }
 
         private class HeSpV2_LookForDevices_Job_arg
@@ -985,6 +986,7 @@ namespace TALTEDEX.Interface
         private int HeSpV2_LookForDevices(string SerialPortName, byte MinAdr, byte MaxAdr, bool show, bool thread)
         {
             bool isFound = false;
+            HeSpV2_LookForDevices_NumberOfFoundDevices = 0;
 
             HespV2Interface.HespSerialPort port = null;
 
@@ -1057,7 +1059,7 @@ namespace TALTEDEX.Interface
                 else
                     HeSpV2SerialPorts.Add(port);
             }
-            return port != null ? HeSpV2_LookForDevices_NumberOfFoundDevices : 0;
+            return HeSpV2_LookForDevices_NumberOfFoundDevices;
         }
 
         private int intern_TunnelToHesp_LookForDevices(Device dev)

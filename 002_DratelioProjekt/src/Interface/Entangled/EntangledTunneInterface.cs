@@ -308,28 +308,35 @@ namespace Entangled
         private void DeviceDataReceivedCallback(IAsyncResult asyn)
         {
             TcpClient client = asyn.AsyncState as TcpClient;
-            /* check for for error condition and data avaiable bytes */
-            if (!(client.Connected && client.Available > 0))
+            try
             {
-                EntangledConnectionState = EntangledConnectionStates.CONNECTION_ERROR;
-                return;
+                /* check for for error condition and data avaiable bytes */
+                if (!(client.Connected && client.Available > 0))
+                {
+                    EntangledConnectionState = EntangledConnectionStates.CONNECTION_ERROR;
+                    return;
+                }
+                NetworkStream stream = client.GetStream();
+                /* client is expected to read all data in OnDataAvailableEvent */
+                while ((client.Connected && client.Available > 0))
+                {
+                    if (OnDataAvailable != null)
+                        OnDataAvailable(stream, client.Available);
+                }
+                /* check if client is still connected */
+                if (!client.Connected)
+                {
+                    EntangledConnectionState = EntangledConnectionStates.CONNECTION_ERROR;
+                    return;
+                }
+                /* continue async read - completes when data becomes available */
+                byte[] sizebuffer = new byte[2];
+                stream.BeginRead(sizebuffer, 0, 0, new AsyncCallback(DeviceDataReceivedCallback), client);
             }
-            NetworkStream stream = client.GetStream();
-            /* client is expected to read all data in OnDataAvailableEvent */
-            while ((client.Connected && client.Available > 0))
+            catch (ObjectDisposedException)
             {
-                if (OnDataAvailable != null)
-                    OnDataAvailable(stream, client.Available);
+                /* client closed meanwhile by EntangledDisconnect: nothing more to read */
             }
-            /* check if client is still connected */
-            if (!client.Connected)
-            {
-                EntangledConnectionState = EntangledConnectionStates.CONNECTION_ERROR;
-                return;
-            }
-            /* continue async read - completes when data becomes available */
-            byte[] sizebuffer = new byte[2];
-            stream.BeginRead(sizebuffer, 0, 0, new AsyncCallback(DeviceDataReceivedCallback), client);
         }
 
         private void EntangledTunneInterface_OnDataAvailable(NetworkStream stream, int NumBytesAvailable)

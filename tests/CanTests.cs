@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
 using KwlStandIn;
 using Peak.Can.Basic;
 using TALTEDEX.Interface;
@@ -32,6 +35,9 @@ namespace Tests
                 Assert.Equal("Dachgeschoss", geraet.Table.Read(108, 0));
                 Assert.Equal("Dachgeschoss", dev.ReadFromDevice(108, 0));
 
+                Assert.True(dev.Parameters[108].WriteToDevice<string>(new[] { "Keller" }));
+                Assert.Equal("Keller", geraet.Table.Read(108, 0));
+
                 Assert.False(dev.WriteToDevice(102, 0, "200"));
             }
             finally
@@ -42,6 +48,8 @@ namespace Tests
 
         /// <summary>
         /// L7: verwalteter Bus; nach ShutDown ist der Kanal frei und wird nur mit seiner Geraetenummer gefunden.
+        /// Ohne PCAN-Treiber endet die Suche ohne Fund; antwortet das Geraet nicht mehr, melden Schreiben und
+        /// Lesen das; faellt der Bus weg, wartet der Empfang; zwei Geraete am Bus werden beide gefunden.
         /// </summary>
         [Fact]
         public void CanFindetDasGeraetAmVerwaltetenBusUndShutDownGibtDenKanalFrei()
@@ -49,22 +57,60 @@ namespace Tests
             Controller geraet = KwlGeraet.Starten(false);
             TALTEDEXParaInterface ifc = new TALTEDEXParaInterface();
             TALTEDEXParaInterface ifc2 = new TALTEDEXParaInterface();
+            TALTEDEXParaInterface ifc3 = new TALTEDEXParaInterface();
             try
             {
+                Environment.SetEnvironmentVariable("PCAN_STANDIN_NODRIVER", "1");
+                Task<int> suche = Task.Run(() => ifc.CanLookForDevices(false, false));
+                bool beendet = suche.Wait(10000);
+                Environment.SetEnvironmentVariable("PCAN_STANDIN_NODRIVER", null);
+                Assert.True(beendet);
+                Assert.Equal(0, suche.Result);
+
                 Assert.Equal(1, ifc.CanLookForDevices(false, false));
                 Device dev = ifc.Devices[0];
                 Assert.Equal(Device.CommInterfaceType.CAN, dev.ConnectionType);
                 LesenUndSchreiben(geraet, dev);
                 Assert.EndsWith(" CAN0: 1", dev.Description);
+
+                // Das Geraet antwortet nicht mehr: der String gilt nicht als geschrieben, das Geraet wird entfernt;
+                // ein Array ohne Antwort liest sich als Vorgabewerte
+                ParaInterface pi = dev.PInterface;
+                geraet.Table.Online = false;
+                try
+                {
+                    Assert.False(dev.WriteToDevice(108, 0, "EG"));
+                    Assert.Empty(ifc.Devices);
+                    Assert.Equal(new byte[] { 0 }, pi.ReadFromDevice<byte>(dev.Parameters[100]));
+                }
+                finally
+                {
+                    geraet.Table.Online = true;
+                }
+
+                // Der Bus faellt weg (Geraet aus): der Empfang wartet, statt die CPU auszulasten
+                KwlGeraet.Stoppen();
+                TimeSpan cpu = Process.GetCurrentProcess().TotalProcessorTime;
+                Thread.Sleep(1000);
+                Assert.InRange(Process.GetCurrentProcess().TotalProcessorTime - cpu, TimeSpan.Zero, TimeSpan.FromMilliseconds(250));
+                KwlGeraet.Starten(false);
                 ifc.ShutDown();
 
                 Assert.Equal(0, ifc2.CanLookForDevicesOnAdapter(false, false, 2));
                 Assert.Equal(1, ifc2.CanLookForDevicesOnAdapter(false, false, 1));
+                ifc2.ShutDown();
+
+                // Ein zweites Geraet meldet sich gleich nach dem ersten
+                Environment.SetEnvironmentVariable("KWL_STANDIN_CAN_SECOND_ADDRESS", "2");
+                Assert.Equal(2, ifc3.CanLookForDevices(false, false));
             }
             finally
             {
+                Environment.SetEnvironmentVariable("PCAN_STANDIN_NODRIVER", null);
+                Environment.SetEnvironmentVariable("KWL_STANDIN_CAN_SECOND_ADDRESS", null);
                 ifc.ShutDown();
                 ifc2.ShutDown();
+                ifc3.ShutDown();
             }
             Assert.Equal(TPCANStatus.PCAN_ERROR_STATE, PCANBasic.Uninitialize(PCANBasic.PCAN_USBBUS1));
         }
@@ -108,6 +154,13 @@ namespace Tests
                 Assert.Equal(Device.CommInterfaceType.TUNNEL_CAN, dev.ConnectionType);
                 LesenUndSchreiben(geraet, dev);
                 Assert.EndsWith(" TCAN: 1", dev.Description);
+
+                // Das Geraet geht waehrend einer Suche aus: die Suche endet trotzdem
+                Task<int> suche = Task.Run(() => ifc.TunnelToCan_LookForDevices(IPAddress.Loopback, false, false));
+                Thread.Sleep(500);
+                KwlGeraet.Stoppen();
+                Assert.True(suche.Wait(10000));
+                Assert.Equal(0, suche.Result);
             }
             finally
             {

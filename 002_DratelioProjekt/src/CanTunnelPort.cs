@@ -324,11 +324,21 @@ namespace TALTEDEX.Interface
             NetworkStream stream = client.GetStream();
 
             int i = 0;
-            while (client.Connected && client.Available != 0)
+            try
             {
-                if (OnDataAvailable != null)
-                    OnDataAvailable(stream, client.Available);
-                i++;
+                stream.EndRead(asyn);
+                while (client.Connected && client.Available != 0)
+                {
+                    if (OnDataAvailable != null)
+                        OnDataAvailable(stream, client.Available);
+                    i++;
+                }
+            }
+            catch (IOException)
+            {
+                //connection reset by the device
+                Disconnect();
+                return;
             }
 
             if (!client.Connected)
@@ -421,6 +431,7 @@ namespace TALTEDEX.Interface
             {
                 //in any case remove var from list
                 AwaitedMessageList.Remove(newMatch);
+                newEvent.Dispose();
             }
         }
 
@@ -451,6 +462,7 @@ namespace TALTEDEX.Interface
             {
                 //in any case remove var from list
                 AwaitedMessageList.Remove(newMatch);
+                newEvent.Dispose();
             }
         }
 

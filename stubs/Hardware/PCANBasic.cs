@@ -7,6 +7,9 @@
 //   PCAN_STANDIN_CHANNELS  vorhandene Kanaele PCAN_USBBUSn mit Geraetenummer, "n=Nummer,..."
 //                          (Vorgabe "1=1": nur PCAN_USBBUS1 mit Geraetenummer 1)
 //   PCAN_STANDIN_PORT      TCP-Port des Stand-in-Controllers auf 127.0.0.1 (Vorgabe 7356)
+//   PCAN_STANDIN_NODRIVER  "1": kein PCAN-Treiber installiert; Initialize wirft DllNotFoundException
+// Bricht die Busverbindung ab (Stand-in-Controller beendet), meldet Read wie bei abgezogenem Adapter
+// PCAN_ERROR_NOCHANNEL, sobald die Warteschlange leer ist.
 // Der Bus eines initialisierten Kanals ist eine TCP-Verbindung zu 127.0.0.1:PCAN_STANDIN_PORT,
 // an deren anderem Ende der Stand-in-Controller haengt. Jeder Frame geht in 16 Byte darueber:
 // u32 ID, 8 Datenbytes, u8 LEN, 3 Fuellbytes. Eigene Frames des Hosts kommen nie zurueck.
@@ -129,6 +132,7 @@ namespace Peak.Can.Basic
             public Queue<TPCANMsg> Empfangen = new Queue<TPCANMsg>();
             public uint FilterVon = 0;
             public uint FilterBis = 0x1FFFFFFF;
+            public bool Getrennt;
         }
 
         private static readonly Dictionary<TPCANHandle, Kanal> Kanaele = new Dictionary<TPCANHandle, Kanal>();
@@ -207,6 +211,14 @@ namespace Peak.Can.Basic
             catch (ObjectDisposedException)
             {
             }
+            finally
+            {
+                lock (k.Empfangen)
+                {
+                    k.Getrennt = true;
+                    Monitor.PulseAll(k.Empfangen);
+                }
+            }
         }
 
         #endregion
@@ -218,6 +230,8 @@ namespace Peak.Can.Basic
         /// </summary>
         public static TPCANStatus Initialize(TPCANHandle Channel, TPCANBaudrate Btr0Btr1, TPCANType HwType, uint IOPort, ushort Interrupt)
         {
+            if (Environment.GetEnvironmentVariable("PCAN_STANDIN_NODRIVER") == "1")
+                throw new DllNotFoundException("Unable to load DLL 'PCANBasic.dll'");
             Dictionary<TPCANHandle, uint> vorhanden = VorhandeneKanaele();
             if (!vorhanden.ContainsKey(Channel))
                 return TPCANStatus.PCAN_ERROR_NOCHANNEL;
@@ -333,10 +347,10 @@ namespace Peak.Can.Basic
                 return TPCANStatus.PCAN_ERROR_STATE;
             lock (k.Empfangen)
             {
-                if (k.Empfangen.Count == 0)
+                if (k.Empfangen.Count == 0 && !k.Getrennt)
                     Monitor.Wait(k.Empfangen, 50);
                 if (k.Empfangen.Count == 0)
-                    return TPCANStatus.PCAN_ERROR_QRCVEMPTY;
+                    return k.Getrennt ? TPCANStatus.PCAN_ERROR_NOCHANNEL : TPCANStatus.PCAN_ERROR_QRCVEMPTY;
                 MessageBuffer = k.Empfangen.Dequeue();
             }
             return TPCANStatus.PCAN_ERROR_OK;

@@ -10,6 +10,8 @@
 //   KWL_STANDIN_CAN_UNMANAGED  "1": unverwalteter Bus (Bus-Reset -> ID 0x04 mit GUID, Adresse aus
 //                              SET_NODE_ADDR, Heartbeats); sonst verwalteter Bus (Bus-Reset -> 0x100 + Adresse)
 //   KWL_STANDIN_CAN_ADDRESS    Knotenadresse am verwalteten Bus (Vorgabe 1)
+//   KWL_STANDIN_CAN_SECOND_ADDRESS  Adresse eines zweiten Geraets am verwalteten Bus, das sich beim Bus-Reset
+//                              gleich nach dem ersten meldet (Vorgabe: keins)
 // GUID des Geraets: Parameter 37 ([0] oberes, [1] unteres Wort), sonst 0x4B574C0000000001.
 using System;
 using System.Collections.Generic;
@@ -123,6 +125,7 @@ namespace KwlStandIn
             NetworkStream stream;
             bool unmanaged;
             uint adresse;
+            uint zweiteAdresse;
             /// <summary>Strings im Aufbau: (ParaId, String-Index) -> Zeichen</summary>
             Dictionary<uint, byte[]> strings = new Dictionary<uint, byte[]>();
 
@@ -134,6 +137,8 @@ namespace KwlStandIn
                 unmanaged = Environment.GetEnvironmentVariable("KWL_STANDIN_CAN_UNMANAGED") == "1";
                 string a = Environment.GetEnvironmentVariable("KWL_STANDIN_CAN_ADDRESS");
                 adresse = unmanaged ? KEINE_ADRESSE : (string.IsNullOrEmpty(a) ? 1u : uint.Parse(a) & 0x1F);
+                string z = Environment.GetEnvironmentVariable("KWL_STANDIN_CAN_SECOND_ADDRESS");
+                zweiteAdresse = unmanaged || string.IsNullOrEmpty(z) ? KEINE_ADRESSE : uint.Parse(z) & 0x1F;
             }
 
             ParameterTable Table
@@ -205,7 +210,11 @@ namespace KwlStandIn
                         Senden(NETWORK_DISCOVER, BitConverter.GetBytes(Guid()));
                     }
                     else
+                    {
                         Senden(SET_NODE_ADDR + adresse, BitConverter.GetBytes(Guid()));
+                        if (zweiteAdresse != KEINE_ADRESSE)
+                            Senden(SET_NODE_ADDR + zweiteAdresse, BitConverter.GetBytes(Guid() + 1));
+                    }
                 }
                 else if ((id & 0xFFFFFFE0) == SET_NODE_ADDR)
                 {

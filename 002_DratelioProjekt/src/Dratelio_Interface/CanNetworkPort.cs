@@ -199,9 +199,10 @@ namespace TALTEDEX.Interface
                         do
                         {
                             result = PCANBasic.Read(_Handle, out Message);
-                            MatchRxMessageWithWaitList(Message);
+                            if (result == TPCANStatus.PCAN_ERROR_OK)
+                                MatchRxMessageWithWaitList(Message);
                         }
-                        while (result != TPCANStatus.PCAN_ERROR_QRCVEMPTY);
+                        while (result == TPCANStatus.PCAN_ERROR_OK);
                       }
                 }
             }
@@ -230,7 +231,8 @@ namespace TALTEDEX.Interface
 
                     if ((Message.ID & entry.IdMask) == entry.Id)
                     {
-                        entry.Message = Message;
+                        lock (entry.Messages)
+                            entry.Messages.Enqueue(Message);
                         entry.OnMatchEvent.Set();
                     }
                 }
@@ -297,10 +299,12 @@ namespace TALTEDEX.Interface
         {
             public UInt32 Id { get; set; }
             public UInt32 IdMask { get; set; }
+            public Queue<TPCANMsg> Messages { get; set; }
 
             public NetworkMessageMatch()
             {
                 IdMask = 0xffffffff;
+                Messages = new Queue<TPCANMsg>();
             }
         }
 
@@ -346,37 +350,41 @@ namespace TALTEDEX.Interface
             finally
             {
                 AwaitedMessageList.Remove(entry);
+                waitHandle.Dispose();
             }
         }
 
         private Boolean WaitForNetworkManagementMessage(SenderFunction send, CanNetworkManagementIds Id, UInt32 Mask, ref TPCANMsg Message)
         {
-            NetworkMessageMatch entry = new NetworkMessageMatch();
-            AutoResetEvent waitHandle = new AutoResetEvent(false);
-
-            entry.Id = (UInt32)Id;
-            entry.IdMask = Mask;
-            entry.Message = Message;
-            entry.OnMatchEvent = waitHandle;
-            AwaitedMessageList.Add(entry);
+            // The entry stays in the list from one wait to the next for the same messages until a wait times out,
+            // so that replies arriving in quick succession or between two waits are kept for the next wait
+            NetworkMessageMatch entry = AwaitedMessageList.OfType<NetworkMessageMatch>().FirstOrDefault(x => (x.Id == (UInt32)Id) && (x.IdMask == Mask));
+            if (entry == null)
+            {
+                entry = new NetworkMessageMatch();
+                entry.Id = (UInt32)Id;
+                entry.IdMask = Mask;
+                entry.OnMatchEvent = new AutoResetEvent(false);
+                AwaitedMessageList.Add(entry);
+            }
 
             send();
-            try
+            do
             {
-                if (waitHandle.WaitOne(1500))
+                lock (entry.Messages)
                 {
-                    Message = entry.Message;
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    if (entry.Messages.Count > 0)
+                    {
+                        Message = entry.Messages.Dequeue();
+                        return true;
+                    }
                 }
             }
-            finally
-            {
-                AwaitedMessageList.Remove(entry);
-            }
+            while (entry.OnMatchEvent.WaitOne(1500));
+
+            AwaitedMessageList.Remove(entry);
+            entry.OnMatchEvent.Dispose();
+            return false;
         }
 
         #endregion
@@ -428,6 +436,11 @@ namespace TALTEDEX.Interface
             msg.ID = (UInt32)CanNetworkManagementIds.HE_CAN_MSG_ID_NETWORK_BUS_RESET;
             msg.MSGTYPE = TPCANMessageType.PCAN_MESSAGE_EXTENDED;
             msg.LEN = 0;
+
+            // the devices answer the reset anew: replies to an earlier reset that no wait has taken are dropped
+            foreach (NetworkMessageMatch entry in AwaitedMessageList.OfType<NetworkMessageMatch>())
+                lock (entry.Messages)
+                    entry.Messages.Clear();
 
             return SendMessage(msg);
         }

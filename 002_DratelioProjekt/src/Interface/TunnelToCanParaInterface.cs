@@ -47,6 +47,11 @@ namespace TALTEDEX.Interface
         /// </summary>
         public UInt32 CanAdapterIndex { get { return 0; } }
 
+        /// <summary>
+        /// IP-Adresse des CAN-Tunnels, über den das physikalische Gerät erreicht wird.
+        /// </summary>
+        public System.Net.IPAddress DeviceIpAdr { get { return CAN.DeviceIpAdr; } }
+
         #endregion
 
         /// <summary>
@@ -137,7 +142,8 @@ namespace TALTEDEX.Interface
 
             T[] d = new T[p.AnzahlWerte];
             for (int ar = 0; ar < p.AnzahlWerte; ar++)
-                d[ar] = (T)p._Data[ar];
+                if (p._Data[ar] != null)
+                    d[ar] = (T)p._Data[ar];
             return d;
         }
 
@@ -187,7 +193,10 @@ namespace TALTEDEX.Interface
         /// <returns>True wenn Werte gesendet werden konnten, sonst False.</returns>
         public bool WriteToDevice<T>(Parameter p, T[] values)
         {
-            return this.CAN_ParameterSchreiben(p, values);
+            if (p.DataType == Parameter.DataTypes.TYPE_string)
+                return CAN_StringParameterSchreiben(p, Array.ConvertAll(values, v => v.ToString()));
+            else
+                return this.CAN_ParameterSchreiben(p, values);
         }
 
         /// <summary>

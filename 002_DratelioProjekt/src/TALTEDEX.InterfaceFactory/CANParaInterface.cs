@@ -118,7 +118,8 @@ namespace TALTEDEX.Interface
             T[] Data = new T[p.AnzahlWerte];
             
             for (int i = 0; i < p.AnzahlWerte; i++)
-                Data[i] = (T)p._Data[i];
+                if (p._Data[i] != null)
+                    Data[i] = (T)p._Data[i];
 
             return Data;
         }
@@ -145,7 +146,10 @@ namespace TALTEDEX.Interface
 
         public bool WriteToDevice<T>(Parameter p, T[] values)
         {
-            return CAN_ParameterSchreiben<T>(p, values);
+            if (p.DataType == Parameter.DataTypes.TYPE_string)
+                return CAN_StringParameterSchreiben(p, Array.ConvertAll(values, v => v.ToString()));
+            else
+                return CAN_ParameterSchreiben<T>(p, values);
         }
 
         public bool WriteToDevice<T>(Parameter p, ushort SubID, T value)
@@ -427,12 +431,15 @@ namespace TALTEDEX.Interface
                     {
                         if (GetParaAccessMsgId(Msg.ID) == CanNetworkPort.CanParaAccessMsgIds.PARA_WRITE_ACK)
                         {
+                            Retries = 0;
                             break;
                         }
                         else if (GetParaAccessMsgId(Msg.ID) == CanNetworkPort.CanParaAccessMsgIds.PARA_WRITE_NAK)
                             return false;
                     }
                 } while (Retries <= 3);
+                if (Retries > 3)
+                    break;
                 ByteCount++;
             }
             if (ByteCount > (Value.Length + 1))

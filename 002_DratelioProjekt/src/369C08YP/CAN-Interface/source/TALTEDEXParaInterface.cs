@@ -615,8 +615,14 @@ namespace TALTEDEX.Interface
             if (!Can_LookForDevices_InfoProgress.Created)
                 Thread.Sleep(250);
             
-            CAN_LookForDevices_Job(job);
-            Can_LookForDevices_Event.Set(); // Signal the worker that we are done
+            try
+            {
+                CAN_LookForDevices_Job(job);
+            }
+            finally
+            {
+                Can_LookForDevices_Event.Set(); // Signal the worker that we are done
+            }
         }
 
         System.ComponentModel.BackgroundWorker Can_LookForDevices_Worker;
@@ -1140,7 +1146,7 @@ namespace TALTEDEX.Interface
                             if (dev.PInterface.GetType() == typeof(TunnelToCanParaInterface))
                             {
                                 TunnelToCanParaInterface pinterface = (TunnelToCanParaInterface)dev.PInterface;
-                                if (pinterface.DeviceAddress == item)
+                                if (pinterface.DeviceAddress == item && pinterface.DeviceIpAdr.Equals(arg.Adr))
                                 {
                                     found = true;
                                 }
@@ -1188,8 +1194,14 @@ namespace TALTEDEX.Interface
             if (!CanTunnel_LookForDevices_InfoProgress.Created)
                 Thread.Sleep(250);
 
-            CANTunnel_LookForDevices_Job(job);
-            CanTunnel_LookForDevices_Event.Set(); // Signal the worker that we are done
+            try
+            {
+                CANTunnel_LookForDevices_Job(job);
+            }
+            finally
+            {
+                CanTunnel_LookForDevices_Event.Set(); // Signal the worker that we are done
+            }
         }
 
         System.ComponentModel.BackgroundWorker CanTunnel_LookForDevices_Worker;

@@ -34,7 +34,7 @@ namespace KWL_Update
             {
                 c.Left = (Panel.Parent.Width / 4) - c.Width / 2;
                 if (KnoepfeVerteilen)
-                    c.Top = ((Panel.Parent.Height / (Split.Panel2.Controls.Count) / 2) * n) - c.Height / 2;
+                    c.Top = ((Panel.Parent.Height / (Split.Panel2.Controls.Count) * (2 * n - 1) / 2)) - c.Height / 2;
                 n++;
             }
         }

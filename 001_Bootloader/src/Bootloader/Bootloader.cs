@@ -174,12 +174,11 @@ namespace TALTEDEX.Bootloader
             // Firmware Dokument in Dictionary laden
             try
             {
-                FileStream input = new FileStream(path, FileMode.Open, FileAccess.Read);
                 XmlSerializer serializer =
                      new XmlSerializer(typeof(FirmwareFile));
                 FirmwareFile FirmwareDocument = new FirmwareFile();
-                FirmwareDocument = (FirmwareFile)serializer.Deserialize(XmlReader.Create(input, CreateReaderSettings()));
-                input.Close();
+                using (FileStream input = new FileStream(path, FileMode.Open, FileAccess.Read))
+                    FirmwareDocument = (FirmwareFile)serializer.Deserialize(XmlReader.Create(input, CreateReaderSettings()));
 
                 /* Header kopieren */
                 FwHeader = FirmwareDocument.Header;

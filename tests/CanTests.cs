@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Threading;
-using System.Threading.Tasks;
 using KwlStandIn;
 using Peak.Can.Basic;
 using TALTEDEX.Interface;
@@ -61,11 +60,13 @@ namespace Tests
             try
             {
                 Environment.SetEnvironmentVariable("PCAN_STANDIN_NODRIVER", "1");
-                Task<int> suche = Task.Run(() => ifc.CanLookForDevices(false, false));
-                bool beendet = suche.Wait(10000);
+                int gefunden = -1;
+                Thread suche = new Thread(() => gefunden = ifc.CanLookForDevices(false, false)) { IsBackground = true };
+                suche.Start();
+                bool beendet = suche.Join(10000);
                 Environment.SetEnvironmentVariable("PCAN_STANDIN_NODRIVER", null);
                 Assert.True(beendet);
-                Assert.Equal(0, suche.Result);
+                Assert.Equal(0, gefunden);
 
                 Assert.Equal(1, ifc.CanLookForDevices(false, false));
                 Device dev = ifc.Devices[0];
@@ -156,11 +157,13 @@ namespace Tests
                 Assert.EndsWith(" TCAN: 1", dev.Description);
 
                 // Das Geraet geht waehrend einer Suche aus: die Suche endet trotzdem
-                Task<int> suche = Task.Run(() => ifc.TunnelToCan_LookForDevices(IPAddress.Loopback, false, false));
+                int gefunden = -1;
+                Thread suche = new Thread(() => gefunden = ifc.TunnelToCan_LookForDevices(IPAddress.Loopback, false, false)) { IsBackground = true };
+                suche.Start();
                 Thread.Sleep(500);
                 KwlGeraet.Stoppen();
-                Assert.True(suche.Wait(10000));
-                Assert.Equal(0, suche.Result);
+                Assert.True(suche.Join(10000));
+                Assert.Equal(0, gefunden);
             }
             finally
             {

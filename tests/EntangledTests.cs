@@ -34,7 +34,7 @@ namespace Tests
         /// <summary>
         /// Fuehrt aufruf aus; ein Timer in der Nachrichtenschleife der modalen InfoBox liest deren Zeilen und schliesst sie.
         /// </summary>
-        static string MitMeldung(Func<int> aufruf, out int ergebnis)
+        internal static string MitMeldung(Func<int> aufruf, out int ergebnis)
         {
             string text = null;
             Timer schliessen = new Timer();

@@ -4,10 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 using KwlStandIn;
 using TALTEDEX.Interface;
-using TALTEDEX.Interface.Forms;
 using Xunit;
 
 namespace Tests
@@ -66,29 +64,6 @@ namespace Tests
             p.Dev = dev;
             dev.Parameters[id] = p;
             return p;
-        }
-
-        /// <summary>
-        /// Fuehrt aufruf aus; ein Timer in der Nachrichtenschleife der modalen InfoBox schliesst sie.
-        /// </summary>
-        public static int MitMeldung(Func<int> aufruf)
-        {
-            System.Windows.Forms.Timer schliessen = new System.Windows.Forms.Timer();
-            schliessen.Interval = 100;
-            schliessen.Tick += (s, e) =>
-            {
-                foreach (Form box in Application.OpenForms.OfType<InfoBox>().Where(f => f.Visible).ToArray())
-                    box.Close();
-            };
-            schliessen.Start();
-            try
-            {
-                return aufruf();
-            }
-            finally
-            {
-                schliessen.Stop();
-            }
         }
     }
 
@@ -155,7 +130,9 @@ namespace Tests
             {
                 ifc.ShutDown();
             }
-            Assert.Equal(0, SerielleLeitung.MitMeldung(() => ifc.HespLookForDevices(port + ".fehlt", 1, 1, false, false)));
+            int gefunden;
+            Assert.Contains("Serial Port not available", EntangledTests.MitMeldung(() => ifc.HespLookForDevices(port + ".fehlt", 1, 1, false, false), out gefunden));
+            Assert.Equal(0, gefunden);
             ifc.ShutDown();
         }
 

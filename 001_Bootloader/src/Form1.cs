@@ -608,10 +608,10 @@ namespace KWL_Update
                     try
                     {
                         updateDevice.ReadAllParameterValues(true);
-                        String SerialEt = updateDevice.Parameters[37].Value(0);
-                        String SerialEtN = updateDevice.Parameters[37].Value(1);
+                        String GuidHigh = updateDevice.Parameters[37].Value(0);
+                        String GuidLow = updateDevice.Parameters[37].Value(1);
                         String WriteParPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                        String FileName = SerialEt + "_" + SerialEtN + ".xml";
+                        String FileName = GuidHigh + "_" + GuidLow + ".xml";
                         updateDevice.WriteToFile(Path.Combine(WriteParPath, "HERMESelectronic", FileName));
                         arg.Maximum = 100;
                         arg.Value = 100;
@@ -1309,10 +1309,10 @@ namespace KWL_Update
                 
                 if (IsParameterFileSaved() == true)
                 {
-                    if (updateDevice.Parameters.TryGetValue(37, out Parameter SerialPara) == false)
+                    if (updateDevice.Parameters.TryGetValue(37, out Parameter GuidPara) == false)
                         return false;
                     String WriteParPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                    String FileName = SerialPara.Value(0) + "_" + SerialPara.Value(1) + ".xml";
+                    String FileName = GuidPara.Value(0) + "_" + GuidPara.Value(1) + ".xml";
                     
                     Device DeviceData = Device.ReadFromFile(Path.Combine(WriteParPath, "HERMESelectronic", FileName ));
 
@@ -1376,11 +1376,11 @@ namespace KWL_Update
         }
         private Boolean IsParameterFileSaved()
         {
-            if (updateDevice.Parameters.TryGetValue(37, out Parameter SerialPara) == false)
+            if (updateDevice.Parameters.TryGetValue(37, out Parameter GuidPara) == false)
                 return false;
-            SerialPara.ReadFromDevice();
+            GuidPara.ReadFromDevice();
             String WriteParPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            String FileName = SerialPara.Value(0) + "_" + SerialPara.Value(1) + ".xml";
+            String FileName = GuidPara.Value(0) + "_" + GuidPara.Value(1) + ".xml";
             try
             {
                 FileInfo FileReading = new FileInfo(Path.Combine(WriteParPath, "HERMESelectronic", FileName));
@@ -1399,7 +1399,7 @@ namespace KWL_Update
             ParameterInfoLesenProgressEventArg arg = new ParameterInfoLesenProgressEventArg(); // progress value
             AddString DelegateAddstring = new AddString(AddStringToListBox);
             TALTEDEX.Interface.Device Dev = updateDevice;
-            Parameter DevModePara, SerialPara;
+            Parameter DevModePara, GuidPara;
             int ParaIndex = 0;
             Boolean Finish = false;
             Boolean Result = true;
@@ -1408,16 +1408,16 @@ namespace KWL_Update
                 if (updateDevice.Parameters.TryGetValue(96, out DevModePara) == false)
                     return false;
 
-                if (updateDevice.Parameters.TryGetValue(37, out SerialPara) == false)
+                if (updateDevice.Parameters.TryGetValue(37, out GuidPara) == false)
                     return false;
                 Result &= DevModePara.WriteToDevice((UInt16)1);
-                Result &= SerialPara.ReadFromDevice();
+                Result &= GuidPara.ReadFromDevice();
 
                 if (Result == false)
                     return false;
 
                 String WriteParPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                String FileName = SerialPara.Value(0) + "_" + SerialPara.Value(1) + ".xml";
+                String FileName = GuidPara.Value(0) + "_" + GuidPara.Value(1) + ".xml";
 
                 Device WriteDevice = Device.ReadFromFile(Path.Combine(WriteParPath, "HERMESelectronic", FileName));
                 if (WriteDevice != null)
@@ -1486,7 +1486,7 @@ namespace KWL_Update
             {
                 try
                 {
-                    System.IO.File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HERMESelectronic", SerialPara.Value(0) + "_" + SerialPara.Value(1) + ".xml"));
+                    System.IO.File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HERMESelectronic", GuidPara.Value(0) + "_" + GuidPara.Value(1) + ".xml"));
                 }
                 catch (Exception)
                 {

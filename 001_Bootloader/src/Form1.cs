@@ -938,7 +938,7 @@ namespace KWL_Update
 
             if (updateDevice.Parameters.TryGetValue(33, out Parameter FWCmdPara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(27, out Parameter LengthPara) == false)
+            if (updateDevice.Parameters.TryGetValue(27, out Parameter DeviceCrcPara) == false)
                 return false;
             if (updateDevice.Parameters.TryGetValue(45, out Parameter FWSTartProdPara) == false)
                 return false;
@@ -953,8 +953,8 @@ namespace KWL_Update
 
             // write firmware crc
             bool ret;
-            ret  = LengthPara.WriteToDevice(((UInt32)(myBootloader.FwHeader.DeviceCRC >> 32)), 0);
-            ret &= LengthPara.WriteToDevice(((UInt32)(myBootloader.FwHeader.DeviceCRC)), 1);
+            ret  = DeviceCrcPara.WriteToDevice(((UInt32)(myBootloader.FwHeader.DeviceCRC >> 32)), 0);
+            ret &= DeviceCrcPara.WriteToDevice(((UInt32)(myBootloader.FwHeader.DeviceCRC)), 1);
             // write product start
             ret &= FWSTartProdPara.WriteToDevice(myBootloader.FwHeader.DeviceProductIdBegin);
             // write product end

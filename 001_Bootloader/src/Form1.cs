@@ -1180,11 +1180,11 @@ namespace KWL_Update
 
         private Boolean RestartDevice()
         {
-            if (updateDevice.Parameters.TryGetValue(33, out Parameter InfoPara) == true)
+            if (updateDevice.Parameters.TryGetValue(33, out Parameter CmdPara) == true)
             {
                 try
                 {
-                    InfoPara.WriteToDevice((UInt16)0x1911);  // restart device
+                    CmdPara.WriteToDevice((UInt16)0x1911);  // restart device
                     System.Threading.Thread.Sleep(1000);
                     while (updateDevice != null)
                     {
@@ -1207,11 +1207,11 @@ namespace KWL_Update
         }
         private Boolean RestartFirmware()
         {
-            if (updateDevice.Parameters.TryGetValue(28, out Parameter InfoPara) == true)
+            if (updateDevice.Parameters.TryGetValue(28, out Parameter RestartCmdPara) == true)
             {
                 try
                 {
-                    InfoPara.WriteToDevice((UInt32)0x14124994);  // yes i want to start a firmware
+                    RestartCmdPara.WriteToDevice((UInt32)0x14124994);  // yes i want to start a firmware
                     System.Threading.Thread.Sleep(1000);
                     while (updateDevice != null)
                     {

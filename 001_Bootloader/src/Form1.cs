@@ -869,7 +869,7 @@ namespace KWL_Update
                 fProgress = (float)Convert.ToInt32(fProgress);
                 if (fProgress > 100)
                     fProgress = 100;
-                String Output1 = fProgress.ToString() + @"% written";
+                String ProgressText = fProgress.ToString() + @"% written";
             }
             PanelUpdateProcess.ShowStepProgres((int)fProgress);
         }
@@ -887,7 +887,7 @@ namespace KWL_Update
                 fProgress = (float)Convert.ToInt32(fProgress);
                 if (fProgress > 100)
                     fProgress = 100;
-                String Output1 = fProgress.ToString() + @"% written";
+                String ProgressText = fProgress.ToString() + @"% written";
             }
             PanelUpdateProcess.ShowOverallProgres((int)fProgress);
         }
@@ -1691,7 +1691,7 @@ namespace KWL_Update
                     System.Threading.Thread.Sleep(50);
 
                     WriteFile.Seek(0, System.IO.SeekOrigin.Begin);
-                    UInt32 cleardValue = UInt32.MaxValue;
+                    UInt32 calcCrcValue = UInt32.MaxValue;
                     UInt32 readCrcValue;
                     if (FinishOk == true)
                     {
@@ -1702,7 +1702,7 @@ namespace KWL_Update
                             WriteCnt += (UInt32)readout;
                             int InnerCount = 0;
                             for (InnerCount = 0; InnerCount < readout; InnerCount++)
-                                cleardValue = CRC32AddInt( cleardValue, fsWriteData[InnerCount]);
+                                calcCrcValue = CRC32AddInt( calcCrcValue, fsWriteData[InnerCount]);
 
                         } while (readout != 0);
                      
@@ -1722,7 +1722,7 @@ namespace KWL_Update
                     if (FinishOk == true)
                     {
                         readCrcValue = FsCrcPara.ReadFromDevice<UInt32>(0);
-                        if (readCrcValue != cleardValue)
+                        if (readCrcValue != calcCrcValue)
                             FinishOk = false;
                     }
                     WriteFile.Close();

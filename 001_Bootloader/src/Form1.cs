@@ -866,7 +866,7 @@ namespace KWL_Update
             if (arg.Maximum != 0)
             {
                 fProgress = (((float)(arg.Value)) / ((float)(arg.Maximum))) * 100;
-                fProgress = (float)Convert.ToInt32(fProgress);
+                fProgress = Convert.ToInt32(fProgress);
                 if (fProgress > 100)
                     fProgress = 100;
                 String ProgressText = fProgress.ToString() + @"% written";
@@ -884,7 +884,7 @@ namespace KWL_Update
             if (arg.Maximum != 0)
             {
                 fProgress = (((float)(arg.Value)) / ((float)(arg.Maximum))) * 100;
-                fProgress = (float)Convert.ToInt32(fProgress);
+                fProgress = Convert.ToInt32(fProgress);
                 if (fProgress > 100)
                     fProgress = 100;
                 String ProgressText = fProgress.ToString() + @"% written";
@@ -1506,7 +1506,7 @@ namespace KWL_Update
             valid &= updateDevice.Parameters.TryGetValue(3, out Parameter FirmwareMinorPara);
             uint VersionNumber = 0;
             VersionNumber = (uint)(FirmwareMajorPara.ReadFromDevice<byte>(0)) * 100;
-            VersionNumber += (uint)(FirmwareMinorPara.ReadFromDevice<byte>(0));
+            VersionNumber += FirmwareMinorPara.ReadFromDevice<byte>(0);
             if (valid == false)
                 return true;
             if (VersionNumber <= 127)
@@ -1572,7 +1572,7 @@ namespace KWL_Update
             valid &= updateDevice.Parameters.TryGetValue(3, out Parameter FirmwareMinorPara);
             uint VersionNumber = 0;
             VersionNumber  = (uint)(FirmwareMajorPara.ReadFromDevice<byte>(0)) * 100;
-            VersionNumber += (uint)(FirmwareMinorPara.ReadFromDevice<byte>(0));
+            VersionNumber += FirmwareMinorPara.ReadFromDevice<byte>(0);
             if (valid == true)
             {
                 if (VersionNumber > 127)

@@ -27,7 +27,7 @@ namespace KwlInbetriebnahme.Generic
             UInt16 data;
             for (UInt32 i = 0; i < length; i++)
             {
-                data = (UInt16)Adr[i];
+                data = Adr[i];
                 StartValue = Add(StartValue, data);
             }
             return StartValue;

@@ -1537,7 +1537,7 @@ namespace KWL_Update
             this.Invoke(ShowProgressEvt, new object[] { this, arg });      // update progress bar
 
 
-            valid &= FsStatePara.WriteToDevice((Byte)12); // FS_STATE_DELETE
+            valid &= FsStatePara.WriteToDevice((Byte)FileSystemWriteState.FS_STATE_DELETE);
             int Count = 0;
             do
             {

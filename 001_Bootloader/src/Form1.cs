@@ -562,14 +562,14 @@ namespace KWL_Update
 
             try
             {
-                MyDeviceInfo.FirmwareName = updateDevice.Parameters[39].ReadFromDevice<String>(0);
+                MyDeviceInfo.FirmwareName = updateDevice.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_NAME].ReadFromDevice<String>(0);
                 if (MyDeviceInfo.FirmwareName == "")
                     MyDeviceInfo.IsValidFirmwareInfo = false;
-                MyDeviceInfo.FirmwareChecksum = updateDevice.Parameters[42].ReadFromDevice<UInt32>(0);
-                MyDeviceInfo.FirmwareSize = updateDevice.Parameters[43].ReadFromDevice<UInt32>(0);
-                MyDeviceInfo.FirmwareVersionHigh = updateDevice.Parameters[40].ReadFromDevice<UInt32>(0);
-                MyDeviceInfo.FirmwareVersionLow = updateDevice.Parameters[41].ReadFromDevice<UInt32>(0);
-                MyDeviceInfo.FirmwareUpdateDateTime = updateDevice.Parameters[44].ReadFromDevice<UInt32>(0);
+                MyDeviceInfo.FirmwareChecksum = updateDevice.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_CHECKSUM].ReadFromDevice<UInt32>(0);
+                MyDeviceInfo.FirmwareSize = updateDevice.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_SIZE].ReadFromDevice<UInt32>(0);
+                MyDeviceInfo.FirmwareVersionHigh = updateDevice.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_VERSION_HIGH].ReadFromDevice<UInt32>(0);
+                MyDeviceInfo.FirmwareVersionLow = updateDevice.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_VERSION_LOW].ReadFromDevice<UInt32>(0);
+                MyDeviceInfo.FirmwareUpdateDateTime = updateDevice.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_LAST_UPDATE].ReadFromDevice<UInt32>(0);
             }
             catch
             {
@@ -608,8 +608,8 @@ namespace KWL_Update
                     try
                     {
                         updateDevice.ReadAllParameterValues(true);
-                        String GuidHigh = updateDevice.Parameters[37].Value(0);
-                        String GuidLow = updateDevice.Parameters[37].Value(1);
+                        String GuidHigh = updateDevice.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_DEVICE_GUID].Value(0);
+                        String GuidLow = updateDevice.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_DEVICE_GUID].Value(1);
                         String WriteParPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                         String FileName = GuidHigh + "_" + GuidLow + ".xml";
                         updateDevice.WriteToFile(Path.Combine(WriteParPath, "HERMESelectronic", FileName));
@@ -907,7 +907,7 @@ namespace KWL_Update
         private Boolean StartBootloader()
         {
 
-            if (updateDevice.Parameters.TryGetValue(29, out Parameter StartBlCmdPara) == true)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_START_BOOTLOADER, out Parameter StartBlCmdPara) == true)
             {
                 try
                 {
@@ -936,19 +936,19 @@ namespace KWL_Update
         private Boolean WriteFirmwareSupport()
         {
 
-            if (updateDevice.Parameters.TryGetValue(33, out Parameter FWCmdPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_BOOTLOADER_CMD, out Parameter FWCmdPara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(27, out Parameter DeviceCrcPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_DEVICE_CRC, out Parameter DeviceCrcPara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(45, out Parameter FWSTartProdPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_DEVICE_PRODUCT_ID_BEGIN, out Parameter FWSTartProdPara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(46, out Parameter FWEndProdPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_DEVICE_PRODUCT_ID_END, out Parameter FWEndProdPara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(47, out Parameter FWSTartHardwarePara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_DEVICE_HARDWARE_VERSION_BEGIN, out Parameter FWSTartHardwarePara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(48, out Parameter FWEndHardwarePara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_DEVICE_HARDWARE_VERSION_END, out Parameter FWEndHardwarePara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(49, out Parameter DeviceSerialPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_DEVICE_SERIALNUMBERS, out Parameter DeviceSerialPara) == false)
                 return false;
 
             // write firmware crc
@@ -999,8 +999,8 @@ namespace KWL_Update
 
             for (int loop = 0; loop < 4; loop++)
             {
-                if ((updateDevice.Parameters.TryGetValue(30, out Parameter AdrPara) == false) ||
-                    (updateDevice.Parameters.TryGetValue(33, out Parameter CmdPara) == false))
+                if ((updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_BOOTLOADER_ADR, out Parameter AdrPara) == false) ||
+                    (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_BOOTLOADER_CMD, out Parameter CmdPara) == false))
                     continue;
 
                 System.Threading.Thread.Sleep(10);
@@ -1086,9 +1086,9 @@ namespace KWL_Update
         {
             if (updateDevice != null)
             {
-                if ((updateDevice.Parameters.TryGetValue(30, out Parameter FlWriteAdrPara) == true) &&
-                (updateDevice.Parameters.TryGetValue(34, out Parameter FlWriteDataPara) == true) &&
-                (updateDevice.Parameters.TryGetValue(33, out Parameter FlWriteCmdPara) == true))
+                if ((updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_BOOTLOADER_ADR, out Parameter FlWriteAdrPara) == true) &&
+                (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_BOOTLOADER_BUFFER, out Parameter FlWriteDataPara) == true) &&
+                (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_BOOTLOADER_CMD, out Parameter FlWriteCmdPara) == true))
                 {
 
                     int DataLength = data.Length;
@@ -1140,19 +1140,19 @@ namespace KWL_Update
         private Boolean WriteFirmwareInfo()
         {
             Boolean valid = true;
-            if (updateDevice.Parameters.TryGetValue(43, out Parameter FirmwareSizePara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_SIZE, out Parameter FirmwareSizePara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(42, out Parameter FirmwareChecksumPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_CHECKSUM, out Parameter FirmwareChecksumPara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(40, out Parameter FirmwareVersionHighPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_VERSION_HIGH, out Parameter FirmwareVersionHighPara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(41, out Parameter FirmwareVersionLowPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_VERSION_LOW, out Parameter FirmwareVersionLowPara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(39, out Parameter FirmwareNamePara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_NAME, out Parameter FirmwareNamePara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(44, out Parameter FirmwareUpdateDateTimePara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FW_LAST_UPDATE, out Parameter FirmwareUpdateDateTimePara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(33, out Parameter FirmwareUpdateCmdPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_BOOTLOADER_CMD, out Parameter FirmwareUpdateCmdPara) == false)
                 return false;
 
 
@@ -1180,7 +1180,7 @@ namespace KWL_Update
 
         private Boolean RestartDevice()
         {
-            if (updateDevice.Parameters.TryGetValue(33, out Parameter CmdPara) == true)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_BOOTLOADER_CMD, out Parameter CmdPara) == true)
             {
                 try
                 {
@@ -1207,7 +1207,7 @@ namespace KWL_Update
         }
         private Boolean RestartFirmware()
         {
-            if (updateDevice.Parameters.TryGetValue(28, out Parameter RestartCmdPara) == true)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_RESET_DEVICE, out Parameter RestartCmdPara) == true)
             {
                 try
                 {
@@ -1246,7 +1246,7 @@ namespace KWL_Update
                 valid = false;
             if (updateDevice.Parameters.TryGetValue(2002, out Parameter ParaFacSettPara) == false)
                 valid = false;
-            if (updateDevice.Parameters.TryGetValue(4, out Parameter CmdParameter) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FLASH_CMD, out Parameter CmdParameter) == false)
                 valid = false;
             if (updateDevice.Parameters.TryGetValue(94, out Parameter SerialPara) == false)
                 valid = false;
@@ -1309,7 +1309,7 @@ namespace KWL_Update
                 
                 if (IsParameterFileSaved() == true)
                 {
-                    if (updateDevice.Parameters.TryGetValue(37, out Parameter GuidPara) == false)
+                    if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_DEVICE_GUID, out Parameter GuidPara) == false)
                         return false;
                     String WriteParPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                     String FileName = GuidPara.Value(0) + "_" + GuidPara.Value(1) + ".xml";
@@ -1322,7 +1322,7 @@ namespace KWL_Update
                     System.Threading.Thread.Sleep(200);
              
 
-                    updateDevice.Parameters.TryGetValue(4, out Parameter ActionPara);
+                    updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FLASH_CMD, out Parameter ActionPara);
 
                     // start write back
                     int wait_counter = 10;
@@ -1357,7 +1357,7 @@ namespace KWL_Update
             
           
 
-            if (updateDevice.Parameters.TryGetValue(4, out Parameter CmdPara) == true)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FLASH_CMD, out Parameter CmdPara) == true)
             {
           
                 // write config to flash (speichern fehlerzähler)
@@ -1376,7 +1376,7 @@ namespace KWL_Update
         }
         private Boolean IsParameterFileSaved()
         {
-            if (updateDevice.Parameters.TryGetValue(37, out Parameter GuidPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_DEVICE_GUID, out Parameter GuidPara) == false)
                 return false;
             GuidPara.ReadFromDevice();
             String WriteParPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -1405,10 +1405,10 @@ namespace KWL_Update
             Boolean Result = true;
             try
             {
-                if (updateDevice.Parameters.TryGetValue(96, out DevModePara) == false)
+                if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_UPLOAD_IN_PROGRESS, out DevModePara) == false)
                     return false;
 
-                if (updateDevice.Parameters.TryGetValue(37, out GuidPara) == false)
+                if (updateDevice.Parameters.TryGetValue((ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_DEVICE_GUID, out GuidPara) == false)
                     return false;
                 Result &= DevModePara.WriteToDevice((UInt16)1);
                 Result &= GuidPara.ReadFromDevice();
@@ -1445,8 +1445,8 @@ namespace KWL_Update
                             {
                                 // check for constant parameters
                                 WriteParameter &= ((DevPara.AccessModes & ParameterAccess.Flag.Write) != 0);
-                                WriteParameter &= (para.ParameterID != 28);
-                                WriteParameter &= (para.ParameterID != 29);
+                                WriteParameter &= (para.ParameterID != (ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_RESET_DEVICE);
+                                WriteParameter &= (para.ParameterID != (ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_START_BOOTLOADER);
                             }
                             // write to device
                             if (WriteParameter == true)
@@ -1464,15 +1464,15 @@ namespace KWL_Update
                     this.Invoke(DelegateAddstring, new object[] { TextTranslator.GetString("EinstellungenWerdenGespeichert") });
 
                     // write device parameters to flash
-                    Dev.Parameters[4].WriteToDevice((UInt32)1);
+                    Dev.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FLASH_CMD].WriteToDevice((UInt32)1);
                     Thread.Sleep(1000);
-                    Dev.Parameters[4].WriteToDevice((UInt32)1);
+                    Dev.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FLASH_CMD].WriteToDevice((UInt32)1);
                     Thread.Sleep(1000);
-                    Dev.Parameters[4].WriteToDevice((UInt32)2);
+                    Dev.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FLASH_CMD].WriteToDevice((UInt32)2);
                     Thread.Sleep(1000);
-                    Dev.Parameters[4].WriteToDevice((UInt32)2);
+                    Dev.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FLASH_CMD].WriteToDevice((UInt32)2);
                     Thread.Sleep(1000);
-                    Dev.Parameters[4].WriteToDevice((UInt32)2);
+                    Dev.Parameters[(ushort)UpdateProcessParameter_e.UPDATE_PARAMETER_FLASH_CMD].WriteToDevice((UInt32)2);
                     Thread.Sleep(1000);
 
                     Finish = true;
@@ -1517,18 +1517,18 @@ namespace KWL_Update
 
 
 
-            if (updateDevice.Parameters.TryGetValue(1600, out Parameter FsFilePara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)FT_Parameter.PARA_ID_FT_Filename, out Parameter FsFilePara) == false)
                 return false;
 
-            if (updateDevice.Parameters.TryGetValue(1601, out Parameter FsStatePara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)FT_Parameter.PARA_ID_FT_Cmd, out Parameter FsStatePara) == false)
                 return false;
 
-            if (updateDevice.Parameters.TryGetValue(1603, out Parameter FsWriteDataPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)FT_Parameter.PARA_ID_FT_Data, out Parameter FsWriteDataPara) == false)
                 return false;
 
-            if (updateDevice.Parameters.TryGetValue(1605, out Parameter FsWriteLengthPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)FT_Parameter.PARA_ID_FT_DataLength, out Parameter FsWriteLengthPara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(1604, out Parameter FsCrcPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)FT_Parameter.PARA_ID_FT_Crc, out Parameter FsCrcPara) == false)
                 return false;
 
 
@@ -1584,18 +1584,18 @@ namespace KWL_Update
             // upload file to CF Path
             valid = true;
 
-            if (updateDevice.Parameters.TryGetValue(1600, out Parameter FsFilePara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)FT_Parameter.PARA_ID_FT_Filename, out Parameter FsFilePara) == false)
                 return false;
 
-            if (updateDevice.Parameters.TryGetValue(1601, out Parameter FsStatePara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)FT_Parameter.PARA_ID_FT_Cmd, out Parameter FsStatePara) == false)
                 return false;
 
-            if (updateDevice.Parameters.TryGetValue(1603, out Parameter FsWriteDataPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)FT_Parameter.PARA_ID_FT_Data, out Parameter FsWriteDataPara) == false)
                 return false;
 
-            if (updateDevice.Parameters.TryGetValue(1605, out Parameter FsWriteLengthPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)FT_Parameter.PARA_ID_FT_DataLength, out Parameter FsWriteLengthPara) == false)
                 return false;
-            if (updateDevice.Parameters.TryGetValue(1604, out Parameter FsCrcPara) == false)
+            if (updateDevice.Parameters.TryGetValue((ushort)FT_Parameter.PARA_ID_FT_Crc, out Parameter FsCrcPara) == false)
                 return false;
 
             foreach (ApplicationFile File in FileList )
@@ -1681,7 +1681,7 @@ namespace KWL_Update
                         do
                         {
                             System.Threading.Thread.Sleep(10);
-                            FileSystemStateRead = updateDevice.Parameters[1601].ReadFromDevice<byte>(0);
+                            FileSystemStateRead = updateDevice.Parameters[(ushort)FT_Parameter.PARA_ID_FT_Cmd].ReadFromDevice<byte>(0);
                         } while ((FileSystemStateRead == (Byte)FileSystemWriteState.FS_STATE_CLOSE) && (Count-- > 0));
                         if ((FileSystemStateRead == (byte)FileSystemWriteState.FS_STATE_ERROR) || (valid == false) || (Count <= 0))
                         {
@@ -1712,7 +1712,7 @@ namespace KWL_Update
                         do
                         {
                             System.Threading.Thread.Sleep(10);
-                            FileSystemStateRead = updateDevice.Parameters[1601].ReadFromDevice<byte>(0);
+                            FileSystemStateRead = updateDevice.Parameters[(ushort)FT_Parameter.PARA_ID_FT_Cmd].ReadFromDevice<byte>(0);
                         } while ((FileSystemStateRead == (Byte)FileSystemWriteState.FS_STATE_CHECK_FILE) && (Count-- > 0));
                         if ((FileSystemStateRead == (byte)FileSystemWriteState.FS_STATE_ERROR) || (valid == false) || (Count <= 0))
                         {

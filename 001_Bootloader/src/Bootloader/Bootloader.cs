@@ -176,7 +176,7 @@ namespace TALTEDEX.Bootloader
             {
                 XmlSerializer serializer =
                      new XmlSerializer(typeof(FirmwareFile));
-                FirmwareFile FirmwareDocument = new FirmwareFile();
+                FirmwareFile FirmwareDocument;
                 using (FileStream input = new FileStream(path, FileMode.Open, FileAccess.Read))
                     FirmwareDocument = (FirmwareFile)serializer.Deserialize(XmlReader.Create(input, CreateReaderSettings()));
 
@@ -205,8 +205,7 @@ namespace TALTEDEX.Bootloader
                 StreamReader input = new StreamReader(myStream);
                 XmlSerializer serializer =
                      new XmlSerializer(typeof(FirmwareFile));
-                FirmwareFile FirmwareDocument = new FirmwareFile();
-                FirmwareDocument = (FirmwareFile)serializer.Deserialize(XmlReader.Create(input, CreateReaderSettings()));
+                FirmwareFile FirmwareDocument = (FirmwareFile)serializer.Deserialize(XmlReader.Create(input, CreateReaderSettings()));
                 input.Close();
 
                 /* Header kopieren */

@@ -186,7 +186,7 @@ namespace TALTEDEX.Bootloader
                 for (var i = 0; i < FwHeader.PacketCount; i++)
                     firmware[FirmwareDocument.Data[i].Address] = FirmwareDocument.Data[i].Data;
 
-                    DataTotal = FwHeader.EndAdr - FwHeader.StartAdr;
+                DataTotal = FwHeader.EndAdr - FwHeader.StartAdr;
                 ValidFileLoaded = true;
                 return true;
             }

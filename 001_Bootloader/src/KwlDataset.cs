@@ -68,16 +68,16 @@ namespace KwlInbetriebnahme.Generic
                         {
                             using (HashAlgorithm hash = new SHA256CryptoServiceProvider())
                             {
-                                byte[] a = hash.ComputeHash(Encoding.ASCII.GetBytes("DATASET_KEY_PLACEHOLDER"));
-                                byte[] iv = new byte[a.Length / 2];
-                                Array.ConstrainedCopy(a, 0, iv, 0, iv.Length);
+                                byte[] key = hash.ComputeHash(Encoding.ASCII.GetBytes("DATASET_KEY_PLACEHOLDER"));
+                                byte[] iv = new byte[key.Length / 2];
+                                Array.ConstrainedCopy(key, 0, iv, 0, iv.Length);
 
                                 // Create an AesCryptoServiceProvider object
                                 // with the specified key and IV.
                                 AesCryptoServiceProvider myAes = new AesCryptoServiceProvider();
                                 myAes.BlockSize = 128;
                                 myAes.KeySize = 256;
-                                myAes.Key = a;
+                                myAes.Key = key;
                                 myAes.IV = iv;
 
                                 CryptoStream cs = new CryptoStream(fs, myAes.CreateDecryptor(), CryptoStreamMode.Read);

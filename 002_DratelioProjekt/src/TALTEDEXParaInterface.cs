@@ -369,14 +369,14 @@ namespace TALTEDEX.Interface
                 {
                     string versionMajor = string.Empty;
                     string VersionMinor = string.Empty;
-                    bool error = true;
-                    error &= pinterface.WertLesen("V0", ref versionMajor);
-                    error &= pinterface.WertLesen("V1", ref VersionMinor);
+                    bool versionRead = true;
+                    versionRead &= pinterface.WertLesen("V0", ref versionMajor);
+                    versionRead &= pinterface.WertLesen("V1", ref VersionMinor);
                     if (versionMajor.Contains("???"))
                         versionMajor = "??";
                     if (VersionMinor.Contains("???"))
                         VersionMinor = "??";
-                    if (error)
+                    if (versionRead)
                     {
                         if (!SerialPorts.Contains(port))
                         {
@@ -389,10 +389,10 @@ namespace TALTEDEX.Interface
                         {
                             if (item.PInterface.GetType() == typeof(SerialParaInterface))
                             {
-                                SerialParaInterface sbuspint = (SerialParaInterface)item.PInterface;
-                                if (sbuspint.SPort == port)
+                                SerialParaInterface serialInterface = (SerialParaInterface)item.PInterface;
+                                if (serialInterface.SPort == port)
                                 {
-                                    if (sbuspint.SerialAddress == pinterface.SerialAddress)
+                                    if (serialInterface.SerialAddress == pinterface.SerialAddress)
                                     {
                                         known = true;
                                         break;
@@ -723,9 +723,9 @@ namespace TALTEDEX.Interface
                     {
                         if (item.ConnectionType == Device.CommInterfaceType.HESP)
                         {
-                            HespInterface hint = item.PInterface as HespInterface;
-                            if (hint.SerialAddress == adr)
-                                if (hint.SerialPort == arg.port)
+                            HespInterface hespInterface = item.PInterface as HespInterface;
+                            if (hespInterface.SerialAddress == adr)
+                                if (hespInterface.SerialPort == arg.port)
                                 {
                                     found = true;                     
                                     break;
@@ -910,9 +910,9 @@ namespace TALTEDEX.Interface
                     {
                         if (item.ConnectionType == Device.CommInterfaceType.HESPV2)
                         {
-                            HespV2Interface hint = item.PInterface as HespV2Interface;
-                            if (hint.SerialAddress == adr)
-                                if (hint.SerialPort == arg.port)
+                            HespV2Interface hespInterface = item.PInterface as HespV2Interface;
+                            if (hespInterface.SerialAddress == adr)
+                                if (hespInterface.SerialPort == arg.port)
                                 {
                                     found = true;
                                     break;
@@ -1072,10 +1072,10 @@ namespace TALTEDEX.Interface
         {
             if (dev.ParameterExists(3500) && dev.ParameterExists(3501))
             {
-                Parameter mte, mtx;
-                dev.Parameters.TryGetValue(3500, out mtx);
-                dev.Parameters.TryGetValue(3501, out mte);
-                TunnelToHespParaInterface tunnelFacility = new TunnelToHespParaInterface(dev.PInterface, mte, mtx);
+                Parameter data, cmd;
+                dev.Parameters.TryGetValue(3500, out cmd);
+                dev.Parameters.TryGetValue(3501, out data);
+                TunnelToHespParaInterface tunnelFacility = new TunnelToHespParaInterface(dev.PInterface, data, cmd);
                 Device hespDevice = new Device();
                 tunnelFacility.ParameterRead += new EventHandler(ParaInterface_ParameterRead);
                 tunnelFacility.ParameterWritten += new EventHandler(ParaInterface_ParameterWritten);
@@ -1242,12 +1242,12 @@ namespace TALTEDEX.Interface
 
         private int _Entangled_ConnectToDevice(UInt64 Guid)
         {            
-            foreach (Device _dev in Devices)
+            foreach (Device item in Devices)
             {
-                if (_dev.PInterface.GetType() == typeof(EntangledTunneInterface))
+                if (item.PInterface.GetType() == typeof(EntangledTunneInterface))
                 {
-                    EntangledTunneInterface dev = (_dev.PInterface as EntangledTunneInterface);
-                    if (dev.Guid == Guid)
+                    EntangledTunneInterface entangledInterface = (item.PInterface as EntangledTunneInterface);
+                    if (entangledInterface.Guid == Guid)
                     {
                         InfoBox.Show("Entangled", "Es besteht bereits eine Verbindung zum Gerät", "", "",
                     InfoBox.InfoBoxButtons.OK, InfoBox.InfoBoxIcons.NORMAL);

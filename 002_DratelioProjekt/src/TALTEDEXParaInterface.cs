@@ -255,7 +255,7 @@ namespace TALTEDEX.Interface
                 string progresstext = "total of " + arg.list.Length.ToString() + " Parameters";
                 info = new InfoBox("Reading parameter values", progresstext, "", "", InfoBox.InfoBoxButtons.NONE, InfoBox.InfoBoxIcons.NORMAL_PROGRESS);
                 info.ProgressMinValue = 0;
-                info.ProgressMaxValue = (int)list.Length;
+                info.ProgressMaxValue = list.Length;
                 if (show)
                     info.Show();
 
@@ -1363,10 +1363,10 @@ namespace TALTEDEX.Interface
                     {
                         try
                         {
-                            if (item.ParameterExists((UInt16)8))
+                            if (item.ParameterExists(8))
                             {
                                 for (int i = 0; i < 10; i++)
-                                    if (item.Parameters[(UInt16)8].WriteToDevice<UInt16>(0, 0))
+                                    if (item.Parameters[8].WriteToDevice<UInt16>(0, 0))
                                         break;
                             }
                         }

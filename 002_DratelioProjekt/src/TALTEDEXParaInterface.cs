@@ -1336,7 +1336,7 @@ namespace TALTEDEX.Interface
                 foreach (HespInterface.HespSerialPort item in HespSerialPorts)
                 {
                     if (value == 0)
-                        item.Timeout = 250;
+                        item.Timeout = HespInterface.HespSerialPort.TimeoutDefault;
                     else
                         item.Timeout = value;
                 }

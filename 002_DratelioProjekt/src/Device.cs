@@ -14,32 +14,32 @@ using Entangled;
 namespace TALTEDEX.Interface
 {
     /// <summary>
-    /// Ger횄짚tegruppiert alle Informationen und stellt read- und writezugriffe bereit.
+    /// Gerätegruppiert alle Informationen und stellt read- und writezugriffe bereit.
     /// </summary>
     public class Device
     {
         #region ATTRIBUTES
-        /// <summary>Enth채lt alle verf체gbaren Parameter des Ger채tes.</summary>
+        /// <summary>Enthält alle verfügbaren Parameter des Gerätes.</summary>
         internal Dictionary<ushort, Parameter> ParaList;
         /// <summary>
         /// Liste mit serialisierten Parametern.
         /// </summary>
         internal List<SerializableParameter> SerializableParaList;
-        /// <summary>Enth채lt alle verf체gbaren Gruppen des Ger채tes.</summary>
+        /// <summary>Enthält alle verfügbaren Gruppen des Gerätes.</summary>
         internal List<Group> GroupList;
 
         /// <summary>
-        /// Schnittstelle 체ber die das Ger채t mit der Software kommuniziert.
+        /// Schnittstelle über die das Gerät mit der Software kommuniziert.
         /// </summary>
         internal ParaInterface PInterface;
 
         private string _username = "-";
         /// <summary>
-        /// Ersatztexte f체r Fehlercodes eines Binary-Parameters.
+        /// Ersatztexte für Fehlercodes eines Binary-Parameters.
         /// </summary>
         private Wertersatztexte _SubstitutionalTexts;
         /// <summary>
-        /// Alle Benutzerkommentare f체r Parameter
+        /// Alle Benutzerkommentare für Parameter
         /// </summary>
         private ParameterUserComment _ParameterUserComments;
 
@@ -85,7 +85,7 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Dateinamenvorschlag f체r Datenablage
+        /// Dateinamenvorschlag für Datenablage
         /// </summary>
         public string FileNameSuggestion
         {
@@ -100,7 +100,7 @@ namespace TALTEDEX.Interface
 
         /// <summary>
         /// Gibt die Verbindungsart an
-        /// Mit der Verbindungsart dar auch auf die zugeh철rige ParaInterface-Klasse geschlossen werden.
+        /// Mit der Verbindungsart dar auch auf die zugehörige ParaInterface-Klasse geschlossen werden.
         /// </summary>
         public CommInterfaceType ConnectionType
         {
@@ -138,7 +138,7 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Name des Ger채tes.
+        /// Name des Gerätes.
         /// </summary>
         public string Name
         {
@@ -162,7 +162,7 @@ namespace TALTEDEX.Interface
             }
         }
         /// <summary>
-        /// Version des Ger채tes V<FirmwareV1>.<FirmwareV2>.
+        /// Version des Gerätes V<FirmwareV1>.<FirmwareV2>.
         /// </summary>
         public string Version
         {
@@ -280,7 +280,7 @@ namespace TALTEDEX.Interface
             }
         }
         /// <summary>
-        /// Liefert alle verf체gbaren Parameter des Ger채tes.
+        /// Liefert alle verfügbaren Parameter des Gerätes.
         /// </summary>
         [XmlIgnore]
         public Dictionary<ushort, Parameter> Parameters
@@ -288,7 +288,7 @@ namespace TALTEDEX.Interface
             get { return ParaList; }
         }
         /// <summary>
-        /// Liefert alle verf체gbaren Gruppen des Ger채tes.
+        /// Liefert alle verfügbaren Gruppen des Gerätes.
         /// </summary>
         public List<Group> Groups
         {
@@ -312,7 +312,7 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Gibt die Art der Ger채teverbindung an.
+        /// Gibt die Art der Geräteverbindung an.
         /// </summary>
         public enum CommInterfaceType
         {
@@ -329,9 +329,9 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Liest einen Parameter-Wert vom Ger채t aus.
+        /// Liest einen Parameter-Wert vom Gerät aus.
         /// </summary>
-        /// <param name="ParaID">Parameter-ID vom Ger채t zu lesen.</param>
+        /// <param name="ParaID">Parameter-ID vom Gerät zu lesen.</param>
         /// <returns>string[] - Array mit allen Werten des Parameters</returns>
         public string[] ReadFromDevice(ushort ParaID)
         {
@@ -353,10 +353,10 @@ namespace TALTEDEX.Interface
             return para.Values[SubID];
         }
         /// <summary>
-        /// Schreibt einen Wert in ein Ger채te-Parameter.
+        /// Schreibt einen Wert in ein Geräte-Parameter.
         /// </summary>
-        /// <param name="ParaID">ID vom Ger채t zu lesender Parameter.</param>
-        /// <param name="SubID">SubID vom Ger채t zu lesender Parameter.</param>
+        /// <param name="ParaID">ID vom Gerät zu lesender Parameter.</param>
+        /// <param name="SubID">SubID vom Gerät zu lesender Parameter.</param>
         /// <param name="value">Value to write.</param>
         /// <returns>Erfolgreich.</returns>
         public Boolean WriteToDevice(ushort ParaID, ushort SubID, string value)
@@ -371,9 +371,9 @@ namespace TALTEDEX.Interface
 
         }
         /// <summary>
-        /// Schreibt alle Werte in ein Ger채teparameter.
+        /// Schreibt alle Werte in ein Geräteparameter.
         /// </summary>
-        /// <param name="ParaID">ID vom Ger채t zu lesender Parameter.</param>
+        /// <param name="ParaID">ID vom Gerät zu lesender Parameter.</param>
         /// <param name="values">New values</param>
         /// <returns>Success.</returns>
         public Boolean WriteToDevice(ushort ParaID, string[] values)
@@ -389,7 +389,7 @@ namespace TALTEDEX.Interface
 
 
         /// <summary>
-        /// Macht einen ReadFromDevice() 체ber alle Parameter des Ger채tes.
+        /// Macht einen ReadFromDevice() über alle Parameter des Gerätes.
         /// </summary>
         /// <param name="show">Show a progress window during loading</param>
         private void ReadAllParameterValues_Job(Boolean show)
@@ -600,7 +600,7 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Initialisiert alle Parameter des Ger채tes.
+        /// Initialisiert alle Parameter des Gerätes.
         /// </summary>
         /// <param name="show">Fortschrittsanzeige während des Downloads anzeigen.</param>
         /// <param name="ForceParameterDescriptionDownload">Parameterbeschreibungen immer vom Gerät laden.</param>
@@ -696,7 +696,7 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Pr체ft ob ein Parameter in der Liste existiert.
+        /// Prüft ob ein Parameter in der Liste existiert.
         /// </summary>
         /// <param name="ParaID">ID des zu suchenden Parameters</param>
         /// <returns>Boolean</returns>
@@ -1067,12 +1067,12 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Liest alle verf체gbaren Gruppen eines Ger채tes ein.
+        /// Liest alle verfügbaren Gruppen eines Gerätes ein.
         /// Dazu wird der Anzahl Gruppen Parameter mit ParaID=PARA_Gruppeanzahl
         /// gelesen und dann nacheinender die Gruppenattribute GruppenID,
-        /// ParaGruppeID (enth채lt die GruppenID der H철her liegenden Gruppe)
+        /// ParaGruppeID (enthält die GruppenID der Höher liegenden Gruppe)
         /// und Gruppenname zu lesen.
-        /// Die daraus ermittelte Gruppeninformation wird der Liste hinzugef체gt.
+        /// Die daraus ermittelte Gruppeninformation wird der Liste hinzugefügt.
         /// </summary>
         /// <returns>Die Liste mit allen Gruppen.</returns>
         public List<Group> GruppenListeInitialisieren()
@@ -1450,16 +1450,16 @@ namespace TALTEDEX.Interface
         #region EVENTS
 
         /// <summary>
-        /// Event welches beim Hochladen aller Ger채te-Parameter gesendet wird.
+        /// Event welches beim Hochladen aller Geräte-Parameter gesendet wird.
         /// </summary>
         public event EventHandler DeviceInitProgress;
         /// <summary>
-        /// Delegat f체r Hochladen aller Ger채te-Parameter
+        /// Delegat für Hochladen aller Geräte-Parameter
         /// </summary>
         private delegate void DeviceInitialize_Delegate(object sender, ParameterInfoLesenProgressEventArg arg);
 
         /// <summary>
-        /// Delegat f체r Hochladen alle Ger채te-Parameter
+        /// Delegat für Hochladen alle Geräte-Parameter
         /// </summary>
         private delegate void ReadAllParameterValues_Delegate(object sender, ParameterInfoLesenProgressEventArg arg);
         #endregion

@@ -91,10 +91,10 @@ namespace TALTEDEX.Interface
         {
             get
             {
-                String part1;
-                part1 = Name + "_" + Version;
-                part1 = part1.Replace('.', '_');
-                return part1;
+                String fileName;
+                fileName = Name + "_" + Version;
+                fileName = fileName.Replace('.', '_');
+                return fileName;
             }
         }
 
@@ -836,14 +836,14 @@ namespace TALTEDEX.Interface
                 Dictionary<ushort, Parameter> liste = new Dictionary<ushort, Parameter>();
                 //Lesen AnzahlParameter
 
-                TALTEDEX.Interface.Parameter ParaTemp = new TALTEDEX.Interface.Parameter(1);
-                ParaTemp.ParaID = 50;
-                ParaTemp.DatenTyp = 5;
+                TALTEDEX.Interface.Parameter AnzParaRead = new TALTEDEX.Interface.Parameter(1);
+                AnzParaRead.ParaID = 50;
+                AnzParaRead.DatenTyp = 5;
 
                 ushort AnzPara;
                 try
                 {
-                    AnzPara = (ushort)this.PInterface.ReadFromDevice<UInt32>(ParaTemp, 0);
+                    AnzPara = (ushort)this.PInterface.ReadFromDevice<UInt32>(AnzParaRead, 0);
                 }
                 catch
                 {
@@ -923,11 +923,11 @@ namespace TALTEDEX.Interface
                     }
                     else
                     {
-                        int l1 = tmpNames.Length;
-                        if (l1 > subPara)
-                            l1 = subPara;
-                        else if (l1 < subPara) { }
-                        for (int i = 0; i < l1; i++)
+                        int nameCount = tmpNames.Length;
+                        if (nameCount > subPara)
+                            nameCount = subPara;
+                        else if (nameCount < subPara) { }
+                        for (int i = 0; i < nameCount; i++)
                             names[block * 256 + i] = tmpNames[i];
                     }
 
@@ -945,11 +945,11 @@ namespace TALTEDEX.Interface
                     }
                     else
                     {
-                        int l2 = tmpDesc.Length;
-                        if (l2 > subPara)
-                            l2 = subPara;
-                        else if (l2 < subPara) { }
-                        for (int i = 0; i < l2; i++)
+                        int descCount = tmpDesc.Length;
+                        if (descCount > subPara)
+                            descCount = subPara;
+                        else if (descCount < subPara) { }
+                        for (int i = 0; i < descCount; i++)
                             descriptions[block * 256 + i] = tmpDesc[i];
                     }
 
@@ -967,11 +967,11 @@ namespace TALTEDEX.Interface
                     }
                     else
                     {
-                        int l3 = tmpFormats.Length;
-                        if (l3 > subPara)
-                            l3 = subPara;
-                        else if (l3 < subPara) { }
-                        for (int i = 0; i < l3; i++)
+                        int formatCount = tmpFormats.Length;
+                        if (formatCount > subPara)
+                            formatCount = subPara;
+                        else if (formatCount < subPara) { }
+                        for (int i = 0; i < formatCount; i++)
                             formats[block * 256 + i] = tmpFormats[i];
                     }
 
@@ -1080,20 +1080,20 @@ namespace TALTEDEX.Interface
             List<Group> liste = new List<Group>();
 
             //Lesen AnzahlGruppenwerte
-            TALTEDEX.Interface.Parameter ParaTemp1 = new TALTEDEX.Interface.Parameter(1);
-            ParaTemp1.ParaID = 67;
-            ParaTemp1.DatenTyp = 5;
+            TALTEDEX.Interface.Parameter StrAccessIdx = new TALTEDEX.Interface.Parameter(1);
+            StrAccessIdx.ParaID = 67;
+            StrAccessIdx.DatenTyp = 5;
             // With this parameter the download parameter list will be selected
-            this.PInterface.WriteToDevice<UInt32>(ParaTemp1, 0, (uint)0);
+            this.PInterface.WriteToDevice<UInt32>(StrAccessIdx, 0, (uint)0);
 
-            Parameter tmpParaRead = new Parameter(1);
-            tmpParaRead.ParaID = 62;
-            tmpParaRead.DatenTyp = 5;
+            Parameter anzahlRead = new Parameter(1);
+            anzahlRead.ParaID = 62;
+            anzahlRead.DatenTyp = 5;
 
             UInt16 Anzahl;
             try
             {
-                Anzahl = (UInt16)this.PInterface.ReadFromDevice<UInt32>(tmpParaRead, 0);
+                Anzahl = (UInt16)this.PInterface.ReadFromDevice<UInt32>(anzahlRead, 0);
             }
             catch
             {
@@ -1118,22 +1118,22 @@ namespace TALTEDEX.Interface
             }
 
             //Lesen GruppenIDs
-            Parameter tmpParaRead2 = new Parameter(Anzahl);
-            tmpParaRead2.ParaID = 63;
-            tmpParaRead2.DatenTyp = 3;
-            UInt16[] gruppenIDs = this.PInterface.ReadFromDevice<UInt16>(tmpParaRead2);
+            Parameter gruppenIDsRead = new Parameter(Anzahl);
+            gruppenIDsRead.ParaID = 63;
+            gruppenIDsRead.DatenTyp = 3;
+            UInt16[] gruppenIDs = this.PInterface.ReadFromDevice<UInt16>(gruppenIDsRead);
 
             //Lesen ParentGruppenIDs
-            Parameter tmpParaRead3 = new Parameter(Anzahl);
-            tmpParaRead3.ParaID = 64;
-            tmpParaRead3.DatenTyp = 3;
-            UInt16[] parentGruppenIDs = this.PInterface.ReadFromDevice<UInt16>(tmpParaRead3);
+            Parameter parentGruppenIDsRead = new Parameter(Anzahl);
+            parentGruppenIDsRead.ParaID = 64;
+            parentGruppenIDsRead.DatenTyp = 3;
+            UInt16[] parentGruppenIDs = this.PInterface.ReadFromDevice<UInt16>(parentGruppenIDsRead);
 
             //Lesen GruppenNamen
-            Parameter tmpParaRead4 = new Parameter(Anzahl);
-            tmpParaRead4.ParaID = 65;
-            tmpParaRead4.DatenTyp = 11;
-            String[] namen = this.PInterface.ReadFromDevice<String>(tmpParaRead4);
+            Parameter namenRead = new Parameter(Anzahl);
+            namenRead.ParaID = 65;
+            namenRead.DatenTyp = 11;
+            String[] namen = this.PInterface.ReadFromDevice<String>(namenRead);
 
             //Jetzt die Gruppenliste zusammenbauen
             for (int i = 0; i < Anzahl; i++)

@@ -753,8 +753,7 @@ namespace TALTEDEX.Interface
                 using (FileStream textReader = new FileStream(filename, FileMode.Open))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(TALTEDEX.Interface.Device));
-                    TALTEDEX.Interface.Device newDev = new TALTEDEX.Interface.Device();
-                    newDev = (TALTEDEX.Interface.Device)serializer.Deserialize(textReader);
+                    TALTEDEX.Interface.Device newDev = (TALTEDEX.Interface.Device)serializer.Deserialize(textReader);
 
                     newDev.ParaList = new Dictionary<ushort, Parameter>();
                     foreach (SerializableParameter sp in newDev.SerializableParaList)
@@ -777,8 +776,7 @@ namespace TALTEDEX.Interface
                     }
 
                     textReader.Close();
-                    ParaInterface paraInterface = new OfflineParaInterface();
-                    newDev.PInterface = paraInterface;
+                    newDev.PInterface = new OfflineParaInterface();
                     newDev.Initialized = true;
                     Console.WriteLine("File loaded:");
                     Console.WriteLine(filename);
@@ -820,7 +818,7 @@ namespace TALTEDEX.Interface
                             if (para.SubIDCount > 1)
                                 line = line + " [" + (subIndx).ToString() + "]";
 
-                            textWriter.WriteLine(line + ";" + para.Bezeichnung + ";" + para[(ushort)subIndx] + ";" + para.DataType.ToString());
+                            textWriter.WriteLine(line + ";" + para.Bezeichnung + ";" + para[subIndx] + ";" + para.DataType.ToString());
                         }
                     }
                 }
@@ -877,7 +875,7 @@ namespace TALTEDEX.Interface
                 TALTEDEX.Interface.Parameter StrAccessIdx = new TALTEDEX.Interface.Parameter(AnzPara);
                 StrAccessIdx.ParaID = 67;
                 StrAccessIdx.DatenTyp = 5;
-                this.PInterface.WriteToDevice<UInt32>(StrAccessIdx, 0, (uint)0);
+                this.PInterface.WriteToDevice<UInt32>(StrAccessIdx, 0, 0);
 
                 System.Console.WriteLine("PARA_StrAccessIdx");
                 ParameterInfoLesenProgressEventArg infoArg = new ParameterInfoLesenProgressEventArg();
@@ -1084,7 +1082,7 @@ namespace TALTEDEX.Interface
             StrAccessIdx.ParaID = 67;
             StrAccessIdx.DatenTyp = 5;
             // With this parameter the download parameter list will be selected
-            this.PInterface.WriteToDevice<UInt32>(StrAccessIdx, 0, (uint)0);
+            this.PInterface.WriteToDevice<UInt32>(StrAccessIdx, 0, 0);
 
             Parameter anzahlRead = new Parameter(1);
             anzahlRead.ParaID = 62;

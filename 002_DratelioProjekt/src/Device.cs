@@ -519,7 +519,7 @@ namespace TALTEDEX.Interface
             
             Parameter NameParameter = new Parameter(1);
             NameParameter.ParaID = 1;
-            NameParameter.DatenTyp = 11;
+            NameParameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
             NameParameter.Bezeichnung = "Identification";
             NameParameter.Beschreibung = "-";
             NameParameter.Einheit = "{0}";
@@ -528,7 +528,7 @@ namespace TALTEDEX.Interface
             
             Parameter CrcParameter = new Parameter(1);
             CrcParameter.ParaID = 42;
-            CrcParameter.DatenTyp = 5;
+            CrcParameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             CrcParameter.Bezeichnung = "Crc";
             CrcParameter.Beschreibung = "-";
             CrcParameter.Einheit = "0x{0:X8}";
@@ -836,7 +836,7 @@ namespace TALTEDEX.Interface
 
                 TALTEDEX.Interface.Parameter AnzParaRead = new TALTEDEX.Interface.Parameter(1);
                 AnzParaRead.ParaID = 50;
-                AnzParaRead.DatenTyp = 5;
+                AnzParaRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
 
                 ushort AnzPara;
                 try
@@ -868,13 +868,13 @@ namespace TALTEDEX.Interface
 
                 TALTEDEX.Interface.Parameter ParaIdsRead = new TALTEDEX.Interface.Parameter(AnzPara);
                 ParaIdsRead.ParaID = 51;
-                ParaIdsRead.DatenTyp = 3;
+                ParaIdsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
                 ushort[] ParaIds = this.PInterface.ReadFromDevice<ushort>(ParaIdsRead);
                 System.Console.WriteLine("ParaIds={0}", ParaIds.Length);
 
                 TALTEDEX.Interface.Parameter StrAccessIdx = new TALTEDEX.Interface.Parameter(AnzPara);
                 StrAccessIdx.ParaID = 67;
-                StrAccessIdx.DatenTyp = 5;
+                StrAccessIdx.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
                 this.PInterface.WriteToDevice<UInt32>(StrAccessIdx, 0, 0);
 
                 System.Console.WriteLine("PARA_StrAccessIdx");
@@ -885,7 +885,7 @@ namespace TALTEDEX.Interface
 
                 TALTEDEX.Interface.Parameter GroupIdsRead = new TALTEDEX.Interface.Parameter(AnzPara);
                 GroupIdsRead.ParaID = 52;
-                GroupIdsRead.DatenTyp = 3;
+                GroupIdsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
                 ushort[] groupIds = this.PInterface.ReadFromDevice<UInt16>(GroupIdsRead);
 
                 infoArg = new ParameterInfoLesenProgressEventArg();
@@ -913,7 +913,7 @@ namespace TALTEDEX.Interface
                     if (DeviceInitProgress != null) this.DeviceInitProgress(this, infoArg);
                     TALTEDEX.Interface.Parameter NamesRead = new TALTEDEX.Interface.Parameter(subPara);
                     NamesRead.ParaID = 53;
-                    NamesRead.DatenTyp = 11;
+                    NamesRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
                     string[] tmpNames = this.PInterface.ReadFromDevice<string>(NamesRead);
                     if (tmpNames == null)
                     {
@@ -935,7 +935,7 @@ namespace TALTEDEX.Interface
                     if (DeviceInitProgress != null) this.DeviceInitProgress(this, infoArg);
                     TALTEDEX.Interface.Parameter DescriptionsRead = new TALTEDEX.Interface.Parameter(subPara);
                     DescriptionsRead.ParaID = 54;
-                    DescriptionsRead.DatenTyp = 11;
+                    DescriptionsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
                     string[] tmpDesc = this.PInterface.ReadFromDevice<string>(DescriptionsRead);
                     if (tmpDesc == null)
                     {
@@ -957,7 +957,7 @@ namespace TALTEDEX.Interface
                     if (DeviceInitProgress != null) this.DeviceInitProgress(this, infoArg);
                     TALTEDEX.Interface.Parameter FormatsRead = new TALTEDEX.Interface.Parameter(subPara);
                     FormatsRead.ParaID = 55;
-                    FormatsRead.DatenTyp = 11;
+                    FormatsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
                     string[] tmpFormats = this.PInterface.ReadFromDevice<string>(FormatsRead);
                     if (tmpFormats == null)
                     {
@@ -983,7 +983,7 @@ namespace TALTEDEX.Interface
 
                 TALTEDEX.Interface.Parameter AccessRead = new TALTEDEX.Interface.Parameter(AnzPara);
                 AccessRead.ParaID = 56;
-                AccessRead.DatenTyp = 3;
+                AccessRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
                 ushort[] accesss = this.PInterface.ReadFromDevice<UInt16>(AccessRead);
                 System.Console.WriteLine("Access={0}", accesss.Length);
                 if (DeviceInitProgress != null)
@@ -996,7 +996,7 @@ namespace TALTEDEX.Interface
 
                 TALTEDEX.Interface.Parameter TypesRead = new TALTEDEX.Interface.Parameter(AnzPara);
                 TypesRead.ParaID = 57;
-                TypesRead.DatenTyp = 3;
+                TypesRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
                 ushort[] types = this.PInterface.ReadFromDevice<UInt16>(TypesRead);
                 if (DeviceInitProgress != null)
                 {
@@ -1008,7 +1008,7 @@ namespace TALTEDEX.Interface
 
                 TALTEDEX.Interface.Parameter subsRead = new TALTEDEX.Interface.Parameter(AnzPara);
                 subsRead.ParaID = 58;
-                subsRead.DatenTyp = 3;
+                subsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
                 ushort[] subs = this.PInterface.ReadFromDevice<UInt16>(subsRead);
                 if (DeviceInitProgress != null)
                 {
@@ -1021,7 +1021,7 @@ namespace TALTEDEX.Interface
                 for (int i = 0; i < AnzPara; i++)
                 {
                     if (ParaIds[i] >= 50 && ParaIds[i] <= 67) continue;
-                    if (types[i] == 7) continue;
+                    if (types[i] == (ushort)Parameter.DataTypes.TYPE_boolean) continue;
 
                     Parameter para = new TALTEDEX.Interface.Parameter(subs[i]);
                     para.ParaID = ParaIds[i];
@@ -1038,7 +1038,7 @@ namespace TALTEDEX.Interface
                         // Get MINIMUM / MAXIMUM / DEFAULT
                         Parameter currentOptionsParameter = new Parameter(4);
                         currentOptionsParameter.ParaID = 66;
-                        currentOptionsParameter.DatenTyp = 8;
+                        currentOptionsParameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_float32;
                         this.PInterface.WriteToDevice<Single>(currentOptionsParameter, 0, Convert.ToSingle(para.ParaID));
                         float[] currentOptionsResult = this.PInterface.ReadFromDevice<Single>(currentOptionsParameter);
                         if (currentOptionsResult.Length > 3)
@@ -1080,13 +1080,13 @@ namespace TALTEDEX.Interface
             //Lesen AnzahlGruppenwerte
             TALTEDEX.Interface.Parameter StrAccessIdx = new TALTEDEX.Interface.Parameter(1);
             StrAccessIdx.ParaID = 67;
-            StrAccessIdx.DatenTyp = 5;
+            StrAccessIdx.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             // With this parameter the download parameter list will be selected
             this.PInterface.WriteToDevice<UInt32>(StrAccessIdx, 0, 0);
 
             Parameter anzahlRead = new Parameter(1);
             anzahlRead.ParaID = 62;
-            anzahlRead.DatenTyp = 5;
+            anzahlRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
 
             UInt16 Anzahl;
             try
@@ -1118,19 +1118,19 @@ namespace TALTEDEX.Interface
             //Lesen GruppenIDs
             Parameter gruppenIDsRead = new Parameter(Anzahl);
             gruppenIDsRead.ParaID = 63;
-            gruppenIDsRead.DatenTyp = 3;
+            gruppenIDsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
             UInt16[] gruppenIDs = this.PInterface.ReadFromDevice<UInt16>(gruppenIDsRead);
 
             //Lesen ParentGruppenIDs
             Parameter parentGruppenIDsRead = new Parameter(Anzahl);
             parentGruppenIDsRead.ParaID = 64;
-            parentGruppenIDsRead.DatenTyp = 3;
+            parentGruppenIDsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
             UInt16[] parentGruppenIDs = this.PInterface.ReadFromDevice<UInt16>(parentGruppenIDsRead);
 
             //Lesen GruppenNamen
             Parameter namenRead = new Parameter(Anzahl);
             namenRead.ParaID = 65;
-            namenRead.DatenTyp = 11;
+            namenRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
             String[] namen = this.PInterface.ReadFromDevice<String>(namenRead);
 
             //Jetzt die Gruppenliste zusammenbauen
@@ -1154,7 +1154,7 @@ namespace TALTEDEX.Interface
             
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 1;
-            parameter.DatenTyp = 11;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
             parameter.Bezeichnung = "Identification";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1163,7 +1163,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 2;
-            parameter.DatenTyp = 1;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint8;
             parameter.Bezeichnung = "V0";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1172,7 +1172,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 3;
-            parameter.DatenTyp = 1;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint8;
             parameter.Bezeichnung = "V1";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1181,7 +1181,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 33;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FlashCmd";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1191,7 +1191,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(128);
             parameter.ParaID = 34;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "Mem";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1200,7 +1200,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(2);
             parameter.ParaID = 30;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "StartAdr";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1209,7 +1209,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(6);
             parameter.ParaID = 31;
-            parameter.DatenTyp = 1;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint8;
             parameter.Bezeichnung = "MacAdr";
             parameter.Beschreibung = "Individual Device Mac Adr";
             parameter.Einheit = "{0:X2}";
@@ -1219,7 +1219,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(4);
             parameter.ParaID = 32;
-            parameter.DatenTyp = 1;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint8;
             parameter.Bezeichnung = "IpAdr";
             parameter.Beschreibung = "Aktuelle Ip Adresse";
             parameter.Einheit = "{0}";
@@ -1228,7 +1228,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 35;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "ProductId";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1238,7 +1238,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 36;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "HardwareId";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1248,7 +1248,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(2);
             parameter.ParaID = 37;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "DeviceGUID";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1258,7 +1258,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 38;
-            parameter.DatenTyp = 11;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
             parameter.Bezeichnung = "DeviceSerial";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1268,7 +1268,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 39;
-            parameter.DatenTyp = 11;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
             parameter.Bezeichnung = "FirmwareIdentification";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1277,7 +1277,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 40;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FirmwareV0";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1286,7 +1286,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 41;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FirmwareV1";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1295,7 +1295,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 42;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FirmwareCRC";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1304,7 +1304,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 43;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FirmwareSize";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1313,7 +1313,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 44;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FirmwareUpdateTime";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1322,7 +1322,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(2);
             parameter.ParaID = 27;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "DeviceCRC";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1331,7 +1331,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 45;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "ProductIdBegin";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1340,7 +1340,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 46;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "ProductIdEnd";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1349,7 +1349,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 47;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "DeviceHardwareVersionBegin";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1358,7 +1358,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 48;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "DeviceHardwareVersionEnd";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1367,7 +1367,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 49;
-            parameter.DatenTyp = 11;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
             parameter.Bezeichnung = "DeviceSerialNumbers";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";

@@ -102,8 +102,7 @@ namespace TALTEDEX.Interface
             
             foreach (Parameter p in ParaList.Values)
             {
-                bool d = p.ReadFromDevice();
-                if (!d)
+                if (!p.ReadFromDevice())
                 {
                     break;
                 }

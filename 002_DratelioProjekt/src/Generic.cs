@@ -103,7 +103,7 @@ namespace TALTEDEX.Interface
             Type t = ClrType(p.DataType);
             double min = Convert.ToDouble(t.GetField("MinValue").GetValue(null));
             double max = Convert.ToDouble(t.GetField("MaxValue").GetValue(null));
-            double v = Math.Round(Math.Max(min, Math.Min(max, (double)value)));
+            double v = Math.Round(Math.Max(min, Math.Min(max, value)));
             return Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
         }
     }

@@ -232,17 +232,17 @@ namespace TALTEDEX.Interface
             {
                 try
                 {
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(_ReadGroupParameterJob), new ThreadStartArg(show, list));
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(_ReadParameterListJob), new ThreadStartArg(show, list));
                 }
                 catch { }
             }
             else
             {
-                this._ReadGroupParameterJob(new ThreadStartArg(show, list));
+                this._ReadParameterListJob(new ThreadStartArg(show, list));
             }
         }
 
-        private void _ReadGroupParameterJob(object parameter)
+        private void _ReadParameterListJob(object parameter)
         {
             bool show;
             InfoBox info;

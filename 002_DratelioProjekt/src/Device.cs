@@ -14,32 +14,32 @@ using Entangled;
 namespace TALTEDEX.Interface
 {
     /// <summary>
-    /// Ger횄짚tegruppiert alle Informationen und stellt read- und writezugriffe bereit.
+    /// Gerätegruppiert alle Informationen und stellt read- und writezugriffe bereit.
     /// </summary>
     public class Device
     {
         #region ATTRIBUTES
-        /// <summary>Enth채lt alle verf체gbaren Parameter des Ger채tes.</summary>
+        /// <summary>Enthält alle verfügbaren Parameter des Gerätes.</summary>
         internal Dictionary<ushort, Parameter> ParaList;
         /// <summary>
         /// Liste mit serialisierten Parametern.
         /// </summary>
         internal List<SerializableParameter> SerializableParaList;
-        /// <summary>Enth채lt alle verf체gbaren Gruppen des Ger채tes.</summary>
+        /// <summary>Enthält alle verfügbaren Gruppen des Gerätes.</summary>
         internal List<Group> GroupList;
 
         /// <summary>
-        /// Schnittstelle 체ber die das Ger채t mit der Software kommuniziert.
+        /// Schnittstelle über die das Gerät mit der Software kommuniziert.
         /// </summary>
         internal ParaInterface PInterface;
 
         private string _username = "-";
         /// <summary>
-        /// Ersatztexte f체r Fehlercodes eines Binary-Parameters.
+        /// Ersatztexte für Fehlercodes eines Binary-Parameters.
         /// </summary>
         private Wertersatztexte _SubstitutionalTexts;
         /// <summary>
-        /// Alle Benutzerkommentare f체r Parameter
+        /// Alle Benutzerkommentare für Parameter
         /// </summary>
         private ParameterUserComment _ParameterUserComments;
 
@@ -85,22 +85,22 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Dateinamenvorschlag f체r Datenablage
+        /// Dateinamenvorschlag für Datenablage
         /// </summary>
         public string FileNameSuggestion
         {
             get
             {
-                String part1;
-                part1 = Name + "_" + Version;
-                part1 = part1.Replace('.', '_');
-                return part1;
+                String fileName;
+                fileName = Name + "_" + Version;
+                fileName = fileName.Replace('.', '_');
+                return fileName;
             }
         }
 
         /// <summary>
         /// Gibt die Verbindungsart an
-        /// Mit der Verbindungsart dar auch auf die zugeh철rige ParaInterface-Klasse geschlossen werden.
+        /// Mit der Verbindungsart dar auch auf die zugehörige ParaInterface-Klasse geschlossen werden.
         /// </summary>
         public CommInterfaceType ConnectionType
         {
@@ -138,7 +138,7 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Name des Ger채tes.
+        /// Name des Gerätes.
         /// </summary>
         public string Name
         {
@@ -162,7 +162,7 @@ namespace TALTEDEX.Interface
             }
         }
         /// <summary>
-        /// Version des Ger채tes V<FirmwareV1>.<FirmwareV2>.
+        /// Version des Gerätes V<FirmwareV1>.<FirmwareV2>.
         /// </summary>
         public string Version
         {
@@ -280,7 +280,7 @@ namespace TALTEDEX.Interface
             }
         }
         /// <summary>
-        /// Liefert alle verf체gbaren Parameter des Ger채tes.
+        /// Liefert alle verfügbaren Parameter des Gerätes.
         /// </summary>
         [XmlIgnore]
         public Dictionary<ushort, Parameter> Parameters
@@ -288,7 +288,7 @@ namespace TALTEDEX.Interface
             get { return ParaList; }
         }
         /// <summary>
-        /// Liefert alle verf체gbaren Gruppen des Ger채tes.
+        /// Liefert alle verfügbaren Gruppen des Gerätes.
         /// </summary>
         public List<Group> Groups
         {
@@ -312,7 +312,7 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Gibt die Art der Ger채teverbindung an.
+        /// Gibt die Art der Geräteverbindung an.
         /// </summary>
         public enum CommInterfaceType
         {
@@ -329,9 +329,9 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Liest einen Parameter-Wert vom Ger채t aus.
+        /// Liest einen Parameter-Wert vom Gerät aus.
         /// </summary>
-        /// <param name="ParaID">Parameter-ID vom Ger채t zu lesen.</param>
+        /// <param name="ParaID">Parameter-ID vom Gerät zu lesen.</param>
         /// <returns>string[] - Array mit allen Werten des Parameters</returns>
         public string[] ReadFromDevice(ushort ParaID)
         {
@@ -353,10 +353,10 @@ namespace TALTEDEX.Interface
             return para.Values[SubID];
         }
         /// <summary>
-        /// Schreibt einen Wert in ein Ger채te-Parameter.
+        /// Schreibt einen Wert in ein Geräte-Parameter.
         /// </summary>
-        /// <param name="ParaID">ID vom Ger채t zu lesender Parameter.</param>
-        /// <param name="SubID">SubID vom Ger채t zu lesender Parameter.</param>
+        /// <param name="ParaID">ID vom Gerät zu lesender Parameter.</param>
+        /// <param name="SubID">SubID vom Gerät zu lesender Parameter.</param>
         /// <param name="value">Value to write.</param>
         /// <returns>Erfolgreich.</returns>
         public Boolean WriteToDevice(ushort ParaID, ushort SubID, string value)
@@ -371,9 +371,9 @@ namespace TALTEDEX.Interface
 
         }
         /// <summary>
-        /// Schreibt alle Werte in ein Ger채teparameter.
+        /// Schreibt alle Werte in ein Geräteparameter.
         /// </summary>
-        /// <param name="ParaID">ID vom Ger채t zu lesender Parameter.</param>
+        /// <param name="ParaID">ID vom Gerät zu lesender Parameter.</param>
         /// <param name="values">New values</param>
         /// <returns>Success.</returns>
         public Boolean WriteToDevice(ushort ParaID, string[] values)
@@ -389,7 +389,7 @@ namespace TALTEDEX.Interface
 
 
         /// <summary>
-        /// Macht einen ReadFromDevice() 체ber alle Parameter des Ger채tes.
+        /// Macht einen ReadFromDevice() über alle Parameter des Gerätes.
         /// </summary>
         /// <param name="show">Show a progress window during loading</param>
         private void ReadAllParameterValues_Job(Boolean show)
@@ -519,7 +519,7 @@ namespace TALTEDEX.Interface
             
             Parameter NameParameter = new Parameter(1);
             NameParameter.ParaID = 1;
-            NameParameter.DatenTyp = 11;
+            NameParameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
             NameParameter.Bezeichnung = "Identification";
             NameParameter.Beschreibung = "-";
             NameParameter.Einheit = "{0}";
@@ -528,7 +528,7 @@ namespace TALTEDEX.Interface
             
             Parameter CrcParameter = new Parameter(1);
             CrcParameter.ParaID = 42;
-            CrcParameter.DatenTyp = 5;
+            CrcParameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             CrcParameter.Bezeichnung = "Crc";
             CrcParameter.Beschreibung = "-";
             CrcParameter.Einheit = "0x{0:X8}";
@@ -600,7 +600,7 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Initialisiert alle Parameter des Ger채tes.
+        /// Initialisiert alle Parameter des Gerätes.
         /// </summary>
         /// <param name="show">Fortschrittsanzeige während des Downloads anzeigen.</param>
         /// <param name="ForceParameterDescriptionDownload">Parameterbeschreibungen immer vom Gerät laden.</param>
@@ -696,7 +696,7 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Pr체ft ob ein Parameter in der Liste existiert.
+        /// Prüft ob ein Parameter in der Liste existiert.
         /// </summary>
         /// <param name="ParaID">ID des zu suchenden Parameters</param>
         /// <returns>Boolean</returns>
@@ -753,8 +753,7 @@ namespace TALTEDEX.Interface
                 using (FileStream textReader = new FileStream(filename, FileMode.Open))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(TALTEDEX.Interface.Device));
-                    TALTEDEX.Interface.Device newDev = new TALTEDEX.Interface.Device();
-                    newDev = (TALTEDEX.Interface.Device)serializer.Deserialize(textReader);
+                    TALTEDEX.Interface.Device newDev = (TALTEDEX.Interface.Device)serializer.Deserialize(textReader);
 
                     newDev.ParaList = new Dictionary<ushort, Parameter>();
                     foreach (SerializableParameter sp in newDev.SerializableParaList)
@@ -777,8 +776,7 @@ namespace TALTEDEX.Interface
                     }
 
                     textReader.Close();
-                    ParaInterface paraInterface = new OfflineParaInterface();
-                    newDev.PInterface = paraInterface;
+                    newDev.PInterface = new OfflineParaInterface();
                     newDev.Initialized = true;
                     Console.WriteLine("File loaded:");
                     Console.WriteLine(filename);
@@ -820,7 +818,7 @@ namespace TALTEDEX.Interface
                             if (para.SubIDCount > 1)
                                 line = line + " [" + (subIndx).ToString() + "]";
 
-                            textWriter.WriteLine(line + ";" + para.Bezeichnung + ";" + para[(ushort)subIndx] + ";" + para.DataType.ToString());
+                            textWriter.WriteLine(line + ";" + para.Bezeichnung + ";" + para[subIndx] + ";" + para.DataType.ToString());
                         }
                     }
                 }
@@ -836,14 +834,14 @@ namespace TALTEDEX.Interface
                 Dictionary<ushort, Parameter> liste = new Dictionary<ushort, Parameter>();
                 //Lesen AnzahlParameter
 
-                TALTEDEX.Interface.Parameter ParaTemp = new TALTEDEX.Interface.Parameter(1);
-                ParaTemp.ParaID = 50;
-                ParaTemp.DatenTyp = 5;
+                TALTEDEX.Interface.Parameter AnzParaRead = new TALTEDEX.Interface.Parameter(1);
+                AnzParaRead.ParaID = 50;
+                AnzParaRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
 
                 ushort AnzPara;
                 try
                 {
-                    AnzPara = (ushort)this.PInterface.ReadFromDevice<UInt32>(ParaTemp, 0);
+                    AnzPara = (ushort)this.PInterface.ReadFromDevice<UInt32>(AnzParaRead, 0);
                 }
                 catch
                 {
@@ -870,14 +868,14 @@ namespace TALTEDEX.Interface
 
                 TALTEDEX.Interface.Parameter ParaIdsRead = new TALTEDEX.Interface.Parameter(AnzPara);
                 ParaIdsRead.ParaID = 51;
-                ParaIdsRead.DatenTyp = 3;
+                ParaIdsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
                 ushort[] ParaIds = this.PInterface.ReadFromDevice<ushort>(ParaIdsRead);
                 System.Console.WriteLine("ParaIds={0}", ParaIds.Length);
 
                 TALTEDEX.Interface.Parameter StrAccessIdx = new TALTEDEX.Interface.Parameter(AnzPara);
                 StrAccessIdx.ParaID = 67;
-                StrAccessIdx.DatenTyp = 5;
-                this.PInterface.WriteToDevice<UInt32>(StrAccessIdx, 0, (uint)0);
+                StrAccessIdx.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
+                this.PInterface.WriteToDevice<UInt32>(StrAccessIdx, 0, 0);
 
                 System.Console.WriteLine("PARA_StrAccessIdx");
                 ParameterInfoLesenProgressEventArg infoArg = new ParameterInfoLesenProgressEventArg();
@@ -887,7 +885,7 @@ namespace TALTEDEX.Interface
 
                 TALTEDEX.Interface.Parameter GroupIdsRead = new TALTEDEX.Interface.Parameter(AnzPara);
                 GroupIdsRead.ParaID = 52;
-                GroupIdsRead.DatenTyp = 3;
+                GroupIdsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
                 ushort[] groupIds = this.PInterface.ReadFromDevice<UInt16>(GroupIdsRead);
 
                 infoArg = new ParameterInfoLesenProgressEventArg();
@@ -915,7 +913,7 @@ namespace TALTEDEX.Interface
                     if (DeviceInitProgress != null) this.DeviceInitProgress(this, infoArg);
                     TALTEDEX.Interface.Parameter NamesRead = new TALTEDEX.Interface.Parameter(subPara);
                     NamesRead.ParaID = 53;
-                    NamesRead.DatenTyp = 11;
+                    NamesRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
                     string[] tmpNames = this.PInterface.ReadFromDevice<string>(NamesRead);
                     if (tmpNames == null)
                     {
@@ -923,11 +921,11 @@ namespace TALTEDEX.Interface
                     }
                     else
                     {
-                        int l1 = tmpNames.Length;
-                        if (l1 > subPara)
-                            l1 = subPara;
-                        else if (l1 < subPara) { }
-                        for (int i = 0; i < l1; i++)
+                        int nameCount = tmpNames.Length;
+                        if (nameCount > subPara)
+                            nameCount = subPara;
+                        else if (nameCount < subPara) { }
+                        for (int i = 0; i < nameCount; i++)
                             names[block * 256 + i] = tmpNames[i];
                     }
 
@@ -937,7 +935,7 @@ namespace TALTEDEX.Interface
                     if (DeviceInitProgress != null) this.DeviceInitProgress(this, infoArg);
                     TALTEDEX.Interface.Parameter DescriptionsRead = new TALTEDEX.Interface.Parameter(subPara);
                     DescriptionsRead.ParaID = 54;
-                    DescriptionsRead.DatenTyp = 11;
+                    DescriptionsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
                     string[] tmpDesc = this.PInterface.ReadFromDevice<string>(DescriptionsRead);
                     if (tmpDesc == null)
                     {
@@ -945,11 +943,11 @@ namespace TALTEDEX.Interface
                     }
                     else
                     {
-                        int l2 = tmpDesc.Length;
-                        if (l2 > subPara)
-                            l2 = subPara;
-                        else if (l2 < subPara) { }
-                        for (int i = 0; i < l2; i++)
+                        int descCount = tmpDesc.Length;
+                        if (descCount > subPara)
+                            descCount = subPara;
+                        else if (descCount < subPara) { }
+                        for (int i = 0; i < descCount; i++)
                             descriptions[block * 256 + i] = tmpDesc[i];
                     }
 
@@ -959,7 +957,7 @@ namespace TALTEDEX.Interface
                     if (DeviceInitProgress != null) this.DeviceInitProgress(this, infoArg);
                     TALTEDEX.Interface.Parameter FormatsRead = new TALTEDEX.Interface.Parameter(subPara);
                     FormatsRead.ParaID = 55;
-                    FormatsRead.DatenTyp = 11;
+                    FormatsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
                     string[] tmpFormats = this.PInterface.ReadFromDevice<string>(FormatsRead);
                     if (tmpFormats == null)
                     {
@@ -967,11 +965,11 @@ namespace TALTEDEX.Interface
                     }
                     else
                     {
-                        int l3 = tmpFormats.Length;
-                        if (l3 > subPara)
-                            l3 = subPara;
-                        else if (l3 < subPara) { }
-                        for (int i = 0; i < l3; i++)
+                        int formatCount = tmpFormats.Length;
+                        if (formatCount > subPara)
+                            formatCount = subPara;
+                        else if (formatCount < subPara) { }
+                        for (int i = 0; i < formatCount; i++)
                             formats[block * 256 + i] = tmpFormats[i];
                     }
 
@@ -985,7 +983,7 @@ namespace TALTEDEX.Interface
 
                 TALTEDEX.Interface.Parameter AccessRead = new TALTEDEX.Interface.Parameter(AnzPara);
                 AccessRead.ParaID = 56;
-                AccessRead.DatenTyp = 3;
+                AccessRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
                 ushort[] accesss = this.PInterface.ReadFromDevice<UInt16>(AccessRead);
                 System.Console.WriteLine("Access={0}", accesss.Length);
                 if (DeviceInitProgress != null)
@@ -998,7 +996,7 @@ namespace TALTEDEX.Interface
 
                 TALTEDEX.Interface.Parameter TypesRead = new TALTEDEX.Interface.Parameter(AnzPara);
                 TypesRead.ParaID = 57;
-                TypesRead.DatenTyp = 3;
+                TypesRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
                 ushort[] types = this.PInterface.ReadFromDevice<UInt16>(TypesRead);
                 if (DeviceInitProgress != null)
                 {
@@ -1010,7 +1008,7 @@ namespace TALTEDEX.Interface
 
                 TALTEDEX.Interface.Parameter subsRead = new TALTEDEX.Interface.Parameter(AnzPara);
                 subsRead.ParaID = 58;
-                subsRead.DatenTyp = 3;
+                subsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
                 ushort[] subs = this.PInterface.ReadFromDevice<UInt16>(subsRead);
                 if (DeviceInitProgress != null)
                 {
@@ -1023,7 +1021,7 @@ namespace TALTEDEX.Interface
                 for (int i = 0; i < AnzPara; i++)
                 {
                     if (ParaIds[i] >= 50 && ParaIds[i] <= 67) continue;
-                    if (types[i] == 7) continue;
+                    if (types[i] == (ushort)Parameter.DataTypes.TYPE_boolean) continue;
 
                     Parameter para = new TALTEDEX.Interface.Parameter(subs[i]);
                     para.ParaID = ParaIds[i];
@@ -1040,7 +1038,7 @@ namespace TALTEDEX.Interface
                         // Get MINIMUM / MAXIMUM / DEFAULT
                         Parameter currentOptionsParameter = new Parameter(4);
                         currentOptionsParameter.ParaID = 66;
-                        currentOptionsParameter.DatenTyp = 8;
+                        currentOptionsParameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_float32;
                         this.PInterface.WriteToDevice<Single>(currentOptionsParameter, 0, Convert.ToSingle(para.ParaID));
                         float[] currentOptionsResult = this.PInterface.ReadFromDevice<Single>(currentOptionsParameter);
                         if (currentOptionsResult.Length > 3)
@@ -1067,12 +1065,12 @@ namespace TALTEDEX.Interface
         }
 
         /// <summary>
-        /// Liest alle verf체gbaren Gruppen eines Ger채tes ein.
+        /// Liest alle verfügbaren Gruppen eines Gerätes ein.
         /// Dazu wird der Anzahl Gruppen Parameter mit ParaID=PARA_Gruppeanzahl
         /// gelesen und dann nacheinender die Gruppenattribute GruppenID,
-        /// ParaGruppeID (enth채lt die GruppenID der H철her liegenden Gruppe)
+        /// ParaGruppeID (enthält die GruppenID der Höher liegenden Gruppe)
         /// und Gruppenname zu lesen.
-        /// Die daraus ermittelte Gruppeninformation wird der Liste hinzugef체gt.
+        /// Die daraus ermittelte Gruppeninformation wird der Liste hinzugefügt.
         /// </summary>
         /// <returns>Die Liste mit allen Gruppen.</returns>
         public List<Group> GruppenListeInitialisieren()
@@ -1080,20 +1078,20 @@ namespace TALTEDEX.Interface
             List<Group> liste = new List<Group>();
 
             //Lesen AnzahlGruppenwerte
-            TALTEDEX.Interface.Parameter ParaTemp1 = new TALTEDEX.Interface.Parameter(1);
-            ParaTemp1.ParaID = 67;
-            ParaTemp1.DatenTyp = 5;
+            TALTEDEX.Interface.Parameter StrAccessIdx = new TALTEDEX.Interface.Parameter(1);
+            StrAccessIdx.ParaID = 67;
+            StrAccessIdx.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             // With this parameter the download parameter list will be selected
-            this.PInterface.WriteToDevice<UInt32>(ParaTemp1, 0, (uint)0);
+            this.PInterface.WriteToDevice<UInt32>(StrAccessIdx, 0, 0);
 
-            Parameter tmpParaRead = new Parameter(1);
-            tmpParaRead.ParaID = 62;
-            tmpParaRead.DatenTyp = 5;
+            Parameter anzahlRead = new Parameter(1);
+            anzahlRead.ParaID = 62;
+            anzahlRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
 
             UInt16 Anzahl;
             try
             {
-                Anzahl = (UInt16)this.PInterface.ReadFromDevice<UInt32>(tmpParaRead, 0);
+                Anzahl = (UInt16)this.PInterface.ReadFromDevice<UInt32>(anzahlRead, 0);
             }
             catch
             {
@@ -1118,22 +1116,22 @@ namespace TALTEDEX.Interface
             }
 
             //Lesen GruppenIDs
-            Parameter tmpParaRead2 = new Parameter(Anzahl);
-            tmpParaRead2.ParaID = 63;
-            tmpParaRead2.DatenTyp = 3;
-            UInt16[] gruppenIDs = this.PInterface.ReadFromDevice<UInt16>(tmpParaRead2);
+            Parameter gruppenIDsRead = new Parameter(Anzahl);
+            gruppenIDsRead.ParaID = 63;
+            gruppenIDsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
+            UInt16[] gruppenIDs = this.PInterface.ReadFromDevice<UInt16>(gruppenIDsRead);
 
             //Lesen ParentGruppenIDs
-            Parameter tmpParaRead3 = new Parameter(Anzahl);
-            tmpParaRead3.ParaID = 64;
-            tmpParaRead3.DatenTyp = 3;
-            UInt16[] parentGruppenIDs = this.PInterface.ReadFromDevice<UInt16>(tmpParaRead3);
+            Parameter parentGruppenIDsRead = new Parameter(Anzahl);
+            parentGruppenIDsRead.ParaID = 64;
+            parentGruppenIDsRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint16;
+            UInt16[] parentGruppenIDs = this.PInterface.ReadFromDevice<UInt16>(parentGruppenIDsRead);
 
             //Lesen GruppenNamen
-            Parameter tmpParaRead4 = new Parameter(Anzahl);
-            tmpParaRead4.ParaID = 65;
-            tmpParaRead4.DatenTyp = 11;
-            String[] namen = this.PInterface.ReadFromDevice<String>(tmpParaRead4);
+            Parameter namenRead = new Parameter(Anzahl);
+            namenRead.ParaID = 65;
+            namenRead.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
+            String[] namen = this.PInterface.ReadFromDevice<String>(namenRead);
 
             //Jetzt die Gruppenliste zusammenbauen
             for (int i = 0; i < Anzahl; i++)
@@ -1156,7 +1154,7 @@ namespace TALTEDEX.Interface
             
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 1;
-            parameter.DatenTyp = 11;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
             parameter.Bezeichnung = "Identification";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1165,7 +1163,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 2;
-            parameter.DatenTyp = 1;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint8;
             parameter.Bezeichnung = "V0";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1174,7 +1172,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 3;
-            parameter.DatenTyp = 1;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint8;
             parameter.Bezeichnung = "V1";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1183,7 +1181,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 33;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FlashCmd";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1193,7 +1191,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(128);
             parameter.ParaID = 34;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "Mem";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1202,7 +1200,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(2);
             parameter.ParaID = 30;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "StartAdr";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1211,7 +1209,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(6);
             parameter.ParaID = 31;
-            parameter.DatenTyp = 1;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint8;
             parameter.Bezeichnung = "MacAdr";
             parameter.Beschreibung = "Individual Device Mac Adr";
             parameter.Einheit = "{0:X2}";
@@ -1221,7 +1219,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(4);
             parameter.ParaID = 32;
-            parameter.DatenTyp = 1;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint8;
             parameter.Bezeichnung = "IpAdr";
             parameter.Beschreibung = "Aktuelle Ip Adresse";
             parameter.Einheit = "{0}";
@@ -1230,7 +1228,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 35;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "ProductId";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1240,7 +1238,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 36;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "HardwareId";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1250,7 +1248,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(2);
             parameter.ParaID = 37;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "DeviceGUID";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1260,7 +1258,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 38;
-            parameter.DatenTyp = 11;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
             parameter.Bezeichnung = "DeviceSerial";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1270,7 +1268,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 39;
-            parameter.DatenTyp = 11;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
             parameter.Bezeichnung = "FirmwareIdentification";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1279,7 +1277,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 40;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FirmwareV0";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1288,7 +1286,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 41;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FirmwareV1";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1297,7 +1295,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 42;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FirmwareCRC";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1306,7 +1304,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 43;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FirmwareSize";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1315,7 +1313,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 44;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "FirmwareUpdateTime";
             parameter.Beschreibung = "-";
             parameter.Einheit = "0x{0:X8}";
@@ -1324,7 +1322,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(2);
             parameter.ParaID = 27;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "DeviceCRC";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1333,7 +1331,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 45;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "ProductIdBegin";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1342,7 +1340,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 46;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "ProductIdEnd";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1351,7 +1349,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 47;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "DeviceHardwareVersionBegin";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1360,7 +1358,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 48;
-            parameter.DatenTyp = 5;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_uint32;
             parameter.Bezeichnung = "DeviceHardwareVersionEnd";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1369,7 +1367,7 @@ namespace TALTEDEX.Interface
 
             parameter = new TALTEDEX.Interface.Parameter(1);
             parameter.ParaID = 49;
-            parameter.DatenTyp = 11;
+            parameter.DatenTyp = (ushort)Parameter.DataTypes.TYPE_string;
             parameter.Bezeichnung = "DeviceSerialNumbers";
             parameter.Beschreibung = "-";
             parameter.Einheit = "{0}";
@@ -1450,16 +1448,16 @@ namespace TALTEDEX.Interface
         #region EVENTS
 
         /// <summary>
-        /// Event welches beim Hochladen aller Ger채te-Parameter gesendet wird.
+        /// Event welches beim Hochladen aller Geräte-Parameter gesendet wird.
         /// </summary>
         public event EventHandler DeviceInitProgress;
         /// <summary>
-        /// Delegat f체r Hochladen aller Ger채te-Parameter
+        /// Delegat für Hochladen aller Geräte-Parameter
         /// </summary>
         private delegate void DeviceInitialize_Delegate(object sender, ParameterInfoLesenProgressEventArg arg);
 
         /// <summary>
-        /// Delegat f체r Hochladen alle Ger채te-Parameter
+        /// Delegat für Hochladen alle Geräte-Parameter
         /// </summary>
         private delegate void ReadAllParameterValues_Delegate(object sender, ParameterInfoLesenProgressEventArg arg);
         #endregion

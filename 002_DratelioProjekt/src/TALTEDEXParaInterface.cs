@@ -232,17 +232,17 @@ namespace TALTEDEX.Interface
             {
                 try
                 {
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(_ReadGroupParameterJob), new ThreadStartArg(show, list));
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(_ReadParameterListJob), new ThreadStartArg(show, list));
                 }
                 catch { }
             }
             else
             {
-                this._ReadGroupParameterJob(new ThreadStartArg(show, list));
+                this._ReadParameterListJob(new ThreadStartArg(show, list));
             }
         }
 
-        private void _ReadGroupParameterJob(object parameter)
+        private void _ReadParameterListJob(object parameter)
         {
             bool show;
             InfoBox info;
@@ -255,7 +255,7 @@ namespace TALTEDEX.Interface
                 string progresstext = "total of " + arg.list.Length.ToString() + " Parameters";
                 info = new InfoBox("Reading parameter values", progresstext, "", "", InfoBox.InfoBoxButtons.NONE, InfoBox.InfoBoxIcons.NORMAL_PROGRESS);
                 info.ProgressMinValue = 0;
-                info.ProgressMaxValue = (int)list.Length;
+                info.ProgressMaxValue = list.Length;
                 if (show)
                     info.Show();
 
@@ -369,14 +369,14 @@ namespace TALTEDEX.Interface
                 {
                     string versionMajor = string.Empty;
                     string VersionMinor = string.Empty;
-                    bool error = true;
-                    error &= pinterface.WertLesen("V0", ref versionMajor);
-                    error &= pinterface.WertLesen("V1", ref VersionMinor);
+                    bool versionRead = true;
+                    versionRead &= pinterface.WertLesen("V0", ref versionMajor);
+                    versionRead &= pinterface.WertLesen("V1", ref VersionMinor);
                     if (versionMajor.Contains("???"))
                         versionMajor = "??";
                     if (VersionMinor.Contains("???"))
                         VersionMinor = "??";
-                    if (error)
+                    if (versionRead)
                     {
                         if (!SerialPorts.Contains(port))
                         {
@@ -389,10 +389,10 @@ namespace TALTEDEX.Interface
                         {
                             if (item.PInterface.GetType() == typeof(SerialParaInterface))
                             {
-                                SerialParaInterface sbuspint = (SerialParaInterface)item.PInterface;
-                                if (sbuspint.SPort == port)
+                                SerialParaInterface serialInterface = (SerialParaInterface)item.PInterface;
+                                if (serialInterface.SPort == port)
                                 {
-                                    if (sbuspint.SerialAddress == pinterface.SerialAddress)
+                                    if (serialInterface.SerialAddress == pinterface.SerialAddress)
                                     {
                                         known = true;
                                         break;
@@ -723,9 +723,9 @@ namespace TALTEDEX.Interface
                     {
                         if (item.ConnectionType == Device.CommInterfaceType.HESP)
                         {
-                            HespInterface hint = item.PInterface as HespInterface;
-                            if (hint.SerialAddress == adr)
-                                if (hint.SerialPort == arg.port)
+                            HespInterface hespInterface = item.PInterface as HespInterface;
+                            if (hespInterface.SerialAddress == adr)
+                                if (hespInterface.SerialPort == arg.port)
                                 {
                                     found = true;                     
                                     break;
@@ -910,9 +910,9 @@ namespace TALTEDEX.Interface
                     {
                         if (item.ConnectionType == Device.CommInterfaceType.HESPV2)
                         {
-                            HespV2Interface hint = item.PInterface as HespV2Interface;
-                            if (hint.SerialAddress == adr)
-                                if (hint.SerialPort == arg.port)
+                            HespV2Interface hespInterface = item.PInterface as HespV2Interface;
+                            if (hespInterface.SerialAddress == adr)
+                                if (hespInterface.SerialPort == arg.port)
                                 {
                                     found = true;
                                     break;
@@ -1072,10 +1072,10 @@ namespace TALTEDEX.Interface
         {
             if (dev.ParameterExists(3500) && dev.ParameterExists(3501))
             {
-                Parameter mte, mtx;
-                dev.Parameters.TryGetValue(3500, out mtx);
-                dev.Parameters.TryGetValue(3501, out mte);
-                TunnelToHespParaInterface tunnelFacility = new TunnelToHespParaInterface(dev.PInterface, mte, mtx);
+                Parameter data, cmd;
+                dev.Parameters.TryGetValue(3500, out cmd);
+                dev.Parameters.TryGetValue(3501, out data);
+                TunnelToHespParaInterface tunnelFacility = new TunnelToHespParaInterface(dev.PInterface, data, cmd);
                 Device hespDevice = new Device();
                 tunnelFacility.ParameterRead += new EventHandler(ParaInterface_ParameterRead);
                 tunnelFacility.ParameterWritten += new EventHandler(ParaInterface_ParameterWritten);
@@ -1242,12 +1242,12 @@ namespace TALTEDEX.Interface
 
         private int _Entangled_ConnectToDevice(UInt64 Guid)
         {            
-            foreach (Device _dev in Devices)
+            foreach (Device item in Devices)
             {
-                if (_dev.PInterface.GetType() == typeof(EntangledTunneInterface))
+                if (item.PInterface.GetType() == typeof(EntangledTunneInterface))
                 {
-                    EntangledTunneInterface dev = (_dev.PInterface as EntangledTunneInterface);
-                    if (dev.Guid == Guid)
+                    EntangledTunneInterface entangledInterface = (item.PInterface as EntangledTunneInterface);
+                    if (entangledInterface.Guid == Guid)
                     {
                         InfoBox.Show("Entangled", "Es besteht bereits eine Verbindung zum Gerät", "", "",
                     InfoBox.InfoBoxButtons.OK, InfoBox.InfoBoxIcons.NORMAL);
@@ -1336,7 +1336,7 @@ namespace TALTEDEX.Interface
                 foreach (HespInterface.HespSerialPort item in HespSerialPorts)
                 {
                     if (value == 0)
-                        item.Timeout = 250;
+                        item.Timeout = HespInterface.HespSerialPort.TimeoutDefault;
                     else
                         item.Timeout = value;
                 }
@@ -1363,10 +1363,10 @@ namespace TALTEDEX.Interface
                     {
                         try
                         {
-                            if (item.ParameterExists((UInt16)8))
+                            if (item.ParameterExists(8))
                             {
                                 for (int i = 0; i < 10; i++)
-                                    if (item.Parameters[(UInt16)8].WriteToDevice<UInt16>(0, 0))
+                                    if (item.Parameters[8].WriteToDevice<UInt16>(0, 0))
                                         break;
                             }
                         }

@@ -242,14 +242,14 @@ namespace TALTEDEX.Interface
 
                     if ( (Message.ID > 0x1000) && (Message.ID < 0x6000) )
                     {
-                        UInt32 aDef = (Message.ID >> 5) & 0x1F;
+                        UInt32 senderAdr = (Message.ID >> 5) & 0x1F;
                         using (MemoryStream ms = new MemoryStream(Message.DATA))
                         using (BinaryReader reader = new BinaryReader(ms))
                         {
-                            UInt32 gDef = reader.ReadUInt32();
+                            UInt32 value = reader.ReadUInt32();
                             UInt16 subId = reader.ReadUInt16();
                             UInt16 paraId = reader.ReadUInt16();
-                            if ((aDef == entry.SenderAdr) && (paraId == entry.ParaId) && (subId == entry.SubId))
+                            if ((senderAdr == entry.SenderAdr) && (paraId == entry.ParaId) && (subId == entry.SubId))
                             {
                                 entry.Message = Message;
                                 entry.OnMatchEvent.Set();

@@ -453,7 +453,7 @@ namespace TALTEDEX.Interface
             
             msg.MSGTYPE = TPCANMessageType.PCAN_MESSAGE_EXTENDED;
             msg.LEN = 8;
-            msg.DATA = new Byte[8] { 0x01, 0x00, 0x00, 0x00, 0x00, 0x00, (byte)0x3, (byte)0x0 };
+            msg.DATA = new Byte[8] { 0x01, 0x00, 0x00, 0x00, 0x00, 0x00, 0x3, 0x0 };
 
             if (WaitForParaAccessMessage(
                 () =>
@@ -505,7 +505,7 @@ namespace TALTEDEX.Interface
             , CanNetworkManagementIds.HE_CAN_MSG_ID_NETWORK_SET_NODE_ADDR, 0xFFFFFFE0, ref msg) == true)
             {
                 // We found some device, now wait until no more devices respond to the HE_CAN_MSG_ID_NETWORK_SET_NODE_ADDR Message. Most time this Message will be sent twice (one for defining the address and then for confirmation)
-                msgIdNetworkSetNodeAddr0ResponseDev[(UInt32)(msg.ID & 0x1f)] = true;
+                msgIdNetworkSetNodeAddr0ResponseDev[msg.ID & 0x1f] = true;
             }
             
             while (WaitForNetworkManagementMessage(
@@ -515,7 +515,7 @@ namespace TALTEDEX.Interface
             , CanNetworkManagementIds.HE_CAN_MSG_ID_NETWORK_SET_NODE_ADDR, 0xFFFFFFE0, ref msg) == true)
             {
                 // We found some device, now wait until no more devices respond to the HE_CAN_MSG_ID_NETWORK_SET_NODE_ADDR Message. Most time this Message will be sent twice (one for defining the address and then for confirmation)
-                msgIdNetworkSetNodeAddr0ResponseDev[(UInt32)(msg.ID & 0x1F)] = true;
+                msgIdNetworkSetNodeAddr0ResponseDev[msg.ID & 0x1F] = true;
             }
 
             // 2nd Attempt : Send Bus Reset again and get all intermediate HE_CAN_MSG_ID_NETWORK_SET_NODE_ADDR Messages
@@ -527,7 +527,7 @@ namespace TALTEDEX.Interface
             , CanNetworkManagementIds.HE_CAN_MSG_ID_NETWORK_SET_NODE_ADDR, 0xFFFFFFE0, ref msg) == true)
             {
                 // We found some device, now wait until no more devices respond to the HE_CAN_MSG_ID_NETWORK_SET_NODE_ADDR Message. Most time this Message will be sent twice (one for defining the address and then for confirmation)
-                msgIdNetworkSetNodeAddr0ResponseDev[(UInt32)(msg.ID & 0x1f)] = true;                
+                msgIdNetworkSetNodeAddr0ResponseDev[msg.ID & 0x1f] = true;                
             }
 
             while (WaitForNetworkManagementMessage(
@@ -537,7 +537,7 @@ namespace TALTEDEX.Interface
             , CanNetworkManagementIds.HE_CAN_MSG_ID_NETWORK_SET_NODE_ADDR, 0xFFFFFFE0, ref msg) == true)
             {
                 // We found some device, now wait until no more devices respond to the HE_CAN_MSG_ID_NETWORK_SET_NODE_ADDR Message. Most time this Message will be sent twice (one for defining the address and then for confirmation)
-                msgIdNetworkSetNodeAddr0ResponseDev[(UInt32)(msg.ID & 0x1f)] = true;
+                msgIdNetworkSetNodeAddr0ResponseDev[msg.ID & 0x1f] = true;
             }
 
             // 3rd Attempt : Check whether a device responds on address zero

@@ -188,7 +188,7 @@ namespace TALTEDEX.Interface
 
             // Den Sendepuffer Vorbereiten
             Msg = new Peak.Can.Basic.TPCANMsg();
-            Msg.ID = 0x3000u + (_DevAdr & 0x1F);
+            Msg.ID = (uint)CanNetworkPort.CanParaAccessMsgIds.PARA_READ + (_DevAdr & 0x1F);
             Msg.LEN = 8;
             Msg.MSGTYPE = Peak.Can.Basic.TPCANMessageType.PCAN_MESSAGE_EXTENDED;
             Msg.DATA = new byte[8];
@@ -250,7 +250,7 @@ namespace TALTEDEX.Interface
             {
                 // Den Sendepuffer Vorbereiten
                 Msg = new Peak.Can.Basic.TPCANMsg();
-                Msg.ID = 0x3000u + (_DevAdr & 0x1F);
+                Msg.ID = (uint)CanNetworkPort.CanParaAccessMsgIds.PARA_READ + (_DevAdr & 0x1F);
                 Msg.LEN = 8;
                 Msg.MSGTYPE = Peak.Can.Basic.TPCANMessageType.PCAN_MESSAGE_EXTENDED;
                 Msg.DATA = new byte[8];

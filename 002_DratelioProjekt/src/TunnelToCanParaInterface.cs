@@ -236,7 +236,7 @@ namespace TALTEDEX.Interface
 
             // TPCANMsg-Struktur aufbauen...
             Msg = new TPCANMsg();
-            Msg.ID = 0x33E0u + (this._DevAdr & 0x1f);
+            Msg.ID = (uint)CanTunnelPort.CanParaAccessMsgIds.PARA_READ + (this._DevAdr & 0x1f);
             Msg.LEN = 8;
             Msg.MSGTYPE = TPCANMessageType.PCAN_MESSAGE_EXTENDED;
             Msg.DATA = new byte[8];
@@ -297,7 +297,7 @@ namespace TALTEDEX.Interface
             {
                 // TPCANMsg-Struktur aufbauen...
                 Msg = new TPCANMsg();
-                Msg.ID = 0x33E0u + (this._DevAdr & 0x1f);
+                Msg.ID = (uint)CanTunnelPort.CanParaAccessMsgIds.PARA_READ + (this._DevAdr & 0x1f);
                 Msg.LEN = 8;
                 Msg.MSGTYPE = TPCANMessageType.PCAN_MESSAGE_EXTENDED;
                 Msg.DATA = new byte[8];

@@ -78,7 +78,7 @@ namespace TALTEDEX.Interface
 
             public override bool Match(TPCANMsg msg)
             {
-                if (msg.ID > 0xFFF && msg.ID < 0x6000)
+                if (msg.ID > (uint)CanParaAccessMsgIds.BEGIN && msg.ID < (uint)CanParaAccessMsgIds.END)
                 {
                     uint SenderAdrReceived = (msg.ID >> 5) & 0x1F;
                     using (MemoryStream stream = new MemoryStream(msg.DATA))

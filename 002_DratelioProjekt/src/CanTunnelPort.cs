@@ -566,7 +566,7 @@ namespace TALTEDEX.Interface
             List<TPCANMsg> CanMessages = new List<TPCANMsg>();
 
             //device with fixed Address will respond, if they are on manged CAN
-            Dictionary<uint, bool> ids1 = new Dictionary<uint, bool>();
+            Dictionary<uint, bool> addresses = new Dictionary<uint, bool>();
 
             RxBuffer.Clear();
             if (WaitForMultipleNetworkManagementMessages(() =>
@@ -576,7 +576,7 @@ namespace TALTEDEX.Interface
             {
                 foreach (TPCANMsg msg in CanMessages)
                 {
-                    ids1[msg.ID & 0x1F] = true;
+                    addresses[msg.ID & 0x1F] = true;
                 }
             }
 
@@ -587,14 +587,14 @@ namespace TALTEDEX.Interface
             {
                 foreach (TPCANMsg msg in CanMessages)
                 {
-                    ids1[msg.ID & 0x1F] = true;
+                    addresses[msg.ID & 0x1F] = true;
                 }
             }
 
             if (DeviceOnAddressZero())
                 result.Add(0);
 
-            result.AddRange(ids1.Keys);
+            result.AddRange(addresses.Keys);
             return result;
         }
 

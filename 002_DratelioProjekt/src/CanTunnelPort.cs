@@ -499,8 +499,7 @@ namespace TALTEDEX.Interface
                     }
                 }
 
-                NetworkStream stream2 = client.GetStream();
-                stream2.Write(buffer, 0, 16);
+                client.GetStream().Write(buffer, 0, 16);
 
                 return true;
             }

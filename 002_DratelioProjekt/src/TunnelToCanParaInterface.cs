@@ -241,9 +241,9 @@ namespace TALTEDEX.Interface
             Msg.MSGTYPE = TPCANMessageType.PCAN_MESSAGE_EXTENDED;
             Msg.DATA = new byte[8];
             // .. Anforderung schreiben...
-            using (MemoryStream _MS1 = new MemoryStream(Msg.DATA, 0, 8))
+            using (MemoryStream ms = new MemoryStream(Msg.DATA, 0, 8))
             {
-                BinaryWriter _bw = new BinaryWriter(_MS1);
+                BinaryWriter _bw = new BinaryWriter(ms);
                 _bw.Write((uint)p.DataType);
                 _bw.Write((UInt16)SubID);
                 _bw.Write((UInt16)p.ParaID);
@@ -258,9 +258,9 @@ namespace TALTEDEX.Interface
                 {
                     if (IsParaReadAccessAckMsg(Msg.ID))
                     {
-                        using (MemoryStream _MS1 = new MemoryStream(Msg.DATA))
+                        using (MemoryStream ms = new MemoryStream(Msg.DATA))
                         {
-                            BinaryReader _br = new BinaryReader(_MS1);
+                            BinaryReader _br = new BinaryReader(ms);
                             p._Data[SubID] = Generic.ReadDataFromStream(p, _br);
                         }
 
@@ -303,9 +303,9 @@ namespace TALTEDEX.Interface
                 Msg.DATA = new byte[8];
                 //  ... Anforderung schreiben...
                 UInt16 Subaddress = (UInt16)(SubID * 256 + BytePointer);
-                using (MemoryStream _MS1 = new MemoryStream(Msg.DATA, 0, 8))
+                using (MemoryStream ms = new MemoryStream(Msg.DATA, 0, 8))
                 {
-                    BinaryWriter _bw = new BinaryWriter(_MS1);
+                    BinaryWriter _bw = new BinaryWriter(ms);
                     _bw.Write((uint)p.DataType);
                     _bw.Write(Subaddress);
                     _bw.Write((UInt16)p.ParaID);
@@ -343,9 +343,9 @@ namespace TALTEDEX.Interface
                 }
 
             }
-            using (MemoryStream _MS1 = new MemoryStream(CachedData))
+            using (MemoryStream ms = new MemoryStream(CachedData))
             {
-                BinaryReader _br = new BinaryReader(_MS1);
+                BinaryReader _br = new BinaryReader(ms);
                 int _Count = _br.ReadByte();
 
                 _Data = string.Empty;
@@ -397,9 +397,9 @@ namespace TALTEDEX.Interface
             Msg.LEN = 8;
             Msg.MSGTYPE = TPCANMessageType.PCAN_MESSAGE_EXTENDED;
             Msg.DATA = new byte[8];
-            using (MemoryStream _MS1 = new MemoryStream(Msg.DATA, 0, 8))
+            using (MemoryStream ms = new MemoryStream(Msg.DATA, 0, 8))
             {
-                BinaryWriter _bw = new BinaryWriter(_MS1);
+                BinaryWriter _bw = new BinaryWriter(ms);
 
                 for (int i = 0; i < cValue.Length; i++)
                     _bw.Write(cValue[i]);
@@ -459,9 +459,9 @@ namespace TALTEDEX.Interface
                 Msg.DATA = new byte[8];
                 // .. Byte in TPCANMsg-Puffer kopieren..
                 UInt16 Subaddress = (UInt16)(SubID * 256 + i);
-                using (MemoryStream _MS1 = new MemoryStream(Msg.DATA, 0, 8))
+                using (MemoryStream ms = new MemoryStream(Msg.DATA, 0, 8))
                 {
-                    BinaryWriter _bw = new BinaryWriter(_MS1);
+                    BinaryWriter _bw = new BinaryWriter(ms);
 
                     if (i == 0)
                         _bw.Write((byte)Value.Length);
@@ -544,9 +544,9 @@ namespace TALTEDEX.Interface
             Msg.LEN = 8;
             Msg.MSGTYPE = TPCANMessageType.PCAN_MESSAGE_EXTENDED;
             Msg.DATA = new byte[8];
-            using (MemoryStream _MS1 = new MemoryStream(Msg.DATA, 0, 8))
+            using (MemoryStream ms = new MemoryStream(Msg.DATA, 0, 8))
             {
-                BinaryWriter _bw = new BinaryWriter(_MS1);
+                BinaryWriter _bw = new BinaryWriter(ms);
                 Generic.WriteDataToStream(p, _bw, val);
                 int rBytes = Parameter.DataTypeSize(p.DataType);
                 for (int i = rBytes; i < 4; i++)

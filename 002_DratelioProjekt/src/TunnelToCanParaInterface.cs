@@ -245,8 +245,8 @@ namespace TALTEDEX.Interface
             {
                 BinaryWriter _bw = new BinaryWriter(ms);
                 _bw.Write((uint)p.DataType);
-                _bw.Write((UInt16)SubID);
-                _bw.Write((UInt16)p.ParaID);
+                _bw.Write(SubID);
+                _bw.Write(p.ParaID);
                 _bw.Flush();
             }
 
@@ -308,7 +308,7 @@ namespace TALTEDEX.Interface
                     BinaryWriter _bw = new BinaryWriter(ms);
                     _bw.Write((uint)p.DataType);
                     _bw.Write(Subaddress);
-                    _bw.Write((UInt16)p.ParaID);
+                    _bw.Write(p.ParaID);
                     _bw.Flush();
                 }
 
@@ -407,8 +407,8 @@ namespace TALTEDEX.Interface
                 for (int i = cValue.Length; i < 4; i++)
                     _bw.Write((byte)0);
 
-                _bw.Write((UInt16)SubID);
-                _bw.Write((UInt16)p.ParaID);
+                _bw.Write(SubID);
+                _bw.Write(p.ParaID);
 
                 _bw.Flush();
             }
@@ -474,8 +474,8 @@ namespace TALTEDEX.Interface
                     _bw.Write((byte)0);
                     _bw.Write((byte)0);
 
-                    _bw.Write((UInt16)Subaddress);
-                    _bw.Write((UInt16)p.ParaID);
+                    _bw.Write(Subaddress);
+                    _bw.Write(p.ParaID);
 
                     _bw.Flush();
                 }
@@ -552,8 +552,8 @@ namespace TALTEDEX.Interface
                 for (int i = rBytes; i < 4; i++)
                     _bw.Write((byte)0);
 
-                _bw.Write((UInt16)SubID);
-                _bw.Write((UInt16)p.ParaID);
+                _bw.Write(SubID);
+                _bw.Write(p.ParaID);
 
                 _bw.Flush();
             }

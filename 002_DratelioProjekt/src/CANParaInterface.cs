@@ -454,14 +454,14 @@ namespace TALTEDEX.Interface
 
         private bool CAN_StringParameterSchreiben(Parameter p, string[] Values)
         {
-            bool AllOn = true;
+            bool AllOk = true;
             for (ushort i = 0; i < p.SubIDCount; i++)
             {
                 if (i >= Values.Length)
                     break;
-                if (!CAN_StringParameterSchreiben(p, i, Values[i])) AllOn = false;
+                if (!CAN_StringParameterSchreiben(p, i, Values[i])) AllOk = false;
             }
-            return AllOn;
+            return AllOk;
         }
 
         /// <summary>

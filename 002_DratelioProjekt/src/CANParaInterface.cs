@@ -188,7 +188,7 @@ namespace TALTEDEX.Interface
 
             // Den Sendepuffer Vorbereiten
             Msg = new Peak.Can.Basic.TPCANMsg();
-            Msg.ID = 0x3000u + (_DevAdr & 0x1F);
+            Msg.ID = (uint)CanNetworkPort.CanParaAccessMsgIds.PARA_READ + (_DevAdr & 0x1F);
             Msg.LEN = 8;
             Msg.MSGTYPE = Peak.Can.Basic.TPCANMessageType.PCAN_MESSAGE_EXTENDED;
             Msg.DATA = new byte[8];
@@ -250,7 +250,7 @@ namespace TALTEDEX.Interface
             {
                 // Den Sendepuffer Vorbereiten
                 Msg = new Peak.Can.Basic.TPCANMsg();
-                Msg.ID = 0x3000u + (_DevAdr & 0x1F);
+                Msg.ID = (uint)CanNetworkPort.CanParaAccessMsgIds.PARA_READ + (_DevAdr & 0x1F);
                 Msg.LEN = 8;
                 Msg.MSGTYPE = Peak.Can.Basic.TPCANMessageType.PCAN_MESSAGE_EXTENDED;
                 Msg.DATA = new byte[8];
@@ -454,14 +454,14 @@ namespace TALTEDEX.Interface
 
         private bool CAN_StringParameterSchreiben(Parameter p, string[] Values)
         {
-            bool AllOn = true;
+            bool AllOk = true;
             for (ushort i = 0; i < p.SubIDCount; i++)
             {
                 if (i >= Values.Length)
                     break;
-                if (!CAN_StringParameterSchreiben(p, i, Values[i])) AllOn = false;
+                if (!CAN_StringParameterSchreiben(p, i, Values[i])) AllOk = false;
             }
-            return AllOn;
+            return AllOk;
         }
 
         /// <summary>

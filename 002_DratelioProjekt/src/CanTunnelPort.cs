@@ -78,7 +78,7 @@ namespace TALTEDEX.Interface
 
             public override bool Match(TPCANMsg msg)
             {
-                if (msg.ID > 0xFFF && msg.ID < 0x6000)
+                if (msg.ID > (uint)CanParaAccessMsgIds.BEGIN && msg.ID < (uint)CanParaAccessMsgIds.END)
                 {
                     uint SenderAdrReceived = (msg.ID >> 5) & 0x1F;
                     using (MemoryStream stream = new MemoryStream(msg.DATA))
@@ -499,8 +499,7 @@ namespace TALTEDEX.Interface
                     }
                 }
 
-                NetworkStream stream2 = client.GetStream();
-                stream2.Write(buffer, 0, 16);
+                client.GetStream().Write(buffer, 0, 16);
 
                 return true;
             }
@@ -566,7 +565,7 @@ namespace TALTEDEX.Interface
             List<TPCANMsg> CanMessages = new List<TPCANMsg>();
 
             //device with fixed Address will respond, if they are on manged CAN
-            Dictionary<uint, bool> ids1 = new Dictionary<uint, bool>();
+            Dictionary<uint, bool> addresses = new Dictionary<uint, bool>();
 
             RxBuffer.Clear();
             if (WaitForMultipleNetworkManagementMessages(() =>
@@ -576,7 +575,7 @@ namespace TALTEDEX.Interface
             {
                 foreach (TPCANMsg msg in CanMessages)
                 {
-                    ids1[msg.ID & 0x1F] = true;
+                    addresses[msg.ID & 0x1F] = true;
                 }
             }
 
@@ -587,14 +586,14 @@ namespace TALTEDEX.Interface
             {
                 foreach (TPCANMsg msg in CanMessages)
                 {
-                    ids1[msg.ID & 0x1F] = true;
+                    addresses[msg.ID & 0x1F] = true;
                 }
             }
 
             if (DeviceOnAddressZero())
                 result.Add(0);
 
-            result.AddRange(ids1.Keys);
+            result.AddRange(addresses.Keys);
             return result;
         }
 

@@ -114,8 +114,7 @@ namespace Entangled
                 using (FileStream stream = new FileStream(filename, FileMode.Open))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(EntangledAdressBook));
-                    EntangledAdressBook r = new EntangledAdressBook();
-                    r = (EntangledAdressBook)serializer.Deserialize(stream);
+                    EntangledAdressBook r = (EntangledAdressBook)serializer.Deserialize(stream);
                     stream.Close();
                     Console.WriteLine("File loaded:");
                     Console.WriteLine(filename);

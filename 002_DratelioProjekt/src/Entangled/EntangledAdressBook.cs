@@ -62,8 +62,8 @@ namespace Entangled
 
                 if (l == DeviceGuid)
                 {
-                    e.Identification = dev.ReadFromDevice((ushort)1, 0);   // Firmware-Identifikation
-                    e.SerialNumber = dev.ReadFromDevice((ushort)38, 0);    // Seriennummer
+                    e.Identification = dev.ReadFromDevice(1, 0);   // Firmware-Identifikation
+                    e.SerialNumber = dev.ReadFromDevice(38, 0);    // Seriennummer
                     e.LastConnect = DateTime.Now;
                 }
 

@@ -343,7 +343,7 @@ namespace Entangled
 
                 if (ParaDataBlock.DataLength > 0)
                 {
-                    ParaDataBlock.Data = r.ReadBytes((int)ParaDataBlock.DataLength);
+                    ParaDataBlock.Data = r.ReadBytes(ParaDataBlock.DataLength);
                     NumOfBytesAvailable -= ParaDataBlock.DataLength;
                 }
                 else

@@ -74,7 +74,7 @@ namespace Entangled
 
         public void Start()
         {
-            DeviceListener = new TcpListener(this.ServerAddress, (int)this.ServerPort);
+            DeviceListener = new TcpListener(this.ServerAddress, this.ServerPort);
             DeviceListener.Start();
             DeviceListener.BeginAcceptTcpClient(new AsyncCallback(OnListenerAcceptOpenConnection), DeviceListener);
 

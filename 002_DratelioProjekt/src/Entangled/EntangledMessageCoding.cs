@@ -41,8 +41,8 @@ namespace Entangled
                 SegmentedMessage = false;
 
             //Header abziehen
-            if (MessageLength < 16) throw new InvalidCodingException();
-            MessageLength = (ushort)(MessageLength - 16);
+            if (MessageLength < MessageHeaderLength) throw new InvalidCodingException();
+            MessageLength = (ushort)(MessageLength - MessageHeaderLength);
         }
         /// <summary>
         /// Dekodiert die Art der Nachricht (Type), sowie ein Ergebniscode desselben.
@@ -60,8 +60,8 @@ namespace Entangled
             ResultCode = (ResultCode)readerstream.ReadUInt16();
 
             //Typenfeld abziehen
-            if (MessageLength < 3) throw new InvalidCodingException();
-            MessageLength = (ushort)(MessageLength - 3);
+            if (MessageLength < MessageTypeLength) throw new InvalidCodingException();
+            MessageLength = (ushort)(MessageLength - MessageTypeLength);
         }
         /// <summary>
         /// Dekodiert die Daten einer Discover Nachricht, indem der Stream gelesen wird.

@@ -162,7 +162,7 @@ namespace Entangled
             m.BindingId = r.ReadUInt32();
             m.Type = Type;
 
-            NumOfBytesAvailable -= 4;
+            NumOfBytesAvailable -= MessageCodingStream.TunnelHeaderLength;
 
             try
             {
@@ -316,13 +316,13 @@ namespace Entangled
                 BinaryReader r = new BinaryReader(stream);
 
                 // wenn weniger als 8 Bytes zu lesen sind, müssen wir ab hier gar nicht erst weitermachen
-                if (NumOfBytesAvailable < 8) return null;
+                if (NumOfBytesAvailable < MinimumDataSize) return null;
                 ParaDataBlock.DataLength = r.ReadUInt16();
                 ParaDataBlock.ParaId = r.ReadUInt16();
                 ParaDataBlock.SubId = r.ReadUInt16();
                 ParaDataBlock.SubIdCount = r.ReadUInt16();
                 ParaDataBlock.Data = null;
-                NumOfBytesAvailable -= 8;
+                NumOfBytesAvailable -= MinimumDataSize;
 
                 return ParaDataBlock;
             }
@@ -333,13 +333,13 @@ namespace Entangled
                 BinaryReader r = new BinaryReader(stream);
 
                 // wenn weniger als 8 Bytes zu lesen sind, müssen wir ab hier gar nicht erst weitermachen
-                if (NumOfBytesAvailable < 8) return null; 
+                if (NumOfBytesAvailable < MinimumDataSize) return null; 
 
                 ParaDataBlock.DataLength = r.ReadUInt16();
                 ParaDataBlock.ParaId = r.ReadUInt16();
                 ParaDataBlock.SubId = r.ReadUInt16();
                 ParaDataBlock.SubIdCount = r.ReadUInt16();
-                NumOfBytesAvailable -= 8;
+                NumOfBytesAvailable -= MinimumDataSize;
 
                 if (ParaDataBlock.DataLength > 0)
                 {

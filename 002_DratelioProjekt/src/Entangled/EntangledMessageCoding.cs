@@ -113,8 +113,7 @@ namespace Entangled
         /// <returns>ParameterTunnelMessage</returns>
         public static ParameterTunnelMessage DecodeTunnelMessage(Stream stream, Entangled.MessageType Type, int NumOfBytesAvailable, bool ContainsHeaderOnly)
         {
-            ParameterTunnelMessage m = ParameterTunnelMessage.FromStream(stream, Type, NumOfBytesAvailable, ContainsHeaderOnly);
-            return m;
+            return ParameterTunnelMessage.FromStream(stream, Type, NumOfBytesAvailable, ContainsHeaderOnly);
         }
 
         /// <summary>
@@ -165,8 +164,7 @@ namespace Entangled
         public static UInt32 DecodeUInt32(Stream stream)
         {
             BinaryReader readerstream = new BinaryReader(stream);
-            UInt32 value = readerstream.ReadUInt32();
-            return value;
+            return readerstream.ReadUInt32();
         }
         /// <summary>
         /// Helferfunktion zur Dekodierung einer Status-Message, siehe Entangled Dokumentation

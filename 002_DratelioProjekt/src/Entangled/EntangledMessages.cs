@@ -389,8 +389,7 @@ namespace Entangled
                     using(BinaryReader r = new BinaryReader(ms))
                     {
                
-                           Entangled.ParameterAccessResult res = (Entangled.ParameterAccessResult)r.ReadUInt16();
-                            return res;
+                            return (Entangled.ParameterAccessResult)r.ReadUInt16();
                     }
 
                 }

@@ -469,7 +469,6 @@ namespace Entangled
 
             var result = client.BeginConnect(EntangledServerIp, 2906, null, null);
 
-            WaitHandle wh = result.AsyncWaitHandle;
             try
             {
                 if (!result.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(ServerAccessResponseWaitTime), false))
@@ -541,15 +540,12 @@ namespace Entangled
         {
             get
             {
-                string n = string.Empty;
                 ushort[] parts = new ushort[4];
                 parts[0] = (ushort)((DeviceGuid >> 48) & 0xFFFF);
                 parts[1] = (ushort)((DeviceGuid >> 32) & 0xFFFF);
                 parts[2] = (ushort)((DeviceGuid >> 16) & 0xFFFF);
                 parts[3] = (ushort)((DeviceGuid) & 0xFFFF);
-                n = parts[0].ToString("X4") + "-" + parts[1].ToString("X4") + "-" + parts[2].ToString("X4") + "-" + parts[3].ToString("X4");
-
-                return n;
+                return parts[0].ToString("X4") + "-" + parts[1].ToString("X4") + "-" + parts[2].ToString("X4") + "-" + parts[3].ToString("X4");
             }
         }
 
@@ -571,26 +567,22 @@ namespace Entangled
 
         private ParameterTunnelMessage.ParaDataBlock GetParaDataReadBlock(Parameter p, ushort SubId, ushort SubIdCount)
         {
-            ParameterTunnelMessage.ParaDataBlock l = new ParameterTunnelMessage.ParaDataBlock(p.ParaID, SubId, SubIdCount, (byte[])null);
-            return l;
+            return new ParameterTunnelMessage.ParaDataBlock(p.ParaID, SubId, SubIdCount, (byte[])null);
         }
 
         private ParameterTunnelMessage.ParaDataBlock GetParaDataWriteBlock(Parameter p, ushort SubId, ushort SubIdCount, object[] data)
         {
-            ParameterTunnelMessage.ParaDataBlock l = new ParameterTunnelMessage.ParaDataBlock(p.ParaID, SubId, SubIdCount, p.DataType, data);
-            return l;
+            return new ParameterTunnelMessage.ParaDataBlock(p.ParaID, SubId, SubIdCount, p.DataType, data);
         }
 
         private ParameterTunnelMessage GetParameterTunnelReadAccessMessage(uint BindingId, List<ParameterTunnelMessage.ParaDataBlock> ReqList)
         {
-            ParameterTunnelMessage m = new ParameterTunnelMessage(MessageType.ParameterTunnelReadAccess, BindingId, ReqList);
-            return m;
+            return new ParameterTunnelMessage(MessageType.ParameterTunnelReadAccess, BindingId, ReqList);
         }
 
         private ParameterTunnelMessage GetParameterTunnelWriteAccessMessage(uint BindingId, List<ParameterTunnelMessage.ParaDataBlock> ReqList)
         {
-            ParameterTunnelMessage m = new ParameterTunnelMessage(MessageType.ParameterTunnelWriteAccess, BindingId, ReqList);
-            return m;
+            return new ParameterTunnelMessage(MessageType.ParameterTunnelWriteAccess, BindingId, ReqList);
         }
 
         private void SendParameterTunnelMessage(ParameterTunnelMessage Msg)

@@ -181,8 +181,7 @@ namespace Entangled
                 Client.LastMessage = DateTime.UtcNow;
                 while (Client.TcpClient.Available != 0)
                 {
-                    int BytesInBuffer = Client.TcpClient.Available;
-                    NumOfBytesAvailable = BytesInBuffer;
+                    NumOfBytesAvailable = Client.TcpClient.Available;
                     if (OnDataAvailable != null)
                         OnDataAvailable(Client, stream, Client.TcpClient.Available);
                     NumOfAvailableCalls++;

@@ -255,30 +255,30 @@ namespace Entangled
 
         private void EntangledTask_ExectueJobs()
         {
-            ParameterTunnelMessageJob aj = ParameterTunnelMessageJobs.FirstOrDefault();
-            if (aj != null)
+            ParameterTunnelMessageJob job = ParameterTunnelMessageJobs.FirstOrDefault();
+            if (job != null)
             {
-                List<ParameterTunnelMessage> bm = aj.ParameterTunnelMessage.GetMessages(1024);
+                List<ParameterTunnelMessage> messages = job.ParameterTunnelMessage.GetMessages(1024);
                 lock (LockObject)
                 {
-                    while (aj.Retries > 0)
+                    while (job.Retries > 0)
                     {
                         try
                         {
-                            SendParameterMessageAndWaitForResponse(bm);
+                            SendParameterMessageAndWaitForResponse(messages);
                             break;
                         }
                         catch
                         {
-                            aj.Retries--;
+                            job.Retries--;
                             continue;
                         }
                     }
-                    aj.ParameterAccessResponeWaitMessage.ResultCode = ParameterAccessResponseWaitObject.ResultCode;
-                    aj.ParameterAccessResponeWaitMessage.DataBlock = ParameterAccessResponseWaitObject.DataBlock;
+                    job.ParameterAccessResponeWaitMessage.ResultCode = ParameterAccessResponseWaitObject.ResultCode;
+                    job.ParameterAccessResponeWaitMessage.DataBlock = ParameterAccessResponseWaitObject.DataBlock;
                 }
-                aj.ParameterAccessResponeWaitMessage.WaitEvent.Set();
-                ParameterTunnelMessageJobs.Remove(aj);
+                job.ParameterAccessResponeWaitMessage.WaitEvent.Set();
+                ParameterTunnelMessageJobs.Remove(job);
             }
             else
             {
@@ -621,10 +621,10 @@ namespace Entangled
 
         public List<ParameterTunnelMessage.ParaDataBlock> ReadParameter(Parameter p, ushort SubId, ushort SubIdCount)
         {
-            List<ParameterTunnelMessage.ParaDataBlock> dpb = new List<ParameterTunnelMessage.ParaDataBlock>();
-            dpb.Add(GetParaDataReadBlock(p, SubId, SubIdCount));
+            List<ParameterTunnelMessage.ParaDataBlock> reqList = new List<ParameterTunnelMessage.ParaDataBlock>();
+            reqList.Add(GetParaDataReadBlock(p, SubId, SubIdCount));
 
-            ParameterTunnelMessage m = GetParameterTunnelReadAccessMessage(this.BindingId, dpb);
+            ParameterTunnelMessage m = GetParameterTunnelReadAccessMessage(this.BindingId, reqList);
 
             ParameterAccessResponeWaitMessage r = SendParameterMessageToTaskAndWaitForResponse(m);
             if (r.ResultCode == ResultCode.Ok)
@@ -637,9 +637,9 @@ namespace Entangled
                         throw new ParameterDoesNotExistException();
                 }
                 else
-                    foreach (ParameterTunnelMessage.ParaDataBlock rpdb in r.DataBlock)
+                    foreach (ParameterTunnelMessage.ParaDataBlock block in r.DataBlock)
                     {
-                        switch (rpdb.GetParameterAccessResult())
+                        switch (block.GetParameterAccessResult())
                         {
                             case ParameterAccessResult.PARA_ACCESS_RES_ValueOutOfRange:
                                 throw new ParameterValueOutOfRangeException();
@@ -661,18 +661,18 @@ namespace Entangled
 
         public void WriteParameter(Parameter p, ushort SubId, ushort SubIdCount, object[] data)
         {
-            List<ParameterTunnelMessage.ParaDataBlock> dpb = new List<ParameterTunnelMessage.ParaDataBlock>();
-            dpb.Add(GetParaDataWriteBlock(p, SubId, SubIdCount, data));
+            List<ParameterTunnelMessage.ParaDataBlock> reqList = new List<ParameterTunnelMessage.ParaDataBlock>();
+            reqList.Add(GetParaDataWriteBlock(p, SubId, SubIdCount, data));
 
-            ParameterTunnelMessage m = GetParameterTunnelWriteAccessMessage(this.BindingId, dpb);
+            ParameterTunnelMessage m = GetParameterTunnelWriteAccessMessage(this.BindingId, reqList);
 
             ParameterAccessResponeWaitMessage r = SendParameterMessageToTaskAndWaitForResponse(m);
             if (r.ResultCode == ResultCode.Ok)
                 return;
             else
-                foreach (ParameterTunnelMessage.ParaDataBlock rpdb in r.DataBlock)
+                foreach (ParameterTunnelMessage.ParaDataBlock block in r.DataBlock)
                 {
-                    switch (rpdb.GetParameterAccessResult())
+                    switch (block.GetParameterAccessResult())
                     {
                         case ParameterAccessResult.PARA_ACCESS_RES_ValueOutOfRange:
                             throw new ParameterValueOutOfRangeException();
@@ -702,9 +702,9 @@ namespace Entangled
 
         public List<ParameterTunnelMessage.ParaDataBlock> ReadParameterQueueFlush()
         {
-            List<ParameterTunnelMessage.ParaDataBlock> dpb = ReadParameterQueue.ToList();
+            List<ParameterTunnelMessage.ParaDataBlock> reqList = ReadParameterQueue.ToList();
 
-            ParameterTunnelMessage m = GetParameterTunnelReadAccessMessage(this.BindingId, dpb);
+            ParameterTunnelMessage m = GetParameterTunnelReadAccessMessage(this.BindingId, reqList);
 
             List<ParameterTunnelMessage> ml = m.GetMessages(1024);
 
@@ -743,22 +743,22 @@ namespace Entangled
             T[] result = new T[p.SubIDCount];
             try
             {
-                List<ParameterTunnelMessage.ParaDataBlock> dpb;
+                List<ParameterTunnelMessage.ParaDataBlock> blocks;
                 try
                 {
-                    dpb = this.ReadParameter(p, 0, p.SubIDCount);
+                    blocks = this.ReadParameter(p, 0, p.SubIDCount);
                 }
                 catch
                 {
                     return null;
                 }
-                if (dpb.Count != 1)
+                if (blocks.Count != 1)
                     throw new Exception();
 
-                if (dpb[0].DataLength == 0)
+                if (blocks[0].DataLength == 0)
                     return null;
 
-                using (MemoryStream ms = new MemoryStream(dpb[0].Data, 0, dpb[0].DataLength))
+                using (MemoryStream ms = new MemoryStream(blocks[0].Data, 0, blocks[0].DataLength))
                 {
                     using (BinaryReader reader = new BinaryReader(ms))
                     {
@@ -789,11 +789,11 @@ namespace Entangled
             T result = default(T);
             try
             {
-                List<ParameterTunnelMessage.ParaDataBlock> dpb = this.ReadParameter(p, SubId, 1);
-                if (dpb.Count != 1)
+                List<ParameterTunnelMessage.ParaDataBlock> blocks = this.ReadParameter(p, SubId, 1);
+                if (blocks.Count != 1)
                     throw new Exception();
 
-                using (MemoryStream ms = new MemoryStream(dpb[0].Data, 0, dpb[0].DataLength))
+                using (MemoryStream ms = new MemoryStream(blocks[0].Data, 0, blocks[0].DataLength))
                 {
                     using (BinaryReader reader = new BinaryReader(ms))
                     {
@@ -868,14 +868,14 @@ namespace Entangled
         {
             try
             {
-                List<ParameterTunnelMessage.ParaDataBlock> dpb = this.ReadParameter(p, 0, p.SubIDCount);
-                if (dpb.Count != 1)
+                List<ParameterTunnelMessage.ParaDataBlock> blocks = this.ReadParameter(p, 0, p.SubIDCount);
+                if (blocks.Count != 1)
                     throw new Exception();
 
-                if (dpb[0].DataLength == 0)
+                if (blocks[0].DataLength == 0)
                     return null;
 
-                using (MemoryStream ms = new MemoryStream(dpb[0].Data, 0, dpb[0].DataLength))
+                using (MemoryStream ms = new MemoryStream(blocks[0].Data, 0, blocks[0].DataLength))
                 {
                     using (BinaryReader reader = new BinaryReader(ms))
                     {
@@ -897,10 +897,10 @@ namespace Entangled
 
         public string ReadFromDevice(Parameter p, ushort SubID)
         {
-            List<ParameterTunnelMessage.ParaDataBlock> dpb = this.ReadParameter(p, SubID, 1);
-            if (dpb.Count != 1)
+            List<ParameterTunnelMessage.ParaDataBlock> blocks = this.ReadParameter(p, SubID, 1);
+            if (blocks.Count != 1)
                 throw new Exception();
-            using (MemoryStream ms = new MemoryStream(dpb[0].Data, 0, dpb[0].DataLength))
+            using (MemoryStream ms = new MemoryStream(blocks[0].Data, 0, blocks[0].DataLength))
             {
                 using (BinaryReader reader = new BinaryReader(ms))
                 {

@@ -348,9 +348,9 @@ namespace Entangled
                 ushort PackedLength;
                 MessageType Type;
                 ResultCode ResultCode;
-                ushort headerSize;
+                ushort segmentNumber;
                 bool more;
-                MessageCodingStream.DecodeMessageHeader(stream, out ClientId, out PackedLength, out more, out headerSize);
+                MessageCodingStream.DecodeMessageHeader(stream, out ClientId, out PackedLength, out more, out segmentNumber);
                 MessageCodingStream.DecodeMessageType(stream, out Type, out ResultCode, ref PackedLength);
 
                 switch (Type)
@@ -359,7 +359,7 @@ namespace Entangled
                         {
                             /* decode message */
                             ParameterTunnelMessage m = MessageCodingStream.DecodeTunnelMessage(stream, Type, PackedLength, false);
-                            if (headerSize == 0)
+                            if (segmentNumber == 0)
                                 ParaAccessMessageBuffer = m;
                             else
                             {
@@ -831,18 +831,18 @@ namespace Entangled
         public bool WriteToDevice(Parameter p, string[] values)
         {
             byte[] data = Generic.GetValueData(p, values);
-            int index = values.Length;
-            if (index > p.SubIDCount)
-                throw new SubIdNotExistExcetion(p.ParaID, (ushort)(index - 1));
+            int count = values.Length;
+            if (count > p.SubIDCount)
+                throw new SubIdNotExistExcetion(p.ParaID, (ushort)(count - 1));
             List<object> od = new List<object>();
             using (MemoryStream ms = new MemoryStream(data))
             {
                 using (BinaryReader br = new BinaryReader(ms))
                 {
-                    for (int i = 0; i < index; i++)
+                    for (int i = 0; i < count; i++)
                         od.Add(p.ReadDataFromStream(br));
 
-                    this.WriteParameter(p, 0, (ushort)index, od.ToArray());
+                    this.WriteParameter(p, 0, (ushort)count, od.ToArray());
                     return true;
                 }
             }

@@ -117,12 +117,12 @@ namespace Entangled
         /// <param name="asyn"></param>
         private void OnListenerAcceptOpenConnection(IAsyncResult asyn)
         {
-            TcpListener DummyListener = asyn.AsyncState as TcpListener;
+            TcpListener listener = asyn.AsyncState as TcpListener;
             TcpConnectionClient Client = new TcpConnectionClient();
             try
             {
-                Client.TcpClient = DummyListener.EndAcceptTcpClient(asyn);
-                DummyListener.BeginAcceptTcpClient(new AsyncCallback(OnListenerAcceptOpenConnection), DeviceListener);
+                Client.TcpClient = listener.EndAcceptTcpClient(asyn);
+                listener.BeginAcceptTcpClient(new AsyncCallback(OnListenerAcceptOpenConnection), DeviceListener);
                 Client.Address = (Client.TcpClient.Client.RemoteEndPoint as IPEndPoint).Address;
                 lock (ClientList)
                     ClientList.Add(Client);
@@ -147,7 +147,7 @@ namespace Entangled
             {
                 // Verbindung vor dem Accept abgebrochen: weiter auf neue Clients warten
                 if (Client.TcpClient == null)
-                    DummyListener.BeginAcceptTcpClient(new AsyncCallback(OnListenerAcceptOpenConnection), DeviceListener);
+                    listener.BeginAcceptTcpClient(new AsyncCallback(OnListenerAcceptOpenConnection), DeviceListener);
             }
             catch (System.ObjectDisposedException)
             {

@@ -41,8 +41,8 @@ namespace Entangled
                 SegmentedMessage = false;
 
             //Header abziehen
-            if (MessageLength < 16) throw new InvalidCodingException();
-            MessageLength = (ushort)(MessageLength - 16);
+            if (MessageLength < MessageHeaderLength) throw new InvalidCodingException();
+            MessageLength = (ushort)(MessageLength - MessageHeaderLength);
         }
         /// <summary>
         /// Dekodiert die Art der Nachricht (Type), sowie ein Ergebniscode desselben.
@@ -60,8 +60,8 @@ namespace Entangled
             ResultCode = (ResultCode)readerstream.ReadUInt16();
 
             //Typenfeld abziehen
-            if (MessageLength < 3) throw new InvalidCodingException();
-            MessageLength = (ushort)(MessageLength - 3);
+            if (MessageLength < MessageTypeLength) throw new InvalidCodingException();
+            MessageLength = (ushort)(MessageLength - MessageTypeLength);
         }
         /// <summary>
         /// Dekodiert die Daten einer Discover Nachricht, indem der Stream gelesen wird.
@@ -113,8 +113,7 @@ namespace Entangled
         /// <returns>ParameterTunnelMessage</returns>
         public static ParameterTunnelMessage DecodeTunnelMessage(Stream stream, Entangled.MessageType Type, int NumOfBytesAvailable, bool ContainsHeaderOnly)
         {
-            ParameterTunnelMessage m = ParameterTunnelMessage.FromStream(stream, Type, NumOfBytesAvailable, ContainsHeaderOnly);
-            return m;
+            return ParameterTunnelMessage.FromStream(stream, Type, NumOfBytesAvailable, ContainsHeaderOnly);
         }
 
         /// <summary>
@@ -165,8 +164,7 @@ namespace Entangled
         public static UInt32 DecodeUInt32(Stream stream)
         {
             BinaryReader readerstream = new BinaryReader(stream);
-            UInt32 value = readerstream.ReadUInt32();
-            return value;
+            return readerstream.ReadUInt32();
         }
         /// <summary>
         /// Helferfunktion zur Dekodierung einer Status-Message, siehe Entangled Dokumentation

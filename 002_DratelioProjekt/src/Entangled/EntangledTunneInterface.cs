@@ -255,30 +255,30 @@ namespace Entangled
 
         private void EntangledTask_ExectueJobs()
         {
-            ParameterTunnelMessageJob aj = ParameterTunnelMessageJobs.FirstOrDefault();
-            if (aj != null)
+            ParameterTunnelMessageJob job = ParameterTunnelMessageJobs.FirstOrDefault();
+            if (job != null)
             {
-                List<ParameterTunnelMessage> bm = aj.ParameterTunnelMessage.GetMessages(1024);
+                List<ParameterTunnelMessage> messages = job.ParameterTunnelMessage.GetMessages(1024);
                 lock (LockObject)
                 {
-                    while (aj.Retries > 0)
+                    while (job.Retries > 0)
                     {
                         try
                         {
-                            SendParameterMessageAndWaitForResponse(bm);
+                            SendParameterMessageAndWaitForResponse(messages);
                             break;
                         }
                         catch
                         {
-                            aj.Retries--;
+                            job.Retries--;
                             continue;
                         }
                     }
-                    aj.ParameterAccessResponeWaitMessage.ResultCode = ParameterAccessResponseWaitObject.ResultCode;
-                    aj.ParameterAccessResponeWaitMessage.DataBlock = ParameterAccessResponseWaitObject.DataBlock;
+                    job.ParameterAccessResponeWaitMessage.ResultCode = ParameterAccessResponseWaitObject.ResultCode;
+                    job.ParameterAccessResponeWaitMessage.DataBlock = ParameterAccessResponseWaitObject.DataBlock;
                 }
-                aj.ParameterAccessResponeWaitMessage.WaitEvent.Set();
-                ParameterTunnelMessageJobs.Remove(aj);
+                job.ParameterAccessResponeWaitMessage.WaitEvent.Set();
+                ParameterTunnelMessageJobs.Remove(job);
             }
             else
             {
@@ -348,9 +348,9 @@ namespace Entangled
                 ushort PackedLength;
                 MessageType Type;
                 ResultCode ResultCode;
-                ushort headerSize;
+                ushort segmentNumber;
                 bool more;
-                MessageCodingStream.DecodeMessageHeader(stream, out ClientId, out PackedLength, out more, out headerSize);
+                MessageCodingStream.DecodeMessageHeader(stream, out ClientId, out PackedLength, out more, out segmentNumber);
                 MessageCodingStream.DecodeMessageType(stream, out Type, out ResultCode, ref PackedLength);
 
                 switch (Type)
@@ -359,7 +359,7 @@ namespace Entangled
                         {
                             /* decode message */
                             ParameterTunnelMessage m = MessageCodingStream.DecodeTunnelMessage(stream, Type, PackedLength, false);
-                            if (headerSize == 0)
+                            if (segmentNumber == 0)
                                 ParaAccessMessageBuffer = m;
                             else
                             {
@@ -469,7 +469,6 @@ namespace Entangled
 
             var result = client.BeginConnect(EntangledServerIp, 2906, null, null);
 
-            WaitHandle wh = result.AsyncWaitHandle;
             try
             {
                 if (!result.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(ServerAccessResponseWaitTime), false))
@@ -541,15 +540,12 @@ namespace Entangled
         {
             get
             {
-                string n = string.Empty;
                 ushort[] parts = new ushort[4];
                 parts[0] = (ushort)((DeviceGuid >> 48) & 0xFFFF);
                 parts[1] = (ushort)((DeviceGuid >> 32) & 0xFFFF);
                 parts[2] = (ushort)((DeviceGuid >> 16) & 0xFFFF);
                 parts[3] = (ushort)((DeviceGuid) & 0xFFFF);
-                n = parts[0].ToString("X4") + "-" + parts[1].ToString("X4") + "-" + parts[2].ToString("X4") + "-" + parts[3].ToString("X4");
-
-                return n;
+                return parts[0].ToString("X4") + "-" + parts[1].ToString("X4") + "-" + parts[2].ToString("X4") + "-" + parts[3].ToString("X4");
             }
         }
 
@@ -571,26 +567,22 @@ namespace Entangled
 
         private ParameterTunnelMessage.ParaDataBlock GetParaDataReadBlock(Parameter p, ushort SubId, ushort SubIdCount)
         {
-            ParameterTunnelMessage.ParaDataBlock l = new ParameterTunnelMessage.ParaDataBlock(p.ParaID, SubId, SubIdCount, (byte[])null);
-            return l;
+            return new ParameterTunnelMessage.ParaDataBlock(p.ParaID, SubId, SubIdCount, (byte[])null);
         }
 
         private ParameterTunnelMessage.ParaDataBlock GetParaDataWriteBlock(Parameter p, ushort SubId, ushort SubIdCount, object[] data)
         {
-            ParameterTunnelMessage.ParaDataBlock l = new ParameterTunnelMessage.ParaDataBlock(p.ParaID, SubId, SubIdCount, p.DataType, data);
-            return l;
+            return new ParameterTunnelMessage.ParaDataBlock(p.ParaID, SubId, SubIdCount, p.DataType, data);
         }
 
         private ParameterTunnelMessage GetParameterTunnelReadAccessMessage(uint BindingId, List<ParameterTunnelMessage.ParaDataBlock> ReqList)
         {
-            ParameterTunnelMessage m = new ParameterTunnelMessage(MessageType.ParameterTunnelReadAccess, BindingId, ReqList);
-            return m;
+            return new ParameterTunnelMessage(MessageType.ParameterTunnelReadAccess, BindingId, ReqList);
         }
 
         private ParameterTunnelMessage GetParameterTunnelWriteAccessMessage(uint BindingId, List<ParameterTunnelMessage.ParaDataBlock> ReqList)
         {
-            ParameterTunnelMessage m = new ParameterTunnelMessage(MessageType.ParameterTunnelWriteAccess, BindingId, ReqList);
-            return m;
+            return new ParameterTunnelMessage(MessageType.ParameterTunnelWriteAccess, BindingId, ReqList);
         }
 
         private void SendParameterTunnelMessage(ParameterTunnelMessage Msg)
@@ -629,10 +621,10 @@ namespace Entangled
 
         public List<ParameterTunnelMessage.ParaDataBlock> ReadParameter(Parameter p, ushort SubId, ushort SubIdCount)
         {
-            List<ParameterTunnelMessage.ParaDataBlock> dpb = new List<ParameterTunnelMessage.ParaDataBlock>();
-            dpb.Add(GetParaDataReadBlock(p, SubId, SubIdCount));
+            List<ParameterTunnelMessage.ParaDataBlock> reqList = new List<ParameterTunnelMessage.ParaDataBlock>();
+            reqList.Add(GetParaDataReadBlock(p, SubId, SubIdCount));
 
-            ParameterTunnelMessage m = GetParameterTunnelReadAccessMessage(this.BindingId, dpb);
+            ParameterTunnelMessage m = GetParameterTunnelReadAccessMessage(this.BindingId, reqList);
 
             ParameterAccessResponeWaitMessage r = SendParameterMessageToTaskAndWaitForResponse(m);
             if (r.ResultCode == ResultCode.Ok)
@@ -645,9 +637,9 @@ namespace Entangled
                         throw new ParameterDoesNotExistException();
                 }
                 else
-                    foreach (ParameterTunnelMessage.ParaDataBlock rpdb in r.DataBlock)
+                    foreach (ParameterTunnelMessage.ParaDataBlock block in r.DataBlock)
                     {
-                        switch (rpdb.GetParameterAccessResult())
+                        switch (block.GetParameterAccessResult())
                         {
                             case ParameterAccessResult.PARA_ACCESS_RES_ValueOutOfRange:
                                 throw new ParameterValueOutOfRangeException();
@@ -669,18 +661,18 @@ namespace Entangled
 
         public void WriteParameter(Parameter p, ushort SubId, ushort SubIdCount, object[] data)
         {
-            List<ParameterTunnelMessage.ParaDataBlock> dpb = new List<ParameterTunnelMessage.ParaDataBlock>();
-            dpb.Add(GetParaDataWriteBlock(p, SubId, SubIdCount, data));
+            List<ParameterTunnelMessage.ParaDataBlock> reqList = new List<ParameterTunnelMessage.ParaDataBlock>();
+            reqList.Add(GetParaDataWriteBlock(p, SubId, SubIdCount, data));
 
-            ParameterTunnelMessage m = GetParameterTunnelWriteAccessMessage(this.BindingId, dpb);
+            ParameterTunnelMessage m = GetParameterTunnelWriteAccessMessage(this.BindingId, reqList);
 
             ParameterAccessResponeWaitMessage r = SendParameterMessageToTaskAndWaitForResponse(m);
             if (r.ResultCode == ResultCode.Ok)
                 return;
             else
-                foreach (ParameterTunnelMessage.ParaDataBlock rpdb in r.DataBlock)
+                foreach (ParameterTunnelMessage.ParaDataBlock block in r.DataBlock)
                 {
-                    switch (rpdb.GetParameterAccessResult())
+                    switch (block.GetParameterAccessResult())
                     {
                         case ParameterAccessResult.PARA_ACCESS_RES_ValueOutOfRange:
                             throw new ParameterValueOutOfRangeException();
@@ -710,9 +702,9 @@ namespace Entangled
 
         public List<ParameterTunnelMessage.ParaDataBlock> ReadParameterQueueFlush()
         {
-            List<ParameterTunnelMessage.ParaDataBlock> dpb = ReadParameterQueue.ToList();
+            List<ParameterTunnelMessage.ParaDataBlock> reqList = ReadParameterQueue.ToList();
 
-            ParameterTunnelMessage m = GetParameterTunnelReadAccessMessage(this.BindingId, dpb);
+            ParameterTunnelMessage m = GetParameterTunnelReadAccessMessage(this.BindingId, reqList);
 
             List<ParameterTunnelMessage> ml = m.GetMessages(1024);
 
@@ -751,22 +743,22 @@ namespace Entangled
             T[] result = new T[p.SubIDCount];
             try
             {
-                List<ParameterTunnelMessage.ParaDataBlock> dpb;
+                List<ParameterTunnelMessage.ParaDataBlock> blocks;
                 try
                 {
-                    dpb = this.ReadParameter(p, 0, p.SubIDCount);
+                    blocks = this.ReadParameter(p, 0, p.SubIDCount);
                 }
                 catch
                 {
                     return null;
                 }
-                if (dpb.Count != 1)
+                if (blocks.Count != 1)
                     throw new Exception();
 
-                if (dpb[0].DataLength == 0)
+                if (blocks[0].DataLength == 0)
                     return null;
 
-                using (MemoryStream ms = new MemoryStream(dpb[0].Data, 0, dpb[0].DataLength))
+                using (MemoryStream ms = new MemoryStream(blocks[0].Data, 0, blocks[0].DataLength))
                 {
                     using (BinaryReader reader = new BinaryReader(ms))
                     {
@@ -797,11 +789,11 @@ namespace Entangled
             T result = default(T);
             try
             {
-                List<ParameterTunnelMessage.ParaDataBlock> dpb = this.ReadParameter(p, SubId, 1);
-                if (dpb.Count != 1)
+                List<ParameterTunnelMessage.ParaDataBlock> blocks = this.ReadParameter(p, SubId, 1);
+                if (blocks.Count != 1)
                     throw new Exception();
 
-                using (MemoryStream ms = new MemoryStream(dpb[0].Data, 0, dpb[0].DataLength))
+                using (MemoryStream ms = new MemoryStream(blocks[0].Data, 0, blocks[0].DataLength))
                 {
                     using (BinaryReader reader = new BinaryReader(ms))
                     {
@@ -839,18 +831,18 @@ namespace Entangled
         public bool WriteToDevice(Parameter p, string[] values)
         {
             byte[] data = Generic.GetValueData(p, values);
-            int index = values.Length;
-            if (index > p.SubIDCount)
-                throw new SubIdNotExistExcetion(p.ParaID, (ushort)(index - 1));
+            int count = values.Length;
+            if (count > p.SubIDCount)
+                throw new SubIdNotExistExcetion(p.ParaID, (ushort)(count - 1));
             List<object> od = new List<object>();
             using (MemoryStream ms = new MemoryStream(data))
             {
                 using (BinaryReader br = new BinaryReader(ms))
                 {
-                    for (int i = 0; i < index; i++)
+                    for (int i = 0; i < count; i++)
                         od.Add(p.ReadDataFromStream(br));
 
-                    this.WriteParameter(p, 0, (ushort)index, od.ToArray());
+                    this.WriteParameter(p, 0, (ushort)count, od.ToArray());
                     return true;
                 }
             }
@@ -876,14 +868,14 @@ namespace Entangled
         {
             try
             {
-                List<ParameterTunnelMessage.ParaDataBlock> dpb = this.ReadParameter(p, 0, p.SubIDCount);
-                if (dpb.Count != 1)
+                List<ParameterTunnelMessage.ParaDataBlock> blocks = this.ReadParameter(p, 0, p.SubIDCount);
+                if (blocks.Count != 1)
                     throw new Exception();
 
-                if (dpb[0].DataLength == 0)
+                if (blocks[0].DataLength == 0)
                     return null;
 
-                using (MemoryStream ms = new MemoryStream(dpb[0].Data, 0, dpb[0].DataLength))
+                using (MemoryStream ms = new MemoryStream(blocks[0].Data, 0, blocks[0].DataLength))
                 {
                     using (BinaryReader reader = new BinaryReader(ms))
                     {
@@ -905,10 +897,10 @@ namespace Entangled
 
         public string ReadFromDevice(Parameter p, ushort SubID)
         {
-            List<ParameterTunnelMessage.ParaDataBlock> dpb = this.ReadParameter(p, SubID, 1);
-            if (dpb.Count != 1)
+            List<ParameterTunnelMessage.ParaDataBlock> blocks = this.ReadParameter(p, SubID, 1);
+            if (blocks.Count != 1)
                 throw new Exception();
-            using (MemoryStream ms = new MemoryStream(dpb[0].Data, 0, dpb[0].DataLength))
+            using (MemoryStream ms = new MemoryStream(blocks[0].Data, 0, blocks[0].DataLength))
             {
                 using (BinaryReader reader = new BinaryReader(ms))
                 {

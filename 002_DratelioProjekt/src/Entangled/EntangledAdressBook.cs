@@ -62,8 +62,8 @@ namespace Entangled
 
                 if (l == DeviceGuid)
                 {
-                    e.Identification = dev.ReadFromDevice((ushort)1, 0);   // Firmware-Identifikation
-                    e.SerialNumber = dev.ReadFromDevice((ushort)38, 0);    // Seriennummer
+                    e.Identification = dev.ReadFromDevice(1, 0);   // Firmware-Identifikation
+                    e.SerialNumber = dev.ReadFromDevice(38, 0);    // Seriennummer
                     e.LastConnect = DateTime.Now;
                 }
 
@@ -114,8 +114,7 @@ namespace Entangled
                 using (FileStream stream = new FileStream(filename, FileMode.Open))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(EntangledAdressBook));
-                    EntangledAdressBook r = new EntangledAdressBook();
-                    r = (EntangledAdressBook)serializer.Deserialize(stream);
+                    EntangledAdressBook r = (EntangledAdressBook)serializer.Deserialize(stream);
                     stream.Close();
                     Console.WriteLine("File loaded:");
                     Console.WriteLine(filename);

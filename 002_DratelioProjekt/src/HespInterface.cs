@@ -36,14 +36,14 @@ namespace TALTEDEX.Interface
         public ushort SerialAddress;
         public HespSerialPort SerialPort;
 
-        bool Lock1;
-        bool Lock2;
-        bool Lock3;
-        bool Lock4;
-        bool Lock5;
+        bool writingValue;
+        bool writingGenericValue;
+        bool writingString;
+        bool readingString;
+        bool readingValue;
 
 
-        Parameter PLock2;
+        Parameter genericWriteParameter;
 
 
         public event EventHandler DeviceRemoved;
@@ -98,7 +98,7 @@ namespace TALTEDEX.Interface
 
             lock (SerialPort.NextTransmitPacket)
             {
-                Lock1 = true;
+                writingValue = true;
                 // Daten liegen immer in Little-Endian in der Maschine.
 
                 byte[] data = Generic.GetValueData(p, value);
@@ -116,7 +116,7 @@ namespace TALTEDEX.Interface
 
                 }
 
-                Lock1 = false;
+                writingValue = false;
 
                 return SendAndReceiveResponsePacket(p, SubID, HespPacket.PacketType.WRITE);
             }
@@ -177,8 +177,8 @@ namespace TALTEDEX.Interface
                 return WriteStringParameter(p, SubID, value.ToString());
             lock (SerialPort.NextTransmitPacket)
             {
-                Lock2 = true;
-                PLock2 = p;
+                writingGenericValue = true;
+                genericWriteParameter = p;
                 GenerateTransmitPacket(p, SubID, HespPacket.PacketType.WRITE);
                 using (MemoryStream stream = SerialPort.NextTransmitPacket.GetDataAsStream())
                 {
@@ -192,7 +192,7 @@ namespace TALTEDEX.Interface
                 TransmitPacket();
 
                 bool HasResponded = WaitForNextResponsePacket();
-                Lock2 = false;
+                writingGenericValue = false;
                 return EvaluateResponsePacket(HasResponded, HespPacket.PacketType.WRITE_ACK);
             }
         }
@@ -261,7 +261,7 @@ namespace TALTEDEX.Interface
         {
             lock (SerialPort.NextTransmitPacket)
             {
-                Lock3 = true;
+                writingString = true;
                 for (int c = 0; c <= value.Length; c++)
                 {
                     GenerateTransmitPacket(p, (ushort)(SubID * 256 + c + 1), HespPacket.PacketType.WRITE);
@@ -275,11 +275,11 @@ namespace TALTEDEX.Interface
 
                     if (!EvaluateResponsePacket(HasResponded, HespPacket.PacketType.WRITE_ACK))
                     {
-                        Lock3 = false;
+                        writingString = false;
                         return false;
                     }
                 }
-                Lock3 = false;
+                writingString = false;
                 return true;
             }
         }
@@ -339,7 +339,7 @@ namespace TALTEDEX.Interface
 
             lock (SerialPort.NextTransmitPacket)
             {
-                Lock4 = true;
+                readingString = true;
                 ushort SubIdBase = (ushort)(SubID * 256);
                 if (SendAndReceiveResponsePacket(p, SubIdBase, HespPacket.PacketType.READ))
                 {
@@ -359,7 +359,7 @@ namespace TALTEDEX.Interface
                         {
                             if (!SendAndReceiveResponsePacket(p, (ushort)(SubIdBase + i + 1), HespPacket.PacketType.READ))
                             {
-                                Lock4 = false;
+                                readingString = false;
                                 return null;
                             }
                             bw.Write((byte)SerialPort.LestReceivedPacket.Data);
@@ -373,13 +373,13 @@ namespace TALTEDEX.Interface
 
                         p._Data[SubID] = Replace;
 
-                        Lock4 = false;
+                        readingString = false;
 
                         return Replace;
                     }
                 }
             }
-            Lock4 = false;
+            readingString = false;
             return null;
         }
 
@@ -388,7 +388,7 @@ namespace TALTEDEX.Interface
         {
             lock (SerialPort.NextTransmitPacket)
             {
-                Lock5 = true;
+                readingValue = true;
                 if (SendAndReceiveResponsePacket(p, SubID, HespPacket.PacketType.READ))
                 {
                     using (MemoryStream stream = SerialPort.LestReceivedPacket.GetDataAsStream())
@@ -400,7 +400,7 @@ namespace TALTEDEX.Interface
                     }
                 }
 
-                Lock5 = false;
+                readingValue = false;
             }
 
         }

@@ -369,13 +369,13 @@ namespace TALTEDEX.Interface
                         s.Seek(0, SeekOrigin.Begin);
                         BinaryReader br = new BinaryReader(s);
 
-                        String Replace = br.ReadString();
+                        String StringValue = br.ReadString();
 
-                        p._Data[SubID] = Replace;
+                        p._Data[SubID] = StringValue;
 
                         readingString = false;
 
-                        return Replace;
+                        return StringValue;
                     }
                 }
             }
@@ -507,12 +507,12 @@ namespace TALTEDEX.Interface
             {
                 HespPacket Packet = new HespPacket();
 
-                int TmpVar = ReceiveReader.ReadByte();
-                TmpVar |= ReceiveReader.ReadUInt16() << 8;
+                int packedBits = ReceiveReader.ReadByte();
+                packedBits |= ReceiveReader.ReadUInt16() << 8;
 
-                Packet.Type = (PacketType)(((byte)TmpVar) & 0x0F);
-                Packet.SenderAdr = (ushort)((TmpVar & 0x3FF0) >> 4);
-                Packet.ReceiverAdr = (ushort)((TmpVar & 0xFFC000) >> 14);
+                Packet.Type = (PacketType)(((byte)packedBits) & 0x0F);
+                Packet.SenderAdr = (ushort)((packedBits & 0x3FF0) >> 4);
+                Packet.ReceiverAdr = (ushort)((packedBits & 0xFFC000) >> 14);
 
                 if (Packet.Type == PacketType.GRANT)
                 {
@@ -526,9 +526,9 @@ namespace TALTEDEX.Interface
                 {
                     Packet.ParaId = ReceiveReader.ReadUInt16();
                     Packet.SubId = ReceiveReader.ReadUInt16();
-                    TmpVar = ReceiveReader.ReadByte();
-                    Packet.DataType = (Parameter.DataTypes)(TmpVar & 0x0F);
-                    Packet.Length = (ushort)(TmpVar >> 4);
+                    packedBits = ReceiveReader.ReadByte();
+                    Packet.DataType = (Parameter.DataTypes)(packedBits & 0x0F);
+                    Packet.Length = (ushort)(packedBits >> 4);
                     Packet.Data = ReceiveReader.ReadUInt32();
                     Packet.Crc = ReceiveReader.ReadUInt16();
                     MemoryStream ms = ReceiveReader.BaseStream as MemoryStream;

@@ -572,7 +572,7 @@ namespace TALTEDEX.Interface
 
                 byte len = (byte)this.Length;
                 len <<= 4;
-                len |= (byte)(uint)DataType;
+                len |= (byte)DataType;
 
                 bw.Write(len);
 
@@ -822,9 +822,7 @@ namespace TALTEDEX.Interface
                 {
                     try
                     {
-                        bool DataModeActive = false;
-
-                        DataModeActive = Arbiter();
+                        bool DataModeActive = Arbiter();
 
                         if (DataModeActive)
                         {

@@ -50,10 +50,10 @@ namespace TALTEDEX.Interface
         /// <returns></returns>
         public bool WriteToDevice(Parameter p, string[] values)
         {
-            bool error = true;
+            bool success = true;
             for (int i = 0; i < values.Length; i++)
-                error &= WriteToDevice(p, (ushort)i, values[i]);
-            return error;
+                success &= WriteToDevice(p, (ushort)i, values[i]);
+            return success;
         }
 
         /// <summary>
@@ -151,13 +151,13 @@ namespace TALTEDEX.Interface
         /// <returns></returns>
         public bool WriteToDevice<T>(Parameter p, T[] values)
         {
-            bool error = true;
+            bool success = true;
             for (int i = 0; i < p.SubIDCount; i++)
             {
                 if (!WriteToDevice<T>(p, (ushort)i, values[i]))
-                    error = false;
+                    success = false;
             }
-            return error;
+            return success;
         }
         /// <summary>
         /// Schreibt ein Register in das Gerät hinein

@@ -488,9 +488,9 @@ namespace TALTEDEX.Interface
             {
                 using (this.RxDataStream = new MemoryStream(RxData, 0, 128, true))
                 {
-                    BinaryWriter br = new BinaryWriter(this.RxDataStream);
+                    BinaryWriter writer = new BinaryWriter(this.RxDataStream);
 
-                    br.Write(RxData);
+                    writer.Write(RxData);
                     BinaryReader reader = new BinaryReader(this.RxDataStream);
                     this.RxDataStream.Seek(0, SeekOrigin.Begin);
                     HespPacket Packet = HespPacket.FromStream(reader);
@@ -703,8 +703,8 @@ namespace TALTEDEX.Interface
         /// <param name="SubID">SubID to read</param>
         private string ReadStringParameter(Parameter p, ushort SubID)
         {
-            ushort subID = (ushort)(SubID*256);
-            HespPacket Packet = GenerateTransmitPacket(p, subID, HespPacket.PacketType.READ);
+            ushort subIdBase = (ushort)(SubID*256);
+            HespPacket Packet = GenerateTransmitPacket(p, subIdBase, HespPacket.PacketType.READ);
 
             if (SerialPort.ExchangeHeSpPacket(Packet, out Packet) == true)
             {

@@ -335,7 +335,7 @@ namespace TALTEDEX.Interface
                     Packet.ReceiverAdr = (ushort)((b2 & 0xFFC000) >> 14);
                     Packet.ParaId = ReceiveReader.ReadUInt16();
                     Packet.SubId = ReceiveReader.ReadUInt16();
-                    Packet.Length = (uint)((uint)ReceiveReader.ReadByte() >> 1);
+                    Packet.Length = (uint)ReceiveReader.ReadByte() >> 1;
                     Packet.Data = ReceiveReader.ReadBytes((int)Packet.Length);
                     Packet.Crc = ReceiveReader.ReadUInt16();
                     MemoryStream MS = ReceiveReader.BaseStream as MemoryStream;
@@ -393,7 +393,7 @@ namespace TALTEDEX.Interface
                 if (Type == PacketType.WRITE)
                     bw.Write(Data, 0, (int)Length);
                 else
-                    bw.Write(Data, 0, (int)2);//data length is 2 bytes
+                    bw.Write(Data, 0, 2);//data length is 2 bytes
 
                 Crc = MathCrc16.Calc(0xFFFF, packetStream.ToArray(), (uint)PacketSize - 2);
                 bw.Write(Crc);
@@ -744,7 +744,7 @@ namespace TALTEDEX.Interface
                 {
                     BinaryReader br = new BinaryReader(s);
                     int receiveedValues = (int)Packet.Length / Parameter.DataTypeSize(p.DataType);
-                    int availableValues = (int)p.SubIDCount - SubID;
+                    int availableValues = p.SubIDCount - SubID;
                     if (receiveedValues > availableValues)
                         receiveedValues = availableValues > 0 ? availableValues : 0;
                     for (int i = 0; i < receiveedValues; i++)

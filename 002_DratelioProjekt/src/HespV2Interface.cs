@@ -408,8 +408,7 @@ namespace TALTEDEX.Interface
             /// <returns>data packet</returns>
             public MemoryStream GetDataAsStream()
             {
-                MemoryStream MS = new MemoryStream(Data);
-                return MS;
+                return new MemoryStream(Data);
             }
             #endregion
         }

@@ -124,7 +124,7 @@ namespace TALTEDEX.Interface
             lock (syncObject)
             {
                 int pc = 0;
-                byte[] pData = new byte[p.AnzahlWerte * Parameter.DataTypeSize(p.DataType)];
+                byte[] paraData = new byte[p.AnzahlWerte * Parameter.DataTypeSize(p.DataType)];
 
                 int n = MAX_TUNNEL_PACKET_SIZE / Parameter.DataTypeSize(p.DataType);
                 int nb = n * Parameter.DataTypeSize(p.DataType);
@@ -145,12 +145,12 @@ namespace TALTEDEX.Interface
                     {
                         countBytes = (p.AnzahlWerte % n) * Parameter.DataTypeSize(p.DataType);
                     }
-                    Array.Copy(SubData, 0, pData, pc, countBytes);
+                    Array.Copy(SubData, 0, paraData, pc, countBytes);
                     pc += countBytes;
                 }
-                using (MemoryStream _MS1 = new MemoryStream(pData, 0, pData.Length))
+                using (MemoryStream stream = new MemoryStream(paraData, 0, paraData.Length))
                 {
-                    BinaryReader _br = new BinaryReader(_MS1);
+                    BinaryReader _br = new BinaryReader(stream);
 
                     for (UInt16 i = 0; i < p.AnzahlWerte; i++)
                         p._Data[i] = Generic.ReadDataFromStream(p, _br);
@@ -171,9 +171,9 @@ namespace TALTEDEX.Interface
 
                 if (Tunnel_DatenLesen(p, SubID, 1, (UInt16)Parameter.DataTypeSize(p.DataType), out Data))
                 {
-                    using (MemoryStream _MS1 = new MemoryStream(Data))
+                    using (MemoryStream stream = new MemoryStream(Data))
                     {
-                        BinaryReader _br = new BinaryReader(_MS1);
+                        BinaryReader _br = new BinaryReader(stream);
                         p._Data[SubID] = Generic.ReadDataFromStream(p, _br);
                     }
                     return true;
@@ -214,9 +214,9 @@ namespace TALTEDEX.Interface
                         break;
                 }
 
-                using (MemoryStream _MS1 = new MemoryStream(Data))
+                using (MemoryStream stream = new MemoryStream(Data))
                 {
-                    BinaryReader _br = new BinaryReader(_MS1, Encoding.UTF7);
+                    BinaryReader _br = new BinaryReader(stream, Encoding.UTF7);
                     Text = _br.ReadString();
 
                 }
@@ -244,13 +244,13 @@ namespace TALTEDEX.Interface
 
                 byte[] ParaData = Generic.GetValueData(p, Value);
                 byte[] Data = new byte[c * nb];
-                using (MemoryStream _MS1 = new MemoryStream(Data, 0, (int)(c * nb)))
+                using (MemoryStream stream = new MemoryStream(Data, 0, (int)(c * nb)))
                 {
-                    _MS1.Write(ParaData, 0, ParaData.Length);
-                    _MS1.Seek(0, SeekOrigin.Begin);
+                    stream.Write(ParaData, 0, ParaData.Length);
+                    stream.Seek(0, SeekOrigin.Begin);
                     for (int i = 0; i < c; i++)
                     {
-                        BinaryReader _br = new BinaryReader(_MS1);
+                        BinaryReader _br = new BinaryReader(stream);
                         byte[] SubData = _br.ReadBytes(nb);
                         if (!Tunnel_DatenSchreiben(p, (UInt16)(i * n), (UInt16)n, (UInt16)nb, SubData))
                         {
@@ -272,13 +272,13 @@ namespace TALTEDEX.Interface
             {
                 bool OK = true;
                 byte[] Data;
-                using (MemoryStream _MS1 = new MemoryStream())
+                using (MemoryStream stream = new MemoryStream())
                 {
-                    BinaryWriter _bw = new BinaryWriter(_MS1, Encoding.UTF7);
+                    BinaryWriter _bw = new BinaryWriter(stream, Encoding.UTF7);
                     _bw.Write(val);
                     _bw.Write((byte)0);     // Ende des Strings
                     _bw.Flush();
-                    Data = _MS1.ToArray();
+                    Data = stream.ToArray();
                 }
 
                 for (int i = 0; i < Data.Length; i += MAX_TUNNEL_PACKET_SIZE)
@@ -416,15 +416,15 @@ namespace TALTEDEX.Interface
                 byte[] ParaData = new byte[c * nb];
                 byte[] Data = new byte[MAX_TUNNEL_PACKET_SIZE];
 
-                using (MemoryStream _MS1 = new MemoryStream(ParaData, 0, ParaData.Length))
+                using (MemoryStream stream = new MemoryStream(ParaData, 0, ParaData.Length))
                 {
-                    BinaryWriter _bw = new BinaryWriter(_MS1);
+                    BinaryWriter _bw = new BinaryWriter(stream);
 
                     for (int i = 0; i < loopLength; i++)
                         Generic.WriteDataToStream(p, _bw, values[i]);
                     _bw.Flush();
-                    _MS1.Seek(0, SeekOrigin.Begin);
-                    BinaryReader _br = new BinaryReader(_MS1);
+                    stream.Seek(0, SeekOrigin.Begin);
+                    BinaryReader _br = new BinaryReader(stream);
                     for (int i = 0; i < c; i++)
                     {
 
@@ -457,9 +457,9 @@ namespace TALTEDEX.Interface
             {
                 byte[] Data = new byte[MAX_TUNNEL_PACKET_SIZE];
 
-                using (MemoryStream _MS1 = new MemoryStream(Data, 0, MAX_TUNNEL_PACKET_SIZE))
+                using (MemoryStream stream = new MemoryStream(Data, 0, MAX_TUNNEL_PACKET_SIZE))
                 {
-                    BinaryWriter _bw = new BinaryWriter(_MS1);
+                    BinaryWriter _bw = new BinaryWriter(stream);
 
                     Generic.WriteDataToStream(p, _bw, value);
 

@@ -244,7 +244,7 @@ namespace TALTEDEX.Interface
 
                 byte[] ParaData = Generic.GetValueData(p, Value);
                 byte[] Data = new byte[c * nb];
-                using (MemoryStream stream = new MemoryStream(Data, 0, (int)(c * nb)))
+                using (MemoryStream stream = new MemoryStream(Data, 0, c * nb))
                 {
                     stream.Write(ParaData, 0, ParaData.Length);
                     stream.Seek(0, SeekOrigin.Begin);

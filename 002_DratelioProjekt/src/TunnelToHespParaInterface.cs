@@ -198,7 +198,7 @@ namespace TALTEDEX.Interface
             {
                 int i = 0;
                 string Text;
-                byte[] LoadedData = new byte[MAX_TUNNEL_PACKET_SIZE];
+                byte[] LoadedData;
                 byte[] Data = new byte[256];
 
                 while (true)

@@ -473,7 +473,7 @@ namespace TALTEDEX.Interface
             lock (syncObject)
             {
                 Int32 startIndex = 0;
-                string __StringParameter;
+                string stringValue;
 
                 Parameter_InfoHeader Header = new Parameter_InfoHeader();
                 Byte[] data = new Byte[ETH_DATA_SIZE];
@@ -522,10 +522,10 @@ namespace TALTEDEX.Interface
                 {
                     System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str, Encoding.GetEncoding(28591));   // ein Byte je Zeichen (ISO-8859-1)
 
-                    __StringParameter = reader.ReadString();
+                    stringValue = reader.ReadString();
                 }
 
-                p._Data[SubID] = __StringParameter;
+                p._Data[SubID] = stringValue;
 
                 if (ParameterRead != null)
                     ParameterRead(this, new ParameterEventArg(p));
@@ -564,15 +564,15 @@ namespace TALTEDEX.Interface
                     for (int i = 0; i < valuesWritten; i++)
                     {
                         System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
-                        Parameter_InfoHeader nd_header = new Parameter_InfoHeader();
+                        Parameter_InfoHeader header = new Parameter_InfoHeader();
 
-                        nd_header.ParaID = p.ParaID;
-                        nd_header.Count = 1;
-                        nd_header.SubID = SubID;
+                        header.ParaID = p.ParaID;
+                        header.Count = 1;
+                        header.SubID = SubID;
 
                         System.Byte[] tmp_out_data = reader.ReadBytes(sizeWritten);
 
-                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref nd_header, ref tmp_out_data, ETH_DATA_SIZE))
+                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                         {
                             ret = false;
                         }
@@ -617,15 +617,15 @@ namespace TALTEDEX.Interface
                     for (int i = 0; i < valuesWritten; i++)
                     {
                         System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
-                        Parameter_InfoHeader nd_header = new Parameter_InfoHeader();
+                        Parameter_InfoHeader header = new Parameter_InfoHeader();
 
-                        nd_header.ParaID = p.ParaID;
-                        nd_header.Count = (ushort)Math.Min(valuesPerCycle, p.SubIDCount - i * valuesPerCycle);
-                        nd_header.SubID = (ushort)(i * valuesPerCycle);
+                        header.ParaID = p.ParaID;
+                        header.Count = (ushort)Math.Min(valuesPerCycle, p.SubIDCount - i * valuesPerCycle);
+                        header.SubID = (ushort)(i * valuesPerCycle);
 
                         System.Byte[] tmp_out_data = reader.ReadBytes(sizeWritten);
 
-                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref nd_header, ref tmp_out_data, ETH_DATA_SIZE))
+                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                         {
                             ret = false;
                         }
@@ -674,18 +674,18 @@ namespace TALTEDEX.Interface
 
                     for (int i = 0; i < 1; i++)
                     {
-                        Parameter_InfoHeader nd_header = new Parameter_InfoHeader();
+                        Parameter_InfoHeader header = new Parameter_InfoHeader();
                         System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
 
-                        nd_header.ParaID = p.ParaID;
+                        header.ParaID = p.ParaID;
 
-                        nd_header.Count = 1;
-                        nd_header.SubID = (ushort)(SubId*256);
+                        header.Count = 1;
+                        header.SubID = (ushort)(SubId*256);
 
                         Byte[] tmp_out_data = new Byte[ETH_DATA_SIZE];
                         Array.Copy( buffer, i*sizeWritten, tmp_out_data, 0, sizeWritten);
 
-                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref nd_header, ref tmp_out_data, ETH_DATA_SIZE))
+                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                         {
                             ret = false;
                         }
@@ -727,13 +727,13 @@ namespace TALTEDEX.Interface
 
                     writer.Flush();
 
-                    Parameter_InfoHeader nd_header = new Parameter_InfoHeader();
+                    Parameter_InfoHeader header = new Parameter_InfoHeader();
 
-                    nd_header.ParaID = p.ParaID;
-                    nd_header.Count = 1;
-                    nd_header.SubID = SubID;
+                    header.ParaID = p.ParaID;
+                    header.Count = 1;
+                    header.SubID = SubID;
 
-                    if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref nd_header, ref buffer, ETH_DATA_SIZE))
+                    if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref buffer, ETH_DATA_SIZE))
                     {
                         ret = false;
                     }
@@ -775,17 +775,17 @@ namespace TALTEDEX.Interface
 
                         for (int i = 0; i < valuesWritten; i++)
                         {
-                            Parameter_InfoHeader nd_header = new Parameter_InfoHeader();
+                            Parameter_InfoHeader header = new Parameter_InfoHeader();
                             System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
 
-                            nd_header.ParaID = p.ParaID;
-                            nd_header.Count = (ushort)Math.Min(valuesPerCycle, valuesToWrite - i * valuesPerCycle);
-                            nd_header.SubID = (ushort)(i * valuesPerCycle);
+                            header.ParaID = p.ParaID;
+                            header.Count = (ushort)Math.Min(valuesPerCycle, valuesToWrite - i * valuesPerCycle);
+                            header.SubID = (ushort)(i * valuesPerCycle);
 
                             Byte[] tmp_out_data = new Byte[ETH_DATA_SIZE];
                             Array.Copy(buffer, i * sizeWritten, tmp_out_data, 0, sizeWritten);
 
-                            if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref nd_header, ref tmp_out_data, ETH_DATA_SIZE))
+                            if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                             {
                                 ret = false;
                             }
@@ -930,32 +930,32 @@ namespace TALTEDEX.Interface
                     Dev.FirmwareVersionLow = br.ReadUInt32();
                     Dev.FirmwareChecksum = br.ReadUInt32();
 
-                    byte[] a = br.ReadBytes(32);
-                    byte[] b = br.ReadBytes(20);
+                    byte[] identBytes = br.ReadBytes(32);
+                    byte[] serialBytes = br.ReadBytes(20);
 
-                    if(a[0] != 0xFF)
+                    if(identBytes[0] != 0xFF)
                     {
                         Dev.Identification = string.Empty;
                         for (int i = 0; i < 32; i++)
                         {
-                            if (a[i] == 0x00)
+                            if (identBytes[i] == 0x00)
                                 break;
 
-                            Dev.Identification += Convert.ToChar(a[i]).ToString();
+                            Dev.Identification += Convert.ToChar(identBytes[i]).ToString();
                         }
                     }
                     else
                         Dev.Identification = "unknown";
 
-                    if(b[0] != 0xFF)
+                    if(serialBytes[0] != 0xFF)
                     {
                         Dev.SerialNumber = string.Empty;
                         for (int i = 0; i < 20; i++)
                         {
-                            if (b[i] == 0x00)
+                            if (serialBytes[i] == 0x00)
                                 break;
 
-                            Dev.SerialNumber += Convert.ToChar(b[i]).ToString();
+                            Dev.SerialNumber += Convert.ToChar(serialBytes[i]).ToString();
                         }
                     }
                     else

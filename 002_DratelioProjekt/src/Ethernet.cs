@@ -547,21 +547,21 @@ namespace TALTEDEX.Interface
                 bool ret = true;
 
                 int valuesPerCycle = ETH_DATA_SIZE / Parameter.DataTypeSize(p.DataType);
-                int sizeWritten = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
-                int valuesWritten = 1;
+                int sizePerCycle = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
+                int cycleCount = 1;
 
                 byte[] buf = Generic.GetValueData(p, Value);
 
-                Byte[] buffer = new Byte[valuesWritten * sizeWritten];
+                Byte[] buffer = new Byte[cycleCount * sizePerCycle];
 
-                using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, valuesWritten * sizeWritten))
+                using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, cycleCount * sizePerCycle))
                 {
 
                     mem_str.Write(buf, 0, buf.Length);
 
                     mem_str.Seek(0, System.IO.SeekOrigin.Begin);
 
-                    for (int i = 0; i < valuesWritten; i++)
+                    for (int i = 0; i < cycleCount; i++)
                     {
                         System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
                         Parameter_InfoHeader header = new Parameter_InfoHeader();
@@ -570,7 +570,7 @@ namespace TALTEDEX.Interface
                         header.Count = 1;
                         header.SubID = SubID;
 
-                        System.Byte[] tmp_out_data = reader.ReadBytes(sizeWritten);
+                        System.Byte[] tmp_out_data = reader.ReadBytes(sizePerCycle);
 
                         if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                         {
@@ -598,23 +598,23 @@ namespace TALTEDEX.Interface
                 bool ret = true;
 
                 int valuesPerCycle = ETH_DATA_SIZE / Parameter.DataTypeSize(p.DataType);
-                int sizeWritten = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
-                int valuesWritten = p.AnzahlWerte/ valuesPerCycle;
+                int sizePerCycle = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
+                int cycleCount = p.AnzahlWerte/ valuesPerCycle;
                 if(p.AnzahlWerte % valuesPerCycle != 0)
-                    valuesWritten++;
+                    cycleCount++;
 
                 byte[] buf = Generic.GetValueData(p, Value);
                 
-                Byte[] buffer = new Byte[valuesWritten * sizeWritten];
+                Byte[] buffer = new Byte[cycleCount * sizePerCycle];
 
-                using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, valuesWritten * sizeWritten))
+                using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, cycleCount * sizePerCycle))
                 {
 
                     mem_str.Write(buf, 0, buf.Length);
 
                     mem_str.Seek(0, System.IO.SeekOrigin.Begin);
 
-                    for (int i = 0; i < valuesWritten; i++)
+                    for (int i = 0; i < cycleCount; i++)
                     {
                         System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
                         Parameter_InfoHeader header = new Parameter_InfoHeader();
@@ -623,7 +623,7 @@ namespace TALTEDEX.Interface
                         header.Count = (ushort)Math.Min(valuesPerCycle, p.SubIDCount - i * valuesPerCycle);
                         header.SubID = (ushort)(i * valuesPerCycle);
 
-                        System.Byte[] tmp_out_data = reader.ReadBytes(sizeWritten);
+                        System.Byte[] tmp_out_data = reader.ReadBytes(sizePerCycle);
 
                         if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                         {
@@ -656,12 +656,12 @@ namespace TALTEDEX.Interface
 
                 Int32 sizeOfString = val.Length +1 ;
                 Int32 valuesPerCycle = ETH_DATA_SIZE;
-                Int32 sizeWritten = valuesPerCycle * 1;
-                Int32 valuesWritten = sizeOfString / valuesPerCycle;
+                Int32 sizePerCycle = valuesPerCycle * 1;
+                Int32 cycleCount = sizeOfString / valuesPerCycle;
                 if (sizeOfString % valuesPerCycle != 0)
-                    valuesWritten++;
+                    cycleCount++;
 
-                Byte[] buffer = new Byte[valuesWritten * sizeWritten];
+                Byte[] buffer = new Byte[cycleCount * sizePerCycle];
 
                 using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, buffer.Length))
                 {
@@ -683,7 +683,7 @@ namespace TALTEDEX.Interface
                         header.SubID = (ushort)(SubId*256);
 
                         Byte[] tmp_out_data = new Byte[ETH_DATA_SIZE];
-                        Array.Copy( buffer, i*sizeWritten, tmp_out_data, 0, sizeWritten);
+                        Array.Copy( buffer, i*sizePerCycle, tmp_out_data, 0, sizePerCycle);
 
                         if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                         {
@@ -757,12 +757,12 @@ namespace TALTEDEX.Interface
 
                 int valuesToWrite = vals.Length < p.AnzahlWerte ? vals.Length : p.AnzahlWerte;
                 int valuesPerCycle = ETH_DATA_SIZE / Parameter.DataTypeSize(p.DataType);
-                int sizeWritten = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
-                int valuesWritten = valuesToWrite / valuesPerCycle;
+                int sizePerCycle = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
+                int cycleCount = valuesToWrite / valuesPerCycle;
                 if (valuesToWrite % valuesPerCycle != 0)
-                    valuesWritten++;
+                    cycleCount++;
 
-                    Byte[] buffer = new Byte[valuesWritten * sizeWritten];
+                    Byte[] buffer = new Byte[cycleCount * sizePerCycle];
 
                     using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, buffer.Length))
                     {
@@ -773,7 +773,7 @@ namespace TALTEDEX.Interface
 
                         writer.Flush();
 
-                        for (int i = 0; i < valuesWritten; i++)
+                        for (int i = 0; i < cycleCount; i++)
                         {
                             Parameter_InfoHeader header = new Parameter_InfoHeader();
                             System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
@@ -783,7 +783,7 @@ namespace TALTEDEX.Interface
                             header.SubID = (ushort)(i * valuesPerCycle);
 
                             Byte[] tmp_out_data = new Byte[ETH_DATA_SIZE];
-                            Array.Copy(buffer, i * sizeWritten, tmp_out_data, 0, sizeWritten);
+                            Array.Copy(buffer, i * sizePerCycle, tmp_out_data, 0, sizePerCycle);
 
                             if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                             {

@@ -94,9 +94,9 @@ namespace TALTEDEX.Interface
                 System.IO.BinaryWriter writer = new System.IO.BinaryWriter(mem_str);
 
                 //Write Telegram-Header
-                writer.Write((Int32)0x55AAAFFE);  //Protocol Magic  
-                writer.Write((Int32)CMD);  //Command ID
-                writer.Write((Int32)runID); //Command Seq
+                writer.Write(0x55AAAFFE);  //Protocol Magic  
+                writer.Write(CMD);  //Command ID
+                writer.Write(runID); //Command Seq
 
                 //Nutzdatenheader
                 writer.Write(header.ParaID);	//Parameter ID 
@@ -359,7 +359,7 @@ namespace TALTEDEX.Interface
                     Byte[] data = new Byte[ETH_DATA_SIZE];
 
                     header.ParaID = p.ParaID;
-                    header.Count = (ushort)p.AnzahlWerte;
+                    header.Count = p.AnzahlWerte;
                     header.SubID = parameterIndex;
 
 

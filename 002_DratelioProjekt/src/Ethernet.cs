@@ -164,7 +164,7 @@ namespace TALTEDEX.Interface
 
                 IAsyncResult connectResult = DevClient.BeginConnect(DevIP, ETH_PORT, null, null);
 
-                bool success = connectResult.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(2000));
+                bool success = connectResult.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(ETH_WAIT_TIMEOUT));
 
                 if (!success)
                 {
@@ -432,7 +432,7 @@ namespace TALTEDEX.Interface
                 Header.Count = 1;
                 Header.SubID = SubID;
 
-                if (ETH_ReportAustauschen(6, ref Header, ref data, 0) == true)
+                if (ETH_ReportAustauschen((Int32)PARA_CMD.READ_PARAMETER_DATA, ref Header, ref data, 0) == true)
                 {
                     if (Header.Count == UInt16.MaxValue)
                         return false;

@@ -127,7 +127,6 @@ namespace TALTEDEX.Interface
                     header.SubID = reader.ReadUInt16();
                     header.Count = reader.ReadUInt16();
 
-                    data = new byte[ETH_DATA_SIZE];
                     data = reader.ReadBytes(ETH_DATA_SIZE);
                     ret = read == 18 + ETH_DATA_SIZE;
 

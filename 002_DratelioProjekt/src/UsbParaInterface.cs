@@ -150,7 +150,6 @@ namespace TALTEDEX.Interface
                             header.ParaID = reader.ReadUInt16();
                             header.SubID = reader.ReadUInt16();
                             header.Count = reader.ReadUInt16();
-                            data = new byte[USB_DATA_SIZE];
                             data = reader.ReadBytes(USB_DATA_SIZE);
                             success = true;
                             return success;

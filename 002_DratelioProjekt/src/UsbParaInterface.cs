@@ -144,9 +144,9 @@ namespace TALTEDEX.Interface
                         using (MemoryStream stream = new MemoryStream(inbuffer))
                         {
                             BinaryReader reader = new BinaryReader(stream);
-                            byte checkDummy = reader.ReadByte();
-                            checkDummy = reader.ReadByte();
-                            checkDummy = reader.ReadByte();
+                            byte skipped = reader.ReadByte();
+                            skipped = reader.ReadByte();
+                            skipped = reader.ReadByte();
                             header.ParaID = reader.ReadUInt16();
                             header.SubID = reader.ReadUInt16();
                             header.Count = reader.ReadUInt16();
@@ -602,18 +602,18 @@ namespace TALTEDEX.Interface
         {
             List<string> list = new List<string>();
             USB_hid Usb = new USB_hid();
-            int t = -1;
+            int found = -1;
             int count = 0;
             Usb.CT_HidGuid();
             Usb.CT_SetupDiGetClassDevs();
-            while (t != 0)
+            while (found != 0)
             {
-                t = Usb.CT_SetupDiEnumDeviceInterfaces(count);
+                found = Usb.CT_SetupDiEnumDeviceInterfaces(count);
                 int result;
-                int y = 0;
-                result = Usb.CT_SetupDiGetDeviceInterfaceDetail(ref y, 0);
-                result = Usb.CT_SetupDiGetDeviceInterfaceDetailx(ref y, y);
-                if (Usb.DevicePathName != "" & t == 1)
+                int requiredSize = 0;
+                result = Usb.CT_SetupDiGetDeviceInterfaceDetail(ref requiredSize, 0);
+                result = Usb.CT_SetupDiGetDeviceInterfaceDetailx(ref requiredSize, requiredSize);
+                if (Usb.DevicePathName != "" & found == 1)
                 {
                     Usb.CT_CreateFile(Usb.DevicePathName);
                     Usb.CT_HidD_GetAttributes(Usb.HidHandle);
@@ -621,8 +621,8 @@ namespace TALTEDEX.Interface
                     bool valid = true;
                     if (VendorID != -1)
                     {
-                        string tmpPath = ("vid_" + VendorID.ToString("x4")).ToUpper();
-                        if (!Usb.DevicePathName.ToUpper().Contains(tmpPath)) valid = false;
+                        string vendorIdPart = ("vid_" + VendorID.ToString("x4")).ToUpper();
+                        if (!Usb.DevicePathName.ToUpper().Contains(vendorIdPart)) valid = false;
                     }
                     if (ProductID != -1)
                         if (Usb.myHIDD_ATTRIBUTES.ProductID != ProductID) valid = false;

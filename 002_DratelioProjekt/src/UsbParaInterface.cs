@@ -115,7 +115,6 @@ namespace TALTEDEX.Interface
             {
                 byte RId = runID;
                 runID++;
-                bool success = false;
                 int retryCount = 10;
                 byte[] report = new byte[65];
                 byte[] inbuffer = new byte[65];
@@ -151,8 +150,7 @@ namespace TALTEDEX.Interface
                             header.SubID = reader.ReadUInt16();
                             header.Count = reader.ReadUInt16();
                             data = reader.ReadBytes(USB_DATA_SIZE);
-                            success = true;
-                            return success;
+                            return true;
                         }
                     }
                     else throw new Exception();

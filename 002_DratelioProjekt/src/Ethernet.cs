@@ -94,9 +94,9 @@ namespace TALTEDEX.Interface
                 System.IO.BinaryWriter writer = new System.IO.BinaryWriter(mem_str);
 
                 //Write Telegram-Header
-                writer.Write((Int32)0x55AAAFFE);  //Protocol Magic  
-                writer.Write((Int32)CMD);  //Command ID
-                writer.Write((Int32)runID); //Command Seq
+                writer.Write(0x55AAAFFE);  //Protocol Magic  
+                writer.Write(CMD);  //Command ID
+                writer.Write(runID); //Command Seq
 
                 //Nutzdatenheader
                 writer.Write(header.ParaID);	//Parameter ID 
@@ -127,7 +127,6 @@ namespace TALTEDEX.Interface
                     header.SubID = reader.ReadUInt16();
                     header.Count = reader.ReadUInt16();
 
-                    data = new byte[ETH_DATA_SIZE];
                     data = reader.ReadBytes(ETH_DATA_SIZE);
                     ret = read == 18 + ETH_DATA_SIZE;
 
@@ -164,7 +163,7 @@ namespace TALTEDEX.Interface
 
                 IAsyncResult connectResult = DevClient.BeginConnect(DevIP, ETH_PORT, null, null);
 
-                bool success = connectResult.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(2000));
+                bool success = connectResult.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(ETH_WAIT_TIMEOUT));
 
                 if (!success)
                 {
@@ -359,7 +358,7 @@ namespace TALTEDEX.Interface
                     Byte[] data = new Byte[ETH_DATA_SIZE];
 
                     header.ParaID = p.ParaID;
-                    header.Count = (ushort)p.AnzahlWerte;
+                    header.Count = p.AnzahlWerte;
                     header.SubID = parameterIndex;
 
 
@@ -432,7 +431,7 @@ namespace TALTEDEX.Interface
                 Header.Count = 1;
                 Header.SubID = SubID;
 
-                if (ETH_ReportAustauschen(6, ref Header, ref data, 0) == true)
+                if (ETH_ReportAustauschen((Int32)PARA_CMD.READ_PARAMETER_DATA, ref Header, ref data, 0) == true)
                 {
                     if (Header.Count == UInt16.MaxValue)
                         return false;
@@ -473,7 +472,7 @@ namespace TALTEDEX.Interface
             lock (syncObject)
             {
                 Int32 startIndex = 0;
-                string __StringParameter;
+                string stringValue;
 
                 Parameter_InfoHeader Header = new Parameter_InfoHeader();
                 Byte[] data = new Byte[ETH_DATA_SIZE];
@@ -522,10 +521,10 @@ namespace TALTEDEX.Interface
                 {
                     System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str, Encoding.GetEncoding(28591));   // ein Byte je Zeichen (ISO-8859-1)
 
-                    __StringParameter = reader.ReadString();
+                    stringValue = reader.ReadString();
                 }
 
-                p._Data[SubID] = __StringParameter;
+                p._Data[SubID] = stringValue;
 
                 if (ParameterRead != null)
                     ParameterRead(this, new ParameterEventArg(p));
@@ -547,32 +546,32 @@ namespace TALTEDEX.Interface
                 bool ret = true;
 
                 int valuesPerCycle = ETH_DATA_SIZE / Parameter.DataTypeSize(p.DataType);
-                int sizeWritten = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
-                int valuesWritten = 1;
+                int sizePerCycle = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
+                int cycleCount = 1;
 
                 byte[] buf = Generic.GetValueData(p, Value);
 
-                Byte[] buffer = new Byte[valuesWritten * sizeWritten];
+                Byte[] buffer = new Byte[cycleCount * sizePerCycle];
 
-                using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, valuesWritten * sizeWritten))
+                using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, cycleCount * sizePerCycle))
                 {
 
                     mem_str.Write(buf, 0, buf.Length);
 
                     mem_str.Seek(0, System.IO.SeekOrigin.Begin);
 
-                    for (int i = 0; i < valuesWritten; i++)
+                    for (int i = 0; i < cycleCount; i++)
                     {
                         System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
-                        Parameter_InfoHeader nd_header = new Parameter_InfoHeader();
+                        Parameter_InfoHeader header = new Parameter_InfoHeader();
 
-                        nd_header.ParaID = p.ParaID;
-                        nd_header.Count = 1;
-                        nd_header.SubID = SubID;
+                        header.ParaID = p.ParaID;
+                        header.Count = 1;
+                        header.SubID = SubID;
 
-                        System.Byte[] tmp_out_data = reader.ReadBytes(sizeWritten);
+                        System.Byte[] tmp_out_data = reader.ReadBytes(sizePerCycle);
 
-                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref nd_header, ref tmp_out_data, ETH_DATA_SIZE))
+                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                         {
                             ret = false;
                         }
@@ -598,34 +597,34 @@ namespace TALTEDEX.Interface
                 bool ret = true;
 
                 int valuesPerCycle = ETH_DATA_SIZE / Parameter.DataTypeSize(p.DataType);
-                int sizeWritten = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
-                int valuesWritten = p.AnzahlWerte/ valuesPerCycle;
+                int sizePerCycle = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
+                int cycleCount = p.AnzahlWerte/ valuesPerCycle;
                 if(p.AnzahlWerte % valuesPerCycle != 0)
-                    valuesWritten++;
+                    cycleCount++;
 
                 byte[] buf = Generic.GetValueData(p, Value);
                 
-                Byte[] buffer = new Byte[valuesWritten * sizeWritten];
+                Byte[] buffer = new Byte[cycleCount * sizePerCycle];
 
-                using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, valuesWritten * sizeWritten))
+                using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, cycleCount * sizePerCycle))
                 {
 
                     mem_str.Write(buf, 0, buf.Length);
 
                     mem_str.Seek(0, System.IO.SeekOrigin.Begin);
 
-                    for (int i = 0; i < valuesWritten; i++)
+                    for (int i = 0; i < cycleCount; i++)
                     {
                         System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
-                        Parameter_InfoHeader nd_header = new Parameter_InfoHeader();
+                        Parameter_InfoHeader header = new Parameter_InfoHeader();
 
-                        nd_header.ParaID = p.ParaID;
-                        nd_header.Count = (ushort)Math.Min(valuesPerCycle, p.SubIDCount - i * valuesPerCycle);
-                        nd_header.SubID = (ushort)(i * valuesPerCycle);
+                        header.ParaID = p.ParaID;
+                        header.Count = (ushort)Math.Min(valuesPerCycle, p.SubIDCount - i * valuesPerCycle);
+                        header.SubID = (ushort)(i * valuesPerCycle);
 
-                        System.Byte[] tmp_out_data = reader.ReadBytes(sizeWritten);
+                        System.Byte[] tmp_out_data = reader.ReadBytes(sizePerCycle);
 
-                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref nd_header, ref tmp_out_data, ETH_DATA_SIZE))
+                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                         {
                             ret = false;
                         }
@@ -656,12 +655,12 @@ namespace TALTEDEX.Interface
 
                 Int32 sizeOfString = val.Length +1 ;
                 Int32 valuesPerCycle = ETH_DATA_SIZE;
-                Int32 sizeWritten = valuesPerCycle * 1;
-                Int32 valuesWritten = sizeOfString / valuesPerCycle;
+                Int32 sizePerCycle = valuesPerCycle * 1;
+                Int32 cycleCount = sizeOfString / valuesPerCycle;
                 if (sizeOfString % valuesPerCycle != 0)
-                    valuesWritten++;
+                    cycleCount++;
 
-                Byte[] buffer = new Byte[valuesWritten * sizeWritten];
+                Byte[] buffer = new Byte[cycleCount * sizePerCycle];
 
                 using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, buffer.Length))
                 {
@@ -674,18 +673,18 @@ namespace TALTEDEX.Interface
 
                     for (int i = 0; i < 1; i++)
                     {
-                        Parameter_InfoHeader nd_header = new Parameter_InfoHeader();
+                        Parameter_InfoHeader header = new Parameter_InfoHeader();
                         System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
 
-                        nd_header.ParaID = p.ParaID;
+                        header.ParaID = p.ParaID;
 
-                        nd_header.Count = 1;
-                        nd_header.SubID = (ushort)(SubId*256);
+                        header.Count = 1;
+                        header.SubID = (ushort)(SubId*256);
 
                         Byte[] tmp_out_data = new Byte[ETH_DATA_SIZE];
-                        Array.Copy( buffer, i*sizeWritten, tmp_out_data, 0, sizeWritten);
+                        Array.Copy( buffer, i*sizePerCycle, tmp_out_data, 0, sizePerCycle);
 
-                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref nd_header, ref tmp_out_data, ETH_DATA_SIZE))
+                        if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                         {
                             ret = false;
                         }
@@ -727,13 +726,13 @@ namespace TALTEDEX.Interface
 
                     writer.Flush();
 
-                    Parameter_InfoHeader nd_header = new Parameter_InfoHeader();
+                    Parameter_InfoHeader header = new Parameter_InfoHeader();
 
-                    nd_header.ParaID = p.ParaID;
-                    nd_header.Count = 1;
-                    nd_header.SubID = SubID;
+                    header.ParaID = p.ParaID;
+                    header.Count = 1;
+                    header.SubID = SubID;
 
-                    if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref nd_header, ref buffer, ETH_DATA_SIZE))
+                    if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref buffer, ETH_DATA_SIZE))
                     {
                         ret = false;
                     }
@@ -757,12 +756,12 @@ namespace TALTEDEX.Interface
 
                 int valuesToWrite = vals.Length < p.AnzahlWerte ? vals.Length : p.AnzahlWerte;
                 int valuesPerCycle = ETH_DATA_SIZE / Parameter.DataTypeSize(p.DataType);
-                int sizeWritten = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
-                int valuesWritten = valuesToWrite / valuesPerCycle;
+                int sizePerCycle = valuesPerCycle * Parameter.DataTypeSize(p.DataType);
+                int cycleCount = valuesToWrite / valuesPerCycle;
                 if (valuesToWrite % valuesPerCycle != 0)
-                    valuesWritten++;
+                    cycleCount++;
 
-                    Byte[] buffer = new Byte[valuesWritten * sizeWritten];
+                    Byte[] buffer = new Byte[cycleCount * sizePerCycle];
 
                     using (System.IO.MemoryStream mem_str = new System.IO.MemoryStream(buffer, 0, buffer.Length))
                     {
@@ -773,19 +772,19 @@ namespace TALTEDEX.Interface
 
                         writer.Flush();
 
-                        for (int i = 0; i < valuesWritten; i++)
+                        for (int i = 0; i < cycleCount; i++)
                         {
-                            Parameter_InfoHeader nd_header = new Parameter_InfoHeader();
+                            Parameter_InfoHeader header = new Parameter_InfoHeader();
                             System.IO.BinaryReader reader = new System.IO.BinaryReader(mem_str);
 
-                            nd_header.ParaID = p.ParaID;
-                            nd_header.Count = (ushort)Math.Min(valuesPerCycle, valuesToWrite - i * valuesPerCycle);
-                            nd_header.SubID = (ushort)(i * valuesPerCycle);
+                            header.ParaID = p.ParaID;
+                            header.Count = (ushort)Math.Min(valuesPerCycle, valuesToWrite - i * valuesPerCycle);
+                            header.SubID = (ushort)(i * valuesPerCycle);
 
                             Byte[] tmp_out_data = new Byte[ETH_DATA_SIZE];
-                            Array.Copy(buffer, i * sizeWritten, tmp_out_data, 0, sizeWritten);
+                            Array.Copy(buffer, i * sizePerCycle, tmp_out_data, 0, sizePerCycle);
 
-                            if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref nd_header, ref tmp_out_data, ETH_DATA_SIZE))
+                            if (!ETH_ReportAustauschen((Int32)PARA_CMD.WRITE_PARAMETER_DATA, ref header, ref tmp_out_data, ETH_DATA_SIZE))
                             {
                                 ret = false;
                             }
@@ -930,32 +929,32 @@ namespace TALTEDEX.Interface
                     Dev.FirmwareVersionLow = br.ReadUInt32();
                     Dev.FirmwareChecksum = br.ReadUInt32();
 
-                    byte[] a = br.ReadBytes(32);
-                    byte[] b = br.ReadBytes(20);
+                    byte[] identBytes = br.ReadBytes(32);
+                    byte[] serialBytes = br.ReadBytes(20);
 
-                    if(a[0] != 0xFF)
+                    if(identBytes[0] != 0xFF)
                     {
                         Dev.Identification = string.Empty;
                         for (int i = 0; i < 32; i++)
                         {
-                            if (a[i] == 0x00)
+                            if (identBytes[i] == 0x00)
                                 break;
 
-                            Dev.Identification += Convert.ToChar(a[i]).ToString();
+                            Dev.Identification += Convert.ToChar(identBytes[i]).ToString();
                         }
                     }
                     else
                         Dev.Identification = "unknown";
 
-                    if(b[0] != 0xFF)
+                    if(serialBytes[0] != 0xFF)
                     {
                         Dev.SerialNumber = string.Empty;
                         for (int i = 0; i < 20; i++)
                         {
-                            if (b[i] == 0x00)
+                            if (serialBytes[i] == 0x00)
                                 break;
 
-                            Dev.SerialNumber += Convert.ToChar(b[i]).ToString();
+                            Dev.SerialNumber += Convert.ToChar(serialBytes[i]).ToString();
                         }
                     }
                     else

@@ -36,14 +36,14 @@ namespace TALTEDEX.Interface
         public ushort SerialAddress;
         public HespSerialPort SerialPort;
 
-        bool Lock1;
-        bool Lock2;
-        bool Lock3;
-        bool Lock4;
-        bool Lock5;
+        bool writingValue;
+        bool writingGenericValue;
+        bool writingString;
+        bool readingString;
+        bool readingValue;
 
 
-        Parameter PLock2;
+        Parameter genericWriteParameter;
 
 
         public event EventHandler DeviceRemoved;
@@ -98,7 +98,7 @@ namespace TALTEDEX.Interface
 
             lock (SerialPort.NextTransmitPacket)
             {
-                Lock1 = true;
+                writingValue = true;
                 // Daten liegen immer in Little-Endian in der Maschine.
 
                 byte[] data = Generic.GetValueData(p, value);
@@ -116,7 +116,7 @@ namespace TALTEDEX.Interface
 
                 }
 
-                Lock1 = false;
+                writingValue = false;
 
                 return SendAndReceiveResponsePacket(p, SubID, HespPacket.PacketType.WRITE);
             }
@@ -177,8 +177,8 @@ namespace TALTEDEX.Interface
                 return WriteStringParameter(p, SubID, value.ToString());
             lock (SerialPort.NextTransmitPacket)
             {
-                Lock2 = true;
-                PLock2 = p;
+                writingGenericValue = true;
+                genericWriteParameter = p;
                 GenerateTransmitPacket(p, SubID, HespPacket.PacketType.WRITE);
                 using (MemoryStream stream = SerialPort.NextTransmitPacket.GetDataAsStream())
                 {
@@ -192,7 +192,7 @@ namespace TALTEDEX.Interface
                 TransmitPacket();
 
                 bool HasResponded = WaitForNextResponsePacket();
-                Lock2 = false;
+                writingGenericValue = false;
                 return EvaluateResponsePacket(HasResponded, HespPacket.PacketType.WRITE_ACK);
             }
         }
@@ -261,7 +261,7 @@ namespace TALTEDEX.Interface
         {
             lock (SerialPort.NextTransmitPacket)
             {
-                Lock3 = true;
+                writingString = true;
                 for (int c = 0; c <= value.Length; c++)
                 {
                     GenerateTransmitPacket(p, (ushort)(SubID * 256 + c + 1), HespPacket.PacketType.WRITE);
@@ -275,11 +275,11 @@ namespace TALTEDEX.Interface
 
                     if (!EvaluateResponsePacket(HasResponded, HespPacket.PacketType.WRITE_ACK))
                     {
-                        Lock3 = false;
+                        writingString = false;
                         return false;
                     }
                 }
-                Lock3 = false;
+                writingString = false;
                 return true;
             }
         }
@@ -339,7 +339,7 @@ namespace TALTEDEX.Interface
 
             lock (SerialPort.NextTransmitPacket)
             {
-                Lock4 = true;
+                readingString = true;
                 ushort SubIdBase = (ushort)(SubID * 256);
                 if (SendAndReceiveResponsePacket(p, SubIdBase, HespPacket.PacketType.READ))
                 {
@@ -359,7 +359,7 @@ namespace TALTEDEX.Interface
                         {
                             if (!SendAndReceiveResponsePacket(p, (ushort)(SubIdBase + i + 1), HespPacket.PacketType.READ))
                             {
-                                Lock4 = false;
+                                readingString = false;
                                 return null;
                             }
                             bw.Write((byte)SerialPort.LestReceivedPacket.Data);
@@ -369,17 +369,17 @@ namespace TALTEDEX.Interface
                         s.Seek(0, SeekOrigin.Begin);
                         BinaryReader br = new BinaryReader(s);
 
-                        String Replace = br.ReadString();
+                        String StringValue = br.ReadString();
 
-                        p._Data[SubID] = Replace;
+                        p._Data[SubID] = StringValue;
 
-                        Lock4 = false;
+                        readingString = false;
 
-                        return Replace;
+                        return StringValue;
                     }
                 }
             }
-            Lock4 = false;
+            readingString = false;
             return null;
         }
 
@@ -388,7 +388,7 @@ namespace TALTEDEX.Interface
         {
             lock (SerialPort.NextTransmitPacket)
             {
-                Lock5 = true;
+                readingValue = true;
                 if (SendAndReceiveResponsePacket(p, SubID, HespPacket.PacketType.READ))
                 {
                     using (MemoryStream stream = SerialPort.LestReceivedPacket.GetDataAsStream())
@@ -400,7 +400,7 @@ namespace TALTEDEX.Interface
                     }
                 }
 
-                Lock5 = false;
+                readingValue = false;
             }
 
         }
@@ -507,12 +507,12 @@ namespace TALTEDEX.Interface
             {
                 HespPacket Packet = new HespPacket();
 
-                int TmpVar = ReceiveReader.ReadByte();
-                TmpVar |= ReceiveReader.ReadUInt16() << 8;
+                int packedBits = ReceiveReader.ReadByte();
+                packedBits |= ReceiveReader.ReadUInt16() << 8;
 
-                Packet.Type = (PacketType)(((byte)TmpVar) & 0x0F);
-                Packet.SenderAdr = (ushort)((TmpVar & 0x3FF0) >> 4);
-                Packet.ReceiverAdr = (ushort)((TmpVar & 0xFFC000) >> 14);
+                Packet.Type = (PacketType)(((byte)packedBits) & 0x0F);
+                Packet.SenderAdr = (ushort)((packedBits & 0x3FF0) >> 4);
+                Packet.ReceiverAdr = (ushort)((packedBits & 0xFFC000) >> 14);
 
                 if (Packet.Type == PacketType.GRANT)
                 {
@@ -526,9 +526,9 @@ namespace TALTEDEX.Interface
                 {
                     Packet.ParaId = ReceiveReader.ReadUInt16();
                     Packet.SubId = ReceiveReader.ReadUInt16();
-                    TmpVar = ReceiveReader.ReadByte();
-                    Packet.DataType = (Parameter.DataTypes)(TmpVar & 0x0F);
-                    Packet.Length = (ushort)(TmpVar >> 4);
+                    packedBits = ReceiveReader.ReadByte();
+                    Packet.DataType = (Parameter.DataTypes)(packedBits & 0x0F);
+                    Packet.Length = (ushort)(packedBits >> 4);
                     Packet.Data = ReceiveReader.ReadUInt32();
                     Packet.Crc = ReceiveReader.ReadUInt16();
                     MemoryStream ms = ReceiveReader.BaseStream as MemoryStream;
@@ -572,7 +572,7 @@ namespace TALTEDEX.Interface
 
                 byte len = (byte)this.Length;
                 len <<= 4;
-                len |= (byte)(uint)DataType;
+                len |= (byte)DataType;
 
                 bw.Write(len);
 
@@ -822,9 +822,7 @@ namespace TALTEDEX.Interface
                 {
                     try
                     {
-                        bool DataModeActive = false;
-
-                        DataModeActive = Arbiter();
+                        bool DataModeActive = Arbiter();
 
                         if (DataModeActive)
                         {

@@ -50,10 +50,10 @@ namespace TALTEDEX.Interface
         /// <returns></returns>
         public bool WriteToDevice(Parameter p, string[] values)
         {
-            bool error = true;
+            bool success = true;
             for (int i = 0; i < values.Length; i++)
-                error &= WriteToDevice(p, (ushort)i, values[i]);
-            return error;
+                success &= WriteToDevice(p, (ushort)i, values[i]);
+            return success;
         }
 
         /// <summary>
@@ -151,13 +151,13 @@ namespace TALTEDEX.Interface
         /// <returns></returns>
         public bool WriteToDevice<T>(Parameter p, T[] values)
         {
-            bool error = true;
+            bool success = true;
             for (int i = 0; i < p.SubIDCount; i++)
             {
                 if (!WriteToDevice<T>(p, (ushort)i, values[i]))
-                    error = false;
+                    success = false;
             }
-            return error;
+            return success;
         }
         /// <summary>
         /// Schreibt ein Register in das Gerät hinein
@@ -335,7 +335,7 @@ namespace TALTEDEX.Interface
                     Packet.ReceiverAdr = (ushort)((b2 & 0xFFC000) >> 14);
                     Packet.ParaId = ReceiveReader.ReadUInt16();
                     Packet.SubId = ReceiveReader.ReadUInt16();
-                    Packet.Length = (uint)((uint)ReceiveReader.ReadByte() >> 1);
+                    Packet.Length = (uint)ReceiveReader.ReadByte() >> 1;
                     Packet.Data = ReceiveReader.ReadBytes((int)Packet.Length);
                     Packet.Crc = ReceiveReader.ReadUInt16();
                     MemoryStream MS = ReceiveReader.BaseStream as MemoryStream;
@@ -393,7 +393,7 @@ namespace TALTEDEX.Interface
                 if (Type == PacketType.WRITE)
                     bw.Write(Data, 0, (int)Length);
                 else
-                    bw.Write(Data, 0, (int)2);//data length is 2 bytes
+                    bw.Write(Data, 0, 2);//data length is 2 bytes
 
                 Crc = MathCrc16.Calc(0xFFFF, packetStream.ToArray(), (uint)PacketSize - 2);
                 bw.Write(Crc);
@@ -408,8 +408,7 @@ namespace TALTEDEX.Interface
             /// <returns>data packet</returns>
             public MemoryStream GetDataAsStream()
             {
-                MemoryStream MS = new MemoryStream(Data);
-                return MS;
+                return new MemoryStream(Data);
             }
             #endregion
         }
@@ -488,9 +487,9 @@ namespace TALTEDEX.Interface
             {
                 using (this.RxDataStream = new MemoryStream(RxData, 0, 128, true))
                 {
-                    BinaryWriter br = new BinaryWriter(this.RxDataStream);
+                    BinaryWriter writer = new BinaryWriter(this.RxDataStream);
 
-                    br.Write(RxData);
+                    writer.Write(RxData);
                     BinaryReader reader = new BinaryReader(this.RxDataStream);
                     this.RxDataStream.Seek(0, SeekOrigin.Begin);
                     HespPacket Packet = HespPacket.FromStream(reader);
@@ -703,8 +702,8 @@ namespace TALTEDEX.Interface
         /// <param name="SubID">SubID to read</param>
         private string ReadStringParameter(Parameter p, ushort SubID)
         {
-            ushort subID = (ushort)(SubID*256);
-            HespPacket Packet = GenerateTransmitPacket(p, subID, HespPacket.PacketType.READ);
+            ushort subIdBase = (ushort)(SubID*256);
+            HespPacket Packet = GenerateTransmitPacket(p, subIdBase, HespPacket.PacketType.READ);
 
             if (SerialPort.ExchangeHeSpPacket(Packet, out Packet) == true)
             {
@@ -744,7 +743,7 @@ namespace TALTEDEX.Interface
                 {
                     BinaryReader br = new BinaryReader(s);
                     int receiveedValues = (int)Packet.Length / Parameter.DataTypeSize(p.DataType);
-                    int availableValues = (int)p.SubIDCount - SubID;
+                    int availableValues = p.SubIDCount - SubID;
                     if (receiveedValues > availableValues)
                         receiveedValues = availableValues > 0 ? availableValues : 0;
                     for (int i = 0; i < receiveedValues; i++)

@@ -1070,11 +1070,11 @@ namespace TALTEDEX.Interface
 
         private int intern_TunnelToHesp_LookForDevices(Device dev)
         {
-            if (dev.ParameterExists(3500) && dev.ParameterExists(3501))
+            if (dev.ParameterExists(TunnelToHespParaInterface.PARA_ID_TunnelCmd) && dev.ParameterExists(TunnelToHespParaInterface.PARA_ID_TunnelData))
             {
                 Parameter data, cmd;
-                dev.Parameters.TryGetValue(3500, out cmd);
-                dev.Parameters.TryGetValue(3501, out data);
+                dev.Parameters.TryGetValue(TunnelToHespParaInterface.PARA_ID_TunnelCmd, out cmd);
+                dev.Parameters.TryGetValue(TunnelToHespParaInterface.PARA_ID_TunnelData, out data);
                 TunnelToHespParaInterface tunnelFacility = new TunnelToHespParaInterface(dev.PInterface, data, cmd);
                 Device hespDevice = new Device();
                 tunnelFacility.ParameterRead += new EventHandler(ParaInterface_ParameterRead);

@@ -10,8 +10,8 @@ namespace TALTEDEX.Interface
         #region Konstanten
         private const int MAX_TUNNEL_PACKET_SIZE = 16;
 
-        private const UInt16 PARA_ID_TunnelCmd = 3500;
-        private const UInt16 PARA_ID_TunnelData = 3501;
+        internal const UInt16 PARA_ID_TunnelCmd = 3500;
+        internal const UInt16 PARA_ID_TunnelData = 3501;
         #endregion
 
         #region Felder
